@@ -1,0 +1,476 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.IO;
+using PT = ExprParser.ParserTools;
+using System.Numerics;
+
+namespace ExprParser
+{
+    /// <summary>
+    /// Представляет выражение умножения и/или деления, операнды которого упорядочены произвольным образом. Может содержать строки. При этом строки не могут различаться, а также у них может быть только положительная степень/кратность.
+    /// </summary>
+    public sealed class OptOMltExpr : OptOExprBase, IOptMltExpr
+    {
+        public List<OptExprBase> Positive;
+        public List<OptExprBase> Negative;
+
+        /// <summary>
+        /// Предвыделение памяти
+        /// </summary>
+        public void InitLists()
+        {
+            Positive = new List<OptExprBase>();
+            Negative = new List<OptExprBase>();
+        }
+
+        internal void Calc()
+        {
+            bool bw = false;
+            // Calc has two paths. If any operand evaluates to a string, the result is that string
+            // repeated a whole number of times. Otherwise the result is the plain double quotient.
+            if (Positive.Concat(Negative).Any(a => a.GetRes() is string))
+            {
+                // resd collects every numeric factor and divisor into one repeat count. For
+                // example, "ab" with Positive 6 and Negative 2 gives 3, so the result is "ababab".
+                double resd = 1;//если мы здесь, то значит что-то уже умножается на строку, то есть resd не равен 0
+                string str = null;
+                //нам здесь совсем не нужно оптимизировать коэффициенты, их итак объединит Optimize.
+                //как только попадается строка, будем ее пытаться умножить, в случае неудачи выдадим исключение.
+                for (int i = 0; i <= Positive.Count - 1; i++)
+                {
+                    var o = Positive[i].GetRes();
+                    if (o is string)
+                        if (str == null)
+                            str = o as string;
+                        else
+                            throw new CannotMltALotStringsException(this, Positive.Select(a => a.GetRes()).Where(a => a is string));
+                    else if (o == null)
+                    {
+                        // A null factor in the string path empties the whole result and skips the
+                        // remaining operands. This happens even if a later operand would throw.
+                        res = "";
+                        return;
+                    }
+                    else
+                        resd *= (double)o;
+                }
+                for (int i = 0; i <= Negative.Count - 1; i++)
+                {
+                    var o = Negative[i].GetRes();
+                    if (o is string)
+                        throw new CannotDivStringExprException(this, null, null);
+                    resd /= ObjToNumUnsafe(o);
+                }
+                // bw is never set in the shown code, so only NaN or an infinite count leads to
+                // this throw.
+                if (double.IsNaN(resd) || bw || double.IsInfinity(resd))
+                    throw new CannotConvertToIntException(this, resd);
+                // Adding 0.5 before the BigInteger conversion rounds a nonnegative count to the
+                // nearest whole number, since the conversion truncates. For example, 2.6 becomes 3
+                // and 2.4 becomes 2.
+                var mult = new BigInteger(resd + 0.5);
+                // A count that rounds to zero is allowed and produces an empty string. Only a
+                // negative count is rejected.
+                if (mult < 0)
+                    throw new CanNotMltNegStringException(this, mult);
+                // The product is computed as a BigInteger so that an oversized repeat count cannot
+                // overflow before it is checked against int.MaxValue.
+                var reslen = mult * str.Length;
+                if (reslen >= int.MaxValue)
+                    throw new TooBigStringException(this, reslen);
+                // The exact final length is known in advance, so the builder is sized once and
+                // never regrows.
+                var sb = new StringBuilder(((int)reslen));
+
+                for (int i = 1; i <= (int)mult; i++)
+                    sb.Append(str);
+                res = sb.ToString();
+                return;
+            }
+
+            {
+                //если здесь, то либо чистое число, либо вообще пусто. никаких преобразований типа строки нам не нужно делать.
+                double resd = 1;
+                for (int i = 0; i <= Positive.Count - 1; i++)
+                {
+                    var o = Positive[i].GetRes();
+                    // In the numeric path, a null factor counts as 0 and a null divisor as
+                    // division by 0. Double arithmetic then yields 0, infinity or NaN instead of
+                    // throwing.
+                    if (o == null)
+                        resd *= 0.0;
+                    else
+                        resd *= (double)o;
+                }
+                for (int i = 0; i <= Negative.Count - 1; i++)
+                {
+                    var o = Negative[i].GetRes();
+                    if (o == null)
+                        resd /= 0.0;
+                    else
+                        resd /= (double)o;
+                }
+                // An operand list with no entries gives 1, the empty product.
+                res = resd;
+            }
+        }
+
+        /// <summary>
+        /// Returns this when f leaves every operand reference unchanged. A new node is built only
+        /// if at least one operand was replaced, and in that case it takes the already converted
+        /// lists.
+        /// </summary>
+        protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
+        {
+            IOptExpr result;
+
+            bool need_copy = false;
+            OptExprBase convert(OptExprBase a)
+            {
+                // f must map each operand to an OptExprBase, because both lists hold only that
+                // type.
+                if (!(f(a) is OptExprBase res))
+                    throw new ArgumentException();
+                if (a != res)
+                    need_copy = true;
+                return res;
+            }
+
+            // Both lists are converted before need_copy is read, so a change in either list
+            // triggers the copy.
+            var p = Positive.ConvertAll(convert);
+            var n = Negative.ConvertAll(convert);
+            if (need_copy)
+                result = new OptOMltExpr { Positive = p, Negative = n };
+            else
+                result = this;
+
+            return result;
+        }
+
+        /// <summary>
+        /// Конструктор, с указанием начального состояния
+        /// </summary>
+        /// <param name="Positive">Положительные операнды, произведение которых нужно вычислить</param>
+        /// <param name="Negative">Отрицательные операнды, произведение которых нужно вычислить</param>
+        public OptOMltExpr(List<OptExprBase> Positive, List<OptExprBase> Negative)
+        {
+            InitLists();
+            this.Positive = Positive;
+            this.Negative = Negative;
+        }
+
+        public override OptExprBase Copy()
+        {
+            OptExprBase result = new OptOMltExpr(Positive.ConvertAll(a => a.Copy()), Negative.ConvertAll(a => a.Copy()));
+            return result;
+        }
+
+        public bool AnyNegative() => Negative.Any();
+
+        public IEnumerable<OptExprBase> GetPositive()
+        {
+            IEnumerable<OptExprBase> result = Positive;
+            return result;
+        }
+
+        public IEnumerable<OptExprBase> GetNegative()
+        {
+            IEnumerable<OptExprBase> result = Negative;
+            return result;
+        }
+
+
+
+        /// <summary>
+        /// Оптимизирует выражение, преобразуя его к нормализованному виду
+        /// </summary>
+        public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
+        {
+            IOptExpr result;
+            IOptExpr Optimize(IOptExpr a) => a.Optimize(nvn, svn, ovn);
+
+            // Children are optimized first, so the flattening and folding below work on already
+            // normalized operands.
+            var tmp = TransformAllSubExprs(Optimize) as OptOMltExpr;
+
+            OptOMltExpr tmp2;
+            // Nested products are spliced into this one. A divisor's own divisors move into
+            // Positive, because a/(b/c) equals a*c/b.
+            if (tmp.Positive.Concat(tmp.Negative).Any(a => a is IOptMltExpr))//"сгладим" a,b,c*d*k,e => a*b*c*d*k*e
+            {
+                tmp2 = new OptOMltExpr();
+                foreach (var item in tmp.Positive)
+                {
+                    bool flag = false;
+                    if (item is IOptMltExpr p)
+                    {
+                        flag = true;
+                        tmp2.Positive.AddRange(p.GetPositive()); tmp2.Negative.AddRange(p.GetNegative());
+                    }
+
+                    if (!flag)
+                        tmp2.Positive.Add(item);
+                }
+                foreach (var item in tmp.Negative)
+                {
+                    bool flag = false;
+                    if (item is IOptMltExpr p)
+                    {
+                        flag = true;
+                        tmp2.Negative.AddRange(p.GetPositive()); tmp2.Positive.AddRange(p.GetNegative());
+                    }
+
+                    if (!flag)
+                        tmp2.Negative.Add(item);
+                }
+            }
+            else
+                tmp2 = tmp;
+            //удалим всё, что не умножается и не делится ни на что, то есть дельта-1, 1 про состоянии это ни тождественно 1.
+            tmp2.Positive.RemoveAll(a => a is OptNLiteralExpr && (a.GetRes() as double?) == 1);
+            tmp2.Negative.RemoveAll(a => a is OptNLiteralExpr && (a.GetRes() as double?) == 1);
+            //теперь посмотрим, что будет представлять умножение длинной в 1.
+            if (tmp2.Positive.Count == 1 && tmp2.Negative.Count == 0)
+                result = tmp2.Positive[0];
+            else
+            {
+                //а теперь собственно сама оптимизация, она зависит от количества строк внутри.
+                var concat = tmp2.Positive.Concat(tmp2.Negative);
+                int count = concat.Count(a => a is OptSExprBase);
+                // At most one string operand is allowed anywhere in the product, whether it is a
+                // factor or a divisor.
+                if (count > 1)
+                    throw new CannotMltALotStringsException(this, concat.Where(a => a is OptSExprBase));
+                else if (count == 1)
+                {
+                    // S*N/N*N = S*N - тут уже не обязательно складывать - оно, вроде, и так сложится при оптимизации.
+                    OptSNMltExpr tmpMlt = new OptSNMltExpr();
+                    OptNNMltExpr tmp3 = new OptNNMltExpr();
+                    foreach (var item in tmp2.Positive)
+                    {
+                        bool flag = false;
+                        if (item is OptSExprBase p)
+                        {
+                            flag = true;
+                            tmpMlt.Base = p;
+                        }
+
+                        if (!flag)
+                            tmp3.Positive.Add(AsDefinitelyNumExpr(item, null));
+                    }
+                    tmp3.Negative.AddRange(tmp2.Negative.Select(a => AsDefinitelyNumExpr(a, null)));
+                    tmpMlt.Positive = tmp3;
+                    result = tmpMlt.Optimize(nvn, svn, ovn);
+                }
+                else if (concat.All(a => a is OptNExprBase || a is OptNullLiteralExpr))
+                {
+                    var tmp3 = new OptNNMltExpr();
+                    tmp3.Positive = tmp2.Positive.ConvertAll(a => AsDefinitelyNumExpr(a, null));
+                    tmp3.Negative = tmp2.Negative.ConvertAll(a => AsDefinitelyNumExpr(a, null));
+                    result = tmp3.Optimize(nvn, svn, ovn);
+                }
+                else if (concat.Count(a => a is IOptLiteralExpr) <= 1)
+                {
+                    result = tmp2;//так и сиим.
+                }
+                else
+                {
+                    // Literal factors and divisors are folded into one coefficient d, and null
+                    // literals count as 0. For example, 2*x*3/4 becomes x*1.5.
+                    OptOMltExpr tmpMlt = new OptOMltExpr();
+                    double d = 1;
+                    foreach (var item in tmp2.Positive)
+                    {
+                        bool flag = false;
+                        if (item is OptNLiteralExpr p)
+                        {
+                            flag = true;
+                            d *= p.res;
+                        }
+
+                        if (!flag)
+                        {
+                            if (item is OptNullLiteralExpr)
+                                d *= 0;
+                            else
+                                tmpMlt.Positive.Add(item);
+                        }
+                    }
+                    foreach (var item in tmp2.Negative)
+                    {
+                        bool flag = false;
+                        if (item is OptNLiteralExpr p)
+                        {
+                            flag = true;
+                            d /= p.res;
+                        }
+
+                        if (!flag)
+                        {
+                            if (item is OptNullLiteralExpr)
+                                d /= 0;
+                            else
+                                tmpMlt.Negative.Add(item);
+                        }
+                    }
+
+
+                    // A folded coefficient of exactly 1 is dropped. Any other value, including 0,
+                    // NaN or infinity, is appended as the last factor.
+                    if (d != 1)//а тут уже не обязательно.
+                        tmpMlt.Positive.Add(new OptNLiteralExpr(d));//вернем его назад, но уже оптимизированным.
+                    result = tmpMlt;
+                }
+            }
+            return result;
+        }
+
+        protected internal bool IsStringResult(OptExprBase a) => a.GetRes() is string;
+        protected internal object GetResult(OptExprBase a) => a.GetRes();
+        protected internal bool IsStringValue(object a) => a is string;
+
+        /// <summary>
+        /// Рекурсивно "подрезает" внутренние списки
+        /// </summary>
+        public override void ClampLists()
+        {
+            // Trimming capacity to the count frees any extra list storage. It suits expressions
+            // that will not grow any further.
+            Positive.Capacity = Positive.Count;
+            Negative.Capacity = Negative.Count;
+            foreach (var item in Positive)
+                item.ClampLists();
+            foreach (var item in Negative)
+                item.ClampLists();
+        }
+
+        /// <summary>
+        /// Рекурсивно сравнивает два выражения на абсолютное(до единой нормы формы) равенство
+        /// </summary>
+        public override bool IsSame(IOptExpr oe)
+        {
+            bool result = false;
+            bool flag = true;
+#region Category.Agnr
+            var me = oe as OptOMltExpr;
+            if (me == null)
+                return result;
+#endregion
+            // The comparison is by position, so the same operands in a different order count as
+            // not the same.
+            if (me.Positive.Count != Positive.Count)
+                return result;
+            if (me.Negative.Count != Negative.Count)
+                return result;
+
+            result =
+            me.Positive.Zip(Positive, Tuple.Create).All(a => a.Item1.IsSame(a.Item2)) &&
+            flag &&
+            me.Negative.Zip(Negative, Tuple.Create).All(a => a.Item1.IsSame(a.Item2));
+            return result;
+        }
+
+        public override IEnumerable<Action> GetCalc()
+        {
+            IEnumerable<Action> result;
+            result = CalcImpl();
+            IEnumerable<Action> CalcImpl()
+            {
+                // Clean operands contribute only their own Calc, while dirty ones contribute their
+                // full subtree. This node's Calc is always yielded last, after every operand it
+                // reads.
+                foreach (var item in Positive)
+                    if (!item.dirty)
+                        yield return item.Calc;
+                    else
+                        foreach (var item2 in item.GetCalc())
+                            yield return item2;
+                foreach (var item in Negative)
+                    if (!item.dirty)
+                        yield return item.Calc;
+                    else
+                        foreach (var item2 in item.GetCalc())
+                            yield return item2;
+                yield return Calc;
+            }
+            return result;
+        }
+
+
+
+        public override void Save(BinaryWriter bw)
+        {
+            // These two bytes are the type tag for this node. Load has to recognise them before it
+            // calls the BinaryReader constructor, which reads only the counts and operands that
+            // follow.
+            bw.Write((byte)3);
+            bw.Write((byte)4);
+            bw.Write(Positive.Count);
+            foreach (var item in Positive)
+                item.Save(bw);
+            bw.Write(Negative.Count);
+            foreach (var item in Negative)
+                item.Save(bw);
+        }
+
+        public OptOMltExpr(BinaryReader br, double[] nv, string[] sv, object[] ov)
+        {
+            InitLists();
+            // The format is a count followed by that many operands, once for Positive and once for
+            // Negative, in the same order Save writes them.
+            int c = br.ReadInt32();
+            for (int i = 1; i <= c; i++)
+            {
+                Positive.Add(OptExprBase.Load(br, nv, sv, ov));
+            }
+            c = br.ReadInt32();
+            for (int i = 1; i <= c; i++)
+            {
+                Negative.Add(OptExprBase.Load(br, nv, sv, ov));
+            }
+        }
+
+
+        public override String ToString(string[] nvn, string[] svn, string[] ovn)
+        {
+            string result = "";
+            var res = new StringBuilder();
+            res.Append("(");
+            if (Positive.Count != 0)
+            {
+                res.Append(Positive[0].ToString(nvn, svn, ovn));
+                for (int i = 1; i <= Positive.Count - 1; i++)
+                {
+                    res.Append("*");
+                    res.Append(Positive[i].ToString(nvn, svn, ovn));
+                }
+            }
+            else
+                res.Append("1");
+            for (int i = 0; i <= Negative.Count - 1; i++)
+            {
+                res.Append("/");
+                res.Append(Negative[i].ToString(nvn, svn, ovn));
+            }
+            res.Append(")");
+            result = res.ToString();
+            return result;
+        }
+
+
+        /// <summary>
+        /// Защищенный конструктор выполняющий неинициализирующие действия(например, предвыделение памяти для полей)
+        /// </summary>
+        protected internal OptOMltExpr()
+        {
+            InitLists();
+        }
+        public void SetWrapper(OptExprWrapper wrapper)
+        {
+            base.SetWrapper(wrapper);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using ScriptParser;
+using PABCSystem;
+using System.Runtime.CompilerServices;
+
+namespace ExprParser
+{
+}

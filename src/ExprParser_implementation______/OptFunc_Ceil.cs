@@ -1,0 +1,98 @@
+using PABCSystem;
+using System;
+using System.Collections.Generic;
+
+namespace ExprParser_implementation______
+{
+    /// <summary>
+    /// Function node for "Ceil": takes one double argument and yields the smallest whole number not
+    /// below it.
+    /// </summary>
+    public sealed class OptFunc_Ceil
+            :
+            ExprParser.OptNFuncExpr
+    {
+        public void Initialize()
+        {
+        }
+
+        public override void CheckParams()
+        {
+            this.CheckParamsBase();
+        }
+
+        public override System.Type[] GetTps()
+        {
+            var nwf41 =
+            new System.Type[1 - 0]
+            {
+                typeof(double),
+            };
+            return nwf41;
+        }
+
+        public void Calc()
+        {
+            var par_res = Args[0].GetRes();
+            if (par_res is double)
+                res = Math.Ceiling((double)par_res);
+            else
+                throw new ExprParser.InvalidFuncParamTypesException(this, name, 0, typeof(double), par_res?.GetType());
+        }
+
+        public IEnumerable<Action> GetBaseCalc()
+        {
+            return base.GetCalc();
+        }
+
+        public override IEnumerable<Action> GetCalc()
+        {
+            {
+                // Lazy iterator: Calc runs only once the sequence is enumerated.
+                return CALC();
+                IEnumerable<Action> CALC()
+                {
+                    Calc();
+                    yield break;
+                }
+            }
+        }
+
+        public override void Save(System.IO.BinaryWriter bw)
+        {
+            // Type tag pair (5, 9); changing it breaks loading of previously saved streams.
+            bw.Write((byte)5);
+            bw.Write((byte)9);
+            base.Save(bw);
+        }
+
+        public OptFunc_Ceil(System.IO.BinaryReader br, double[] nvn, string[] svn, object[] ovn) :
+            base(br, "Ceil", nvn, svn, ovn)
+        {
+            Initialize();
+        }
+
+        public OptFunc_Ceil(ExprParser.OptExprBase[] par)
+        {
+            Initialize();
+            this.Args = par;
+            name = "Ceil";
+            this.CheckParams();
+        }
+
+        public override ExprParser.IOptFuncExpr GetNewInst(ExprParser.OptExprBase[] par)
+        {
+            return new OptFunc_Ceil(par);
+        }
+        protected internal
+        OptFunc_Ceil()
+        {
+            Initialize();
+        }
+
+        static
+        OptFunc_Ceil()
+        {
+        }
+    }
+}

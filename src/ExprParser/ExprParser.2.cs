@@ -93,3 +93,38 @@ public enum ArithOp {
    pow = 5
 }
 }
+namespace ExprParser {
+
+public enum OptExprsTypes {
+   
+   ExprMlt = 3
+}
+
+public enum OptExprMltOpTypes {
+   
+   SN = 2
+}
+}
+namespace ScriptParser {
+
+public enum BinOpcodes {
+   
+   NonOptimizible = 1,
+   
+   OptimizibleExpr = 2
+}
+
+public enum TypeCodes {
+   
+   NExpr = 1,
+   
+   SExpr = 2,
+   
+   NullExpr = 3
+}
+
+public enum OptOpcodes {
+   
+   PlusExpr = 1
+}
+}

@@ -11,9 +11,9 @@ namespace ExprParser
   /// Holder for the parser's marker attribute; the class itself has no members.
   /// </summary>
   [ParserMarkerAttribute]
-  public class ExprParser
+  public class ExprParserMarker
   {
-    static ExprParser()
+    static ExprParserMarker()
     {
     }
   }

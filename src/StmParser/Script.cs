@@ -65,9 +65,9 @@ namespace StmParser
 		internal static string CombinePaths(string p1, string p2)
 		{
 			var res = "";
-			// Each leading "..\" climbs one directory of p1; for "C:\a\b" and "..\c.txt" the
-			// result is "C:\a\c.txt".
-			while (p2.StartsWith(@"..\"))
+			// Each leading ".." and separator climbs one directory of p1; for "C:\a\b" and "..\c.txt"
+			// the result is "C:\a\c.txt".
+			while (p2.StartsWith(".." + Path.DirectorySeparatorChar))
 			{
 				p1 = Path.GetDirectoryName(p1);
 				p2 = p2.Remove(0, 3);
@@ -81,8 +81,8 @@ namespace StmParser
 		{
 			var res = "";
 			
-			var p1_spl = p1.Split('\\');
-			var p2_spl = p2.Split('\\');
+			var p1_spl = p1.Split(Path.DirectorySeparatorChar);
+			var p2_spl = p2.Split(Path.DirectorySeparatorChar);
 			
 			// Paths are compared by segment, case-sensitively; for "C:\a\b" and "C:\a\c\x" the
 			// result is "..\c\x".
@@ -91,13 +91,13 @@ namespace StmParser
 			var sb = new System.Text.StringBuilder();
 			
 			for (var i = 0; i < p1_spl.Length - common_pref_count; ++i)
-				sb.Append(@"..\");
+				sb.Append("..").Append(Path.DirectorySeparatorChar);
 			
 			var last_dir = "";
 			foreach (var sp in p2_spl.Skip(common_pref_count))
 			{
 				last_dir = sp;
-				sb.Append(last_dir).Append(@"\");
+				sb.Append(last_dir).Append(Path.DirectorySeparatorChar);
 			}
 			sb.Length -= 1;
 			
@@ -480,7 +480,7 @@ namespace StmParser
 		
 		public void SaveContent(BinaryWriter bw)
 		{
-			var name = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf('\\') + 1);
+			var name = read_start_lbl_name.Substring(read_start_lbl_name.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 			
 			if (LoadedFiles != null)
 			{
@@ -596,7 +596,7 @@ namespace StmParser
 		internal void LoadContent(string virtual_path, BinaryReader br)
 		{
 			var old_name = br.ReadString();
-			var new_name = virtual_path.Split('\\').Last();
+			var new_name = virtual_path.Split(Path.DirectorySeparatorChar).Last();
 			
 			var cur_path = Path.GetDirectoryName(virtual_path);
 			

@@ -41,7 +41,7 @@ namespace Test
             if (Owner.exp_exec_err == null)
             {
                 switch (MessageBox.Show
-                        (Owner.curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Owner.curr_dir + "\\" + Owner.main_fname).Trim("\n".ToCharArray()) +
+                        (Owner.curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(Owner.curr_dir, Owner.main_fname)).Trim("\n".ToCharArray()) +
                         "\n\n\ncode:\n" + Owner.exp_opt_code +
                         "\n\n\nerror:\n" + e.ToString() +
                         "\n\n\nAdd this to expected errors?", "Unexpected Exception when executing", MessageBoxButtons.YesNoCancel))
@@ -65,7 +65,7 @@ namespace Test
             else if (Owner.exp_exec_err != m)
             {
                 switch (MessageBox.Show
-                        (Owner.curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Owner.curr_dir + "\\" + Owner.main_fname).Trim("\n".ToCharArray()) +
+                        (Owner.curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(Owner.curr_dir, Owner.main_fname)).Trim("\n".ToCharArray()) +
                         "\n\n\ncode:\n" + Owner.exp_opt_code +
                         "\n\n\nexp:\n" + Owner.exp_exec_err +
                         "\n\n\ngot:\n" + m +
@@ -273,7 +273,7 @@ namespace Test
                 else if (outp != exp_otp)
                 {
                     switch (MessageBox.Show
-                            (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(curr_dir + "\\" + main_fname).Trim("\n".ToCharArray()) +
+                            (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(curr_dir, main_fname)).Trim("\n".ToCharArray()) +
                             "\n\n\ncode:\n" + exp_opt_code +
                             "\n\n\nexp:\n" + exp_otp +
                             "\n\n\ngot:\n" + outp +
@@ -311,7 +311,7 @@ namespace Test
         /// </summary>
         internal void Test()
         {
-            Test(@"TestSuite\TestExec");
+            Test(Path.Combine("TestSuite", "TestExec"));
         }
 
         internal override void Test(string dir)

@@ -108,7 +108,7 @@ namespace Test
         internal bool StartTesting(string test_dir)
         {
             curr_dir = test_dir;
-            sfn = $@"{test_dir}\0.sactd";
+            sfn = Path.Combine(test_dir, "0.sactd");
 
             // A directory holding 0.sactd is a single test and returns false, so the caller goes
             // on testing it. Otherwise every subdirectory gets a fresh copy of this tester on its
@@ -242,7 +242,7 @@ namespace Test
                 else if (code != exp_opt_code)
                 {
                     switch (MessageBox.Show
-                    (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(curr_dir + "\\" + main_fname).Trim("\n".ToCharArray()) +
+                    (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(curr_dir, main_fname)).Trim("\n".ToCharArray()) +
                     "\n\n\nexp:\n" + exp_opt_code +
                     "\n\n\ngot:\n" + code +
                     "\n\n\nUpdate expected code?", "Wrong code", MessageBoxButtons.YesNoCancel))
@@ -272,7 +272,7 @@ namespace Test
                 if (code != exp_opt_code)
                 {
                     switch (MessageBox.Show
-                                    (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(curr_dir + "\\" + main_fname).Trim("\n".ToCharArray()) +
+                                    (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(curr_dir, main_fname)).Trim("\n".ToCharArray()) +
                                     "\n\n\nexp:\n" + exp_opt_code +
                                     "\n\n\ngot:\n" + code + "\n", "Wrong code after optimizing", MessageBoxButtons.OKCancel))
                     {
@@ -287,13 +287,13 @@ namespace Test
                 // The stream is rewound so that LoadNew reads from the start of the bytes just
                 // written.
                 memFile.Position = 0;
-                Script clearS = Script.LoadNew(Path.GetFullPath(curr_dir + "\\" + main_fname), memFile, cs.ep);
+                Script clearS = Script.LoadNew(Path.GetFullPath(Path.Combine(curr_dir, main_fname)), memFile, cs.ep);
 
                 code = clearS.ToString().Replace("#", @"\#").TrimEnd("\n".ToCharArray());
                 if (code != exp_opt_code)
                 {
                     switch (MessageBox.Show
-                            (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(curr_dir + "\\" + main_fname).Trim("\n".ToCharArray()) +
+                            (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(curr_dir, main_fname)).Trim("\n".ToCharArray()) +
                             "\n\n\nexp:\n" + exp_opt_code +
                             "\n\n\ngot:\n" + code + "\n", "Wrong code after serializing", MessageBoxButtons.OKCancel))
                     {
@@ -333,7 +333,7 @@ namespace Test
             if (exp_comp_err == null)
             {
                 switch (MessageBox.Show
-                        (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(curr_dir + "\\" + main_fname).Trim("\n".ToCharArray()) +
+                        (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(curr_dir, main_fname)).Trim("\n".ToCharArray()) +
                         "\n\n\ncode:\n" + exp_opt_code +
                         "\n\n\nerror:\n" + e.ToString() +
                         "\n\n\nAdd this to expected errors?", "Unexpected Exception", MessageBoxButtons.YesNoCancel))
@@ -357,7 +357,7 @@ namespace Test
             else if (exp_comp_err != m)
             {
                 switch (MessageBox.Show
-                                (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(curr_dir + "\\" + main_fname).Trim("\n".ToCharArray()) +
+                                (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(curr_dir, main_fname)).Trim("\n".ToCharArray()) +
                                 "\n\n\ncode:\n" + exp_opt_code +
                                 "\n\n\nexp:\n" + exp_comp_err +
                                 "\n\n\ngot:\n" + m +
@@ -392,7 +392,7 @@ namespace Test
         /// <summary> Testing TestComp dir </summary>
         internal void Test()
         {
-            Test(@"TestSuite\TestComp");
+            Test(Path.Combine("TestSuite", "TestComp"));
         }
 
         /// <summary> testing one TestComp dir </summary>

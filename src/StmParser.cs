@@ -56,87 +56,126 @@ static ComplexFileContextArea(){}}public sealed class ContextedExpr{internal Opt
 public ContextedExpr(){Reset();}
 static ContextedExpr(){}}public abstract class FileCompilingException: Exception{public object Sender;public Dictionary<string,object>ExtraInfo;public void InitExtraInfo(){ExtraInfo=new Dictionary<string,object>();}
 public FileCompilingException(object Sender, string text, params KeyValuePair<string,object>[]d): base(string.Format("Precompiling error in block {0}: ",Sender)+text){InitExtraInfo();this.Sender=Sender;ExtraInfo=PABCSystem.PABCSystem.Dict<string, object>(d);}
+/// <summary>
+/// The block as the message names it: its file, relative to the main file's folder, and label.
+/// </summary>
+protected internal static string BlockName(StmBlock bl){return Script.GetRelativePath(bl.OwnerScript.main_path,bl.fname+bl.Label);}
 protected internal FileCompilingException(){InitExtraInfo();}
 static FileCompilingException(){}}public class CannotOverrideConstException: FileCompilingException{public void InitCannotOverrideConst(){}
+public CannotOverrideConstException(object Sender): base(Sender,"a constant cannot be overwritten"){InitCannotOverrideConst();}
 protected internal CannotOverrideConstException(){InitCannotOverrideConst();}
 static CannotOverrideConstException(){}}public class CannotOverrideReadonlyException: FileCompilingException{public void InitCannotOverrideReadonly(){}
+public CannotOverrideReadonlyException(object Sender): base(Sender,"a read-only variable can only be written in the file that defines it"){InitCannotOverrideReadonly();}
 protected internal CannotOverrideReadonlyException(){InitCannotOverrideReadonly();}
 static CannotOverrideReadonlyException(){}}public class InvalidUseOfConstDefException: FileCompilingException{public void InitInvalidUseOfConstDef(){}
+public InvalidUseOfConstDefException(StmBlock Sender, string vname): base(BlockName(Sender),string.Format("\"{0}\": only init_only takes a value, and it needs one",vname)){InitInvalidUseOfConstDef();this.Sender=Sender;}
 protected internal InvalidUseOfConstDefException(){InitInvalidUseOfConstDef();}
 static InvalidUseOfConstDefException(){}}public class ConflictingVarTypesException: FileCompilingException{public void InitConflictingVarTypes(){}
+public ConflictingVarTypesException(object Sender): base(Sender,"a variable cannot be defined as a number and as a string"){InitConflictingVarTypes();}
 protected internal ConflictingVarTypesException(){InitConflictingVarTypes();}
 static ConflictingVarTypesException(){}}public class VarDefOtherTException: FileCompilingException{public void InitVarDefOtherT(){}
+public VarDefOtherTException(object Sender): base(Sender,"the variable is defined with another type"){InitVarDefOtherT();}
 protected internal VarDefOtherTException(){InitVarDefOtherT();}
 static VarDefOtherTException(){}}public class InvalidVarTypeException: FileCompilingException{public void InitInvalidVarType(){}
+public InvalidVarTypeException(StmBlock Sender, string tname): base(BlockName(Sender),string.Format("unknown variable type \"{0}\"",tname)){InitInvalidVarType();this.Sender=Sender;}
 protected internal InvalidVarTypeException(){InitInvalidVarType();}
 static InvalidVarTypeException(){}}public class InvalidVarAccessTypeException: FileCompilingException{public void InitInvalidVarAccessType(){}
+public InvalidVarAccessTypeException(StmBlock Sender, string aname): base(BlockName(Sender),string.Format("unknown variable access type \"{0}\"",aname)){InitInvalidVarAccessType();this.Sender=Sender;}
 protected internal InvalidVarAccessTypeException(){InitInvalidVarAccessType();}
 static InvalidVarAccessTypeException(){}}public class UndefinedDirectiveNameException: FileCompilingException{public void InitUndefinedDirectiveName(){}
+public UndefinedDirectiveNameException(StmBlock Sender, string name): base(BlockName(Sender),string.Format("unknown directive \"{0}\"",name)){InitUndefinedDirectiveName();this.Sender=Sender;}
 protected internal UndefinedDirectiveNameException(){InitUndefinedDirectiveName();}
 static UndefinedDirectiveNameException(){}}public class UndefinedOperNameException: FileCompilingException{public void InitUndefinedOperName(){}
+public UndefinedOperNameException(StmBlock Sender, string name): base(BlockName(Sender),string.Format("unknown statement \"{0}\"",name)){InitUndefinedOperName();this.Sender=Sender;}
 protected internal UndefinedOperNameException(){InitUndefinedOperName();}
 static UndefinedOperNameException(){}}public class RefFileNotFound: FileCompilingException{public void InitRefFileNotFound(){}
+public RefFileNotFound(object Sender, string fname): base(Sender,string.Format("file \"{0}\" not found",fname)){InitRefFileNotFound();}
 protected internal RefFileNotFound(){InitRefFileNotFound();}
 static RefFileNotFound(){}}public class InvalidLabelCharactersException: FileCompilingException{public void InitInvalidLabelCharacters(){}
 protected internal InvalidLabelCharactersException(){InitInvalidLabelCharacters();}
 static InvalidLabelCharactersException(){}}public class RecursionTooBig: FileCompilingException{public void InitRecursionTooBig(){}
+public RecursionTooBig(object scr, int max_recursion): base(null,string.Format("more than {0} nested calls",max_recursion)){InitRecursionTooBig();this.Sender=scr;}
 protected internal RecursionTooBig(){InitRecursionTooBig();}
 static RecursionTooBig(){}}public class InsufficientStmParamCount: FileCompilingException{public void InitInsufficientStmParamCount(){}
+public InsufficientStmParamCount(Script scr, int count, string[]par): base(null,string.Format("\"{0}\" needs {1} parameters, got {2}",par[0],count-1,par.Length-1)){InitInsufficientStmParamCount();this.Sender=scr;}
 protected internal InsufficientStmParamCount(){InitInsufficientStmParamCount();}
 static InsufficientStmParamCount(){}}public class InvalidSleepLengthException: FileCompilingException{public void InitInvalidSleepLength(){}
+public InvalidSleepLengthException(Script scr, int ms): base(null,string.Format("sleep length {0} is negative",ms)){InitInvalidSleepLength();this.Sender=scr;}
 protected internal InvalidSleepLengthException(){InitInvalidSleepLength();}
 static InvalidSleepLengthException(){}}public class InvalidKeyCodeException: FileCompilingException{public void InitInvalidKeyCode(){}
+public InvalidKeyCodeException(Script scr, int code): base(null,string.Format("key code {0} is not in 1..254",code)){InitInvalidKeyCode();this.Sender=scr;}
 protected internal InvalidKeyCodeException(){InitInvalidKeyCode();}
 static InvalidKeyCodeException(){}}public class InvalidMouseKeyCodeException: FileCompilingException{public void InitInvalidMouseKeyCode(){}
+public InvalidMouseKeyCodeException(Script scr, int code): base(null,string.Format("mouse button {0} is not 1, 2 or 4",code)){InitInvalidMouseKeyCode();this.Sender=scr;}
 protected internal InvalidMouseKeyCodeException(){InitInvalidMouseKeyCode();}
 static InvalidMouseKeyCodeException(){}}public class InvalidCompNameException: FileCompilingException{public void InitInvalidCompName(){}
+public InvalidCompNameException(Script scr, string name): base(null,string.Format("unknown comparison \"{0}\"",name)){InitInvalidCompName();this.Sender=scr;}
 protected internal InvalidCompNameException(){InitInvalidCompName();}
 static InvalidCompNameException(){}}public class InvalidUseStartPosException: FileCompilingException{public void InitInvalidUseStartPos(){}
+public InvalidUseStartPosException(Script scr): base(null,"!StartPos is only allowed once, first in a labelled block"){InitInvalidUseStartPos();this.Sender=scr;}
 protected internal InvalidUseStartPosException(){InitInvalidUseStartPos();}
 static InvalidUseStartPosException(){}}public class ConstExprExpectedException: FileCompilingException{public void InitConstExprExpected(){}
+public ConstExprExpectedException(StmBlock Sender, string text): base(BlockName(Sender),string.Format("\"{0}\" is not a constant value",text)){InitConstExprExpected();this.Sender=Sender;}
 protected internal ConstExprExpectedException(){InitConstExprExpected();}
 static ConstExprExpectedException(){}}public class DuplicateLabelNameException: FileCompilingException{public void InitDuplicateLabelName(){}
+public DuplicateLabelNameException(object Sender, string lbl): base(Sender,string.Format("label \"{0}\" is defined twice",lbl)){InitDuplicateLabelName();}
 protected internal DuplicateLabelNameException(){InitDuplicateLabelName();}
 static DuplicateLabelNameException(){}}public class EntryPointNotFoundException: FileCompilingException{public void InitEntryPointNotFound(){}
+public EntryPointNotFoundException(object Sender): base(Sender,"entry point not found"){InitEntryPointNotFound();}
 protected internal EntryPointNotFoundException(){InitEntryPointNotFound();}
 static EntryPointNotFoundException(){}}public class CanOnlyStartFromStartPosException: FileCompilingException{public void InitCanOnlyStartFromStartPos(){}
+public CanOnlyStartFromStartPosException(object Sender): base(Sender,"the script can only start at a !StartPos block"){InitCanOnlyStartFromStartPos();}
 protected internal CanOnlyStartFromStartPosException(){InitCanOnlyStartFromStartPos();}
 static CanOnlyStartFromStartPosException(){}}public class LabelNotFoundException: FileCompilingException{public void InitLabelNotFound(){}
+public LabelNotFoundException(object Sender, string lbl): base(Sender,string.Format("label \"{0}\" not found",lbl)){InitLabelNotFound();}
 protected internal LabelNotFoundException(){InitLabelNotFound();}
 static LabelNotFoundException(){}}public class BlockTooBigException: FileCompilingException{public void InitBlockTooBig(){}
+public BlockTooBigException(object Sender, string bname, int count, int max): base(Sender,string.Format("block \"{0}\" has {1} statements, more than {2}",bname,count,max)){InitBlockTooBig();}
 protected internal BlockTooBigException(){InitBlockTooBig();}
 static BlockTooBigException(){}}public class OutputStreamEmptyException: InnerException{public void InitOutputStreamEmpty(){}
+public OutputStreamEmptyException(object Sender): base(Sender,"no output is set"){InitOutputStreamEmpty();}
 protected internal OutputStreamEmptyException(){InitOutputStreamEmpty();}
 static OutputStreamEmptyException(){}}public class WrongConstTypeException: InnerException{public void InitWrongConstType(){}
+public WrongConstTypeException(object Sender): base(Sender,"a constant holds a value of an unsupported type"){InitWrongConstType();}
 protected internal WrongConstTypeException(){InitWrongConstType();}
 static WrongConstTypeException(){}}public class InvalidStmBlIdException: LoadException{public void InitInvalidStmBlId(){}
+public InvalidStmBlIdException(int id, int count): base(string.Format("block id {0} is not in 0..{1}",id,count-1)){InitInvalidStmBlId();}
 protected internal InvalidStmBlIdException(){InitInvalidStmBlId();}
 static InvalidStmBlIdException(){}}public class InvalidComprTException: LoadException{public void InitInvalidComprT(){}
+public InvalidComprTException(byte t): base(string.Format("unknown comparison code {0}",t)){InitInvalidComprT();}
 protected internal InvalidComprTException(){InitInvalidComprT();}
 static InvalidComprTException(){}}public class InvalidInpTException: LoadException{public void InitInvalidInpT(){}
+public InvalidInpTException(byte t): base(string.Format("unknown input code {0}",t)){InitInvalidInpT();}
 protected internal InvalidInpTException(){InitInvalidInpT();}
 static InvalidInpTException(){}}public class InvalidBlRefTException: LoadException{public void InitInvalidBlRefT(){}
+public InvalidBlRefTException(byte t): base(string.Format("unknown block reference code {0}",t)){InitInvalidBlRefT();}
 protected internal InvalidBlRefTException(){InitInvalidBlRefT();}
 static InvalidBlRefTException(){}}public class InvalidStmTException: LoadException{public void InitInvalidStmT(){}
+public InvalidStmTException(byte t): base(string.Format("unknown statement kind {0}",t)){InitInvalidStmT();}
 protected internal InvalidStmTException(){InitInvalidStmT();}
 static InvalidStmTException(){}}public class InvalidOperTException: LoadException{public void InitInvalidOperT(){}
+public InvalidOperTException(byte p, byte t): base(string.Format("unknown statement code ({0},{1})",p,t)){InitInvalidOperT();}
 protected internal InvalidOperTException(){InitInvalidOperT();}
 static InvalidOperTException(){}}public class InvalidDrctTException: LoadException{public void InitInvalidDrctT(){}
+public InvalidDrctTException(byte p, byte t): base(string.Format("unknown directive code ({0},{1})",p,t)){InitInvalidDrctT();}
 protected internal InvalidDrctTException(){InitInvalidDrctT();}
 static InvalidDrctTException(){}}public class InvalidSngDefValTException: LoadException{public void InitInvalidSngDefValT(){}
 protected internal InvalidSngDefValTException(){InitInvalidSngDefValT();}
 static InvalidSngDefValTException(){}}public class InvalidSngDefAccessTException: LoadException{public void InitInvalidSngDefAccessT(){}
 protected internal InvalidSngDefAccessTException(){InitInvalidSngDefAccessT();}
 static InvalidSngDefAccessTException(){}}public class CannotLoadAddSerializedScript: LoadException{public void InitCannotLoadAddSerializedScript(){}
+public CannotLoadAddSerializedScript(object Sender): base("a serialized script cannot be added as a library"){InitCannotLoadAddSerializedScript();}
 protected internal CannotLoadAddSerializedScript(){InitCannotLoadAddSerializedScript();}
 static CannotLoadAddSerializedScript(){}}public abstract class WrongSettingsException: Exception{public StmBlock Sender;public Dictionary<string,object>ExtraInfo;public void InitWrongSettings(){ExtraInfo=new Dictionary<string,object>();}
 public WrongSettingsException(object Sender, string text, params KeyValuePair<string,object>[]d): base(string.Format("Precompiling error in block {0}: ",Sender)+text){InitWrongSettings();this.Sender=Sender as StmBlock;ExtraInfo=PABCSystem.PABCSystem.Dict<string, object>(d);}
 protected internal WrongSettingsException(){InitWrongSettings();}
 static WrongSettingsException(){}}public class CannotSerializeInExecModeException: WrongSettingsException{public void InitCannotSerializeInExecMode(){}
+public CannotSerializeInExecModeException(object Sender): base(Sender,"only a script compiled in lib mode can be saved as a library"){InitCannotSerializeInExecMode();}
 protected internal CannotSerializeInExecModeException(){InitCannotSerializeInExecMode();}
 static CannotSerializeInExecModeException(){}}public class CannotExecInLibModeException: WrongSettingsException{public void InitCannotExecInLibMode(){}
+public CannotExecInLibModeException(object Sender): base(Sender,"a script compiled in lib mode cannot be executed"){InitCannotExecInLibMode();}
 protected internal CannotExecInLibModeException(){InitCannotExecInLibMode();}
-static CannotExecInLibModeException(){}}public sealed class SuppressedIOData{public int CoordX;public int CoordY;public byte[]Buffer;public void InitBuffer(){Buffer=new byte[256];}
+static CannotExecInLibModeException(){}}public sealed class SuppressedIOData{public double mX;public double mY;public byte[]ks;public void InitBuffer(){ks=new byte[256];}
 public SuppressedIOData(){InitBuffer();}
 static SuppressedIOData(){}}public sealed class ExecutingContext{public Script OwnerScript;public StmBlock curr;public StmBlock next;public Dictionary<string,double>NumericVars;public Dictionary<string,string>StringVars;public Stack<StmBlock>CallStack;public int max_recursion;public void InitVariables(){NumericVars=new Dictionary<string,double>();StringVars=new Dictionary<string,string>();CallStack=new Stack<StmBlock>();}
 /// <summary>

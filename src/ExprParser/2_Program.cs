@@ -9,6 +9,9 @@ namespace ExprParser
 {
 	public class UnexpectedExprContextDataException : ContextCreationException
 	{
+		public UnexpectedExprContextDataException(object Sender) : base(Sender, "an area ends before it starts")
+		{
+		}
 	}
 	
 	public abstract class ExprParsingException : Exception
@@ -35,24 +38,51 @@ namespace ExprParser
 	}
 	public class CorrespondingCharNotFoundException : ExprParsingException
 	{
+		public CorrespondingCharNotFoundException(string text, char ch, int from) : base(text, $"no closing '{ch}' found from position {from}")
+		{
+		}
 	}
 	public class InvalidCharException : ExprParsingException
 	{
+		public InvalidCharException(string text, int pos) : base(text, $"invalid character at position {pos}")
+		{
+		}
 	}
 	public class ExtraCharsException : ExprParsingException
 	{
+		public ExtraCharsException(string text, int start, int p1, int p2) : base(text, $"extra characters after a closing quote or bracket in the operand at position {start}")
+		{
+		}
 	}
 	public class EmptyExprException : ExprParsingException
 	{
+		public EmptyExprException(string text, int pos) : base(text, $"empty expression at position {pos}")
+		{
+		}
 	}
 	public class CanNotParseException : ExprParsingException
 	{
+		public CanNotParseException(string text) : base(text, "cannot parse this operand")
+		{
+		}
 	}
 	public class InvalidUseOfStrCut : ExprParsingException
 	{
+		public InvalidUseOfStrCut(string text) : base(text, "a cut must be written as [a..b]")
+		{
+		}
 	}
 	public class InvalidVarException : ExprParsingException
 	{
+		public InvalidVarException(string name, string text) : base(name, text)
+		{
+		}
+	}
+	public class ReadingOutOfRangeException : ExprParsingException
+	{
+		public ReadingOutOfRangeException(string text, int pos) : base(text, $"reading past the end of the expression at position {pos}")
+		{
+		}
 	}
 	
 	public abstract class ExprCompilingException : Exception
@@ -81,42 +111,87 @@ namespace ExprParser
 	}
 	public class UnknownFunctionNameException : ExprCompilingException
 	{
+		public UnknownFunctionNameException(object Sender, string name) : base(Sender, $"unknown function name {name}")
+		{
+		}
 	}
 	public class InvalidFuncParamCountException : ExprCompilingException
 	{
+		public InvalidFuncParamCountException(object Sender, string name, int expected, int given) : base(Sender, $"function {name} takes {expected} parameter(s), {given} given")
+		{
+		}
 	}
 	public class InvalidFuncParamTypesException : ExprCompilingException
 	{
+		public InvalidFuncParamTypesException(object Sender, string name, int i, Type expected, Type given) : base(Sender, $"parameter {i} of function {name} must be {expected?.Name}, not {given?.Name ?? "null"}")
+		{
+		}
 	}
 	public class CannotSubStringExprException : ExprCompilingException
 	{
+		public CannotSubStringExprException(object Sender) : base(Sender, "a string cannot be subtracted, nor anything subtracted from a string")
+		{
+		}
 	}
 	public class CannotDivStringExprException : ExprCompilingException
 	{
+		public CannotDivStringExprException(object Sender, object a, object b) : base(Sender, "a string cannot be divided, nor anything divided by a string")
+		{
+		}
 	}
 	public class CannotMltALotStringsException : ExprCompilingException
 	{
+		public CannotMltALotStringsException(object Sender, IEnumerable<object> strs) : base(Sender, "only one string can be in a product")
+		{
+		}
 	}
 	public class CannotPowStringException : ExprCompilingException
 	{
+		public CannotPowStringException(object Sender) : base(Sender, "a string cannot be in a power")
+		{
+		}
 	}
 	public class TooBigStringException : ExprCompilingException
 	{
+		public TooBigStringException(object Sender, System.Numerics.BigInteger len) : base(Sender, $"a string of {len} characters is too long")
+		{
+		}
 	}
 	public class CanNotMltNegStringException : ExprCompilingException
 	{
+		public CanNotMltNegStringException(object Sender, System.Numerics.BigInteger count) : base(Sender, $"a string cannot be repeated {count} times")
+		{
+		}
 	}
 	public class ExpectedNumValueException : ExprCompilingException
 	{
+		public ExpectedNumValueException(object Sender) : base(Sender, "a number was expected")
+		{
+		}
 	}
 	public class CannotConvertToIntException : ExprCompilingException
 	{
+		public CannotConvertToIntException(object Sender, object value) : base(Sender, string.Format(CultureInfo.InvariantCulture, "{0} cannot be converted to a whole number", value))
+		{
+		}
 	}
 	public class CutOutOfRangeException : ExprCompilingException
 	{
+		public CutOutOfRangeException(object Sender, string s, System.Numerics.BigInteger a, System.Numerics.BigInteger b) : base(Sender, $"cut [{a}..{b}] is out of range for a string of length {s.Length}")
+		{
+		}
 	}
 	public class UndefinedKeyNameException : ExprCompilingException
 	{
+		public UndefinedKeyNameException(object Sender, string name) : base(Sender, $"undefined key name {name}")
+		{
+		}
+	}
+	public class ConflictingExprTypesException : ExprCompilingException
+	{
+		public ConflictingExprTypesException(Type t1, Type t2) : base(null, "a value is used both as a number and as a string")
+		{
+		}
 	}
 	
 	public abstract class LoadException : InnerException
@@ -131,9 +206,34 @@ namespace ExprParser
 	}
 	public class InvalidExprTException : LoadException
 	{
+		public InvalidExprTException(byte t, byte st) : base($"invalid expression type ({t}, {st})")
+		{
+		}
 	}
 	public class InvalidFuncTException : LoadException
 	{
+		public InvalidFuncTException(byte t) : base($"invalid function type {t}")
+		{
+		}
+	}
+	
+	public class UnexpectedNegativePow : InnerException
+	{
+		public UnexpectedNegativePow(PowExpr e) : base(e, "a power has divisors")
+		{
+		}
+	}
+	public class UnexpectedExprTypeException : InnerException
+	{
+		public UnexpectedExprTypeException(Expr e, Type t) : base(e, $"unexpected expression type {t}")
+		{
+		}
+	}
+	public class SaveNotImplementedException : InnerException
+	{
+		public SaveNotImplementedException(object Sender) : base(Sender, $"{Sender.GetType().Name} cannot be saved")
+		{
+		}
 	}
 	
 	public sealed class SimpleExprContextArea : ExprContextArea
@@ -299,7 +399,7 @@ namespace ExprParser
 						help_vars.Counter.Value = ExprParser_implementation______.ExprParser_implementation______.FindNext(text, help_vars.Counter.Value + 1, ')') + 1;
 						break;
 					case '"':
-						help_vars.Counter.Value = ExprParser_implementation______.ExprParser_implementation______.FindNext(text, help_vars.Counter.Value + 1, '"') + 1;
+						help_vars.Counter.Value = ExprParser_implementation______.ExprParser_implementation______.FindStrEnd(text, help_vars.Counter.Value + 1) + 1;
 						break;
 					case '[':
 						help_vars.Counter.Value = ExprParser_implementation______.ExprParser_implementation______.FindNext(text, help_vars.Counter.Value + 1, ']') + 1;

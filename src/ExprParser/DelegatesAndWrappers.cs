@@ -48,13 +48,13 @@ namespace ExprParser
 		}
 	}
 	
-	public class ExprOptimizer2
+	public class ExprOptimizer
 	{
 		public string[] NumVarNames;
 		public string[] StrVarNames;
 		public string[] ObjVarNames;
 		
-		public ExprOptimizer2(string[] _nvn, string[] _svn, string[] _ovn)
+		public ExprOptimizer(string[] _nvn, string[] _svn, string[] _ovn)
 		{
 			
 			this.NumVarNames = _nvn;
@@ -62,7 +62,7 @@ namespace ExprParser
 			this.ObjVarNames = _ovn;
 		}
 		
-		public IOptExpr OptimizeExpr(IOptExpr a)
+		public IOptExpr Optimize(IOptExpr a)
 		{
 			IOptExpr res;
 			IOptExpr tmp;
@@ -72,7 +72,7 @@ namespace ExprParser
 			return res;
 		}
 		
-		protected internal ExprOptimizer2()
+		protected internal ExprOptimizer()
   {
   }
 	}

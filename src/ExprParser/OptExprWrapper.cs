@@ -351,6 +351,15 @@ namespace ExprParser
 			return o;
 		}
 		
+		/// <summary>
+		/// The statement "vname=value" for this wrapper. The wrapper knows no block, so the
+		/// statement's Block and OwnerScript are left for the caller to set.
+		/// </summary>
+		public StmParser.ExprStm CreateAssignStm(string vname)
+		{
+			return new StmParser.ExprStm(vname, this, null, null);
+		}
+		
 		public bool DoesUseVar(string vn)
 		{
 			bool cond = false;
@@ -536,6 +545,8 @@ namespace ExprParser
 			{
 				o = new OptOExprWrapper(main as OptOExprBase);
 			}
+			// As in GetOptInst, the expression points back at its wrapper (its messages print through it).
+			main.SetWrapper(o);
 			o.NumChecks = nc;
 			o.StrChecks = sc;
 			o.n_vars_names = nvna;

@@ -116,7 +116,7 @@ namespace ExprParser
         {
             bool ret = false;
             var a = oe as OptNFuncExpr;
-            if (a != null && a.Args.Length == Args.Length)
+            if (a != null && a.name == name && a.Args.Length == Args.Length)
                 ret = a.Args.ZipTuple(Args).All(z => z.Item1.IsSame(z.Item2));
             return ret;
         }

@@ -107,8 +107,9 @@ namespace ExprParser
                 rr.Positive.AddRange(r.Positive.Skip(1));//Добавление последующих элементов после первого
             }
             else rr = r;
-            // Every literal operand equal to 1 is dropped, wherever it stands in the chain.
-            rr.Positive.RemoveAll(a=>a is OptNLiteralExpr aa && aa.res==1);//Удаление лишних единиц
+            // Every literal operand equal to 1 after the base is dropped; a base of 1 stays (1^x is 1).
+            var base_op = rr.Positive[0];
+            rr.Positive.RemoveAll(a=>a != base_op && a is OptNLiteralExpr aa && aa.res==1);//Удаление лишних единиц
             if (rr.Positive.Count == 1)//Если остался один операнд, то...
             {
                 // With one operand left, that operand replaces the whole chain.
@@ -137,13 +138,13 @@ namespace ExprParser
                     if (rr.Positive[0] is OptNLiteralExpr && rr.Positive[0] is var first_lit)//Если первый литерал
                     {
                         var new_pow = new OptNPowExpr();
-                        new_pow.Positive.Add(first_lit);
+                        new_pow.Positive.Add(first_lit = new OptNLiteralExpr(first_lit.res));
                         foreach (var p in rr.Positive.Skip(1))
                         {
                             if (p is IOptLiteralExpr)//Если есть литерал после первого знака
                             {
-                                // This overwrites res on the existing first literal node instead
-                                // of creating a new one.
+                                // This overwrites res on the fresh copy of the first literal, so
+                                // the node being optimized keeps its value.
                                 first_lit.res = first_lit.res.atz(p.res);
                             }
                             else new_pow.Positive.Add(p);

@@ -378,21 +378,14 @@ namespace ExprParser
             result = CalcImpl();
             IEnumerable<Action> CalcImpl()
             {
-                // Clean operands contribute only their own Calc, while dirty ones contribute their
-                // full subtree. This node's Calc is always yielded last, after every operand it
-                // reads.
+                // Every operand contributes its full subtree. This node's Calc is always yielded
+                // last, after every operand it reads.
                 foreach (var item in Positive)
-                    if (!item.dirty)
-                        yield return item.Calc;
-                    else
-                        foreach (var item2 in item.GetCalc())
-                            yield return item2;
+                    foreach (var item2 in item.GetCalc())
+                        yield return item2;
                 foreach (var item in Negative)
-                    if (!item.dirty)
-                        yield return item.Calc;
-                    else
-                        foreach (var item2 in item.GetCalc())
-                            yield return item2;
+                    foreach (var item2 in item.GetCalc())
+                        yield return item2;
                 yield return Calc;
             }
             return result;

@@ -231,8 +231,6 @@ namespace ExprParser
             // The base is checked in a string-only context and the count in a number-only context.
             Base.DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, false, true, NumChecks, StrChecks);
             Positive.DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, true, false, NumChecks, StrChecks);
-
-            ExecuteOnEverySubExpr(deducer.DeduceEachSubExpr);
         }
 
         public override bool IsSame(IOptExpr oe)

@@ -321,6 +321,19 @@ throw new InvalidExprTException
 }
 return val_;
 }
+    /// <summary>
+    /// The sub-expressions' calc actions in order, then a. Nothing runs before the sequence is
+    /// enumerated.
+    /// </summary>
+    protected internal IEnumerable<Action> LazyMake(Action a)
+{
+List<IOptExpr> subs_ = new List<IOptExpr>();
+ExecuteOnEverySubExpr(subs_.Add);
+foreach (IOptExpr sub_ in subs_)
+foreach (Action c_ in sub_.GetCalc())
+yield return c_;
+yield return a;
+}
     public virtual IEnumerable<Action> GetCalc()
 {
 IEnumerable<Action> val_ = new Action[0];

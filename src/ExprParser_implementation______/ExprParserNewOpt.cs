@@ -551,6 +551,7 @@ namespace ExprParser_implementation______
         public OptFunc_DeflyNum(BinaryReader br, double[] nvn, string[] svn, object[] ovn) : base(br, "DeflyNum", nvn, svn, ovn)
         {
             InitDeflyNum();
+            OnNotNumber = DefaultIfNot;
         }
 
         /// <summary>

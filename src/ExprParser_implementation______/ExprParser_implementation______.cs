@@ -266,7 +266,7 @@ namespace ExprParser_implementation______
     public static ComplexExpr ParseOrderedOps(string text, List<ExprCoord> cl)
     {
       ComplexExpr Result;
-      var operations = new LinkedList<Tuple<ArithOp,Expr>>(cl.Select(c => Tuple.Create<ArithOp,Expr>(c.t,GetSimpleExpr(text,c))));
+      var operations = new LinkedList<Tuple<ArithOp,Expr>>(cl.Select(c => Tuple.Create<ArithOp,Expr>(c.Op,GetSimpleExpr(text,c))));
       bool wasPower = false;
       var powHandled = new List<Tuple<ArithOp,Expr>>();
       // Starts at the second node, because the first operand has no operator to its left.
@@ -353,7 +353,9 @@ namespace ExprParser_implementation______
           operations.Remove(mh);
         powHandled.Clear();
       }
-      if (operations.Count == 1)
+      // A lone operand after a leading minus (-a*b, -2^2) goes to the sum below, as its negative
+      // part.
+      if (operations.Count == 1 && operations.First.Value.Item1 != ArithOp.minus)
       {
         // A single operand that is not a ComplexExpr makes the cast give null.
         Result = operations.First.Value.Item2 as ComplexExpr;
@@ -433,4 +435,13 @@ namespace ExprParser_implementation______
   {
     public ExprMarkerAttribute() {}
   }
+}
+
+/// <summary>
+/// SmartSplit and EscapeStrSyms called as string extensions (text.SmartSplit(" ", 2)) from any file.
+/// </summary>
+public static class ExprStrExtensions
+{
+  public static string[] SmartSplit(this string self, string str = " ", int c = -1) => ExprParser_implementation______.ExprParser_implementation______.SmartSplit(self, str, c);
+  public static string EscapeStrSyms(this string self) => ExprParser_implementation______.ExprParser_implementation______.EscapeStrSyms(self);
 }

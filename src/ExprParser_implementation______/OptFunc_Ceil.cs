@@ -48,12 +48,13 @@ namespace ExprParser_implementation______
         public override IEnumerable<Action> GetCalc()
         {
             {
-                // Lazy iterator: Calc runs only once the sequence is enumerated.
+                // Lazy iterator: the argument actions, then Calc.
                 return CALC();
                 IEnumerable<Action> CALC()
                 {
-                    Calc();
-                    yield break;
+                    foreach (var a in GetBaseCalc())
+                        yield return a;
+                    yield return Calc;
                 }
             }
         }

@@ -74,8 +74,9 @@ namespace ExprParser_implementation______
                 return CALC();
                 IEnumerable<Action> CALC()
                 {
-                    Calc();
-                    yield break;
+                    foreach (var a in GetBaseCalc())
+                        yield return a;
+                    yield return Calc;
                 }
             }
         }

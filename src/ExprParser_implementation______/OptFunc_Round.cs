@@ -50,13 +50,13 @@ namespace ExprParser_implementation______
         public override IEnumerable<Action> GetCalc()
         {
             {
-                // The iterator is lazy: Calc runs only when the caller enumerates the sequence,
-                // and it yields no actions.
+                // The iterator is lazy: the argument actions come first, then Calc.
                 return CALC();
                 IEnumerable<Action> CALC()
                 {
-                    Calc();
-                    yield break;
+                    foreach (var a in GetBaseCalc())
+                        yield return a;
+                    yield return Calc;
                 }
             }
         }

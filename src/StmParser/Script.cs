@@ -419,7 +419,7 @@ namespace StmParser
 					if (!reachable.Add(cur))
 						continue;
 					
-					var new_stms = StmParser.GetBlockChain(cur, recalc_next_rem.Contains(cur), to_process);
+					var new_stms = StmParser_implementation______.StmParser_implementation______.GetBlockChain(cur, recalc_next_rem.Contains(cur), to_process);
 					
 					// Any change in any block's statements forces another full pass, so the loop
 					// ends only at a fixed point.
@@ -626,7 +626,7 @@ namespace StmParser
 				var IsReadOnly = br.ReadBoolean();
 				var deffname = CombinePaths(cur_path, br.ReadString());
 				
-				AddSngDef(vname, false, null, (IsReadOnly) ? VarAccessT.read_only : VarAccessT.read_write, deffname);
+				AddSngDef(vname, false, null, (IsReadOnly) ? VarAccessT.read_only : VarAccessT.none, deffname);
 			}
 			
 			for (var sngdefnumcount = br.ReadInt32(); 1 <= sngdefnumcount; --sngdefnumcount)
@@ -635,7 +635,7 @@ namespace StmParser
 				var IsReadOnly = br.ReadBoolean();
 				var deffname = CombinePaths(cur_path, br.ReadString());
 				
-				AddSngDef(vname, true, null, (IsReadOnly) ? VarAccessT.read_only : VarAccessT.read_write, deffname);
+				AddSngDef(vname, true, null, (IsReadOnly) ? VarAccessT.read_only : VarAccessT.none, deffname);
 			}
 			
 			// All blocks are created up front so Load can resolve references to blocks not yet

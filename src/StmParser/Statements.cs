@@ -508,13 +508,13 @@ namespace StmParser
 
         /// <summary>
         /// With SupprIO set, no halt is performed; the "%halted" message is only reported through
-        /// otp, and only when otp is set.
+        /// Output, and only when Output is set.
         /// </summary>
         internal static void CalcSuppr(ExecutingContext ec)
         {
-            if (ec.OwnerScript.otp != null)
+            if (ec.OwnerScript.Output != null)
             {
-                ec.OwnerScript.otp("%halted");
+                ec.OwnerScript.Output("%halted");
             }
         }
 
@@ -592,8 +592,7 @@ namespace StmParser
         { }
 
         /// <summary>
-        /// The header bytes 5,129 are the same ones OperWrapedJump writes, so a loaded statement
-        /// comes back as one of the two types only.
+        /// The header bytes 5,129 (0x81) tell it from OperWrapedJump, which writes 5,130 (0x82).
         /// </summary>
         public override void Save(BinaryWriter bw)
         {
@@ -696,7 +695,7 @@ namespace StmParser
         {
             base.Save(bw);
             bw.Write((byte)5);
-            bw.Write((byte)129);
+            bw.Write((byte)130);
             CalledBlock.SaveId(bw);
         }
 
@@ -789,7 +788,7 @@ namespace StmParser
         { }
 
         /// <summary>
-        /// The header bytes 5,131 are shared with OperWrapedCall.
+        /// The header bytes 5,131 (0x83) tell it from OperWrapedCall, which writes 5,132 (0x84).
         /// </summary>
         public override void Save(BinaryWriter bw)
         {
@@ -888,7 +887,7 @@ namespace StmParser
         {
             base.Save(bw);
             bw.Write((byte)5);
-            bw.Write((byte)131);
+            bw.Write((byte)132);
             CalledBlock.SaveId(bw);
         }
 
@@ -1060,5 +1059,2412 @@ namespace StmParser
     }
 
     #endregion
+    #endregion
+
+    #region Key&Mouse statements
+
+    #region OperKey
+
+    /// <summary>
+    /// Sets a key down when Down is not 0 and up otherwise; constant inputs make it OperConstKeyDown
+    /// or OperConstKeyUp.
+    /// </summary>
+    public sealed class OperKey : OperStmBase
+    {
+        public InputNValue KeyCode;
+        public InputNValue Down;
+
+        protected internal OperKey()
+        { }
+
+        public OperKey(StmBlock bl, string[] par)
+        {
+            if (par.Length < 3)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 3, par);
+            KeyCode = new DInputNValue(par[1]);
+            Down = new DInputNValue(par[2]);
+        }
+
+        public OperKey(InputNValue keyCode_, InputNValue down_, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.Down = down_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperKey;
+            if (oper == null) return false;
+            return KeyCode.IsSame(oper.KeyCode) && Down.IsSame(oper.Down);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            if (Down.res != 0)
+                OperConstKeyDown.keybd_event(k, 0, 0, 0);
+            else
+                OperConstKeyDown.keybd_event(k, 0, 2, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            var ks = ec.OwnerScript.SupprIO.ks;
+            if (Down.res != 0)
+                ks[k] = (byte)(128 | ~ks[k] & 1);
+            else
+                ks[k] = (byte)(ks[k] & 127);
+        }
+
+        public StmBase Simplify(InputNValue nKeyCode, InputNValue nDown)
+        {
+            StmBase res;
+            if (nKeyCode is SInputNValue && nDown is SInputNValue)
+                res = nDown.res != 0 ? (StmBase)new OperConstKeyDown(NumToKeyCode(this.OwnerScript, nKeyCode.res), Block) : new OperConstKeyUp(NumToKeyCode(this.OwnerScript, nKeyCode.res), Block);
+            else if (KeyCode == nKeyCode && Down == nDown)
+                res = this;
+            else
+                res = new OperKey(nKeyCode, nDown, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(KeyCode.Optimize(nvn, svn), Down.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(KeyCode.FinalOptimize(nvn, svn, ovn), Down.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(KeyCode.ReplaceVar(vname, oe, envn, esvn, eovn), Down.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return KeyCode.GetAllExprs().Concat(Down.GetAllExprs());
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)1);
+            bw.Write((byte)1);
+            KeyCode.Save(bw);
+            Down.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperKey();
+            res.KeyCode = InputNValue.Load(br);
+            res.Down = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                KeyCode.GetCalc(),
+                Down.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("Key ");
+            sb.Append(KeyCode.ToString());
+            sb.Append(" ");
+            sb.Append(Down.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperKeyDown
+
+    /// <summary>
+    /// Sets a key down; a constant key code makes it OperConstKeyDown.
+    /// </summary>
+    public sealed class OperKeyDown : OperStmBase
+    {
+        public InputNValue KeyCode;
+
+        protected internal OperKeyDown()
+        { }
+
+        public OperKeyDown(StmBlock bl, string[] par)
+        {
+            if (par.Length < 2)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 2, par);
+            KeyCode = new DInputNValue(par[1]);
+        }
+
+        public OperKeyDown(InputNValue keyCode_, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperKeyDown;
+            if (oper == null) return false;
+            return KeyCode.IsSame(oper.KeyCode);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            OperConstKeyDown.keybd_event(k, 0, 0, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[k] = (byte)(128 | ~ks[k] & 1);
+        }
+
+        public StmBase Simplify(InputNValue nKeyCode)
+        {
+            StmBase res;
+            if (nKeyCode is SInputNValue)
+                res = new OperConstKeyDown(NumToKeyCode(this.OwnerScript, nKeyCode.res), Block);
+            else if (KeyCode == nKeyCode)
+                res = this;
+            else
+                res = new OperKeyDown(nKeyCode, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(KeyCode.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(KeyCode.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(KeyCode.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return KeyCode.GetAllExprs();
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)1);
+            bw.Write((byte)2);
+            KeyCode.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperKeyDown();
+            res.KeyCode = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                KeyCode.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("KeyD ");
+            sb.Append(KeyCode.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperKeyUp
+
+    /// <summary>
+    /// Releases a key; a constant key code makes it OperConstKeyUp.
+    /// </summary>
+    public sealed class OperKeyUp : OperStmBase
+    {
+        public InputNValue KeyCode;
+
+        protected internal OperKeyUp()
+        { }
+
+        public OperKeyUp(StmBlock bl, string[] par)
+        {
+            if (par.Length < 2)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 2, par);
+            KeyCode = new DInputNValue(par[1]);
+        }
+
+        public OperKeyUp(InputNValue keyCode_, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperKeyUp;
+            if (oper == null) return false;
+            return KeyCode.IsSame(oper.KeyCode);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            OperConstKeyDown.keybd_event(k, 0, 2, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[k] = (byte)(ks[k] & 127);
+        }
+
+        public StmBase Simplify(InputNValue nKeyCode)
+        {
+            StmBase res;
+            if (nKeyCode is SInputNValue)
+                res = new OperConstKeyUp(NumToKeyCode(this.OwnerScript, nKeyCode.res), Block);
+            else if (KeyCode == nKeyCode)
+                res = this;
+            else
+                res = new OperKeyUp(nKeyCode, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(KeyCode.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(KeyCode.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(KeyCode.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return KeyCode.GetAllExprs();
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)1);
+            bw.Write((byte)3);
+            KeyCode.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperKeyUp();
+            res.KeyCode = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                KeyCode.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("KeyU ");
+            sb.Append(KeyCode.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperKeyPress
+
+    /// <summary>
+    /// Presses and releases a key; a constant key code makes it OperConstKeyPress.
+    /// </summary>
+    public sealed class OperKeyPress : OperStmBase
+    {
+        public InputNValue KeyCode;
+
+        protected internal OperKeyPress()
+        { }
+
+        public OperKeyPress(StmBlock bl, string[] par)
+        {
+            if (par.Length < 2)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 2, par);
+            KeyCode = new DInputNValue(par[1]);
+        }
+
+        public OperKeyPress(InputNValue keyCode_, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperKeyPress;
+            if (oper == null) return false;
+            return KeyCode.IsSame(oper.KeyCode);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            OperConstKeyDown.keybd_event(k, 0, 0, 0);
+            OperConstKeyDown.keybd_event(k, 0, 2, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[k] = (byte)(128 | ~ks[k] & 1);
+            ks[k] = (byte)(ks[k] & 127);
+        }
+
+        public StmBase Simplify(InputNValue nKeyCode)
+        {
+            StmBase res;
+            if (nKeyCode is SInputNValue)
+                res = new OperConstKeyPress(NumToKeyCode(this.OwnerScript, nKeyCode.res), Block);
+            else if (KeyCode == nKeyCode)
+                res = this;
+            else
+                res = new OperKeyPress(nKeyCode, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(KeyCode.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(KeyCode.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(KeyCode.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return KeyCode.GetAllExprs();
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)1);
+            bw.Write((byte)4);
+            KeyCode.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperKeyPress();
+            res.KeyCode = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                KeyCode.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("KeyP ");
+            sb.Append(KeyCode.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstKeyUp
+
+    /// <summary>
+    /// Releases a fixed key. Suppressed, it clears the pressed bit (bit 7) and keeps the toggle bit.
+    /// </summary>
+    public sealed class OperConstKeyUp : OperStmBase
+    {
+        public byte KeyCode;
+
+        protected internal OperConstKeyUp()
+        { }
+
+        public OperConstKeyUp(byte keyCode_, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstKeyUp;
+            if (oper == null) return false;
+            return KeyCode == oper.KeyCode;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            OperConstKeyDown.keybd_event(KeyCode, 0, 2, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[KeyCode] = (byte)(ks[KeyCode] & 127);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)1);
+            bw.Write((byte)0x83);
+            bw.Write(KeyCode);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstKeyUp();
+            res.KeyCode = br.ReadByte();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("KeyU {0} [Const]", KeyCode);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstKeyPress
+
+    /// <summary>
+    /// Presses and releases a fixed key: a key-down then a key-up, as OperConstKeyDown and
+    /// OperConstKeyUp do.
+    /// </summary>
+    public sealed class OperConstKeyPress : OperStmBase
+    {
+        public byte KeyCode;
+
+        protected internal OperConstKeyPress()
+        { }
+
+        public OperConstKeyPress(byte keyCode_, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstKeyPress;
+            if (oper == null) return false;
+            return KeyCode == oper.KeyCode;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            OperConstKeyDown.keybd_event(KeyCode, 0, 0, 0);
+            OperConstKeyDown.keybd_event(KeyCode, 0, 2, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[KeyCode] = (byte)(128 | ~ks[KeyCode] & 1);
+            ks[KeyCode] = (byte)(ks[KeyCode] & 127);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)1);
+            bw.Write((byte)0x84);
+            bw.Write(KeyCode);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstKeyPress();
+            res.KeyCode = br.ReadByte();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("KeyP {0} [Const]", KeyCode);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperMouse
+
+    /// <summary>
+    /// Sets a mouse button down when Down is not 0 and up otherwise; constant inputs make it
+    /// OperConstMouseDown or OperConstMouseUp.
+    /// </summary>
+    public sealed class OperMouse : OperStmBase
+    {
+        public InputNValue Button;
+        public InputNValue Down;
+
+        protected internal OperMouse()
+        { }
+
+        public OperMouse(StmBlock bl, string[] par)
+        {
+            if (par.Length < 3)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 3, par);
+            Button = new DInputNValue(par[1]);
+            Down = new DInputNValue(par[2]);
+        }
+
+        public OperMouse(InputNValue button_, InputNValue down_, StmBlock bl)
+        {
+            this.Button = button_;
+            this.Down = down_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperMouse;
+            if (oper == null) return false;
+            return Button.IsSame(oper.Button) && Down.IsSame(oper.Down);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            if (Down.res != 0)
+                OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k), 0, 0, 0, 0);
+            else
+                OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k) << 1, 0, 0, 0, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            var ks = ec.OwnerScript.SupprIO.ks;
+            if (Down.res != 0)
+                ks[k] = (byte)(128 | ~ks[k] & 1);
+            else
+                ks[k] = (byte)(ks[k] & 127);
+        }
+
+        public StmBase Simplify(InputNValue nButton, InputNValue nDown)
+        {
+            StmBase res;
+            if (nButton is SInputNValue && nDown is SInputNValue)
+                res = nDown.res != 0 ? (StmBase)new OperConstMouseDown(NumToMouseButton(this.OwnerScript, nButton.res), Block) : new OperConstMouseUp(NumToMouseButton(this.OwnerScript, nButton.res), Block);
+            else if (Button == nButton && Down == nDown)
+                res = this;
+            else
+                res = new OperMouse(nButton, nDown, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(Button.Optimize(nvn, svn), Down.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(Button.FinalOptimize(nvn, svn, ovn), Down.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(Button.ReplaceVar(vname, oe, envn, esvn, eovn), Down.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return Button.GetAllExprs().Concat(Down.GetAllExprs());
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)2);
+            bw.Write((byte)1);
+            Button.Save(bw);
+            Down.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperMouse();
+            res.Button = InputNValue.Load(br);
+            res.Down = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Button.GetCalc(),
+                Down.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("Mouse ");
+            sb.Append(Button.ToString());
+            sb.Append(" ");
+            sb.Append(Down.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperMouseDown
+
+    /// <summary>
+    /// Sets a mouse button down; a constant button makes it OperConstMouseDown.
+    /// </summary>
+    public sealed class OperMouseDown : OperStmBase
+    {
+        public InputNValue Button;
+
+        protected internal OperMouseDown()
+        { }
+
+        public OperMouseDown(StmBlock bl, string[] par)
+        {
+            if (par.Length < 2)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 2, par);
+            Button = new DInputNValue(par[1]);
+        }
+
+        public OperMouseDown(InputNValue button_, StmBlock bl)
+        {
+            this.Button = button_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperMouseDown;
+            if (oper == null) return false;
+            return Button.IsSame(oper.Button);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k), 0, 0, 0, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[k] = (byte)(128 | ~ks[k] & 1);
+        }
+
+        public StmBase Simplify(InputNValue nButton)
+        {
+            StmBase res;
+            if (nButton is SInputNValue)
+                res = new OperConstMouseDown(NumToMouseButton(this.OwnerScript, nButton.res), Block);
+            else if (Button == nButton)
+                res = this;
+            else
+                res = new OperMouseDown(nButton, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(Button.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(Button.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(Button.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return Button.GetAllExprs();
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)2);
+            bw.Write((byte)2);
+            Button.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperMouseDown();
+            res.Button = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Button.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("MouseD ");
+            sb.Append(Button.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperMouseUp
+
+    /// <summary>
+    /// Releases a mouse button; a constant button makes it OperConstMouseUp.
+    /// </summary>
+    public sealed class OperMouseUp : OperStmBase
+    {
+        public InputNValue Button;
+
+        protected internal OperMouseUp()
+        { }
+
+        public OperMouseUp(StmBlock bl, string[] par)
+        {
+            if (par.Length < 2)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 2, par);
+            Button = new DInputNValue(par[1]);
+        }
+
+        public OperMouseUp(InputNValue button_, StmBlock bl)
+        {
+            this.Button = button_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperMouseUp;
+            if (oper == null) return false;
+            return Button.IsSame(oper.Button);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k) << 1, 0, 0, 0, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[k] = (byte)(ks[k] & 127);
+        }
+
+        public StmBase Simplify(InputNValue nButton)
+        {
+            StmBase res;
+            if (nButton is SInputNValue)
+                res = new OperConstMouseUp(NumToMouseButton(this.OwnerScript, nButton.res), Block);
+            else if (Button == nButton)
+                res = this;
+            else
+                res = new OperMouseUp(nButton, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(Button.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(Button.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(Button.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return Button.GetAllExprs();
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)2);
+            bw.Write((byte)3);
+            Button.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperMouseUp();
+            res.Button = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Button.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("MouseU ");
+            sb.Append(Button.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperMousePress
+
+    /// <summary>
+    /// Clicks a mouse button; a constant button makes it OperConstMousePress.
+    /// </summary>
+    public sealed class OperMousePress : OperStmBase
+    {
+        public InputNValue Button;
+
+        protected internal OperMousePress()
+        { }
+
+        public OperMousePress(StmBlock bl, string[] par)
+        {
+            if (par.Length < 2)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 2, par);
+            Button = new DInputNValue(par[1]);
+        }
+
+        public OperMousePress(InputNValue button_, StmBlock bl)
+        {
+            this.Button = button_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperMousePress;
+            if (oper == null) return false;
+            return Button.IsSame(oper.Button);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k), 0, 0, 0, 0);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k) << 1, 0, 0, 0, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[k] = (byte)(128 | ~ks[k] & 1);
+            ks[k] = (byte)(ks[k] & 127);
+        }
+
+        public StmBase Simplify(InputNValue nButton)
+        {
+            StmBase res;
+            if (nButton is SInputNValue)
+                res = new OperConstMousePress(NumToMouseButton(this.OwnerScript, nButton.res), Block);
+            else if (Button == nButton)
+                res = this;
+            else
+                res = new OperMousePress(nButton, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(Button.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(Button.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(Button.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return Button.GetAllExprs();
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)2);
+            bw.Write((byte)4);
+            Button.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperMousePress();
+            res.Button = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Button.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("MouseP ");
+            sb.Append(Button.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstMouseDown
+
+    /// <summary>
+    /// Sets a fixed mouse button down (1 left, 2 right, 4 middle). Suppressed, the button is kept in
+    /// the key table at its virtual-key code, as OperConstKeyDown does.
+    /// </summary>
+    public sealed class OperConstMouseDown : OperStmBase
+    {
+        [System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "mouse_event", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        public static extern void mouse_event(uint dwFlags, uint dx, uint dy, uint dwData, uint dwExtraInfo);
+
+        /// <summary>
+        /// MOUSEEVENTF_LEFTDOWN, RIGHTDOWN or MIDDLEDOWN for buttons 1, 2 and 4; the matching UP flag
+        /// is the next bit.
+        /// </summary>
+        internal static uint DownFlag(byte b)
+        {
+            return b == 1 ? 0x02u : b == 2 ? 0x08u : 0x20u;
+        }
+
+        public byte Button;
+
+        protected internal OperConstMouseDown()
+        { }
+
+        public OperConstMouseDown(byte button_, StmBlock bl)
+        {
+            this.Button = button_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstMouseDown;
+            if (oper == null) return false;
+            return Button == oper.Button;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(Button), 0, 0, 0, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[Button] = (byte)(128 | ~ks[Button] & 1);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)2);
+            bw.Write((byte)0x82);
+            bw.Write(Button);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstMouseDown();
+            res.Button = br.ReadByte();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("MouseD {0} [Const]", Button);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstMouseUp
+
+    /// <summary>
+    /// Releases a fixed mouse button.
+    /// </summary>
+    public sealed class OperConstMouseUp : OperStmBase
+    {
+        public byte Button;
+
+        protected internal OperConstMouseUp()
+        { }
+
+        public OperConstMouseUp(byte button_, StmBlock bl)
+        {
+            this.Button = button_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstMouseUp;
+            if (oper == null) return false;
+            return Button == oper.Button;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(Button) << 1, 0, 0, 0, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[Button] = (byte)(ks[Button] & 127);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)2);
+            bw.Write((byte)0x83);
+            bw.Write(Button);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstMouseUp();
+            res.Button = br.ReadByte();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("MouseU {0} [Const]", Button);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstMousePress
+
+    /// <summary>
+    /// Clicks a fixed mouse button: down then up.
+    /// </summary>
+    public sealed class OperConstMousePress : OperStmBase
+    {
+        public byte Button;
+
+        protected internal OperConstMousePress()
+        { }
+
+        public OperConstMousePress(byte button_, StmBlock bl)
+        {
+            this.Button = button_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstMousePress;
+            if (oper == null) return false;
+            return Button == oper.Button;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(Button), 0, 0, 0, 0);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(Button) << 1, 0, 0, 0, 0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var ks = ec.OwnerScript.SupprIO.ks;
+            ks[Button] = (byte)(128 | ~ks[Button] & 1);
+            ks[Button] = (byte)(ks[Button] & 127);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)2);
+            bw.Write((byte)0x84);
+            bw.Write(Button);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstMousePress();
+            res.Button = br.ReadByte();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("MouseP {0} [Const]", Button);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperMousePos
+
+    /// <summary>
+    /// Moves the cursor; constant coordinates make it OperConstMousePos.
+    /// </summary>
+    public sealed class OperMousePos : OperStmBase
+    {
+        public InputNValue X;
+        public InputNValue Y;
+
+        protected internal OperMousePos()
+        { }
+
+        public OperMousePos(StmBlock bl, string[] par)
+        {
+            if (par.Length < 3)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 3, par);
+            X = new DInputNValue(par[1]);
+            Y = new DInputNValue(par[2]);
+        }
+
+        public OperMousePos(InputNValue x_, InputNValue y_, StmBlock bl)
+        {
+            this.X = x_;
+            this.Y = y_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperMousePos;
+            if (oper == null) return false;
+            return X.IsSame(oper.X) && Y.IsSame(oper.Y);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            OperConstMousePos.SetCursorPos(NumToInt(null, X.res), NumToInt(null, Y.res));
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            ec.OwnerScript.SupprIO.mX = NumToInt(null, X.res);
+            ec.OwnerScript.SupprIO.mY = NumToInt(null, Y.res);
+        }
+
+        public StmBase Simplify(InputNValue nX, InputNValue nY)
+        {
+            StmBase res;
+            if (nX is SInputNValue && nY is SInputNValue)
+                res = new OperConstMousePos(NumToInt(null, nX.res), NumToInt(null, nY.res), Block);
+            else if (X == nX && Y == nY)
+                res = this;
+            else
+                res = new OperMousePos(nX, nY, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(X.Optimize(nvn, svn), Y.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(X.FinalOptimize(nvn, svn, ovn), Y.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(X.ReplaceVar(vname, oe, envn, esvn, eovn), Y.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return X.GetAllExprs().Concat(Y.GetAllExprs());
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)3);
+            bw.Write((byte)1);
+            X.Save(bw);
+            Y.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperMousePos();
+            res.X = InputNValue.Load(br);
+            res.Y = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                X.GetCalc(),
+                Y.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("MousePos ");
+            sb.Append(X.ToString());
+            sb.Append(" ");
+            sb.Append(Y.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstMousePos
+
+    /// <summary>
+    /// Moves the cursor to fixed coordinates. Suppressed, they are kept in mX and mY.
+    /// </summary>
+    public sealed class OperConstMousePos : OperStmBase
+    {
+        [System.Runtime.InteropServices.DllImport("User32.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        public static extern bool SetCursorPos(int X, int Y);
+
+        public int X;
+        public int Y;
+
+        protected internal OperConstMousePos()
+        { }
+
+        public OperConstMousePos(int x_, int y_, StmBlock bl)
+        {
+            this.X = x_;
+            this.Y = y_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstMousePos;
+            if (oper == null) return false;
+            return X == oper.X && Y == oper.Y;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            SetCursorPos(X, Y);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            ec.OwnerScript.SupprIO.mX = X;
+            ec.OwnerScript.SupprIO.mY = Y;
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)3);
+            bw.Write((byte)0x81);
+            bw.Write(X);
+            bw.Write(Y);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstMousePos();
+            res.X = br.ReadInt32();
+            res.Y = br.ReadInt32();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("MousePos {0} {1} [Const]", X, Y);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperGetKey
+
+    /// <summary>
+    /// Writes 1 to vname when the key is held down (its pressed bit is set) and 0 otherwise; a
+    /// constant key code makes it OperConstGetKey.
+    /// </summary>
+    public sealed class OperGetKey : OperStmBase
+    {
+        public InputNValue KeyCode;
+        public string vname;
+
+        protected internal OperGetKey()
+        {
+            if (string.IsNullOrEmpty(vname))
+                vname = "";
+        }
+
+        public OperGetKey(StmBlock bl, string[] par)
+        {
+            if (par.Length < 3)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 3, par);
+            KeyCode = new DInputNValue(par[1]);
+            this.vname = par[2];
+        }
+
+        public OperGetKey(InputNValue keyCode_, string vname, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.vname = vname;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperGetKey;
+            if (oper == null) return false;
+            return KeyCode.IsSame(oper.KeyCode) && vname == oper.vname;
+        }
+
+        public override void CheckSngDef()
+        {
+            this.OwnerScript.CheckCanOverride(vname, this.Block.fname);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            bool re = (OperConstGetKey.GetKeyState(k) & 0x8000) != 0;
+            ec.SetVar(vname, re ? 1.0 : 0.0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            bool re = (ec.OwnerScript.SupprIO.ks[k] & 0x80) != 0;
+            ec.SetVar(vname, re ? 1.0 : 0.0);
+        }
+
+        public StmBase Simplify(InputNValue nKeyCode, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            StmBase res;
+            if (nKeyCode is SInputNValue)
+                res = new OperConstGetKey(NumToKeyCode(this.OwnerScript, nKeyCode.res), vname, Block);
+            else if (KeyCode == nKeyCode)
+                res = this;
+            else
+                res = new OperGetKey(nKeyCode, vname, Block);
+            // The variable now holds a number that changes at run time. ReplaceVar passes null
+            // sets and skips this step.
+            if (nvn != null)
+            {
+                nvn.Add(vname);
+                svn.Remove(vname);
+                if (ovn != null)
+                    ovn.Remove(vname);
+            }
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(KeyCode.Optimize(nvn, svn), nvn, svn, null);
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(KeyCode.FinalOptimize(nvn, svn, ovn), nvn, svn, ovn);
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(KeyCode.ReplaceVar(vname, oe, envn, esvn, eovn), null, null, null);
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return KeyCode.GetAllExprs();
+        }
+
+        public override bool DoesRewriteVar(string vn)
+        {
+            return vname == vn;
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)3);
+            bw.Write((byte)2);
+            KeyCode.Save(bw);
+            bw.Write(vname);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperGetKey();
+            res.KeyCode = InputNValue.Load(br);
+            res.vname = br.ReadString();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                KeyCode.GetCalc(),
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("GetKey ");
+            sb.Append(KeyCode.ToString());
+            sb.Append(" ");
+            sb.Append(vname);
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstGetKey
+
+    /// <summary>
+    /// Writes 1 to vname when a fixed key is held down and 0 otherwise.
+    /// </summary>
+    public sealed class OperConstGetKey : OperStmBase
+    {
+        [System.Runtime.InteropServices.DllImport("User32.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        public static extern short GetKeyState(int nVirtKey);
+
+        public byte KeyCode;
+        public string vname;
+
+        protected internal OperConstGetKey()
+        {
+            if (string.IsNullOrEmpty(vname))
+                vname = "";
+        }
+
+        public OperConstGetKey(byte keyCode_, string vname, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.vname = vname;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstGetKey;
+            if (oper == null) return false;
+            return KeyCode == oper.KeyCode && vname == oper.vname;
+        }
+
+        public override void CheckSngDef()
+        {
+            this.OwnerScript.CheckCanOverride(vname, this.Block.fname);
+        }
+
+        /// <summary>
+        /// Never replaces the statement; only records the variable as a run-time number.
+        /// </summary>
+        public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            StmBase res = this;
+            nvn.Add(vname);
+            svn.Remove(vname);
+            if (ovn != null)
+                ovn.Remove(vname);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(nvn, svn, null);
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(nvn, svn, ovn);
+        }
+
+        public override bool DoesRewriteVar(string vn)
+        {
+            return vname == vn;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            bool re = (GetKeyState(KeyCode) & 0x8000) != 0;
+            ec.SetVar(vname, re ? 1.0 : 0.0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            bool re = (ec.OwnerScript.SupprIO.ks[KeyCode] & 0x80) != 0;
+            ec.SetVar(vname, re ? 1.0 : 0.0);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)3);
+            bw.Write((byte)0x82);
+            bw.Write(KeyCode);
+            bw.Write(vname);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstGetKey();
+            res.KeyCode = br.ReadByte();
+            res.vname = br.ReadString();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("GetKey {0} {1} [Const]", KeyCode, vname);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstGetKeyTrigger
+
+    /// <summary>
+    /// Writes 1 to vname when the toggle bit of a fixed key is set and 0 otherwise, as
+    /// OperGetKeyTrigger does.
+    /// </summary>
+    public sealed class OperConstGetKeyTrigger : OperStmBase
+    {
+        public byte KeyCode;
+        public string vname;
+
+        protected internal OperConstGetKeyTrigger()
+        {
+            if (string.IsNullOrEmpty(vname))
+                vname = "";
+        }
+
+        public OperConstGetKeyTrigger(byte keyCode_, string vname, StmBlock bl)
+        {
+            this.KeyCode = keyCode_;
+            this.vname = vname;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstGetKeyTrigger;
+            if (oper == null) return false;
+            return KeyCode == oper.KeyCode && vname == oper.vname;
+        }
+
+        public override void CheckSngDef()
+        {
+            this.OwnerScript.CheckCanOverride(vname, this.Block.fname);
+        }
+
+        /// <summary>
+        /// Never replaces the statement; only records the variable as a run-time number.
+        /// </summary>
+        public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            StmBase res = this;
+            nvn.Add(vname);
+            svn.Remove(vname);
+            if (ovn != null)
+                ovn.Remove(vname);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(nvn, svn, null);
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(nvn, svn, ovn);
+        }
+
+        public override bool DoesRewriteVar(string vn)
+        {
+            return vname == vn;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            bool re = (OperGetKeyTrigger.GetKeyState(KeyCode) & 1) == 1;
+            ec.SetVar(vname, re ? 1.0 : 0.0);
+        }
+
+        internal void CalcSuppr(ExecutingContext ec)
+        {
+            bool re = (ec.OwnerScript.SupprIO.ks[KeyCode] & 1) == 1;
+            ec.SetVar(vname, re ? 1.0 : 0.0);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)3);
+            bw.Write((byte)0x83);
+            bw.Write(KeyCode);
+            bw.Write(vname);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstGetKeyTrigger();
+            res.KeyCode = br.ReadByte();
+            res.vname = br.ReadString();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                OwnerScript.SupprIO != null ? (Action<ExecutingContext>)CalcSuppr : Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("GetKeyTrigger {0} {1} [Const]", KeyCode, vname);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #endregion
+
+    #region Other statements
+
+    #region OperSleep
+
+    /// <summary>
+    /// Waits Length milliseconds; a constant length makes it OperConstSleep. Not an IO statement, so
+    /// it also waits with SupprIO.
+    /// </summary>
+    public sealed class OperSleep : OperStmBase
+    {
+        public InputNValue Length;
+
+        protected internal OperSleep()
+        { }
+
+        public OperSleep(StmBlock bl, string[] par)
+        {
+            if (par.Length < 2)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 2, par);
+            Length = new DInputNValue(par[1]);
+        }
+
+        public OperSleep(InputNValue length_, StmBlock bl)
+        {
+            this.Length = length_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperSleep;
+            if (oper == null) return false;
+            return Length.IsSame(oper.Length);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            var ms = NumToInt(null, Length.res);
+            if (ms < 0)
+                throw new InvalidSleepLengthException(this.OwnerScript, ms);
+            Thread.Sleep(ms);
+        }
+
+        public StmBase Simplify(InputNValue nLength)
+        {
+            StmBase res;
+            if (nLength is SInputNValue)
+            {
+                var ms = NumToInt(null, nLength.res);
+                if (ms < 0)
+                    throw new InvalidSleepLengthException(this.OwnerScript, ms);
+                res = new OperConstSleep(ms, Block);
+            }
+            else if (Length == nLength)
+                res = this;
+            else
+                res = new OperSleep(nLength, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(Length.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(Length.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(Length.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return Length.GetAllExprs();
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)6);
+            bw.Write((byte)1);
+            Length.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperSleep();
+            res.Length = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Length.GetCalc(),
+                Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("Sleep ");
+            sb.Append(Length.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstSleep
+
+    /// <summary>
+    /// Waits a fixed, non-negative number of milliseconds.
+    /// </summary>
+    public sealed class OperConstSleep : OperStmBase
+    {
+        public int Length;
+
+        protected internal OperConstSleep()
+        { }
+
+        public OperConstSleep(int length_, StmBlock bl)
+        {
+            this.Length = length_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstSleep;
+            if (oper == null) return false;
+            return Length == oper.Length;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            Thread.Sleep(Length);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)6);
+            bw.Write((byte)0x81);
+            bw.Write(Length);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstSleep();
+            res.Length = br.ReadInt32();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("Sleep {0} [Const]", Length);
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperRandom
+
+    /// <summary>
+    /// Writes to vname a whole random number from 0 up to, not including, Max. The value changes
+    /// on every run, so there is no constant form.
+    /// </summary>
+    public sealed class OperRandom : OperStmBase
+    {
+        internal static readonly Random rnd = new Random();
+        public InputNValue Max;
+        public string vname;
+
+        protected internal OperRandom()
+        {
+            if (string.IsNullOrEmpty(vname))
+                vname = "";
+        }
+
+        public OperRandom(StmBlock bl, string[] par)
+        {
+            if (par.Length < 3)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 3, par);
+            this.vname = par[1];
+            Max = new DInputNValue(par[2]);
+        }
+
+        public OperRandom(InputNValue max_, string vname, StmBlock bl)
+        {
+            this.Max = max_;
+            this.vname = vname;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperRandom;
+            if (oper == null) return false;
+            return Max.IsSame(oper.Max) && vname == oper.vname;
+        }
+
+        public override void CheckSngDef()
+        {
+            this.OwnerScript.CheckCanOverride(vname, this.Block.fname);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            double r;
+            lock (rnd)
+                r = rnd.NextDouble();
+            ec.SetVar(vname, Math.Floor(r * Max.res));
+        }
+
+        public StmBase Simplify(InputNValue nMax, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            StmBase res;
+            if (Max == nMax)
+                res = this;
+            else
+                res = new OperRandom(nMax, vname, Block);
+            // The variable now holds a number that changes at run time. ReplaceVar passes null
+            // sets and skips this step.
+            if (nvn != null)
+            {
+                nvn.Add(vname);
+                svn.Remove(vname);
+                if (ovn != null)
+                    ovn.Remove(vname);
+            }
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(Max.Optimize(nvn, svn), nvn, svn, null);
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(Max.FinalOptimize(nvn, svn, ovn), nvn, svn, ovn);
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(Max.ReplaceVar(vname, oe, envn, esvn, eovn), null, null, null);
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return Max.GetAllExprs();
+        }
+
+        public override bool DoesRewriteVar(string vn)
+        {
+            return vname == vn;
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)6);
+            bw.Write((byte)2);
+            bw.Write(vname);
+            Max.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperRandom();
+            res.vname = br.ReadString();
+            res.Max = InputNValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Max.GetCalc(),
+                Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("Random ");
+            sb.Append(vname);
+            sb.Append(" ");
+            sb.Append(Max.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperOutput
+
+    /// <summary>
+    /// Sends Text to the script's Output; a constant text makes it OperConstOutput.
+    /// </summary>
+    public sealed class OperOutput : OperStmBase
+    {
+        public InputSValue Text;
+
+        protected internal OperOutput()
+        { }
+
+        public OperOutput(StmBlock bl, string[] par)
+        {
+            if (par.Length < 2)
+                throw new InsufficientStmParamCount(bl.OwnerScript, 2, par);
+            Text = new DInputSValue(par[1]);
+        }
+
+        public OperOutput(InputSValue text_, StmBlock bl)
+        {
+            this.Text = text_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperOutput;
+            if (oper == null) return false;
+            return Text.IsSame(oper.Text);
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            if (ec.OwnerScript.Output == null)
+                throw new OutputStreamEmptyException(null);
+            ec.OwnerScript.Output(Text.res);
+        }
+
+        public StmBase Simplify(InputSValue nText)
+        {
+            StmBase res;
+            if (nText is SInputSValue)
+                res = new OperConstOutput(nText.res, Block);
+            else if (Text == nText)
+                res = this;
+            else
+                res = new OperOutput(nText, Block);
+            return res;
+        }
+
+        public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(Text.Optimize(nvn, svn));
+        }
+
+        public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(Text.FinalOptimize(nvn, svn, ovn));
+        }
+
+        public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
+        {
+            return Simplify(Text.ReplaceVar(vname, oe, envn, esvn, eovn));
+        }
+
+        public override IEnumerable<OptExprWrapper> GetAllExprs()
+        {
+            return Text.GetAllExprs();
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)6);
+            bw.Write((byte)3);
+            Text.Save(bw);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperOutput();
+            res.Text = InputSValue.Load(br);
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Text.GetCalc(),
+                Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            var sb = new StringBuilder();
+            sb.Append("Output ");
+            sb.Append(Text.ToString());
+            AddVarTypesComments(sb, GetAllExprs());
+            res = sb.ToString();
+            return res;
+        }
+    }
+
+    #endregion
+
+    #region OperConstOutput
+
+    /// <summary>
+    /// Sends a fixed text to the script's Output.
+    /// </summary>
+    public sealed class OperConstOutput : OperStmBase
+    {
+        public string Text;
+
+        protected internal OperConstOutput()
+        { }
+
+        public OperConstOutput(string text_, StmBlock bl)
+        {
+            this.Text = text_;
+            this.Block = bl;
+            this.OwnerScript = bl.OwnerScript;
+        }
+
+        public override bool IsSame(StmBase stm)
+        {
+            var oper = stm as OperConstOutput;
+            if (oper == null) return false;
+            return Text == oper.Text;
+        }
+
+        internal void Calc(ExecutingContext ec)
+        {
+            if (ec.OwnerScript.Output == null)
+                throw new OutputStreamEmptyException(null);
+            ec.OwnerScript.Output(Text);
+        }
+
+        public override void Save(BinaryWriter bw)
+        {
+            base.Save(bw);
+            bw.Write((byte)6);
+            bw.Write((byte)0x83);
+            bw.Write(Text);
+        }
+
+        public static OperStmBase Load(BinaryReader br)
+        {
+            var res = new OperConstOutput();
+            res.Text = br.ReadString();
+            return res;
+        }
+
+        public override IEnumerable<Action<ExecutingContext>> GetCalc()
+        {
+            return new Action<ExecutingContext>[]
+            {
+                Calc
+            };
+        }
+
+        public override string ToString()
+        {
+            string res = "";
+            res = String.Format("Output \"{0}\" [Const]", Text);
+            return res;
+        }
+    }
+
+    #endregion
+
     #endregion
 }

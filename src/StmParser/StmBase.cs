@@ -114,6 +114,24 @@ namespace StmParser
             return res;
         }
         
+        public static byte NumToKeyCode(Script scr, double n)
+        {
+            // Key codes are the Windows virtual-key codes 1..254.
+            var res = NumToInt(null, n);
+            if(res < 1 || res > 254)
+                throw new InvalidKeyCodeException(scr, res);
+            return (byte)res;
+        }
+        
+        public static byte NumToMouseButton(Script scr, double n)
+        {
+            // Buttons are numbered as their virtual-key codes: 1 left, 2 right, 4 middle.
+            var res = NumToInt(null, n);
+            if(res != 1 && res != 2 && res != 4)
+                throw new InvalidMouseKeyCodeException(scr, res);
+            return (byte)res;
+        }
+        
         public static StmBase FromString(StmBlock bl, string s, string[] par)
         {
             StmBase res;

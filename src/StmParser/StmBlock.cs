@@ -187,4 +187,45 @@ namespace StmParser
             return stm.GetCalc();
         }
     }
+
+    /// <summary>
+    /// The block references of every statement of aiz that refers to blocks, in statement order.
+    /// </summary>
+    public sealed class FileRefBlockEnumerator : IEnumerable<StmBlockRef>
+    {
+        public StmBlock aiz;
+
+        public IEnumerator<StmBlockRef> GetEnumerator()
+        {
+            foreach(var stm in aiz.Statements)
+                if(stm is IFileRefStm frs)
+                    foreach(var r in frs.GetRefs())
+                        yield return r;
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// The statements of ajq, then of ajq.next, and so on until a block has no next.
+    /// </summary>
+    public sealed class StmBaseEnumerator : IEnumerable<StmBase>
+    {
+        public StmBlock ajq;
+
+        public IEnumerator<StmBase> GetEnumerator()
+        {
+            for(var b = ajq; b != null; b = b.next)
+                foreach(var stm in b.Statements)
+                    yield return stm;
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
 }

@@ -241,6 +241,55 @@ namespace StmParser
 		}
 	}
 
+	///<summary>Directive "!FRef file": reads the file, named relative to the folder of the block's file</summary>
+	public sealed class DrctFRef : DrctStmBase
+	{
+		public static void Create(StmBlock bl,string[] par)
+		{
+			if (par.Length<2) throw new InsufficientStmParamCount(bl.OwnerScript,2,par);
+			// ReadFile throws RefFileNotFound for a missing file and skips one already read.
+			bl.OwnerScript.ReadFile(null,Script.CombinePaths(System.IO.Path.GetDirectoryName(bl.fname),par[1]));
+		}
+	}
+
+	///<summary>Directive "!SngDef name num|str none|read_only|init_only [value]": fixes a variable's type and access</summary>
+	public sealed class DrctSngDef : DrctStmBase
+	{
+		public static void Create(StmBlock bl,string[] par)
+		{
+			if (par.Length<4) throw new InsufficientStmParamCount(bl.OwnerScript,4,par);
+			bool is_num;
+			if (par[2].ToLower()=="num") is_num = true;
+			else if (par[2].ToLower()=="str") is_num = false;
+			else throw new InvalidVarTypeException(bl,par[2]);
+			VarAccessT acc;
+			if (par[3].ToLower()=="none") acc = VarAccessT.none;
+			else if (par[3].ToLower()=="read_only") acc = VarAccessT.read_only;
+			else if (par[3].ToLower()=="init_only") acc = VarAccessT.init_only;
+			else throw new InvalidVarAccessTypeException(bl,par[3]);
+			// Only a constant (init_only) takes a value, and it must have one.
+			if ((acc==VarAccessT.init_only)!=(par.Length>4)) throw new InvalidUseOfConstDefException(bl,par[1]);
+			object val = null;
+			if (acc==VarAccessT.init_only)
+			{
+				// The value must optimize to a literal of the declared type.
+				if (is_num)
+				{
+					var v = new DInputNValue(par[4]).Optimize(new HashSet<string>(),new HashSet<string>());
+					if (!(v is SInputNValue)) throw new ConstExprExpectedException(bl,par[4]);
+					val = v.res;
+				}
+				else
+				{
+					var v = new DInputSValue(par[4]).Optimize(new HashSet<string>(),new HashSet<string>());
+					if (!(v is SInputSValue)) throw new ConstExprExpectedException(bl,par[4]);
+					val = v.res;
+				}
+			}
+			bl.OwnerScript.AddSngDef(par[1],is_num,val,acc,bl.fname);
+		}
+	}
+
 	#endregion
 
 	#region InputNValue

@@ -250,7 +250,7 @@ namespace ExprParser
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
             string Result = "";
-            Result = nvn[id];
+            Result = nvn != null ? nvn[id] : string.Format("(%Fixed+{0})", id);
             return Result;
         }
 
@@ -334,7 +334,7 @@ namespace ExprParser
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
             string Result = "";
-            Result = svn[id];
+            Result = svn != null ? svn[id] : string.Format("(%Fixed+{0})", id);
             return Result;
         }
 
@@ -415,7 +415,7 @@ namespace ExprParser
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
             string Result = "";
-            Result = ovn[id];
+            Result = ovn != null ? ovn[id] : string.Format("(%Fixed+{0})", id);
             return Result;
         }
 

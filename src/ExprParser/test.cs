@@ -340,13 +340,13 @@ IEnumerable<Action> val_ = new Action[0];
 return val_;
 }
     /// <summary>
-    /// Fails with NullReferenceException when no wrapper has been set, because the variable-name
-    /// arrays come from it.
+    /// The variable-name arrays come from the wrapper. A node that has none yet (one built while
+    /// optimizing, named in an exception) prints its variables by name or index.
     /// </summary>
     public override string ToString()
 {
 string val_ = "";
-val_ = ToString(wrapper.n_vars_names, wrapper.s_vars_names, wrapper.o_vars_names);
+val_ = wrapper == null ? ToString(null, null, null) : ToString(wrapper.n_vars_names, wrapper.s_vars_names, wrapper.o_vars_names);
 return val_;
 }
     public virtual string ToString(string[] nvn, string[] svn, string[] ovn)

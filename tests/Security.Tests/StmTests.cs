@@ -106,6 +106,7 @@ namespace Security.Tests
         [InlineData("!SngDef x num init_only 1\nGetKey 1 x\n", typeof(CannotOverrideConstException))]
         [InlineData("!SngDef x num none\nx=\"s\"\n", typeof(VarDefOtherTException))]
         [InlineData("!FRef lib.sac\nv=2\n", typeof(CannotOverrideReadonlyException))]
+        [InlineData("Random y 1\nx=\"a\"-y\n", typeof(ExprParser.CannotSubStringExprException))]
         public void CompileErrorsThrowTheNamedException(string main, Type expected)
         {
             var dir = Dir("lib.sac", Lib, "Main.sac", main);

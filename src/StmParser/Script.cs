@@ -438,7 +438,8 @@ namespace StmParser
 					}
 				}
 				
-				if (can_rem_unused_bl && !settings.lib_mode)
+				// A computed target in any reached block could name any block too.
+				if (can_rem_unused_bl && !settings.lib_mode && !reachable.SelectMany(a => a.GetAllFRefs()).Any(a => a is DynamicStmBlockRef))
 					foreach (var kv in Blocks.ToList())
 						if (!reachable.Contains(kv.Value))
 							Blocks.Remove(kv.Key);

@@ -177,6 +177,11 @@ public CannotExecInLibModeException(object Sender): base(Sender,"a script compil
 protected internal CannotExecInLibModeException(){InitCannotExecInLibMode();}
 static CannotExecInLibModeException(){}}public sealed class SuppressedIOData{public double mX;public double mY;public byte[]ks;public void InitBuffer(){ks=new byte[256];}
 public SuppressedIOData(){InitBuffer();}
+/// <summary>
+/// A key or button goes down: the pressed bit is set and the toggle bit flips. Up clears the pressed bit.
+/// </summary>
+public void Down(byte k){ks[k]=(byte)(128|~ks[k]&1);}
+public void Up(byte k){ks[k]=(byte)(ks[k]&127);}
 static SuppressedIOData(){}}public sealed class ExecutingContext{public Script OwnerScript;public StmBlock curr;public StmBlock next;public Dictionary<string,double>NumericVars;public Dictionary<string,string>StringVars;public Stack<StmBlock>CallStack;public int max_recursion;public void InitVariables(){NumericVars=new Dictionary<string,double>();StringVars=new Dictionary<string,string>();CallStack=new Stack<StmBlock>();}
 /// <summary>
 /// Refuses to push once the stack already holds max_recursion blocks, so at most max_recursion

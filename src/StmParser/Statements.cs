@@ -1112,11 +1112,10 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            var ks = ec.OwnerScript.SupprIO.ks;
             if (Down.res != 0)
-                ks[k] = (byte)(128 | ~ks[k] & 1);
+                ec.OwnerScript.SupprIO.Down(k);
             else
-                ks[k] = (byte)(ks[k] & 127);
+                ec.OwnerScript.SupprIO.Up(k);
         }
 
         public StmBase Simplify(InputNValue nKeyCode, InputNValue nDown)
@@ -1236,8 +1235,7 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[k] = (byte)(128 | ~ks[k] & 1);
+            ec.OwnerScript.SupprIO.Down(k);
         }
 
         public StmBase Simplify(InputNValue nKeyCode)
@@ -1352,8 +1350,7 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[k] = (byte)(ks[k] & 127);
+            ec.OwnerScript.SupprIO.Up(k);
         }
 
         public StmBase Simplify(InputNValue nKeyCode)
@@ -1469,9 +1466,8 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[k] = (byte)(128 | ~ks[k] & 1);
-            ks[k] = (byte)(ks[k] & 127);
+            ec.OwnerScript.SupprIO.Down(k);
+            ec.OwnerScript.SupprIO.Up(k);
         }
 
         public StmBase Simplify(InputNValue nKeyCode)
@@ -1577,8 +1573,7 @@ namespace StmParser
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[KeyCode] = (byte)(ks[KeyCode] & 127);
+            ec.OwnerScript.SupprIO.Up(KeyCode);
         }
 
         public override void Save(BinaryWriter bw)
@@ -1649,9 +1644,8 @@ namespace StmParser
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[KeyCode] = (byte)(128 | ~ks[KeyCode] & 1);
-            ks[KeyCode] = (byte)(ks[KeyCode] & 127);
+            ec.OwnerScript.SupprIO.Down(KeyCode);
+            ec.OwnerScript.SupprIO.Up(KeyCode);
         }
 
         public override void Save(BinaryWriter bw)
@@ -1736,11 +1730,10 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             var k = NumToMouseButton(this.OwnerScript, Button.res);
-            var ks = ec.OwnerScript.SupprIO.ks;
             if (Down.res != 0)
-                ks[k] = (byte)(128 | ~ks[k] & 1);
+                ec.OwnerScript.SupprIO.Down(k);
             else
-                ks[k] = (byte)(ks[k] & 127);
+                ec.OwnerScript.SupprIO.Up(k);
         }
 
         public StmBase Simplify(InputNValue nButton, InputNValue nDown)
@@ -1860,8 +1853,7 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             var k = NumToMouseButton(this.OwnerScript, Button.res);
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[k] = (byte)(128 | ~ks[k] & 1);
+            ec.OwnerScript.SupprIO.Down(k);
         }
 
         public StmBase Simplify(InputNValue nButton)
@@ -1976,8 +1968,7 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             var k = NumToMouseButton(this.OwnerScript, Button.res);
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[k] = (byte)(ks[k] & 127);
+            ec.OwnerScript.SupprIO.Up(k);
         }
 
         public StmBase Simplify(InputNValue nButton)
@@ -2093,9 +2084,8 @@ namespace StmParser
         internal void CalcSuppr(ExecutingContext ec)
         {
             var k = NumToMouseButton(this.OwnerScript, Button.res);
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[k] = (byte)(128 | ~ks[k] & 1);
-            ks[k] = (byte)(ks[k] & 127);
+            ec.OwnerScript.SupprIO.Down(k);
+            ec.OwnerScript.SupprIO.Up(k);
         }
 
         public StmBase Simplify(InputNValue nButton)
@@ -2214,8 +2204,7 @@ namespace StmParser
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[Button] = (byte)(128 | ~ks[Button] & 1);
+            ec.OwnerScript.SupprIO.Down(Button);
         }
 
         public override void Save(BinaryWriter bw)
@@ -2284,8 +2273,7 @@ namespace StmParser
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[Button] = (byte)(ks[Button] & 127);
+            ec.OwnerScript.SupprIO.Up(Button);
         }
 
         public override void Save(BinaryWriter bw)
@@ -2355,9 +2343,8 @@ namespace StmParser
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var ks = ec.OwnerScript.SupprIO.ks;
-            ks[Button] = (byte)(128 | ~ks[Button] & 1);
-            ks[Button] = (byte)(ks[Button] & 127);
+            ec.OwnerScript.SupprIO.Down(Button);
+            ec.OwnerScript.SupprIO.Up(Button);
         }
 
         public override void Save(BinaryWriter bw)

@@ -1004,9 +1004,8 @@ namespace StmParser
 		{
 			// Sets bit 7 (the pressed flag) and flips bit 0 from its stored value, so each
 			// suppressed press toggles the low bit the way a lock key alternates. Example: stored
-			// 0x00 becomes 0x81, and stored 0x81 becomes 0x80. Because & binds tighter than |,
-			// this is 128 | (~old & 1).
-			ec.OwnerScript.SupprIO.ks[KeyCode] = (byte)(128 | ~ec.OwnerScript.SupprIO.ks[KeyCode] & 1);
+			// 0x00 becomes 0x81, and stored 0x81 becomes 0x80.
+			ec.OwnerScript.SupprIO.Down(KeyCode);
 		}
 		
 		///<summary>Создает новый объект на основе кода клавиши и листа</summary>

@@ -289,9 +289,21 @@ namespace StmParser
 			}
 		}
 		
+		/// <summary>
+		/// Each labelled block of bls with the unlabelled continuations that follow it through next,
+		/// each block once; a walk along next stops where it comes back to a block already walked.
+		/// </summary>
+		internal IEnumerable<StmBlock> WithContinuations(IEnumerable<StmBlock> bls)
+		{
+			var seen = new HashSet<StmBlock>();
+			foreach (var a in bls.ToArray())
+				for (var b = a; b != null && (b == a || b.Label == "") && seen.Add(b); b = b.next)
+					yield return b;
+		}
+		
 		public void AllCheckSngDef()
 		{
-			foreach (var i in this.Blocks.Values)
+			foreach (var i in WithContinuations(Blocks.Values))
 				foreach (var j in i.Statements)
 					j.CheckSngDef();
 		}
@@ -358,7 +370,7 @@ namespace StmParser
 		
 		public void Optimize()
 		{
-			foreach (var a in Blocks.Values.ToArray())
+			foreach (var a in WithContinuations(Blocks.Values))
 				for (var i = 0; i < a.Statements.Count; ++i)
 					a.Statements[i] = this.ReplaceAllConstsFor(a.Statements[i]);
 			
@@ -373,20 +385,21 @@ namespace StmParser
 			
 			while (continue_reduction)
 			{
-				foreach (var a in Blocks.Values)
+				foreach (var a in WithContinuations(Blocks.Values))
 					if (a.Statements.Count > settings.max_block_size)
 						throw new BlockTooBigException(null, GetRelativePath(a.OwnerScript.main_path, a.fname + a.Label), a.Statements.Count, settings.max_block_size);
 				
 				var reachable = new HashSet<StmBlock>();
 				
-				// Unused blocks can only be dropped when no entry block holds a dynamic block
-				// reference, because a computed target could name any block.
-				var can_rem_unused_bl = !(start_pos_def ? Blocks.Values.Where(a => a.StartPos) : Blocks.Values).SelectMany(a => a.GetAllFRefs()).Any(a => a is DynamicStmBlockRef);
+				// Unused blocks can only be dropped when no entry block or continuation of one holds a
+				// dynamic block reference, because a computed target could name any block.
+				var entries = WithContinuations(start_pos_def ? Blocks.Values.Where(a => a.StartPos) : Blocks.Values).ToList();
+				var can_rem_unused_bl = !entries.SelectMany(a => a.GetAllFRefs()).Any(a => a is DynamicStmBlockRef);
 				var can_rem_unused_bl_and_conval = (start_pos_def || !can_rem_unused_bl);
 				
-				var to_process = new HashSet<StmBlock>(!start_pos_def ? Blocks.Values : Blocks.Values.Where(a => a.StartPos));
+				var to_process = new HashSet<StmBlock>(entries);
 				
-				var cur_set = Blocks.Values.SelectMany(a => a.GetAllFRefs()).OfType<DynamicStmBlockRef>().ToList();
+				var cur_set = WithContinuations(Blocks.Values).SelectMany(a => a.GetAllFRefs()).OfType<DynamicStmBlockRef>().ToList();
 				// Another pass is forced only while the set of dynamic references keeps changing,
 				// since each pass may resolve some of them.
 				continue_reduction = ((cur_set.Count != 0) && set.Except(cur_set).Any());
@@ -447,10 +460,10 @@ namespace StmParser
 			
 			// When every reference is static no more files can be pulled in, so the loaded set is
 			// no longer needed and SaveContent skips reloading.
-			if (Blocks.Values.SelectMany(a => a.GetAllFRefs()).All(a => a is StaticStmBlockRef))
+			if (WithContinuations(Blocks.Values).SelectMany(a => a.GetAllFRefs()).All(a => a is StaticStmBlockRef))
 				LoadedFiles = null;
 			
-			foreach (var a in Blocks.Values)
+			foreach (var a in WithContinuations(Blocks.Values))
 				a.Seal();
 		}
 		

@@ -407,7 +407,9 @@ namespace StmParser
 				
 				var recalc_next_rem = new List<StmBlock>();
 				
-				if (can_rem_unused_bl)
+				// In lib mode every block may be entered by a call from the including script, with its
+				// variables set, so no block is final-optimized there.
+				if (can_rem_unused_bl && !settings.lib_mode)
 				{
 					// Blocks that nobody references, by static ref or by next, are collected here;
 					// GetBlockChain is told to recompute their next for them.
@@ -682,8 +684,6 @@ namespace StmParser
 				else
 					throw new DuplicateLabelNameException(null, cur);
 			}
-			
-			Optimize();
 		}
 		
 		public void LoadAdd(string virtual_path, BinaryReader br)
@@ -711,6 +711,8 @@ namespace StmParser
 			var br = new BinaryReader(str);
 			br.ReadBoolean(); // LibMode
 			res.LoadContent(virtual_path, br);
+			// LoadAdd leaves optimizing to the Script constructor, which runs once every file is read.
+			res.Optimize();
 			
 			return res;
 		}

@@ -119,8 +119,7 @@ public partial class StmParser_implementation______ {
       prev_bls[curr] = new OptBlockBackupData(chains.Count, containers);
       chain = new List<StmBase>();
       chains.Add(chain);
-      // A statement may load a library, whose Optimize rewrites every block's list in place.
-      foreach (var stm0 in curr.Statements.ToArray()) {
+      foreach (var stm0 in curr.Statements) {
          var stm = stm0;
          foreach (var c in containers)
             if (stm.FindVarUsages(c.e.vname).Any())

@@ -42,10 +42,6 @@ namespace ExprParser
 		public ContextCreationException(object Sender, string text, params KeyValuePair<string, object>[] d) : base(Sender, "ContextCreationException: " + text, d)
 		{
 		}
-		
-		protected internal ContextCreationException()
-		{
-		}
 	}
 }
 

@@ -233,7 +233,7 @@ static VariableUseFilter(){}}public sealed class ExprStm: StmBase{public string 
 /// Splits on the first "=" only, with at most 2 parts, so the expression part may contain further
 /// "=" signs. Text without "=" leaves no second part to parse.
 /// </summary>
-public ExprStm(StmBlock bl, string text){InitVarName();var z=ExprParser_implementation______.ExprParser_implementation______.SmartSplit(text,"=",2);vname=z[0];ExprWrapper=OptExprWrapper.FromExpr(Expr.FromString(z[1]),null);}
+public ExprStm(StmBlock bl, string text){InitVarName();Block=bl;OwnerScript=bl.OwnerScript;var z=ExprParser_implementation______.ExprParser_implementation______.SmartSplit(text,"=",2);vname=z[0];ExprWrapper=OptExprWrapper.FromExpr(Expr.FromString(z[1]),null);}
 public ExprStm(string vname, OptExprWrapper e, StmBlock bl, Script scr){InitVarName();this.vname=vname;this.ExprWrapper=e;this.Block=bl;this.OwnerScript=scr;}
 	public override bool IsSame(StmBase stm){bool d=true;bool a;ExprStm b=stm as ExprStm;if (b==null){return false;}
 a=vname==b.vname&&d&&ExprWrapper.IsSame(b.ExprWrapper);return a;}

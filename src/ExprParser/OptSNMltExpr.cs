@@ -48,9 +48,8 @@ namespace ExprParser
                 throw new TooBigStringException(this, BRes);
             StringBuilder res;
             res = new StringBuilder((int)BRes);
-            // The count is at most int.MaxValue here only when the base is non-empty; with an
-            // empty base the cast of a count above int.MaxValue does not keep its value.
-            for (int i = 1; i <= (int)Positive; i++)
+            // With an empty base BRes is 0, so a count above int.MaxValue is never cast.
+            for (int i = 1; i <= (int)BigInteger.Min(Positive, BRes); i++)
                 res.Append(tBase);
             this.res = res.ToString();
         }
@@ -188,7 +187,7 @@ namespace ExprParser
                     throw new TooBigStringException(this, BRes);
                 StringBuilder res;
                 res = new StringBuilder((int)BRes);
-                for (int i = 1; i <= (int)Positive; i++)
+                for (int i = 1; i <= (int)BigInteger.Min(Positive, BRes); i++)
                     res.Append(tBase);
 
 

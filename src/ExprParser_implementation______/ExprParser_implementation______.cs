@@ -104,7 +104,7 @@ namespace ExprParser_implementation______
         int n = 1;
         // Stops when fewer than li_str characters are left, so a separator at the very end still
         // matches.
-        while (n + li_str - 1 < self.Length)
+        while (n + li_str - 1 <= self.Length)
         {
           if (System.Linq.Enumerable.All(System.Linq.Enumerable.Range(1,li_str),i => self[n + i - 2] == str[i - 1]))
           {

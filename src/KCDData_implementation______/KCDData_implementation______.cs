@@ -20,7 +20,7 @@ namespace KCDData_implementation______
     /// </summary>
     public static void Load()
     {
-      var br = new BinaryReader(PABCSystem.PABCSystem.GetResourceStream("kcd_pack"));
+      using var br = new BinaryReader(PABCSystem.PABCSystem.GetResourceStream("kcd_pack"));
       var langCount = br.ReadInt32();
       for(var i = 1; i <= langCount; i++)
       PABCSystem_implementation______.PABCSystem_implementation______.atv(lang_spec_keys,Tuple.Create(br.ReadChar(),br.ReadByte()));
@@ -30,11 +30,12 @@ namespace KCDData_implementation______
     }
     
     /// <summary>
-    /// Appends to the existing lists without clearing them, so each call adds the pack's entries
-    /// again.
+    /// Clears both lists and reads the pack again.
     /// </summary>
     public static void Reload()
     {
+      lang_spec_keys.Clear();
+      named_keys.Clear();
       Load();
     }
   }

@@ -124,7 +124,7 @@ namespace StmParser
 			
 			var full_path = fi.FullName;
 			
-			var fs = fi.OpenRead();
+			using var fs = fi.OpenRead();
 			var sr = new StreamReader(fs);
 			
 			var prc_str = "!PreComp=";
@@ -710,7 +710,7 @@ namespace StmParser
 			
 			var br = new BinaryReader(str);
 			br.ReadBoolean(); // LibMode
-			res.LoadContent(virtual_path, br);
+			res.LoadContent(virtual_path.Split('#')[0], br);
 			// LoadAdd leaves optimizing to the Script constructor, which runs once every file is read.
 			res.Optimize();
 			

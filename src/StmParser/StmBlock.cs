@@ -106,10 +106,10 @@ namespace StmParser
                 if(n == -2)
                 {
                     next = new StmBlock(OwnerScript);
-                    next.Load(br,bls);
                     // An inline continuation has no label of its own and takes the file name of
-                    // the block it follows.
+                    // the block it follows, before its own continuation copies it.
                     next.fname = fname;
+                    next.Load(br,bls);
                 }
                 else if(n >= 0 && n < bls.Length)
                     next = bls[n];

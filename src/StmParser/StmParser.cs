@@ -887,10 +887,9 @@ namespace StmParser
 		
 		public DynamicStmBlockRef(InputSValue s, string org_fname)
 		{
-			// This runs before the assignment below, so a null org_fname argument stays null.
-			EnsureOrgFnameNotNull();
 			this.s = s;
 			this.org_fname = org_fname;
+			EnsureOrgFnameNotNull();
 		}
 		
 		protected internal DynamicStmBlockRef()

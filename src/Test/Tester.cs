@@ -141,11 +141,12 @@ namespace Test
         /// <summary> Parse <b>.sactd</b> file from the path <seealso cref = "Tester.sfn"/> </summary>
         internal Dictionary<string, string> GetSettingsDict()
         {
-            bool spaceNeed = false;
+            bool spaceNeed = true;
             var settings = new Dictionary<string, string>();
             // Settings file format: a line starting with "#" opens an entry and names it, and the
-            // following lines up to the next "#" line form its value. Lines that start with " #"
-            // are not entry starts, because spaceNeed is false here.
+            // following lines up to the next "#" line form its value. A line that starts with " #"
+            // ends the value before it but opens no entry, so an entry appended at run time is
+            // skipped.
             var lns = PABCSystem.PABCSystem.ReadAllLines(sfn);
             int i = -1;
             while (++i < lns.Length)
@@ -158,9 +159,7 @@ namespace Test
                     while (++i != lns.Length)
                     {
                         currs = lns[i];
-                        // spaceNeed is always false here, so only a line starting with "#" ends
-                        // the current value. Stepping i back lets the outer loop read that line as
-                        // the next name.
+                        // Stepping i back lets the outer loop read that line as the next name.
                         if (currs.StartsWith("#") || spaceNeed && currs.StartsWith(" #"))
                         {
                             --i;

@@ -107,6 +107,7 @@ namespace Security.Tests
         [InlineData("!SngDef x num none\nx=\"s\"\n", typeof(VarDefOtherTException))]
         [InlineData("!FRef lib.sac\nv=2\n", typeof(CannotOverrideReadonlyException))]
         [InlineData("Random y 1\nx=\"a\"-y\n", typeof(ExprParser.CannotSubStringExprException))]
+        [InlineData("x=\n", typeof(ExprParser.EmptyExprException))] // a separator that ends the text still splits it
         public void CompileErrorsThrowTheNamedException(string main, Type expected)
         {
             var dir = Dir("lib.sac", Lib, "Main.sac", main);

@@ -18,9 +18,13 @@ namespace Security.Tests
         [Fact]
         public void ExecTesterRecordsCodeAndOutputOfANewTest()
         {
-            var dir = NewTestDir(Path.GetTempPath(), "#start\nOutput \"hi\"\n", "");
+            var dir = NewTestDir(Path.GetTempPath(), "#start\nOutput \"hi\"\n", "#MainFName\nMain.sac\n");
             new Test.ExecTester().Test(dir);
             var sactd = File.ReadAllText(Path.Combine(dir, "0.sactd"));
+            // the appended entries leave the entry before them whole
+            var t = new Test.ExecTester { SettingsFileName = Path.Combine(dir, "0.sactd") };
+            t.LoadSettings();
+            Assert.Equal("Main.sac", t.MainFileName);
             Assert.Contains("\n #ExpOptCode\n", sactd);
             Assert.Contains("\\#start", sactd);
             // the optimized and the reloaded script both run and record their output

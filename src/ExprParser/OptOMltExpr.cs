@@ -83,7 +83,7 @@ namespace ExprParser
                 // never regrows.
                 var sb = new StringBuilder(((int)reslen));
 
-                for (int i = 1; i <= (int)BigInteger.Min(mult, reslen); i++)
+                for (int i = 1, n = (int)BigInteger.Min(mult, reslen); i <= n; i++)
                     sb.Append(str);
                 res = sb.ToString();
                 return;

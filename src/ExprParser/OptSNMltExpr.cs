@@ -49,7 +49,7 @@ namespace ExprParser
             StringBuilder res;
             res = new StringBuilder((int)BRes);
             // With an empty base BRes is 0, so a count above int.MaxValue is never cast.
-            for (int i = 1; i <= (int)BigInteger.Min(Positive, BRes); i++)
+            for (int i = 1, n = (int)BigInteger.Min(Positive, BRes); i <= n; i++)
                 res.Append(tBase);
             this.res = res.ToString();
         }
@@ -187,7 +187,7 @@ namespace ExprParser
                     throw new TooBigStringException(this, BRes);
                 StringBuilder res;
                 res = new StringBuilder((int)BRes);
-                for (int i = 1; i <= (int)BigInteger.Min(Positive, BRes); i++)
+                for (int i = 1, n = (int)BigInteger.Min(Positive, BRes); i <= n; i++)
                     res.Append(tBase);
 
 

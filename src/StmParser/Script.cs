@@ -385,7 +385,8 @@ namespace StmParser
 			
 			while (continue_reduction)
 			{
-				foreach (var a in WithContinuations(Blocks.Values))
+				var all = WithContinuations(Blocks.Values).ToList();
+				foreach (var a in all)
 					if (a.Statements.Count > settings.max_block_size)
 						throw new BlockTooBigException(null, GetRelativePath(a.OwnerScript.main_path, a.fname + a.Label), a.Statements.Count, settings.max_block_size);
 				
@@ -393,13 +394,13 @@ namespace StmParser
 				
 				// Unused blocks can only be dropped when no entry block or continuation of one holds a
 				// dynamic block reference, because a computed target could name any block.
-				var entries = WithContinuations(start_pos_def ? Blocks.Values.Where(a => a.StartPos) : Blocks.Values).ToList();
+				var entries = start_pos_def ? WithContinuations(Blocks.Values.Where(a => a.StartPos)).ToList() : all;
 				var can_rem_unused_bl = !entries.SelectMany(a => a.GetAllFRefs()).Any(a => a is DynamicStmBlockRef);
 				var can_rem_unused_bl_and_conval = (start_pos_def || !can_rem_unused_bl);
 				
 				var to_process = new HashSet<StmBlock>(entries);
 				
-				var cur_set = WithContinuations(Blocks.Values).SelectMany(a => a.GetAllFRefs()).OfType<DynamicStmBlockRef>().ToList();
+				var cur_set = all.SelectMany(a => a.GetAllFRefs()).OfType<DynamicStmBlockRef>().ToList();
 				// Another pass is forced only while the set of dynamic references keeps changing,
 				// since each pass may resolve some of them.
 				continue_reduction = ((cur_set.Count != 0) && set.Except(cur_set).Any());

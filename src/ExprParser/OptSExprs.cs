@@ -1,7 +1,0 @@
-using ScriptParser;
-using PABCSystem;
-using System.Runtime.CompilerServices;
-
-namespace ExprParser
-{
-}

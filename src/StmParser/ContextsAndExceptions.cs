@@ -1,188 +1,188 @@
 using System; using System.Linq; using System.Collections.Generic;using PABCSystem;using System.IO; using ExprParser; using System.Drawing; using System.Drawing.Imaging; namespace StmParser { public abstract class FileContextArea{public string debug_name;public abstract IList<FileContextArea>GetSubAreas();public void EnsureDebugName(){if (string.IsNullOrEmpty(debug_name)){debug_name="";}
 }public FileContextArea(){EnsureDebugName();}
-static FileContextArea(){}}public sealed class SimpleFileContextArea: FileContextArea{public string fname;public int StartLine;public int EndLine;public StmBlock Block;public int left;public ExprContextArea ExprContext;protected internal static SimpleFileContextArea[]AreaBuffer;public void EnsureFileName(){if (string.IsNullOrEmpty(fname)){fname="";}
-}public override IList<FileContextArea>GetSubAreas(){IList<FileContextArea>a;FileContextArea[]b=new FileContextArea[]{this};a=b;return a;}
-public static IEnumerable<SimpleFileContextArea>GetAllSimpleAreas(FileContextArea a){IEnumerable<SimpleFileContextArea>b=a.GetSubAreas().SelectMany(ExpandToSimpleAreas);return b;}
+}public sealed class SimpleFileContextArea: FileContextArea{public string fname;public int StartLine;public int EndLine;public StmBlock Block;public int left;public ExprContextArea ExprContext;protected internal static SimpleFileContextArea[]AreaBuffer;public void EnsureFileName(){if (string.IsNullOrEmpty(fname)){fname="";}
+}public override IList<FileContextArea>GetSubAreas(){return new FileContextArea[]{this};}
+public static IEnumerable<SimpleFileContextArea>GetAllSimpleAreas(FileContextArea area){return area.GetSubAreas().SelectMany(ExpandToSimpleAreas);}
 /// <summary>
 /// Two areas merge only when they share a file and the same block object, have left 0 and no
 /// expression context, and their line ranges overlap or touch. Example: lines 3-5 and 6-9 merge
 /// into 3-9, but 3-5 and 7-9 do not, since 7 is more than one past 5.
 /// </summary>
-public static bool TryCombine(ref SimpleFileContextArea a1, SimpleFileContextArea a2){bool a=a1.fname==a2.fname&&(object)a1.Block==(object)a2.Block&&a1.left==0&&a2.left==0&&a1.ExprContext==null&&a2.ExprContext==null&&((a1.StartLine>=a2.StartLine-1&&a1.StartLine<=a2.EndLine+1)||(a1.EndLine>=a2.StartLine-1&&a1.EndLine<=a2.EndLine+1)||(a2.StartLine>=a1.StartLine-1&&a2.StartLine<=a1.EndLine+1));if (a){a1=new SimpleFileContextArea(a1.fname,PABCSystem.PABCSystem.Min(a1.StartLine,a2.StartLine),PABCSystem.PABCSystem.Max(a1.EndLine,a2.EndLine),a1.Block,0,null,string.Join("+",(new string[]{a1.debug_name,a2.debug_name}).Where(IsNonEmpty)));}
-return a;}
+public static bool TryCombine(ref SimpleFileContextArea a1, SimpleFileContextArea a2){bool combinable=a1.fname==a2.fname&&a1.Block==a2.Block&&a1.left==0&&a2.left==0&&a1.ExprContext==null&&a2.ExprContext==null&&((a1.StartLine>=a2.StartLine-1&&a1.StartLine<=a2.EndLine+1)||(a1.EndLine>=a2.StartLine-1&&a1.EndLine<=a2.EndLine+1)||(a2.StartLine>=a1.StartLine-1&&a2.StartLine<=a1.EndLine+1));if (combinable){a1=new SimpleFileContextArea(a1.fname,PABCSystem.PABCSystem.Min(a1.StartLine,a2.StartLine),PABCSystem.PABCSystem.Max(a1.EndLine,a2.EndLine),a1.Block,0,null,string.Join("+",(new string[]{a1.debug_name,a2.debug_name}).Where(IsNonEmpty)));}
+return combinable;}
 public SimpleFileContextArea(string fname, int l1, int l2, StmBlock bl, [System.Runtime.InteropServices.Optional,System.Runtime.InteropServices.DefaultParameterValue(0)]int left, ExprContextArea ExprContext, string debug_name=""){EnsureFileName();this.fname=fname;this.StartLine=l1;this.EndLine=l2;this.Block=bl;this.left=left;this.ExprContext=ExprContext;this.debug_name=debug_name;}
 protected internal SimpleFileContextArea(){EnsureFileName();}
 /// <summary>
 /// Reuses one static buffer of length 1 for every simple area, so the returned sequence shares
 /// storage with later calls and is not safe across threads or after the next call.
 /// </summary>
-protected internal static IEnumerable<SimpleFileContextArea>ExpandToSimpleAreas(FileContextArea a){IEnumerable<SimpleFileContextArea>b;FileContextArea c=a;IEnumerable<SimpleFileContextArea>i;if(c is SimpleFileContextArea){System.Array.Resize(ref AreaBuffer,1);AreaBuffer[0]=c as SimpleFileContextArea;i=PABCSystem.PABCSystem.Seq(AreaBuffer);}
+protected internal static IEnumerable<SimpleFileContextArea>ExpandToSimpleAreas(FileContextArea area){IEnumerable<SimpleFileContextArea>res;if(area is SimpleFileContextArea){System.Array.Resize(ref AreaBuffer,1);AreaBuffer[0]=area as SimpleFileContextArea;res=PABCSystem.PABCSystem.Seq(AreaBuffer);}
 else
-{i=GetAllSimpleAreas(c);}
-b=i;return b;}
-protected internal static bool IsNonEmpty(string a){bool b;string c=a;b=c!="";return b;}
-static SimpleFileContextArea(){}}public sealed class ComplexFileContextArea: FileContextArea{public IList<FileContextArea>SubAreas;public void InitializeComplex(){}
-public override IList<FileContextArea>GetSubAreas(){IList<FileContextArea>a=SubAreas;return a;}
+{res=GetAllSimpleAreas(area);}
+return res;}
+protected internal static bool IsNonEmpty(string s){return s!="";}
+}public sealed class ComplexFileContextArea: FileContextArea{public IList<FileContextArea>SubAreas;public void InitializeComplex(){}
+public override IList<FileContextArea>GetSubAreas(){return SubAreas;}
 /// <summary>
 /// Every input is flattened to simple areas and their debug names are cleared first, so each merge
 /// inside TryCombine joins empty names and only the caller's debug_name survives on the result.
 /// </summary>
-public static FileContextArea Combine(string debug_name,params FileContextArea[]a){FileContextArea b;var c=a.SelectMany(SimpleFileContextArea.GetAllSimpleAreas).ToList();c.ForEach(ClearDebugName);Func<List<SimpleFileContextArea>,bool>d=TryMergeOnce;do{}
+public static FileContextArea Combine(string debug_name,params FileContextArea[]areas){FileContextArea res;var merged=areas.SelectMany(SimpleFileContextArea.GetAllSimpleAreas).ToList();merged.ForEach(ClearDebugName);do{}
 // Merges one pair per pass and repeats until no pair combines, because each merge can bring a
 // range within reach of another area. If exactly one area remains, that area object itself is
 // returned and its debug_name is overwritten.
-while(d(c));if(c.Count==1){b=c[0];b.debug_name=debug_name;}
+while(TryMergeOnce(merged));if(merged.Count==1){res=merged[0];res.debug_name=debug_name;}
 else
-{var e=new ComplexFileContextArea();e.SubAreas=c.ConvertAll<FileContextArea>(ToFileContextArea);e.debug_name=debug_name;b=e;}
-return b;}
+{var complex=new ComplexFileContextArea();complex.SubAreas=merged.ConvertAll<FileContextArea>(ToFileContextArea);complex.debug_name=debug_name;res=complex;}
+return res;}
 /// <summary>
 /// The default debug name joins the inputs' non-empty names with "+", for example "a" and "" and
 /// "b" give "a+b".
 /// </summary>
-public static FileContextArea Combine(params FileContextArea[]a){FileContextArea b=Combine(string.Join("+",a.Select(GetDebugName).Where(IsNotEmpty)),a);return b;}
+public static FileContextArea Combine(params FileContextArea[]areas){return Combine(string.Join("+",areas.Select(GetDebugName).Where(IsNotEmpty)),areas);}
 public ComplexFileContextArea(){InitializeComplex();}
-public static void ClearDebugName(SimpleFileContextArea a){SimpleFileContextArea b=a;b.debug_name="";}
-public static bool TryMergeOnce(List<SimpleFileContextArea>a){bool b;List<SimpleFileContextArea>c=a;b=false;
+public static void ClearDebugName(SimpleFileContextArea area){area.debug_name="";}
+public static bool TryMergeOnce(List<SimpleFileContextArea>areas){bool merged=false;
 // Scans pairs from the end so RemoveAt on the later index never shifts the earlier one. It stops
 // after the first merge and reports true so the caller rescans the changed list.
-for(int d=c.Count-2;d>=0&&!b;d--){for(int f=c.Count-1;f>d&&!b;f--){SimpleFileContextArea k=c[d];if(SimpleFileContextArea.TryCombine(ref k,c[f])){c[d]=k;c.RemoveAt(f);b=true;}
+for(int i=areas.Count-2;i>=0&&!merged;i--){for(int j=areas.Count-1;j>i&&!merged;j--){SimpleFileContextArea combined=areas[i];if(SimpleFileContextArea.TryCombine(ref combined,areas[j])){areas[i]=combined;areas.RemoveAt(j);merged=true;}
 }
 }
-return b;}
-public static FileContextArea ToFileContextArea(SimpleFileContextArea a){FileContextArea b;SimpleFileContextArea c=a;b=c as FileContextArea;return b;}
-public static string GetDebugName(FileContextArea a){string b="";FileContextArea c=a;b=c.debug_name;return b;}
-public static bool IsNotEmpty(string a){bool b;string c=a;b=c!="";return b;}
-static ComplexFileContextArea(){}}public sealed class ContextedExpr{internal OptExprBase expr;internal SimpleFileContextArea context;public void Reset(){}
+return merged;}
+public static FileContextArea ToFileContextArea(SimpleFileContextArea area){return area;}
+public static string GetDebugName(FileContextArea area){return area.debug_name;}
+public static bool IsNotEmpty(string s){return s!="";}
+}public sealed class ContextedExpr{internal OptExprBase expr;internal SimpleFileContextArea context;public void Reset(){}
 public ContextedExpr(){Reset();}
-static ContextedExpr(){}}public abstract class FileCompilingException: Exception{public object Sender;public Dictionary<string,object>ExtraInfo;public void InitExtraInfo(){ExtraInfo=new Dictionary<string,object>();}
-public FileCompilingException(object Sender, string text, params KeyValuePair<string,object>[]d): base(string.Format("Precompiling error in block {0}: ",Sender)+text){InitExtraInfo();this.Sender=Sender;ExtraInfo=PABCSystem.PABCSystem.Dict<string, object>(d);}
+}public abstract class FileCompilingException: Exception{public object Sender;public Dictionary<string,object>ExtraInfo;public void InitExtraInfo(){ExtraInfo=new Dictionary<string,object>();}
+public FileCompilingException(object Sender, string text, params KeyValuePair<string,object>[]extra_info): base(string.Format("Precompiling error in block {0}: ",Sender)+text){InitExtraInfo();this.Sender=Sender;ExtraInfo=PABCSystem.PABCSystem.Dict<string, object>(extra_info);}
 /// <summary>
 /// The block as the message names it: its file, relative to the main file's folder, and label.
 /// </summary>
 protected internal static string BlockName(StmBlock bl){return Script.GetRelativePath(bl.OwnerScript.main_path,bl.fname+bl.Label);}
 protected internal FileCompilingException(){InitExtraInfo();}
-static FileCompilingException(){}}public class CannotOverrideConstException: FileCompilingException{public void InitCannotOverrideConst(){}
+}public class CannotOverrideConstException: FileCompilingException{public void InitCannotOverrideConst(){}
 public CannotOverrideConstException(object Sender): base(Sender,"a constant cannot be overwritten"){InitCannotOverrideConst();}
 protected internal CannotOverrideConstException(){InitCannotOverrideConst();}
-static CannotOverrideConstException(){}}public class CannotOverrideReadonlyException: FileCompilingException{public void InitCannotOverrideReadonly(){}
+}public class CannotOverrideReadonlyException: FileCompilingException{public void InitCannotOverrideReadonly(){}
 public CannotOverrideReadonlyException(object Sender): base(Sender,"a read-only variable can only be written in the file that defines it"){InitCannotOverrideReadonly();}
 protected internal CannotOverrideReadonlyException(){InitCannotOverrideReadonly();}
-static CannotOverrideReadonlyException(){}}public class InvalidUseOfConstDefException: FileCompilingException{public void InitInvalidUseOfConstDef(){}
+}public class InvalidUseOfConstDefException: FileCompilingException{public void InitInvalidUseOfConstDef(){}
 public InvalidUseOfConstDefException(StmBlock Sender, string vname): base(BlockName(Sender),string.Format("\"{0}\": only init_only takes a value, and it needs one",vname)){InitInvalidUseOfConstDef();this.Sender=Sender;}
 protected internal InvalidUseOfConstDefException(){InitInvalidUseOfConstDef();}
-static InvalidUseOfConstDefException(){}}public class ConflictingVarTypesException: FileCompilingException{public void InitConflictingVarTypes(){}
+}public class ConflictingVarTypesException: FileCompilingException{public void InitConflictingVarTypes(){}
 public ConflictingVarTypesException(object Sender): base(Sender,"a variable cannot be defined as a number and as a string"){InitConflictingVarTypes();}
 protected internal ConflictingVarTypesException(){InitConflictingVarTypes();}
-static ConflictingVarTypesException(){}}public class VarDefOtherTException: FileCompilingException{public void InitVarDefOtherT(){}
+}public class VarDefOtherTException: FileCompilingException{public void InitVarDefOtherT(){}
 public VarDefOtherTException(object Sender): base(Sender,"the variable is defined with another type"){InitVarDefOtherT();}
 protected internal VarDefOtherTException(){InitVarDefOtherT();}
-static VarDefOtherTException(){}}public class InvalidVarTypeException: FileCompilingException{public void InitInvalidVarType(){}
+}public class InvalidVarTypeException: FileCompilingException{public void InitInvalidVarType(){}
 public InvalidVarTypeException(StmBlock Sender, string tname): base(BlockName(Sender),string.Format("unknown variable type \"{0}\"",tname)){InitInvalidVarType();this.Sender=Sender;}
 protected internal InvalidVarTypeException(){InitInvalidVarType();}
-static InvalidVarTypeException(){}}public class InvalidVarAccessTypeException: FileCompilingException{public void InitInvalidVarAccessType(){}
+}public class InvalidVarAccessTypeException: FileCompilingException{public void InitInvalidVarAccessType(){}
 public InvalidVarAccessTypeException(StmBlock Sender, string aname): base(BlockName(Sender),string.Format("unknown variable access type \"{0}\"",aname)){InitInvalidVarAccessType();this.Sender=Sender;}
 protected internal InvalidVarAccessTypeException(){InitInvalidVarAccessType();}
-static InvalidVarAccessTypeException(){}}public class UndefinedDirectiveNameException: FileCompilingException{public void InitUndefinedDirectiveName(){}
+}public class UndefinedDirectiveNameException: FileCompilingException{public void InitUndefinedDirectiveName(){}
 public UndefinedDirectiveNameException(StmBlock Sender, string name): base(BlockName(Sender),string.Format("unknown directive \"{0}\"",name)){InitUndefinedDirectiveName();this.Sender=Sender;}
 protected internal UndefinedDirectiveNameException(){InitUndefinedDirectiveName();}
-static UndefinedDirectiveNameException(){}}public class UndefinedOperNameException: FileCompilingException{public void InitUndefinedOperName(){}
+}public class UndefinedOperNameException: FileCompilingException{public void InitUndefinedOperName(){}
 public UndefinedOperNameException(StmBlock Sender, string name): base(BlockName(Sender),string.Format("unknown statement \"{0}\"",name)){InitUndefinedOperName();this.Sender=Sender;}
 protected internal UndefinedOperNameException(){InitUndefinedOperName();}
-static UndefinedOperNameException(){}}public class RefFileNotFound: FileCompilingException{public void InitRefFileNotFound(){}
+}public class RefFileNotFound: FileCompilingException{public void InitRefFileNotFound(){}
 public RefFileNotFound(object Sender, string fname): base(Sender,string.Format("file \"{0}\" not found",fname)){InitRefFileNotFound();}
 protected internal RefFileNotFound(){InitRefFileNotFound();}
-static RefFileNotFound(){}}public class InvalidLabelCharactersException: FileCompilingException{public void InitInvalidLabelCharacters(){}
+}public class InvalidLabelCharactersException: FileCompilingException{public void InitInvalidLabelCharacters(){}
 protected internal InvalidLabelCharactersException(){InitInvalidLabelCharacters();}
-static InvalidLabelCharactersException(){}}public class RecursionTooBig: FileCompilingException{public void InitRecursionTooBig(){}
+}public class RecursionTooBig: FileCompilingException{public void InitRecursionTooBig(){}
 public RecursionTooBig(object scr, int max_recursion): base(null,string.Format("more than {0} nested calls",max_recursion)){InitRecursionTooBig();this.Sender=scr;}
 protected internal RecursionTooBig(){InitRecursionTooBig();}
-static RecursionTooBig(){}}public class InsufficientStmParamCount: FileCompilingException{public void InitInsufficientStmParamCount(){}
+}public class InsufficientStmParamCount: FileCompilingException{public void InitInsufficientStmParamCount(){}
 public InsufficientStmParamCount(Script scr, int count, string[]par): base(null,string.Format("\"{0}\" needs {1} parameters, got {2}",par[0],count-1,par.Length-1)){InitInsufficientStmParamCount();this.Sender=scr;}
 protected internal InsufficientStmParamCount(){InitInsufficientStmParamCount();}
-static InsufficientStmParamCount(){}}public class InvalidSleepLengthException: FileCompilingException{public void InitInvalidSleepLength(){}
+}public class InvalidSleepLengthException: FileCompilingException{public void InitInvalidSleepLength(){}
 public InvalidSleepLengthException(Script scr, int ms): base(null,string.Format("sleep length {0} is negative",ms)){InitInvalidSleepLength();this.Sender=scr;}
 protected internal InvalidSleepLengthException(){InitInvalidSleepLength();}
-static InvalidSleepLengthException(){}}public class InvalidKeyCodeException: FileCompilingException{public void InitInvalidKeyCode(){}
+}public class InvalidKeyCodeException: FileCompilingException{public void InitInvalidKeyCode(){}
 public InvalidKeyCodeException(Script scr, int code): base(null,string.Format("key code {0} is not in 1..254",code)){InitInvalidKeyCode();this.Sender=scr;}
 protected internal InvalidKeyCodeException(){InitInvalidKeyCode();}
-static InvalidKeyCodeException(){}}public class InvalidMouseKeyCodeException: FileCompilingException{public void InitInvalidMouseKeyCode(){}
+}public class InvalidMouseKeyCodeException: FileCompilingException{public void InitInvalidMouseKeyCode(){}
 public InvalidMouseKeyCodeException(Script scr, int code): base(null,string.Format("mouse button {0} is not 1, 2 or 4",code)){InitInvalidMouseKeyCode();this.Sender=scr;}
 protected internal InvalidMouseKeyCodeException(){InitInvalidMouseKeyCode();}
-static InvalidMouseKeyCodeException(){}}public class InvalidCompNameException: FileCompilingException{public void InitInvalidCompName(){}
+}public class InvalidCompNameException: FileCompilingException{public void InitInvalidCompName(){}
 public InvalidCompNameException(Script scr, string name): base(null,string.Format("unknown comparison \"{0}\"",name)){InitInvalidCompName();this.Sender=scr;}
 protected internal InvalidCompNameException(){InitInvalidCompName();}
-static InvalidCompNameException(){}}public class InvalidUseStartPosException: FileCompilingException{public void InitInvalidUseStartPos(){}
+}public class InvalidUseStartPosException: FileCompilingException{public void InitInvalidUseStartPos(){}
 public InvalidUseStartPosException(Script scr): base(null,"!StartPos is only allowed once, first in a labelled block"){InitInvalidUseStartPos();this.Sender=scr;}
 protected internal InvalidUseStartPosException(){InitInvalidUseStartPos();}
-static InvalidUseStartPosException(){}}public class ConstExprExpectedException: FileCompilingException{public void InitConstExprExpected(){}
+}public class ConstExprExpectedException: FileCompilingException{public void InitConstExprExpected(){}
 public ConstExprExpectedException(StmBlock Sender, string text): base(BlockName(Sender),string.Format("\"{0}\" is not a constant value",text)){InitConstExprExpected();this.Sender=Sender;}
 protected internal ConstExprExpectedException(){InitConstExprExpected();}
-static ConstExprExpectedException(){}}public class DuplicateLabelNameException: FileCompilingException{public void InitDuplicateLabelName(){}
+}public class DuplicateLabelNameException: FileCompilingException{public void InitDuplicateLabelName(){}
 public DuplicateLabelNameException(object Sender, string lbl): base(Sender,string.Format("label \"{0}\" is defined twice",lbl)){InitDuplicateLabelName();}
 protected internal DuplicateLabelNameException(){InitDuplicateLabelName();}
-static DuplicateLabelNameException(){}}public class EntryPointNotFoundException: FileCompilingException{public void InitEntryPointNotFound(){}
+}public class EntryPointNotFoundException: FileCompilingException{public void InitEntryPointNotFound(){}
 public EntryPointNotFoundException(object Sender): base(Sender,"entry point not found"){InitEntryPointNotFound();}
 protected internal EntryPointNotFoundException(){InitEntryPointNotFound();}
-static EntryPointNotFoundException(){}}public class CanOnlyStartFromStartPosException: FileCompilingException{public void InitCanOnlyStartFromStartPos(){}
+}public class CanOnlyStartFromStartPosException: FileCompilingException{public void InitCanOnlyStartFromStartPos(){}
 public CanOnlyStartFromStartPosException(object Sender): base(Sender,"the script can only start at a !StartPos block"){InitCanOnlyStartFromStartPos();}
 protected internal CanOnlyStartFromStartPosException(){InitCanOnlyStartFromStartPos();}
-static CanOnlyStartFromStartPosException(){}}public class LabelNotFoundException: FileCompilingException{public void InitLabelNotFound(){}
+}public class LabelNotFoundException: FileCompilingException{public void InitLabelNotFound(){}
 public LabelNotFoundException(object Sender, string lbl): base(Sender,string.Format("label \"{0}\" not found",lbl)){InitLabelNotFound();}
 protected internal LabelNotFoundException(){InitLabelNotFound();}
-static LabelNotFoundException(){}}public class BlockTooBigException: FileCompilingException{public void InitBlockTooBig(){}
+}public class BlockTooBigException: FileCompilingException{public void InitBlockTooBig(){}
 public BlockTooBigException(object Sender, string bname, int count, int max): base(Sender,string.Format("block \"{0}\" has {1} statements, more than {2}",bname,count,max)){InitBlockTooBig();}
 protected internal BlockTooBigException(){InitBlockTooBig();}
-static BlockTooBigException(){}}public class OutputStreamEmptyException: InnerException{public void InitOutputStreamEmpty(){}
+}public class OutputStreamEmptyException: InnerException{public void InitOutputStreamEmpty(){}
 public OutputStreamEmptyException(object Sender): base(Sender,"no output is set"){InitOutputStreamEmpty();}
 protected internal OutputStreamEmptyException(){InitOutputStreamEmpty();}
-static OutputStreamEmptyException(){}}public class WrongConstTypeException: InnerException{public void InitWrongConstType(){}
+}public class WrongConstTypeException: InnerException{public void InitWrongConstType(){}
 public WrongConstTypeException(object Sender): base(Sender,"a constant holds a value of an unsupported type"){InitWrongConstType();}
 protected internal WrongConstTypeException(){InitWrongConstType();}
-static WrongConstTypeException(){}}public class InvalidStmBlIdException: LoadException{public void InitInvalidStmBlId(){}
+}public class InvalidStmBlIdException: LoadException{public void InitInvalidStmBlId(){}
 public InvalidStmBlIdException(int id, int count): base(string.Format("block id {0} is not in 0..{1}",id,count-1)){InitInvalidStmBlId();}
 protected internal InvalidStmBlIdException(){InitInvalidStmBlId();}
-static InvalidStmBlIdException(){}}public class InvalidComprTException: LoadException{public void InitInvalidComprT(){}
-public InvalidComprTException(byte t): base(string.Format("unknown comparison code {0}",t)){InitInvalidComprT();}
+}public class InvalidComprTException: LoadException{public void InitInvalidComprT(){}
+public InvalidComprTException(byte code): base(string.Format("unknown comparison code {0}",code)){InitInvalidComprT();}
 protected internal InvalidComprTException(){InitInvalidComprT();}
-static InvalidComprTException(){}}public class InvalidInpTException: LoadException{public void InitInvalidInpT(){}
-public InvalidInpTException(byte t): base(string.Format("unknown input code {0}",t)){InitInvalidInpT();}
+}public class InvalidInpTException: LoadException{public void InitInvalidInpT(){}
+public InvalidInpTException(byte code): base(string.Format("unknown input code {0}",code)){InitInvalidInpT();}
 protected internal InvalidInpTException(){InitInvalidInpT();}
-static InvalidInpTException(){}}public class InvalidBlRefTException: LoadException{public void InitInvalidBlRefT(){}
-public InvalidBlRefTException(byte t): base(string.Format("unknown block reference code {0}",t)){InitInvalidBlRefT();}
+}public class InvalidBlRefTException: LoadException{public void InitInvalidBlRefT(){}
+public InvalidBlRefTException(byte code): base(string.Format("unknown block reference code {0}",code)){InitInvalidBlRefT();}
 protected internal InvalidBlRefTException(){InitInvalidBlRefT();}
-static InvalidBlRefTException(){}}public class InvalidStmTException: LoadException{public void InitInvalidStmT(){}
-public InvalidStmTException(byte t): base(string.Format("unknown statement kind {0}",t)){InitInvalidStmT();}
+}public class InvalidStmTException: LoadException{public void InitInvalidStmT(){}
+public InvalidStmTException(byte code): base(string.Format("unknown statement kind {0}",code)){InitInvalidStmT();}
 protected internal InvalidStmTException(){InitInvalidStmT();}
-static InvalidStmTException(){}}public class InvalidOperTException: LoadException{public void InitInvalidOperT(){}
-public InvalidOperTException(byte p, byte t): base(string.Format("unknown statement code ({0},{1})",p,t)){InitInvalidOperT();}
+}public class InvalidOperTException: LoadException{public void InitInvalidOperT(){}
+public InvalidOperTException(byte group, byte code): base(string.Format("unknown statement code ({0},{1})",group,code)){InitInvalidOperT();}
 protected internal InvalidOperTException(){InitInvalidOperT();}
-static InvalidOperTException(){}}public class InvalidDrctTException: LoadException{public void InitInvalidDrctT(){}
-public InvalidDrctTException(byte p, byte t): base(string.Format("unknown directive code ({0},{1})",p,t)){InitInvalidDrctT();}
+}public class InvalidDrctTException: LoadException{public void InitInvalidDrctT(){}
+public InvalidDrctTException(byte group, byte code): base(string.Format("unknown directive code ({0},{1})",group,code)){InitInvalidDrctT();}
 protected internal InvalidDrctTException(){InitInvalidDrctT();}
-static InvalidDrctTException(){}}public class InvalidSngDefValTException: LoadException{public void InitInvalidSngDefValT(){}
+}public class InvalidSngDefValTException: LoadException{public void InitInvalidSngDefValT(){}
 protected internal InvalidSngDefValTException(){InitInvalidSngDefValT();}
-static InvalidSngDefValTException(){}}public class InvalidSngDefAccessTException: LoadException{public void InitInvalidSngDefAccessT(){}
+}public class InvalidSngDefAccessTException: LoadException{public void InitInvalidSngDefAccessT(){}
 protected internal InvalidSngDefAccessTException(){InitInvalidSngDefAccessT();}
-static InvalidSngDefAccessTException(){}}public class CannotLoadAddSerializedScript: LoadException{public void InitCannotLoadAddSerializedScript(){}
+}public class CannotLoadAddSerializedScript: LoadException{public void InitCannotLoadAddSerializedScript(){}
 public CannotLoadAddSerializedScript(object Sender): base("a serialized script cannot be added as a library"){InitCannotLoadAddSerializedScript();}
 protected internal CannotLoadAddSerializedScript(){InitCannotLoadAddSerializedScript();}
-static CannotLoadAddSerializedScript(){}}public abstract class WrongSettingsException: Exception{public StmBlock Sender;public Dictionary<string,object>ExtraInfo;public void InitWrongSettings(){ExtraInfo=new Dictionary<string,object>();}
-public WrongSettingsException(object Sender, string text, params KeyValuePair<string,object>[]d): base(string.Format("Precompiling error in block {0}: ",Sender)+text){InitWrongSettings();this.Sender=Sender as StmBlock;ExtraInfo=PABCSystem.PABCSystem.Dict<string, object>(d);}
+}public abstract class WrongSettingsException: Exception{public StmBlock Sender;public Dictionary<string,object>ExtraInfo;public void InitWrongSettings(){ExtraInfo=new Dictionary<string,object>();}
+public WrongSettingsException(object Sender, string text, params KeyValuePair<string,object>[]extra_info): base(string.Format("Precompiling error in block {0}: ",Sender)+text){InitWrongSettings();this.Sender=Sender as StmBlock;ExtraInfo=PABCSystem.PABCSystem.Dict<string, object>(extra_info);}
 protected internal WrongSettingsException(){InitWrongSettings();}
-static WrongSettingsException(){}}public class CannotSerializeInExecModeException: WrongSettingsException{public void InitCannotSerializeInExecMode(){}
+}public class CannotSerializeInExecModeException: WrongSettingsException{public void InitCannotSerializeInExecMode(){}
 public CannotSerializeInExecModeException(object Sender): base(Sender,"only a script compiled in lib mode can be saved as a library"){InitCannotSerializeInExecMode();}
 protected internal CannotSerializeInExecModeException(){InitCannotSerializeInExecMode();}
-static CannotSerializeInExecModeException(){}}public class CannotExecInLibModeException: WrongSettingsException{public void InitCannotExecInLibMode(){}
+}public class CannotExecInLibModeException: WrongSettingsException{public void InitCannotExecInLibMode(){}
 public CannotExecInLibModeException(object Sender): base(Sender,"a script compiled in lib mode cannot be executed"){InitCannotExecInLibMode();}
 protected internal CannotExecInLibModeException(){InitCannotExecInLibMode();}
-static CannotExecInLibModeException(){}}public sealed class SuppressedIOData{public double mX;public double mY;public byte[]ks;public void InitBuffer(){ks=new byte[256];}
+}public sealed class SuppressedIOData{public double mX;public double mY;public byte[]ks;public void InitBuffer(){ks=new byte[256];}
 public SuppressedIOData(){InitBuffer();}
 /// <summary>
 /// A key or button goes down: the pressed bit is set and the toggle bit flips. Up clears the pressed bit.
 /// </summary>
 public void Down(byte k){ks[k]=(byte)(128|~ks[k]&1);}
 public void Up(byte k){ks[k]=(byte)(ks[k]&127);}
-static SuppressedIOData(){}}public sealed class ExecutingContext{public Script OwnerScript;public StmBlock curr;public StmBlock next;public Dictionary<string,double>NumericVars;public Dictionary<string,string>StringVars;public Stack<StmBlock>CallStack;public int max_recursion;public void InitVariables(){NumericVars=new Dictionary<string,double>();StringVars=new Dictionary<string,string>();CallStack=new Stack<StmBlock>();}
+}public sealed class ExecutingContext{public Script OwnerScript;public StmBlock curr;public StmBlock next;public Dictionary<string,double>NumericVars;public Dictionary<string,string>StringVars;public Stack<StmBlock>CallStack;public int max_recursion;public void InitVariables(){NumericVars=new Dictionary<string,double>();StringVars=new Dictionary<string,string>();CallStack=new Stack<StmBlock>();}
 /// <summary>
 /// Refuses to push once the stack already holds max_recursion blocks, so at most max_recursion
 /// return points are kept. With a limit of 0 every push throws.
@@ -193,10 +193,10 @@ CallStack.Push(bl);}
 /// Returns false with bl set to null when the stack is empty, which ExecuteNext passes on as the
 /// end of execution.
 /// </summary>
-public bool Pop(ref StmBlock bl){bool a=CallStack.Count>0;if (a){bl=CallStack.Pop();}
+public bool Pop(ref StmBlock bl){bool found=CallStack.Count>0;if (found){bl=CallStack.Pop();}
 else
 {bl=null;}
-return a;}
+return found;}
 /// <summary>
 /// Constants can never be written. A double assigned to a name declared as a string is stored as
 /// its string form, and a string assigned to a name declared as a number throws.
@@ -217,65 +217,65 @@ else
 /// When there is no current block, the next block comes from the call stack, and an empty stack
 /// ends the run by returning false.
 /// </summary>
-public bool ExecuteNext(){ExecutingContext a=this;bool b;if (curr==null){b=a.Pop(ref curr);}
+public bool ExecuteNext(){bool res;if (curr==null){res=Pop(ref curr);}
 else
-{next=curr.next;curr.Execute(this);curr=next;b=true;}
-return b;}
+{next=curr.next;curr.Execute(this);curr=next;res=true;}
+return res;}
 public ExecutingContext(Script scr, StmBlock entry_point, int max_recursion){InitVariables();this.OwnerScript=scr;curr=entry_point;this.max_recursion=max_recursion;}
 protected internal ExecutingContext(){InitVariables();}
-static ExecutingContext(){}}public class VariableUseFilter{public string VarName;public void EnsureVarName(){if (string.IsNullOrEmpty(VarName)){VarName="";}
+}public class VariableUseFilter{public string VarName;public void EnsureVarName(){if (string.IsNullOrEmpty(VarName)){VarName="";}
 }public VariableUseFilter(string _vn){EnsureVarName();VarName=_vn;}
-	public bool UsesVariable(OptExprWrapper a){bool b;OptExprWrapper c=a;b=c.DoesUseVar(VarName);return b;}protected internal VariableUseFilter(){EnsureVarName();}
-static VariableUseFilter(){}}public sealed class ExprStm: StmBase{public string vname;public OptExprWrapper ExprWrapper;public void InitVarName(){if (string.IsNullOrEmpty(vname)){vname="";}
+	public bool UsesVariable(OptExprWrapper oe){return oe.DoesUseVar(VarName);}protected internal VariableUseFilter(){EnsureVarName();}
+}public sealed class ExprStm: StmBase{public string vname;public OptExprWrapper ExprWrapper;public void InitVarName(){if (string.IsNullOrEmpty(vname)){vname="";}
 }
 	internal void Calc(ExecutingContext ec){ec.SetVar(vname, ExprWrapper.Calc(ec.NumericVars, ec.StringVars));}
 /// <summary>
 /// Splits on the first "=" only, with at most 2 parts, so the expression part may contain further
 /// "=" signs. Text without "=" leaves no second part to parse.
 /// </summary>
-public ExprStm(StmBlock bl, string text){InitVarName();Block=bl;OwnerScript=bl.OwnerScript;var z=ExprParser_implementation______.ExprParser_implementation______.SmartSplit(text,"=",2);vname=z[0];ExprWrapper=OptExprWrapper.FromExpr(Expr.FromString(z[1]),null);}
+public ExprStm(StmBlock bl, string text){InitVarName();Block=bl;OwnerScript=bl.OwnerScript;var parts=ExprParser_implementation______.ExprParser_implementation______.SmartSplit(text,"=",2);vname=parts[0];ExprWrapper=OptExprWrapper.FromExpr(Expr.FromString(parts[1]),null);}
 public ExprStm(string vname, OptExprWrapper e, StmBlock bl, Script scr){InitVarName();this.vname=vname;this.ExprWrapper=e;this.Block=bl;this.OwnerScript=scr;}
-	public override bool IsSame(StmBase stm){bool d=true;bool a;ExprStm b=stm as ExprStm;if (b==null){return false;}
-a=vname==b.vname&&d&&ExprWrapper.IsSame(b.ExprWrapper);return a;}
+	public override bool IsSame(StmBase stm){ExprStm other=stm as ExprStm;if (other==null){return false;}
+return vname==other.vname&&ExprWrapper.IsSame(other.ExprWrapper);}
 /// <summary>
 /// Keeps this instance when the expression is unchanged by reference, otherwise builds a new
 /// statement in the same block and script.
 /// </summary>
-public StmBase Simplify(OptExprWrapper ne, HashSet<string>nvn, HashSet<string>svn, HashSet<string>ovn){StmBase a;if ((object)ExprWrapper==(object)ne){a=this;}
+public StmBase Simplify(OptExprWrapper ne, HashSet<string>nvn, HashSet<string>svn, HashSet<string>ovn){StmBase res;if (ExprWrapper==ne){res=this;}
 else
-{a=new ExprStm(vname, ne, Block, OwnerScript);}
+{res=new ExprStm(vname, ne, Block, OwnerScript);}
 // When nvn is given, it records the assigned name in exactly one of the numeric, string or other
 // sets, based on the result type of the new main expression. ovn may be null, in which case that
 // set is not updated.
 if (nvn==null){}
 else
-{OptExprBase b=ne.GetMain();if (b is OptNExprBase){nvn.Add(vname);svn.Remove(vname);if (ovn!=null){ovn.Remove(vname);}
+{OptExprBase main=ne.GetMain();if (main is OptNExprBase){nvn.Add(vname);svn.Remove(vname);if (ovn!=null){ovn.Remove(vname);}
 }
-else if (b is OptSExprBase){nvn.Remove(vname);svn.Add(vname);if (ovn!=null){ovn.Remove(vname);}
+else if (main is OptSExprBase){nvn.Remove(vname);svn.Add(vname);if (ovn!=null){ovn.Remove(vname);}
 }
 else
 {nvn.Remove(vname);svn.Remove(vname);if (ovn!=null){ovn.Add(vname);}
 }
 }
-return a;}
+return res;}
 /// <summary>
 /// Checks first that the name may be overridden in this file. For a name declared numeric, a string
 /// expression throws at once, and an expression of unknown type is wrapped so that it throws if it
 /// does not produce a number. For a name declared as a string, any non-string expression is
 /// converted to a string.
 /// </summary>
-public override void CheckSngDef(){OwnerScript.CheckCanOverride(vname, Block.fname);OptExprBase a=ExprWrapper.GetMain();if (OwnerScript.SngDefNums.ContainsKey(vname)){if (a is OptSExprBase){throw new VarDefOtherTException(null);}
-else if (a is OptOExprBase){ExprWrapper.SetMain(OptExprBase.AsDefinitelyNumExpr(ExprWrapper.GetMain(),()=>{throw new VarDefOtherTException(null);}
+public override void CheckSngDef(){OwnerScript.CheckCanOverride(vname, Block.fname);OptExprBase main=ExprWrapper.GetMain();if (OwnerScript.SngDefNums.ContainsKey(vname)){if (main is OptSExprBase){throw new VarDefOtherTException(null);}
+else if (main is OptOExprBase){ExprWrapper.SetMain(OptExprBase.AsDefinitelyNumExpr(ExprWrapper.GetMain(),()=>{throw new VarDefOtherTException(null);}
 ));}
 }
-else if (OwnerScript.SngDefStrs.ContainsKey(vname)){if (!(a is OptSExprBase)){ExprWrapper.SetMain(OptExprBase.AsStrExpr(ExprWrapper.GetMain()));}
+else if (OwnerScript.SngDefStrs.ContainsKey(vname)){if (!(main is OptSExprBase)){ExprWrapper.SetMain(OptExprBase.AsStrExpr(ExprWrapper.GetMain()));}
 }
 }
-public override StmBase Optimize(IEnumerable<StmBlock>prev_bls, HashSet<string>nvn, HashSet<string>svn){ExprStm a=this;StmBase b=a.Simplify(ExprWrapper.Optimize(nvn, svn), nvn, svn, null);return b;}
-public override StmBase FinalOptimize(IEnumerable<StmBlock>prev_bls, HashSet<string>nvn, HashSet<string>svn, HashSet<string>ovn){ExprStm a=this;StmBase b=a.Simplify(ExprWrapper.FinalOptimize(nvn, svn, ovn), nvn, svn, ovn);return b;}
-public override StmBase ReplaceVar(string vname, OptExprBase oe, string[]envn, string[]esvn, string[]eovn){ExprStm a=this;StmBase b=a.Simplify(ExprWrapper.ReplaceVar(vname, oe, envn, esvn, eovn), null, null, null);return b;}
-public override IEnumerable<OptExprWrapper>GetAllExprs(){IEnumerable<OptExprWrapper>a;OptExprWrapper[]b=new OptExprWrapper[]{ExprWrapper};a=b;return a;}
-public override bool DoesRewriteVar(string vn){bool a=vname==vn;return a;}
+public override StmBase Optimize(IEnumerable<StmBlock>prev_bls, HashSet<string>nvn, HashSet<string>svn){return Simplify(ExprWrapper.Optimize(nvn, svn), nvn, svn, null);}
+public override StmBase FinalOptimize(IEnumerable<StmBlock>prev_bls, HashSet<string>nvn, HashSet<string>svn, HashSet<string>ovn){return Simplify(ExprWrapper.FinalOptimize(nvn, svn, ovn), nvn, svn, ovn);}
+public override StmBase ReplaceVar(string vname, OptExprBase oe, string[]envn, string[]esvn, string[]eovn){return Simplify(ExprWrapper.ReplaceVar(vname, oe, envn, esvn, eovn), null, null, null);}
+public override IEnumerable<OptExprWrapper>GetAllExprs(){return new OptExprWrapper[]{ExprWrapper};}
+public override bool DoesRewriteVar(string vn){return vname==vn;}
 /// <summary>
 /// Tag byte 0 marks an assignment statement in the saved stream, followed by the name and the
 /// expression. Load reads only the name and expression, so the tag must already have been consumed.
@@ -284,12 +284,12 @@ public override void Save(BinaryWriter bw){bw.Write((byte)0);bw.Write(vname);Exp
 /// <summary>
 /// The loaded statement has no Block or OwnerScript set, and the bls argument is not used.
 /// </summary>
-public static ExprStm Load(BinaryReader br, StmBlock[]bls){ExprStm a=new ExprStm();a.vname=br.ReadString();a.ExprWrapper=OptExprWrapper.Load(br);return a;}
-public override IEnumerable<Action<ExecutingContext>>GetCalc(){IEnumerable<Action<ExecutingContext>>a;Action<ExecutingContext>[]b=new Action<ExecutingContext>[]{Calc};a=b;return a;}
+public static ExprStm Load(BinaryReader br, StmBlock[]bls){ExprStm res=new ExprStm();res.vname=br.ReadString();res.ExprWrapper=OptExprWrapper.Load(br);return res;}
+public override IEnumerable<Action<ExecutingContext>>GetCalc(){return new Action<ExecutingContext>[]{Calc};}
 /// <summary>
 /// Prints as name=expr, followed by the variable type comments added by AddVarTypesComments.
 /// </summary>
-public override string ToString(){string a="";System.Text.StringBuilder b=new System.Text.StringBuilder();b.Append(vname);b.Append("=");b.Append(ExprWrapper);System.Text.StringBuilder i=b;OptExprWrapper[]c=new OptExprWrapper[]{ExprWrapper};AddVarTypesComments(i,c);a=b.ToString();return a;}
+public override string ToString(){System.Text.StringBuilder sb=new System.Text.StringBuilder();sb.Append(vname);sb.Append("=");sb.Append(ExprWrapper);AddVarTypesComments(sb,new OptExprWrapper[]{ExprWrapper});return sb.ToString();}
 protected internal ExprStm(){InitVarName();}
 internal void ThrowConflictingDef(){throw new VarDefOtherTException(null);}
-static ExprStm(){}}}
+}}

@@ -105,13 +105,11 @@ namespace StmParser
             // The BigInteger constructor truncates toward zero, so -2.7 gives -2 and 2147483647.9
             // gives 2147483647, which still fits.
             var bi = new BigInteger(n);
-            int res;
             // Comparing as BigInteger keeps the range test exact; casting the double straight to
             // int would not report overflow here.
             if(bi < int.MinValue || bi > int.MaxValue)
                 throw new CannotConvertToIntException(context, bi);
-            res = (int)bi;
-            return res;
+            return (int)bi;
         }
         
         public static byte NumToKeyCode(Script scr, double n)

@@ -122,14 +122,14 @@ namespace StmParser
 					default: throw new InvalidOperTException(h.p,h.t);
 				}
 			}
-			else if (h.p==5)
+			else if (h.p==(byte)PCUCode.StmCode)
 			{
 				switch (h.t)
 				{
-					case 1: 	res = OperJump.Load(br,bls);		break;
-					case 2: 	res = OperJumpIf.Load(br,bls);		break;
-					case 3: 	res = OperCall.Load(br,bls);		break;
-					case 4: 	res = OperCallIf.Load(br,bls);	break;
+					case (byte)StmType.Jump: 	res = OperJump.Load(br,bls);		break;
+					case (byte)StmType.JumpIf: 	res = OperJumpIf.Load(br,bls);		break;
+					case (byte)StmType.Call: 	res = OperCall.Load(br,bls);		break;
+					case (byte)StmType.CallIf: 	res = OperCallIf.Load(br,bls);	break;
 					
 					case (byte)'\x81':	res = OperConstJump.Load(br,bls);		break;
 					case (byte)'\x82':	res = OperWrapedJump.Load(br,bls);	break;
@@ -173,12 +173,11 @@ namespace StmParser
 		///<param name="par">Параметры</param>
 		public static DrctStmBase FromString(StmBlock bl,string s,string[] par)
 		{
-			bool readOnly = true;
 			// Directives change the block or script while it is being parsed and produce no
 			// statement, so the method always returns null.
 			if (s.ToLower()=="!fref") DrctFRef.Create(bl,par);
 			else if (s.ToLower()=="!sngdef") DrctSngDef.Create(bl,par);
-			else if ((s.ToLower()=="!startpos") && readOnly && (bl.Label!="") && (bl.Statements.Count==0) && !bl.StartPos)
+			else if ((s.ToLower()=="!startpos") && (bl.Label!="") && (bl.Statements.Count==0) && !bl.StartPos)
 			{
 				bl.OwnerScript.start_pos_def = true;
 				bl.StartPos = true;
@@ -401,9 +400,7 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string res="";
-			res+=this.res.ToString(StmBase.NumberFormat);
-			return res;
+			return this.res.ToString(StmBase.NumberFormat);
 		}
 	}
 	
@@ -641,9 +638,7 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string res="";
-			res+=string.Format("\"{0}\"",this.res);
-			return res;
+			return string.Format("\"{0}\"",this.res);
 		}
 	}
 	
@@ -790,7 +785,7 @@ namespace StmParser
 			bw.Write((byte)1);
 			// A null block is saved as id -1, and Load turns -1 back into a null block.
 			if (bl==null)
-				bw.Write((int)-1);
+				bw.Write(-1);
 			else
 				bl.SaveId(bw);
   	}
@@ -817,10 +812,8 @@ namespace StmParser
 		///<summary>Для интерфейса</summary>
 		public override string ToString()
 		{
-			string res="";
 			// Shows the block's file plus label, relative to the script's main path.
-			res+=bl!=null ? string.Format("\"{0}\"",Script.GetRelativePath(bl.OwnerScript.main_path,bl.fname+bl.Label)) : "null";
-			return res;
+			return bl!=null ? string.Format("\"{0}\"",Script.GetRelativePath(bl.OwnerScript.main_path,bl.fname+bl.Label)) : "null";
 		}
 	}
 	
@@ -977,9 +970,7 @@ namespace StmParser
 		///<summary>Для интерфейса</summary>
 		public override string ToString()
 		{
-			string res="";
-			res+=s.ToString();
-			return res;
+			return s.ToString();
 		}
 	}
 	
@@ -1043,12 +1034,10 @@ namespace StmParser
 		/// <param name="br">Ридер</param>
 		public static OperStmBase Load(BinaryReader br)
 		{
-			OperStmBase res;
 			OperConstKeyDown ostm = new OperConstKeyDown();
 			ostm.KeyCode = br.ReadByte();
-			res = ostm;
 			
-			return res;
+			return ostm;
 		}
 		
 		///<summary>Собирает действия, которые нужно будет выполнять при запуске блока</summary>
@@ -1062,9 +1051,7 @@ namespace StmParser
 
 		public override string ToString()
 		{
-			string res = "";
-			res+=string.Format("KeyD {0} [Const]",KeyCode);
-			return res;
+			return string.Format("KeyD {0} [Const]",KeyCode);
 		}
 	}
 }

@@ -28,13 +28,13 @@ namespace StmParser
         public IEnumerable<StmBlockRef> GetAllFRefs()
         {
             var res = new FileRefBlockEnumerator();
-            res.aiz = this;
+            res.Block = this;
             return res;
         }
         public IEnumerable<StmBase> EnumrNextStms()
         {
             var res = new StmBaseEnumerator();
-            res.ajq = this;
+            res.Start = this;
             return res;
         }
         internal static void _EmptyBlockExecute(ExecutingContext ec)
@@ -87,11 +87,10 @@ namespace StmParser
         
         public void Load(BinaryReader br, StmBlock[] bls)
         {
-            var bl0 = this;
             StartPos = br.ReadBoolean();
-            int c = br.ReadInt32();
-            Statements = new List<StmBase>(c);
-            for(int i=0,l=c-1;i<=l;i++)
+            int count = br.ReadInt32();
+            Statements = new List<StmBase>(count);
+            for(int i=0,l=count-1;i<=l;i++)
             {
                 var s = StmBase.Load(br,bls);
                 s.Block = this;
@@ -118,7 +117,7 @@ namespace StmParser
             }
             // Sealing happens only after every statement is loaded, so Execute covers the whole
             // list.
-            bl0.Seal();
+            Seal();
         }
         
         public void InitFields()
@@ -135,30 +134,27 @@ namespace StmParser
         // HELPER FUNCTIONS
         public string GetBodyString()
         {
-            string res = "";
-            res = (StartPos ? "!StartPos [Const]\n" : "") + Statements.JoinIntoString("\n");
-            return res;
+            return (StartPos ? "!StartPos [Const]\n" : "") + Statements.JoinIntoString("\n");
         }
         // END HELPER FUNCTIONS
         
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             StmBase last = default;
-            var b = this;
+            var bl = this;
             // Unlabelled next blocks are printed as one body, since they were written inline;
             // printing stops at the first labelled block or at the end of the chain.
             do
             {
-                sb.Append(b.GetBodyString());
-                if(b.Statements.Count != 0)
+                sb.Append(bl.GetBodyString());
+                if(bl.Statements.Count != 0)
                 {
                     sb.Append("\n");
-                    last = b.Statements[b.Statements.Count - 1];
+                    last = bl.Statements[bl.Statements.Count - 1];
                 }
-                b = b.next;
-                if(b == null || b.Label != "") break;
+                bl = bl.next;
+                if(bl == null || bl.Label != "") break;
             } while(true);
             
             // An explicit Return or Jump is added unless the last statement already moves control,
@@ -166,15 +162,14 @@ namespace StmParser
             // printed, last is null and one is added.
             if(last is ICallOper || last is not IContextJumpOper)
             {
-                if(b == null)
+                if(bl == null)
                     sb.Append("Return [Const]");
                 else
-                    sb.Append($"Jump \"{Script.GetRelativePath(OwnerScript.main_path, b.fname + b.Label)}\" [Const]");
+                    sb.Append($"Jump \"{Script.GetRelativePath(OwnerScript.main_path, bl.fname + bl.Label)}\" [Const]");
                 sb.Append("\n");
             }
             
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
         
         protected internal StmBlock()
@@ -189,15 +184,15 @@ namespace StmParser
     }
 
     /// <summary>
-    /// The block references of every statement of aiz that refers to blocks, in statement order.
+    /// The block references of every statement of Block that refers to blocks, in statement order.
     /// </summary>
     public sealed class FileRefBlockEnumerator : IEnumerable<StmBlockRef>
     {
-        public StmBlock aiz;
+        public StmBlock Block;
 
         public IEnumerator<StmBlockRef> GetEnumerator()
         {
-            foreach(var stm in aiz.Statements)
+            foreach(var stm in Block.Statements)
                 if(stm is IFileRefStm frs)
                     foreach(var r in frs.GetRefs())
                         yield return r;
@@ -210,15 +205,15 @@ namespace StmParser
     }
 
     /// <summary>
-    /// The statements of ajq, then of ajq.next, and so on until a block has no next.
+    /// The statements of Start, then of Start.next, and so on until a block has no next.
     /// </summary>
     public sealed class StmBaseEnumerator : IEnumerable<StmBase>
     {
-        public StmBlock ajq;
+        public StmBlock Start;
 
         public IEnumerator<StmBase> GetEnumerator()
         {
-            for(var b = ajq; b != null; b = b.next)
+            for(var b = Start; b != null; b = b.next)
                 foreach(var stm in b.Statements)
                     yield return stm;
         }

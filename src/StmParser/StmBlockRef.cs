@@ -27,8 +27,7 @@ namespace StmParser
         /// </summary>
         public virtual Action<ExecutingContext> GetCalc()
         {
-            Action<ExecutingContext> res = null;
-            return res;
+            return null;
         }
         
         // OPTIMIZE_OPERATIONS SUPPORT

@@ -19,10 +19,6 @@ namespace StmParser
     public const comprT Equal = comprT.Equal;
     public const comprT less = comprT.less;
     public const comprT more = comprT.more;
-    
-    static StmParser()
-    {
-    }
   }
   public class StmMarkerAttribute: Attribute
   {

@@ -10,7 +10,7 @@ public static IEnumerable<SimpleFileContextArea>GetAllSimpleAreas(FileContextAre
 /// </summary>
 public static bool TryCombine(ref SimpleFileContextArea a1, SimpleFileContextArea a2){bool combinable=a1.fname==a2.fname&&a1.Block==a2.Block&&a1.left==0&&a2.left==0&&a1.ExprContext==null&&a2.ExprContext==null&&((a1.StartLine>=a2.StartLine-1&&a1.StartLine<=a2.EndLine+1)||(a1.EndLine>=a2.StartLine-1&&a1.EndLine<=a2.EndLine+1)||(a2.StartLine>=a1.StartLine-1&&a2.StartLine<=a1.EndLine+1));if (combinable){a1=new SimpleFileContextArea(a1.fname,PABCSystem.PABCSystem.Min(a1.StartLine,a2.StartLine),PABCSystem.PABCSystem.Max(a1.EndLine,a2.EndLine),a1.Block,0,null,string.Join("+",(new string[]{a1.debug_name,a2.debug_name}).Where(IsNonEmpty)));}
 return combinable;}
-public SimpleFileContextArea(string fname, int l1, int l2, StmBlock bl, [System.Runtime.InteropServices.Optional,System.Runtime.InteropServices.DefaultParameterValue(0)]int left, ExprContextArea ExprContext, string debug_name=""){EnsureFileName();this.fname=fname;this.StartLine=l1;this.EndLine=l2;this.Block=bl;this.left=left;this.ExprContext=ExprContext;this.debug_name=debug_name;}
+public SimpleFileContextArea(string fname, int start_line, int end_line, StmBlock bl, [System.Runtime.InteropServices.Optional,System.Runtime.InteropServices.DefaultParameterValue(0)]int left, ExprContextArea ExprContext, string debug_name=""){EnsureFileName();this.fname=fname;this.StartLine=start_line;this.EndLine=end_line;this.Block=bl;this.left=left;this.ExprContext=ExprContext;this.debug_name=debug_name;}
 protected internal SimpleFileContextArea(){EnsureFileName();}
 /// <summary>
 /// Reuses one static buffer of length 1 for every simple area, so the returned sequence shares

@@ -67,18 +67,15 @@ namespace StmParser
         /// </summary>
         public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
-            var o = this;
-            return o.Simplify(CalledBlock.Optimize(OwnerScript, nvn, svn));
+            return this.Simplify(CalledBlock.Optimize(OwnerScript, nvn, svn));
         }
         public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            var o = this;
-            return o.Simplify(CalledBlock.FinalOptimize(OwnerScript, nvn, svn, ovn));
+            return this.Simplify(CalledBlock.FinalOptimize(OwnerScript, nvn, svn, ovn));
         }
         public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
         {
-            var o = this;
-            return o.Simplify(CalledBlock.ReplaceVar(vname, oe, envn, esvn, eovn));
+            return this.Simplify(CalledBlock.ReplaceVar(vname, oe, envn, esvn, eovn));
         }
         public override IEnumerable<OptExprWrapper> GetAllExprs()
         {
@@ -109,13 +106,11 @@ namespace StmParser
         }
         public override string ToString()
         {
-            string s = "";
             StringBuilder sb = new StringBuilder();
             sb.Append("Call ");
             sb.Append(CalledBlock);
             AddVarTypesComments(sb, CalledBlock.GetAllExprs());
-            s = sb.ToString();
-            return s;
+            return sb.ToString();
         }
         protected internal OperCall() { }
     }

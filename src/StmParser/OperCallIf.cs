@@ -28,12 +28,11 @@ namespace StmParser
         /// </summary>
         internal void Calc(ExecutingContext ec)
         {
-            var o = this;
             ec.Push(ec.next);
             object o1 = LeftExpr.Calc(ec.NumericVars, ec.StringVars);
             object o2 = RightExpr.Calc(ec.NumericVars, ec.StringVars);
             // The true branch calls CalledBlock1 and every other result calls CalledBlock2.
-            if (o.comp_obj(o1, o2))
+            if (this.comp_obj(o1, o2))
                 ec.next = CalledBlock1.GetBlock(ec.OwnerScript);
             else
                 ec.next = CalledBlock2.GetBlock(ec.OwnerScript);
@@ -114,10 +113,9 @@ namespace StmParser
         /// </summary>
         public StmBase Simplify(IEnumerable<StmBlock> prev_bls, OptExprWrapper ne1, OptExprWrapper ne2, StmBlockRef nCalledBlock1, StmBlockRef nCalledBlock2, Func<StmBase, StmBase> optf)
         {
-            var o = this;
             if (prev_bls != null && ne1.GetMain() is IOptLiteralExpr && ne2.GetMain() is IOptLiteralExpr)
             {
-                StmBlockRef new_call_ref = o.comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes()) ? nCalledBlock1 : nCalledBlock2;
+                StmBlockRef new_call_ref = this.comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes()) ? nCalledBlock1 : nCalledBlock2;
                 // A static target is unwrapped only when the script setting allows aggressive
                 // unwrapping.
                 if (new_call_ref is StaticStmBlockRef ss_blref && OwnerScript.settings.jci_aggressive_unwrap)
@@ -134,26 +132,23 @@ namespace StmParser
         /// </summary>
         public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
-            var o = this;
-            var q = new CallIfOptimizeContext(prev_bls, nvn, svn);
-            return o.Simplify(q.prev_bls, LeftExpr.Optimize(q.NumVarNames, q.StrVarNames),
-                RightExpr.Optimize(q.NumVarNames, q.StrVarNames), CalledBlock1.Optimize(OwnerScript, q.NumVarNames, q.StrVarNames), CalledBlock2.Optimize(OwnerScript, q.NumVarNames, q.StrVarNames), q.OptimizeStatement);
+            var ctx = new CallIfOptimizeContext(prev_bls, nvn, svn);
+            return this.Simplify(ctx.prev_bls, LeftExpr.Optimize(ctx.NumVarNames, ctx.StrVarNames),
+                RightExpr.Optimize(ctx.NumVarNames, ctx.StrVarNames), CalledBlock1.Optimize(OwnerScript, ctx.NumVarNames, ctx.StrVarNames), CalledBlock2.Optimize(OwnerScript, ctx.NumVarNames, ctx.StrVarNames), ctx.OptimizeStatement);
         }
         public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            var o = this;
-            var q = new CallIfFinalOptimizeContext(prev_bls, nvn, svn, ovn);
-            return o.Simplify(q.prev_bls, LeftExpr.FinalOptimize(q.NumVarNames, q.StrVarNames, q.ObjVarNames),
-                RightExpr.FinalOptimize(q.NumVarNames, q.StrVarNames, q.ObjVarNames), CalledBlock1.FinalOptimize(OwnerScript, q.NumVarNames, q.StrVarNames, q.ObjVarNames),
-                CalledBlock2.FinalOptimize(OwnerScript, q.NumVarNames, q.StrVarNames, q.ObjVarNames), q.FinalOptimizeStatement);
+            var ctx = new CallIfFinalOptimizeContext(prev_bls, nvn, svn, ovn);
+            return this.Simplify(ctx.prev_bls, LeftExpr.FinalOptimize(ctx.NumVarNames, ctx.StrVarNames, ctx.ObjVarNames),
+                RightExpr.FinalOptimize(ctx.NumVarNames, ctx.StrVarNames, ctx.ObjVarNames), CalledBlock1.FinalOptimize(OwnerScript, ctx.NumVarNames, ctx.StrVarNames, ctx.ObjVarNames),
+                CalledBlock2.FinalOptimize(OwnerScript, ctx.NumVarNames, ctx.StrVarNames, ctx.ObjVarNames), ctx.FinalOptimizeStatement);
         }
         /// <summary>
         /// A null prev_bls means substitution never folds the branch.
         /// </summary>
         public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
         {
-            var o = this;
-            return o.Simplify(null, LeftExpr.ReplaceVar(vname, oe, envn, esvn, eovn),
+            return this.Simplify(null, LeftExpr.ReplaceVar(vname, oe, envn, esvn, eovn),
                 RightExpr.ReplaceVar(vname, oe, envn, esvn, eovn), CalledBlock1.ReplaceVar(vname, oe, envn, esvn, eovn),
                 CalledBlock2.ReplaceVar(vname, oe, envn, esvn, eovn), a => a);
         }
@@ -185,13 +180,13 @@ namespace StmParser
             OperCallIf o = new OperCallIf();
             o.LeftExpr = OptExprWrapper.Load(br);
             // Unknown comparison codes are rejected.
-            byte b = br.ReadByte();
-            switch (b)
+            byte code = br.ReadByte();
+            switch (code)
             {
                 case (byte)comprT.Equal: o.compr = comprT.Equal; break;
                 case (byte)comprT.less: o.compr = comprT.less; break;
                 case (byte)comprT.more: o.compr = comprT.more; break;
-                default: throw new InvalidComprTException(b);
+                default: throw new InvalidComprTException(code);
             }
             o.RightExpr = OptExprWrapper.Load(br);
             o.CalledBlock1 = StmBlockRef.Load(br, bls);
@@ -221,13 +216,11 @@ namespace StmParser
         }
         public override string ToString()
         {
-            var x = this;
-            string s = "";
             StringBuilder sb = new StringBuilder();
             sb.Append("CallIf ");
             sb.Append(LeftExpr);
             sb.Append(" ");
-            sb.Append(x.GetComprStr());
+            sb.Append(this.GetComprStr());
             sb.Append(" ");
             sb.Append(RightExpr);
             sb.Append(" ");
@@ -236,8 +229,7 @@ namespace StmParser
             sb.Append(CalledBlock2);
             StmBase.AddVarTypesComments(sb, new[] { LeftExpr, RightExpr }.AsEnumerable().Concat(CalledBlock1.GetAllExprs())
                 .Concat(CalledBlock2.GetAllExprs()));
-            s = sb.ToString();
-            return s;
+            return sb.ToString();
         }
         protected internal OperCallIf() { }
     }

@@ -29,12 +29,11 @@ namespace StmParser
         /// </summary>
         internal void Calc(ExecutingContext ec)
         {
-            var o = this;
             object o1 = LeftExpr.Calc(ec.NumericVars, ec.StringVars);
             object o2 = RightExpr.Calc(ec.NumericVars, ec.StringVars);
             // The true branch goes to CalledBlock1 and every other result goes to CalledBlock2,
             // including an unknown compr value.
-            if (o.comp_obj(o1, o2))
+            if (this.comp_obj(o1, o2))
                 ec.next = CalledBlock1.GetBlock(ec.OwnerScript);
             else
                 ec.next = CalledBlock2.GetBlock(ec.OwnerScript);
@@ -132,10 +131,9 @@ namespace StmParser
         /// </summary>
         public StmBase Simplify(IEnumerable<StmBlock> prev_bls, OptExprWrapper ne1, OptExprWrapper ne2, StmBlockRef nCalledBlock1, StmBlockRef nCalledBlock2, Func<StmBase, StmBase> optf)
         {
-            var o = this;
             if (prev_bls != null && ne1.GetMain() is IOptLiteralExpr && ne2.GetMain() is IOptLiteralExpr)
             {
-                StmBlockRef new_call_ref = o.comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes()) ? nCalledBlock1 : nCalledBlock2;
+                StmBlockRef new_call_ref = this.comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes()) ? nCalledBlock1 : nCalledBlock2;
                 // A static target can be unwrapped into the jump directly, but only when the
                 // script setting allows aggressive unwrapping.
                 if (new_call_ref is StaticStmBlockRef ss_blref && OwnerScript.settings.jci_aggressive_unwrap)
@@ -153,18 +151,16 @@ namespace StmParser
         /// </summary>
         public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
-            var o = this;
-            var q = new StmOptimizer(prev_bls, nvn, svn);
-            return o.Simplify(q.prev_bls, LeftExpr.Optimize(q.DefinedVarNames, q.SingleDefVarNames),
-                RightExpr.Optimize(q.DefinedVarNames, q.SingleDefVarNames), CalledBlock1.Optimize(OwnerScript, q.DefinedVarNames, q.SingleDefVarNames), CalledBlock2.Optimize(OwnerScript, q.DefinedVarNames, q.SingleDefVarNames), q.OptimizeStmt);
+            var ctx = new StmOptimizer(prev_bls, nvn, svn);
+            return this.Simplify(ctx.prev_bls, LeftExpr.Optimize(ctx.DefinedVarNames, ctx.SingleDefVarNames),
+                RightExpr.Optimize(ctx.DefinedVarNames, ctx.SingleDefVarNames), CalledBlock1.Optimize(OwnerScript, ctx.DefinedVarNames, ctx.SingleDefVarNames), CalledBlock2.Optimize(OwnerScript, ctx.DefinedVarNames, ctx.SingleDefVarNames), ctx.OptimizeStmt);
         }
         public override StmBase FinalOptimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            var o = this;
-            var q = new StmFinalOptimizer(prev_bls, nvn, svn, ovn);
-            return o.Simplify(q.prev_bls, LeftExpr.FinalOptimize(q.DefinedVarNames, q.SingleDefVarNames, q.OverrideVarNames),
-                RightExpr.FinalOptimize(q.DefinedVarNames, q.SingleDefVarNames, q.OverrideVarNames), CalledBlock1.FinalOptimize(OwnerScript, q.DefinedVarNames, q.SingleDefVarNames, q.OverrideVarNames),
-                CalledBlock2.FinalOptimize(OwnerScript, q.DefinedVarNames, q.SingleDefVarNames, q.OverrideVarNames), q.FinalOptimizeStmt);
+            var ctx = new StmFinalOptimizer(prev_bls, nvn, svn, ovn);
+            return this.Simplify(ctx.prev_bls, LeftExpr.FinalOptimize(ctx.DefinedVarNames, ctx.SingleDefVarNames, ctx.OverrideVarNames),
+                RightExpr.FinalOptimize(ctx.DefinedVarNames, ctx.SingleDefVarNames, ctx.OverrideVarNames), CalledBlock1.FinalOptimize(OwnerScript, ctx.DefinedVarNames, ctx.SingleDefVarNames, ctx.OverrideVarNames),
+                CalledBlock2.FinalOptimize(OwnerScript, ctx.DefinedVarNames, ctx.SingleDefVarNames, ctx.OverrideVarNames), ctx.FinalOptimizeStmt);
         }
         /// <summary>
         /// Passes a null prev_bls so substituting a variable never folds the branch. The identity
@@ -172,8 +168,7 @@ namespace StmParser
         /// </summary>
         public override StmBase ReplaceVar(string vname, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
         {
-            var o = this;
-            return o.Simplify(null, LeftExpr.ReplaceVar(vname, oe, envn, esvn, eovn),
+            return this.Simplify(null, LeftExpr.ReplaceVar(vname, oe, envn, esvn, eovn),
                 RightExpr.ReplaceVar(vname, oe, envn, esvn, eovn), CalledBlock1.ReplaceVar(vname, oe, envn, esvn, eovn),
                 CalledBlock2.ReplaceVar(vname, oe, envn, esvn, eovn), a => a);
         }
@@ -211,13 +206,13 @@ namespace StmParser
             o.LeftExpr = OptExprWrapper.Load(br);
             // Only the three known comparison codes are accepted, so a corrupt byte fails loudly
             // instead of yielding an undefined compr.
-            byte b = br.ReadByte();
-            switch (b)
+            byte code = br.ReadByte();
+            switch (code)
             {
                 case (byte)comprT.Equal: o.compr = comprT.Equal; break;
                 case (byte)comprT.less: o.compr = comprT.less; break;
                 case (byte)comprT.more: o.compr = comprT.more; break;
-                default: throw new InvalidComprTException(b);
+                default: throw new InvalidComprTException(code);
             }
             o.RightExpr = OptExprWrapper.Load(br);
             o.CalledBlock1 = StmBlockRef.Load(br, bls);
@@ -247,13 +242,11 @@ namespace StmParser
         }
         public override string ToString()
         {
-            var x = this;
-            string s = "";
             StringBuilder sb = new StringBuilder();
             sb.Append("JumpIf ");
             sb.Append(LeftExpr);
             sb.Append(" ");
-            sb.Append(x.GetComprStr());
+            sb.Append(this.GetComprStr());
             sb.Append(" ");
             sb.Append(RightExpr);
             sb.Append(" ");
@@ -264,8 +257,7 @@ namespace StmParser
             // targets.
             StmBase.AddVarTypesComments(sb, new[] { LeftExpr, RightExpr }.AsEnumerable().Concat(CalledBlock1.GetAllExprs())
                 .Concat(CalledBlock2.GetAllExprs()));
-            s = sb.ToString();
-            return s;
+            return sb.ToString();
         }
         protected internal OperJumpIf() { }
     }

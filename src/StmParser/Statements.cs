@@ -60,10 +60,10 @@ namespace StmParser
             this.vname = par[2];
         }
 
-        public OperGetKeyTrigger(InputNValue kk, string vname, StmBlock bl)
+        public OperGetKeyTrigger(InputNValue keyCode_, string vname, StmBlock bl)
         {
             InitKeyTrigger();
-            this.KeyCode = kk;
+            this.KeyCode = keyCode_;
             this.vname = vname;
             this.Block = bl;
             this.OwnerScript = bl.OwnerScript;
@@ -101,8 +101,8 @@ namespace StmParser
                 throw new InvalidKeyCodeException(this.OwnerScript, val);
             }
             // The cast to byte is safe only because the range check above keeps val within 1..254.
-            bool re = (GetKeyState((byte)val) & 1) == 1;
-            ec.SetVar(vname, re ? 1.0 : 0.0);
+            bool toggled = (GetKeyState((byte)val) & 1) == 1;
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
         /// <summary>
         /// Used when the script runs with SupprIO, reading the key from its ks table instead of the
@@ -115,8 +115,8 @@ namespace StmParser
             {
                 throw new InvalidKeyCodeException(this.OwnerScript, val);
             }
-            bool re = (ec.OwnerScript.SupprIO.ks[val] & 1) == 1;
-            ec.SetVar(vname, re ? 1.0 : 0.0);
+            bool toggled = (ec.OwnerScript.SupprIO.ks[val] & 1) == 1;
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
 
         /// <summary>
@@ -124,24 +124,24 @@ namespace StmParser
         /// OperConstGetKeyTrigger, an unchanged expression keeps this instance, and anything else
         /// builds a new statement.
         /// </summary>
-        public StmBase Simplify(InputNValue nkk, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        public StmBase Simplify(InputNValue nKeyCode, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
             StmBase res;
             // A constant key is checked now, so a bad key code fails during optimization instead
             // of at run time.
-            if (nkk is SInputNValue)
+            if (nKeyCode is SInputNValue)
             {
-                var k_ = NumToInt(null, nkk.res);
-                if ((k_ < 1) || (k_ > 254))
+                var key = NumToInt(null, nKeyCode.res);
+                if ((key < 1) || (key > 254))
                 {
-                    throw new InvalidKeyCodeException(this.OwnerScript, k_);
+                    throw new InvalidKeyCodeException(this.OwnerScript, key);
                 }
-                res = new OperConstGetKeyTrigger((byte)k_, vname, Block);
+                res = new OperConstGetKeyTrigger((byte)key, vname, Block);
             }
-            else if (KeyCode == nkk)
+            else if (KeyCode == nKeyCode)
                 res = this;
             else
-                res = new OperGetKeyTrigger(nkk, vname, Block);
+                res = new OperGetKeyTrigger(nKeyCode, vname, Block);
             // The variable is now known to be defined but no longer single-definition, since its
             // value changes at run time. ReplaceVar passes null sets and skips this step.
             if (nvn != null)
@@ -221,15 +221,13 @@ namespace StmParser
         /// </summary>
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("GetKeyTrigger ");
             sb.Append(KeyCode.ToString());
             sb.Append(" ");
             sb.Append(vname);
             AddVarTypesComments(sb, KeyCode.GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -306,7 +304,6 @@ namespace StmParser
         /// </summary>
         public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            StmBase res = this;
             nvn.Add(x);
             svn.Remove(x);
             if (ovn != null)
@@ -315,7 +312,7 @@ namespace StmParser
             svn.Remove(y);
             if (ovn != null)
                 ovn.Remove(y);
-            return res;
+            return this;
         }
 
         public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
@@ -366,9 +363,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("GetMousePos {0} {1} [Const]", x, y);
-            return res;
+            return String.Format("GetMousePos {0} {1} [Const]", x, y);
         }
     }
 
@@ -419,9 +414,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = "Susp [Const]";
-            return res;
+            return "Susp [Const]";
         }
     }
 
@@ -462,8 +455,7 @@ namespace StmParser
         public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {
             this.Block.next = null;
-            StmBase res = null;
-            return res;
+            return null;
         }
 
         public override IEnumerable<Action<ExecutingContext>> GetCalc()
@@ -475,9 +467,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = "Return [Const]";
-            return res;
+            return "Return [Const]";
         }
     }
 
@@ -535,9 +525,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = "Halt [Const]";
-            return res;
+            return "Halt [Const]";
         }
     }
 
@@ -597,7 +585,7 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)5);
+            bw.Write((byte)PCUCode.StmCode);
             bw.Write((byte)129);
             CalledBlock.SaveId(bw);
         }
@@ -635,10 +623,8 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("Jump {0} [Const]",
+            return String.Format("Jump {0} [Const]",
                 (new StaticStmBlockRef(CalledBlock)).ToString());
-            return res;
         }
     }
 
@@ -694,7 +680,7 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)5);
+            bw.Write((byte)PCUCode.StmCode);
             bw.Write((byte)130);
             CalledBlock.SaveId(bw);
         }
@@ -728,10 +714,8 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("Jump {0} [Wrapped]",
+            return String.Format("Jump {0} [Wrapped]",
                 (new StaticStmBlockRef(CalledBlock)).ToString());
-            return res;
         }
     }
 
@@ -793,7 +777,7 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)5);
+            bw.Write((byte)PCUCode.StmCode);
             bw.Write((byte)131);
             CalledBlock.SaveId(bw);
         }
@@ -827,10 +811,8 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("Call {0} [Const]",
+            return String.Format("Call {0} [Const]",
                 (new StaticStmBlockRef(CalledBlock)).ToString());
-            return res;
         }
     }
 
@@ -886,7 +868,7 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)5);
+            bw.Write((byte)PCUCode.StmCode);
             bw.Write((byte)132);
             CalledBlock.SaveId(bw);
         }
@@ -920,10 +902,8 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("Call {0} [Wrapped]",
+            return String.Format("Call {0} [Wrapped]",
                 (new StaticStmBlockRef(CalledBlock)).ToString());
-            return res;
         }
     }
 
@@ -1022,8 +1002,8 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)5);
-            bw.Write((byte)1);
+            bw.Write((byte)PCUCode.StmCode);
+            bw.Write((byte)StmType.Jump);
             CalledBlock.Save(bw);
         }
 
@@ -1048,13 +1028,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("Jump ");
             sb.Append(CalledBlock.ToString());
             AddVarTypesComments(sb, CalledBlock.GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -1102,20 +1080,20 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
             if (Down.res != 0)
-                OperConstKeyDown.keybd_event(k, 0, 0, 0);
+                OperConstKeyDown.keybd_event(key, 0, 0, 0);
             else
-                OperConstKeyDown.keybd_event(k, 0, 2, 0);
+                OperConstKeyDown.keybd_event(key, 0, 2, 0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
             if (Down.res != 0)
-                ec.OwnerScript.SupprIO.Down(k);
+                ec.OwnerScript.SupprIO.Down(key);
             else
-                ec.OwnerScript.SupprIO.Up(k);
+                ec.OwnerScript.SupprIO.Up(key);
         }
 
         public StmBase Simplify(InputNValue nKeyCode, InputNValue nDown)
@@ -1179,15 +1157,13 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("Key ");
             sb.Append(KeyCode.ToString());
             sb.Append(" ");
             sb.Append(Down.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -1228,14 +1204,14 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            OperConstKeyDown.keybd_event(k, 0, 0, 0);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            OperConstKeyDown.keybd_event(key, 0, 0, 0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            ec.OwnerScript.SupprIO.Down(k);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            ec.OwnerScript.SupprIO.Down(key);
         }
 
         public StmBase Simplify(InputNValue nKeyCode)
@@ -1296,13 +1272,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("KeyD ");
             sb.Append(KeyCode.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -1343,14 +1317,14 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            OperConstKeyDown.keybd_event(k, 0, 2, 0);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            OperConstKeyDown.keybd_event(key, 0, 2, 0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            ec.OwnerScript.SupprIO.Up(k);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            ec.OwnerScript.SupprIO.Up(key);
         }
 
         public StmBase Simplify(InputNValue nKeyCode)
@@ -1411,13 +1385,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("KeyU ");
             sb.Append(KeyCode.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -1458,16 +1430,16 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            OperConstKeyDown.keybd_event(k, 0, 0, 0);
-            OperConstKeyDown.keybd_event(k, 0, 2, 0);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            OperConstKeyDown.keybd_event(key, 0, 0, 0);
+            OperConstKeyDown.keybd_event(key, 0, 2, 0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            ec.OwnerScript.SupprIO.Down(k);
-            ec.OwnerScript.SupprIO.Up(k);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            ec.OwnerScript.SupprIO.Down(key);
+            ec.OwnerScript.SupprIO.Up(key);
         }
 
         public StmBase Simplify(InputNValue nKeyCode)
@@ -1528,13 +1500,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("KeyP ");
             sb.Append(KeyCode.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -1601,9 +1571,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("KeyU {0} [Const]", KeyCode);
-            return res;
+            return String.Format("KeyU {0} [Const]", KeyCode);
         }
     }
 
@@ -1673,9 +1641,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("KeyP {0} [Const]", KeyCode);
-            return res;
+            return String.Format("KeyP {0} [Const]", KeyCode);
         }
     }
 
@@ -1720,20 +1686,20 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            var button = NumToMouseButton(this.OwnerScript, Button.res);
             if (Down.res != 0)
-                OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k), 0, 0, 0, 0);
+                OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(button), 0, 0, 0, 0);
             else
-                OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k) << 1, 0, 0, 0, 0);
+                OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(button) << 1, 0, 0, 0, 0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToMouseButton(this.OwnerScript, Button.res);
+            var button = NumToMouseButton(this.OwnerScript, Button.res);
             if (Down.res != 0)
-                ec.OwnerScript.SupprIO.Down(k);
+                ec.OwnerScript.SupprIO.Down(button);
             else
-                ec.OwnerScript.SupprIO.Up(k);
+                ec.OwnerScript.SupprIO.Up(button);
         }
 
         public StmBase Simplify(InputNValue nButton, InputNValue nDown)
@@ -1797,15 +1763,13 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("Mouse ");
             sb.Append(Button.ToString());
             sb.Append(" ");
             sb.Append(Down.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -1846,14 +1810,14 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToMouseButton(this.OwnerScript, Button.res);
-            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k), 0, 0, 0, 0);
+            var button = NumToMouseButton(this.OwnerScript, Button.res);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(button), 0, 0, 0, 0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToMouseButton(this.OwnerScript, Button.res);
-            ec.OwnerScript.SupprIO.Down(k);
+            var button = NumToMouseButton(this.OwnerScript, Button.res);
+            ec.OwnerScript.SupprIO.Down(button);
         }
 
         public StmBase Simplify(InputNValue nButton)
@@ -1914,13 +1878,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("MouseD ");
             sb.Append(Button.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -1961,14 +1923,14 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToMouseButton(this.OwnerScript, Button.res);
-            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k) << 1, 0, 0, 0, 0);
+            var button = NumToMouseButton(this.OwnerScript, Button.res);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(button) << 1, 0, 0, 0, 0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToMouseButton(this.OwnerScript, Button.res);
-            ec.OwnerScript.SupprIO.Up(k);
+            var button = NumToMouseButton(this.OwnerScript, Button.res);
+            ec.OwnerScript.SupprIO.Up(button);
         }
 
         public StmBase Simplify(InputNValue nButton)
@@ -2029,13 +1991,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("MouseU ");
             sb.Append(Button.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -2076,16 +2036,16 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToMouseButton(this.OwnerScript, Button.res);
-            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k), 0, 0, 0, 0);
-            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(k) << 1, 0, 0, 0, 0);
+            var button = NumToMouseButton(this.OwnerScript, Button.res);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(button), 0, 0, 0, 0);
+            OperConstMouseDown.mouse_event(OperConstMouseDown.DownFlag(button) << 1, 0, 0, 0, 0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToMouseButton(this.OwnerScript, Button.res);
-            ec.OwnerScript.SupprIO.Down(k);
-            ec.OwnerScript.SupprIO.Up(k);
+            var button = NumToMouseButton(this.OwnerScript, Button.res);
+            ec.OwnerScript.SupprIO.Down(button);
+            ec.OwnerScript.SupprIO.Up(button);
         }
 
         public StmBase Simplify(InputNValue nButton)
@@ -2146,13 +2106,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("MouseP ");
             sb.Append(Button.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -2173,9 +2131,9 @@ namespace StmParser
         /// MOUSEEVENTF_LEFTDOWN, RIGHTDOWN or MIDDLEDOWN for buttons 1, 2 and 4; the matching UP flag
         /// is the next bit.
         /// </summary>
-        internal static uint DownFlag(byte b)
+        internal static uint DownFlag(byte button)
         {
-            return b == 1 ? 0x02u : b == 2 ? 0x08u : 0x20u;
+            return button == 1 ? 0x02u : button == 2 ? 0x08u : 0x20u;
         }
 
         public byte Button;
@@ -2232,9 +2190,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("MouseD {0} [Const]", Button);
-            return res;
+            return String.Format("MouseD {0} [Const]", Button);
         }
     }
 
@@ -2301,9 +2257,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("MouseU {0} [Const]", Button);
-            return res;
+            return String.Format("MouseU {0} [Const]", Button);
         }
     }
 
@@ -2372,9 +2326,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("MouseP {0} [Const]", Button);
-            return res;
+            return String.Format("MouseP {0} [Const]", Button);
         }
     }
 
@@ -2488,15 +2440,13 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("MousePos ");
             sb.Append(X.ToString());
             sb.Append(" ");
             sb.Append(Y.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -2571,9 +2521,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("MousePos {0} {1} [Const]", X, Y);
-            return res;
+            return String.Format("MousePos {0} {1} [Const]", X, Y);
         }
     }
 
@@ -2626,16 +2574,16 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            bool re = (OperConstGetKey.GetKeyState(k) & 0x8000) != 0;
-            ec.SetVar(vname, re ? 1.0 : 0.0);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            bool pressed = (OperConstGetKey.GetKeyState(key) & 0x8000) != 0;
+            ec.SetVar(vname, pressed ? 1.0 : 0.0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            var k = NumToKeyCode(this.OwnerScript, KeyCode.res);
-            bool re = (ec.OwnerScript.SupprIO.ks[k] & 0x80) != 0;
-            ec.SetVar(vname, re ? 1.0 : 0.0);
+            var key = NumToKeyCode(this.OwnerScript, KeyCode.res);
+            bool pressed = (ec.OwnerScript.SupprIO.ks[key] & 0x80) != 0;
+            ec.SetVar(vname, pressed ? 1.0 : 0.0);
         }
 
         public StmBase Simplify(InputNValue nKeyCode, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
@@ -2712,15 +2660,13 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("GetKey ");
             sb.Append(KeyCode.ToString());
             sb.Append(" ");
             sb.Append(vname);
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -2770,12 +2716,11 @@ namespace StmParser
         /// </summary>
         public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            StmBase res = this;
             nvn.Add(vname);
             svn.Remove(vname);
             if (ovn != null)
                 ovn.Remove(vname);
-            return res;
+            return this;
         }
 
         public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
@@ -2795,14 +2740,14 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            bool re = (GetKeyState(KeyCode) & 0x8000) != 0;
-            ec.SetVar(vname, re ? 1.0 : 0.0);
+            bool pressed = (GetKeyState(KeyCode) & 0x8000) != 0;
+            ec.SetVar(vname, pressed ? 1.0 : 0.0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            bool re = (ec.OwnerScript.SupprIO.ks[KeyCode] & 0x80) != 0;
-            ec.SetVar(vname, re ? 1.0 : 0.0);
+            bool pressed = (ec.OwnerScript.SupprIO.ks[KeyCode] & 0x80) != 0;
+            ec.SetVar(vname, pressed ? 1.0 : 0.0);
         }
 
         public override void Save(BinaryWriter bw)
@@ -2832,9 +2777,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("GetKey {0} {1} [Const]", KeyCode, vname);
-            return res;
+            return String.Format("GetKey {0} {1} [Const]", KeyCode, vname);
         }
     }
 
@@ -2882,12 +2825,11 @@ namespace StmParser
         /// </summary>
         public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            StmBase res = this;
             nvn.Add(vname);
             svn.Remove(vname);
             if (ovn != null)
                 ovn.Remove(vname);
-            return res;
+            return this;
         }
 
         public override StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
@@ -2907,14 +2849,14 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            bool re = (OperGetKeyTrigger.GetKeyState(KeyCode) & 1) == 1;
-            ec.SetVar(vname, re ? 1.0 : 0.0);
+            bool toggled = (OperGetKeyTrigger.GetKeyState(KeyCode) & 1) == 1;
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
 
         internal void CalcSuppr(ExecutingContext ec)
         {
-            bool re = (ec.OwnerScript.SupprIO.ks[KeyCode] & 1) == 1;
-            ec.SetVar(vname, re ? 1.0 : 0.0);
+            bool toggled = (ec.OwnerScript.SupprIO.ks[KeyCode] & 1) == 1;
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
 
         public override void Save(BinaryWriter bw)
@@ -2944,9 +2886,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("GetKeyTrigger {0} {1} [Const]", KeyCode, vname);
-            return res;
+            return String.Format("GetKeyTrigger {0} {1} [Const]", KeyCode, vname);
         }
     }
 
@@ -3061,13 +3001,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("Sleep ");
             sb.Append(Length.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -3129,9 +3067,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("Sleep {0} [Const]", Length);
-            return res;
+            return String.Format("Sleep {0} [Const]", Length);
         }
     }
 
@@ -3185,10 +3121,10 @@ namespace StmParser
 
         internal void Calc(ExecutingContext ec)
         {
-            double r;
+            double fraction;
             lock (rnd)
-                r = rnd.NextDouble();
-            ec.SetVar(vname, Math.Floor(r * Max.res));
+                fraction = rnd.NextDouble();
+            ec.SetVar(vname, Math.Floor(fraction * Max.res));
         }
 
         public StmBase Simplify(InputNValue nMax, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
@@ -3263,15 +3199,13 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("Random ");
             sb.Append(vname);
             sb.Append(" ");
             sb.Append(Max.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -3375,13 +3309,11 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
             var sb = new StringBuilder();
             sb.Append("Output ");
             sb.Append(Text.ToString());
             AddVarTypesComments(sb, GetAllExprs());
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
     }
 
@@ -3445,9 +3377,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            string res = "";
-            res = String.Format("Output \"{0}\" [Const]", Text);
-            return res;
+            return String.Format("Output \"{0}\" [Const]", Text);
         }
     }
 

@@ -20,12 +20,12 @@ namespace KCDData
     public static byte GetKeyCode(string name)
     {
       if (name.Length == 1)
-      foreach (var t in KCDData_implementation______.KCDData_implementation______.lang_spec_keys)
-      if (t.Item1 == char.ToUpper(name[0]))
-      return t.Item2;
-      foreach (var t in KCDData_implementation______.KCDData_implementation______.named_keys)
-      if (t.Item1.ToLower() == name.ToLower())
-      return t.Item2;
+      foreach (var key in KCDData_implementation______.KCDData_implementation______.lang_spec_keys)
+      if (key.Item1 == char.ToUpper(name[0]))
+      return key.Item2;
+      foreach (var key in KCDData_implementation______.KCDData_implementation______.named_keys)
+      if (key.Item1.ToLower() == name.ToLower())
+      return key.Item2;
       throw new UndefinedKeyNameException(null, name);
     }
   }

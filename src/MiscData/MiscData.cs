@@ -41,7 +41,7 @@ namespace MiscData
 
 namespace StmParser
 {
-    public delegate void TxtBox(string s);
+    public delegate void TxtBox(string text);
 
     public delegate void Stp();
 }

@@ -64,7 +64,6 @@ namespace StmParser
 		
 		internal static string CombinePaths(string p1, string p2)
 		{
-			var res = "";
 			// Each leading ".." and separator climbs one directory of p1; for "C:\a\b" and "..\c.txt"
 			// the result is "C:\a\c.txt".
 			while (p2.StartsWith(".." + Path.DirectorySeparatorChar))
@@ -73,14 +72,11 @@ namespace StmParser
 				p2 = p2.Remove(0, 3);
 			}
 			
-			res = Path.Combine(p1, p2);
-			return res;
+			return Path.Combine(p1, p2);
 		}
 		
 		internal static string GetRelativePath(string p1, string p2)
 		{
-			var res = "";
-			
 			var p1_spl = p1.Split(Path.DirectorySeparatorChar);
 			var p2_spl = p2.Split(Path.DirectorySeparatorChar);
 			
@@ -93,16 +89,13 @@ namespace StmParser
 			for (var i = 0; i < p1_spl.Length - common_pref_count; ++i)
 				sb.Append("..").Append(Path.DirectorySeparatorChar);
 			
-			var last_dir = "";
 			foreach (var sp in p2_spl.Skip(common_pref_count))
 			{
-				last_dir = sp;
-				sb.Append(last_dir).Append(Path.DirectorySeparatorChar);
+				sb.Append(sp).Append(Path.DirectorySeparatorChar);
 			}
 			sb.Length -= 1;
 			
-			res = sb.ToString();
-			return res;
+			return sb.ToString();
 		}
 		
 		// returns true if file was read and added for the first time
@@ -147,8 +140,8 @@ namespace StmParser
 				fs.Position = 0;
 				sr = new StreamReader(fs);
 				
-				var lines0 = sr.ReadToEnd();
-				var lines = Array.ConvertAll(lines0.Replace("\r", "").Split('\n'), a => a.TrimStart('\t'));
+				var text = sr.ReadToEnd();
+				var lines = Array.ConvertAll(text.Replace("\r", "").Split('\n'), a => a.TrimStart('\t'));
 				
 				sr.Close();
 				
@@ -162,8 +155,8 @@ namespace StmParser
 				foreach (var curstr in lines)
 					if (curstr != "")
 					{
-						var sss = curstr.SmartSplit(" ", 2)[0];
-						if (sss.StartsWith("#"))
+						var first_word = curstr.SmartSplit(" ", 2)[0];
+						if (first_word.StartsWith("#"))
 						{
 							if (curbl.Label != "")
 								Blocks.Add(curbl.fname + curbl.Label, curbl);
@@ -187,17 +180,17 @@ namespace StmParser
 								curbl = curbl.next;
 							}
 							
-							curbl.Label = sss;
+							curbl.Label = first_word;
 							curbl.fname = full_path;
 							
 							// Keys are file path plus label, so equal labels in different files do
 							// not clash, but a repeated label in one file throws.
 							if (Blocks.ContainsKey(curbl.fname + curbl.Label))
-								throw new DuplicateLabelNameException(context, sss);
+								throw new DuplicateLabelNameException(context, first_word);
 						}
-						else if (sss != "" && !endblc)
+						else if (first_word != "" && !endblc)
 						{
-							var stm = StmBase.FromString(curbl, sss, curstr.SmartSplit(" ", -1));
+							var stm = StmBase.FromString(curbl, first_word, curstr.SmartSplit(" ", -1));
 							if (stm == null) continue;
 							
 							curbl.Statements.Add(stm);
@@ -236,11 +229,11 @@ namespace StmParser
 			if (ep.SupprIO)
 				SupprIO = new SuppressedIOData();
 			
-			var res = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Size;
+			var screen_size = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Size;
 			if (!settings.lib_mode)
 			{
-				AddSngDef("WW", true, (double)res.Width, VarAccessT.init_only, null);
-				AddSngDef("WH", true, (double)res.Height, VarAccessT.init_only, null);
+				AddSngDef("WW", true, (double)screen_size.Width, VarAccessT.init_only, null);
+				AddSngDef("WH", true, (double)screen_size.Height, VarAccessT.init_only, null);
 			}
 			
 			read_start_lbl_name = Path.GetFullPath(fname);
@@ -296,16 +289,16 @@ namespace StmParser
 		internal IEnumerable<StmBlock> WithContinuations(IEnumerable<StmBlock> bls)
 		{
 			var seen = new HashSet<StmBlock>();
-			foreach (var a in bls.ToArray())
-				for (var b = a; b != null && (b == a || b.Label == "") && seen.Add(b); b = b.next)
-					yield return b;
+			foreach (var first in bls.ToArray())
+				for (var bl = first; bl != null && (bl == first || bl.Label == "") && seen.Add(bl); bl = bl.next)
+					yield return bl;
 		}
 		
 		public void AllCheckSngDef()
 		{
-			foreach (var i in WithContinuations(Blocks.Values))
-				foreach (var j in i.Statements)
-					j.CheckSngDef();
+			foreach (var bl in WithContinuations(Blocks.Values))
+				foreach (var stm in bl.Statements)
+					stm.CheckSngDef();
 		}
 		
 		/// <summary>
@@ -330,19 +323,19 @@ namespace StmParser
 		
 		public StmBase ReplaceAllConstsFor(StmBase stm)
 		{
-			foreach (var i in this.SngDefConsts)
+			foreach (var kv in this.SngDefConsts)
 			{
 				ExprParser.OptExprBase oe;
-				if (i.Value is double)
-					oe = new ExprParser.OptNLiteralExpr((double)i.Value);
-				else if (i.Value is string)
-					oe = new ExprParser.OptSLiteralExpr((string)i.Value);
-				else if (i.Value == null)
+				if (kv.Value is double)
+					oe = new ExprParser.OptNLiteralExpr((double)kv.Value);
+				else if (kv.Value is string)
+					oe = new ExprParser.OptSLiteralExpr((string)kv.Value);
+				else if (kv.Value == null)
 					oe = new ExprParser.OptNullLiteralExpr();
 				else
 					throw new WrongConstTypeException(null);
 				
-				stm = stm.ReplaceVar(i.Key, oe, new string[0], new string[0], new string[0]);
+				stm = stm.ReplaceVar(kv.Key, oe, new string[0], new string[0], new string[0]);
 			}
 			
 			return stm;
@@ -350,19 +343,19 @@ namespace StmParser
 		
 		public ExprParser.OptExprWrapper ReplaceAllConstsFor(ExprParser.OptExprWrapper oe)
 		{
-			foreach (var i in this.SngDefConsts)
+			foreach (var kv in this.SngDefConsts)
 			{
 				ExprParser.OptExprBase oeb;
-				if (i.Value is double)
-					oeb = new ExprParser.OptNLiteralExpr((double)i.Value);
-				else if (i.Value is string)
-					oeb = new ExprParser.OptSLiteralExpr((string)i.Value);
-				else if (i.Value == null)
+				if (kv.Value is double)
+					oeb = new ExprParser.OptNLiteralExpr((double)kv.Value);
+				else if (kv.Value is string)
+					oeb = new ExprParser.OptSLiteralExpr((string)kv.Value);
+				else if (kv.Value == null)
 					oeb = new ExprParser.OptNullLiteralExpr();
 				else
 					throw new WrongConstTypeException(null);
 				
-				oe = oe.ReplaceVar(i.Key, oeb, new string[0], new string[0], new string[0]);
+				oe = oe.ReplaceVar(kv.Key, oeb, new string[0], new string[0], new string[0]);
 			}
 			
 			return oe;
@@ -370,9 +363,9 @@ namespace StmParser
 		
 		public void Optimize()
 		{
-			foreach (var a in WithContinuations(Blocks.Values))
-				for (var i = 0; i < a.Statements.Count; ++i)
-					a.Statements[i] = this.ReplaceAllConstsFor(a.Statements[i]);
+			foreach (var bl in WithContinuations(Blocks.Values))
+				for (var i = 0; i < bl.Statements.Count; ++i)
+					bl.Statements[i] = this.ReplaceAllConstsFor(bl.Statements[i]);
 			
 			// Once substituted, constant values are cleared in exec mode; lib mode keeps them so a
 			// saved library still carries them.
@@ -386,9 +379,9 @@ namespace StmParser
 			while (continue_reduction)
 			{
 				var all = WithContinuations(Blocks.Values).ToList();
-				foreach (var a in all)
-					if (a.Statements.Count > settings.max_block_size)
-						throw new BlockTooBigException(null, GetRelativePath(a.OwnerScript.main_path, a.fname + a.Label), a.Statements.Count, settings.max_block_size);
+				foreach (var bl in all)
+					if (bl.Statements.Count > settings.max_block_size)
+						throw new BlockTooBigException(null, GetRelativePath(bl.OwnerScript.main_path, bl.fname + bl.Label), bl.Statements.Count, settings.max_block_size);
 				
 				var reachable = new HashSet<StmBlock>();
 				
@@ -415,12 +408,12 @@ namespace StmParser
 					// Blocks that nobody references, by static ref or by next, are collected here;
 					// GetBlockChain is told to recompute their next for them.
 					recalc_next_rem.AddRange(to_process);
-					foreach (var a in to_process)
+					foreach (var bl in to_process)
 					{
-						foreach (var possible_ref in a.GetAllFRefs())
+						foreach (var possible_ref in bl.GetAllFRefs())
 							recalc_next_rem.Remove((possible_ref as StaticStmBlockRef).bl);
 						
-						recalc_next_rem.Remove(a.next);
+						recalc_next_rem.Remove(bl.next);
 					}
 				}
 				
@@ -447,9 +440,9 @@ namespace StmParser
 					
 					if (can_rem_unused_bl_and_conval)
 					{
-						var q = cur.GetAllFRefs().OfType<StaticStmBlockRef>().Select(a => a.bl);
-						foreach (var qqq in q)
-							to_process.Add(qqq);
+						var targets = cur.GetAllFRefs().OfType<StaticStmBlockRef>().Select(a => a.bl);
+						foreach (var target in targets)
+							to_process.Add(target);
 						to_process.Add(cur.next);
 					}
 				}
@@ -466,8 +459,8 @@ namespace StmParser
 			if (WithContinuations(Blocks.Values).SelectMany(a => a.GetAllFRefs()).All(a => a is StaticStmBlockRef))
 				LoadedFiles = null;
 			
-			foreach (var a in WithContinuations(Blocks.Values))
-				a.Seal();
+			foreach (var bl in WithContinuations(Blocks.Values))
+				bl.Seal();
 		}
 		
 		public void Execute()
@@ -505,11 +498,11 @@ namespace StmParser
 				do
 				{
 					cont = true;
-					var ssss = Blocks.Values.SelectMany(a => a.GetAllFRefs()).OfType<DynamicStmBlockRef>().Select(a => a.s).ToList();
-					foreach (var ss in ssss)
+					var ref_exprs = Blocks.Values.SelectMany(a => a.GetAllFRefs()).OfType<DynamicStmBlockRef>().Select(a => a.s).ToList();
+					foreach (var ref_expr in ref_exprs)
 					{
-						var ss0 = ss.Optimize(new HashSet<string>(), new HashSet<string>());
-						if (ss0 is SInputSValue && ReadFile(null, ss0.res))
+						var opt_expr = ref_expr.Optimize(new HashSet<string>(), new HashSet<string>());
+						if (opt_expr is SInputSValue && ReadFile(null, opt_expr.res))
 						{
 							cont = false;
 							AllCheckSngDef();
@@ -525,22 +518,22 @@ namespace StmParser
 			
 			bw.Write(start_pos_def);
 			bw.Write(SngDefConsts.Count);
-			foreach (var i in this.SngDefConsts)
+			foreach (var kv in this.SngDefConsts)
 			{
-				bw.Write(i.Key);
+				bw.Write(kv.Key);
 				
-				if (i.Value is string)
+				if (kv.Value is string)
 				{
 					// Value tags are 1 null, 2 string, 3 double; LoadContent reads them in that
 					// order, and the section order here must match it exactly.
 					bw.Write((byte)2);
-					bw.Write((string)i.Value);
+					bw.Write((string)kv.Value);
 					continue;
 				}
-				if (i.Value is double)
+				if (kv.Value is double)
 				{
 					bw.Write((byte)3);
-					bw.Write((double)i.Value);
+					bw.Write((double)kv.Value);
 					continue;
 				}
 				
@@ -548,25 +541,25 @@ namespace StmParser
 			}
 			
 			bw.Write(SngDefStrs.Count);
-			foreach (var i in this.SngDefStrs)
+			foreach (var kv in this.SngDefStrs)
 			{
-				bw.Write(i.Key);
-				bw.Write(i.Value.Item1);
-				bw.Write(GetRelativePath(main_path, i.Value.Item2));
+				bw.Write(kv.Key);
+				bw.Write(kv.Value.Item1);
+				bw.Write(GetRelativePath(main_path, kv.Value.Item2));
 			}
 			
 			bw.Write(SngDefNums.Count);
-			foreach (var i in this.SngDefNums)
+			foreach (var kv in this.SngDefNums)
 			{
-				bw.Write(i.Key);
-				bw.Write(i.Value.Item1);
-				bw.Write(GetRelativePath(main_path, i.Value.Item2));
+				bw.Write(kv.Key);
+				bw.Write(kv.Value.Item1);
+				bw.Write(GetRelativePath(main_path, kv.Value.Item2));
 			}
 			
 			bw.Write(Blocks.Count);
 			// Keys split at the first '#' into file and label; the label is written without its
 			// '#' and LoadContent adds it back.
-			var sorted_bls_by_name = Blocks.Select(a => Tuple.Create(a.Key.Split(new[] { '#' }, 2), a.Value)).GroupBy(a => {var res = ""; res = a.Item1[0]; return res;}, a => Tuple.Create(a.Item1[1], a.Item2)).ToList();
+			var sorted_bls_by_name = Blocks.Select(a => Tuple.Create(a.Key.Split(new[] { '#' }, 2), a.Value)).GroupBy(a => a.Item1[0], a => Tuple.Create(a.Item1[1], a.Item2)).ToList();
 			bw.Write(sorted_bls_by_name.Count);
 			foreach (var file_bls in sorted_bls_by_name)
 			{
@@ -670,10 +663,10 @@ namespace StmParser
 				
 				for (var blsc = br.ReadInt32(); 1 <= blsc; --blsc)
 				{
-					var iiiii = br.ReadInt32();
-					bls[iiiii].fname = fname;
-					bls[iiiii].Label = "#" + br.ReadString();
-					bls[iiiii].Load(br, bls);
+					var id = br.ReadInt32();
+					bls[id].fname = fname;
+					bls[id].Label = "#" + br.ReadString();
+					bls[id].Load(br, bls);
 				}
 			}
 			
@@ -720,8 +713,6 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			var res = "";
-			
 			var sb = new System.Text.StringBuilder();
 			var bls_grouped_by_file_name = this.Blocks.Values.GroupBy(a => a.fname);
 			
@@ -729,17 +720,16 @@ namespace StmParser
 			{
 				sb.Append(string.Format(" (file {0})", GetRelativePath(main_path, bls_for_file.Key)));
 				sb.Append("\n");
-				foreach (var i in bls_for_file)
+				foreach (var bl in bls_for_file)
 				{
-					sb.Append(i.Label);
+					sb.Append(bl.Label);
 					sb.Append("\n");
-					sb.Append(i.ToString());
+					sb.Append(bl.ToString());
 					sb.Append("\n");
 				}
 			}
 			
-			res = sb.ToString();
-			return res;
+			return sb.ToString();
 		}
 	}
 }

@@ -26,11 +26,7 @@ public partial class StmParser_implementation______ {
    public static object[] ScratchBufferTwo;
    public static object[] ScratchBufferThree;
    public static int CountBlockStmts(List<StmBase> stms) {
-      int count;
-      List<StmBase> list;
-      list = stms;
-      count = list.Count;
-      return count;
+      return stms.Count;
    }
    
    /// <summary>
@@ -40,29 +36,22 @@ public partial class StmParser_implementation______ {
    public static List<StmBase> GetBlockChain(StmBlock curr, bool allow_final_opt, HashSet<StmBlock> waiting) {
       List<StmBase> result;
       var prev_bls = new Dictionary<StmBlock, OptBlockBackupData>();
-      List<List<StmBase>> chains;
-      chains = new List<List<StmBase>>();
-      List<ExprStmOptContainer> containers;
-      containers = new List<ExprStmOptContainer>();
-      Dictionary<ExprStmOptContainer, StmBase> replacements;
-      replacements = new Dictionary<ExprStmOptContainer, StmBase>();
-      Dictionary<string, OptExprWrapper> wrappers;
-      wrappers = new Dictionary<string, OptExprWrapper>();
+      List<List<StmBase>> chains = new List<List<StmBase>>();
+      List<ExprStmOptContainer> containers = new List<ExprStmOptContainer>();
+      Dictionary<ExprStmOptContainer, StmBase> replacements = new Dictionary<ExprStmOptContainer, StmBase>();
+      Dictionary<string, OptExprWrapper> wrappers = new Dictionary<string, OptExprWrapper>();
       HashSet<string> nvn = new HashSet<string>();
       HashSet<string> svn = new HashSet<string>();
       // The object-variable set exists only when final optimization is on; otherwise it stays
       // null.
       HashSet<string> ovn = allow_final_opt ? new HashSet<string>() : null;
-      Func<StmBase, StmBase> identityProc;
-      identityProc = (StmBase w) => {
+      Func<StmBase, StmBase> identityProc = (StmBase w) => {
          return w;
-      }
-      ;
+      };
       Func<StmBase, StmBase> opt_proc;
       // Without final optimization statements pass through unchanged.
       opt_proc = allow_final_opt ? (StmBase w) => OptimizeStm(w, nvn, svn, ovn) : identityProc;
-      GBCResT res;
-      res = GetBlockChain(curr, curr, ref nvn, ref svn, ref ovn, prev_bls, chains, ref containers, ref replacements, ref wrappers, opt_proc, identityProc);
+      GBCResT res = GetBlockChain(curr, curr, ref nvn, ref svn, ref ovn, prev_bls, chains, ref containers, ref replacements, ref wrappers, opt_proc, identityProc);
       // Capacity is the sum of all chain lengths, so the copies below need no regrowth.
       result = new List<StmBase>(chains.Sum(new Func<List<StmBase>, int>(CountBlockStmtsCopy)));
       foreach (var chain in chains) {
@@ -210,28 +199,18 @@ public partial class StmParser_implementation______ {
    /// stands for them.
    /// </summary>
    public static StmBase OptimizeStm(StmBase stm, HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn) {
-      StmBase res;
-      res = stm.FinalOptimize(new StmBlock[0], nvn, svn, ovn);
-      return res;
+      return stm.FinalOptimize(new StmBlock[0], nvn, svn, ovn);
    }
    
    public static int CountBlockStmtsCopy(List<StmBase> stms) {
-      int count;
-      List<StmBase> list;
-      list = stms;
-      count = list.Count;
-      return count;
+      return stms.Count;
    }
    
    /// <summary>
    /// Returns the expression statement held by a container, for use in the query projections above.
    /// </summary>
    public static ExprStm GetExprStm(ExprStmOptContainer container) {
-      ExprStm stm;
-      ExprStmOptContainer source;
-      source = container;
-      stm = source.e;
-      return stm;
+      return container.e;
    }
    
    /// <summary>
@@ -261,9 +240,7 @@ public class ExprStmOptContainer {
    }
    
    public StmBase ReproduceStm() {
-      StmBase res;
-      res = new ExprStm(e.vname, e.ExprWrapper, e.Block, e.OwnerScript);
-      return res;
+      return new ExprStm(e.vname, e.ExprWrapper, e.Block, e.OwnerScript);
    }
    
    /// <summary>
@@ -271,9 +248,7 @@ public class ExprStmOptContainer {
    /// variables the loop reads again are written out before it restarts.
    /// </summary>
    public static IEnumerable<StmBase> GetFinalVarChain(List<StmBase> stms, IEnumerable<ExprStm> vars, Func<StmBase, StmBase> opt_proc) {
-      IEnumerable<StmBase> res;
-      res = from e in vars where stms.Any(a => a.FindVarUsages(e.vname).Any()) select opt_proc(e);
-      return res;
+      return from e in vars where stms.Any(a => a.FindVarUsages(e.vname).Any()) select opt_proc(e);
    }
 }
 

@@ -21,9 +21,9 @@ namespace Test
         public ExecTester Owner;
         public Script Script;
 
-        public ExecState(Script _s)
+        public ExecState(Script script)
         {
-            Script = _s;
+            Script = script;
         }
 
         protected internal ExecState()
@@ -33,9 +33,9 @@ namespace Test
         public void HandleExecError(Exception e)
         {
             #region Insert Error
-            Exception e2 = e;
-            while (e2.InnerException != null) e2 = e2.InnerException;
-            string m = e2.Message;
+            Exception inner = e;
+            while (inner.InnerException != null) inner = inner.InnerException;
+            string msg = inner.Message;
             // Same three cases as in compile errors: null asks the user before recording, ""
             // records without asking, and a differing text asks to replace it.
             if (Owner.exp_exec_err == null)
@@ -48,7 +48,7 @@ namespace Test
                 {
                     case DialogResult.Yes:
                         lock (Owner)
-                            File.AppendAllText(Owner.sfn, "\n #ExpExecErr\n" + m + "\n");
+                            File.AppendAllText(Owner.sfn, "\n #ExpExecErr\n" + msg + "\n");
                         Console.WriteLine($"%Warning! .sactd updated for {Owner.curr_dir}\n");
                         break;
                     case DialogResult.Cancel:
@@ -59,22 +59,22 @@ namespace Test
             else if (Owner.exp_exec_err == "")
             {
                 lock (Owner)
-                    File.AppendAllText(Owner.sfn, "\n #ExpExecErr\n" + m + "\n");
+                    File.AppendAllText(Owner.sfn, "\n #ExpExecErr\n" + msg + "\n");
                 Console.WriteLine($"Warning! .sactd updated for {Owner.curr_dir}");
             }
-            else if (Owner.exp_exec_err != m)
+            else if (Owner.exp_exec_err != msg)
             {
                 switch (MessageBox.Show
                         (Owner.curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(Owner.curr_dir, Owner.main_fname)).Trim("\n".ToCharArray()) +
                         "\n\n\ncode:\n" + Owner.exp_opt_code +
                         "\n\n\nexp:\n" + Owner.exp_exec_err +
-                        "\n\n\ngot:\n" + m +
+                        "\n\n\ngot:\n" + msg +
                         "\n\n\nerror:\n" + e.ToString() +
                         "\n\n\nAdd this to expected errors?", "Wrong error text", MessageBoxButtons.YesNoCancel))
                 {
                     case DialogResult.Yes:
                         lock (Owner)
-                            File.AppendAllText(Owner.sfn, "\n #ExpExecErr\n" + m + "\n");
+                            File.AppendAllText(Owner.sfn, "\n #ExpExecErr\n" + msg + "\n");
                         Console.WriteLine($"%Warning! .sactd updated for {Owner.curr_dir}\n");
                         break;
                     case DialogResult.Cancel:
@@ -109,9 +109,9 @@ namespace Test
             Output.Append("%susp_called\n");
         }
 
-        public void OnOutput(string ter)
+        public void OnOutput(string text)
         {
-            Output.Append(ter);
+            Output.Append(text);
             Output.Append("\n");
         }
     }
@@ -325,9 +325,9 @@ namespace Test
 
                 // Index 0 is the optimized script and index 1 the reloaded one. Both are executed
                 // and must give the same expected output.
-                Script[] A = TemplatedCompile();
-                if (A != null)
-                    Parallel.Invoke(Array.ConvertAll<Script, Action>(A, runner.CreateAction));
+                Script[] scripts = TemplatedCompile();
+                if (scripts != null)
+                    Parallel.Invoke(Array.ConvertAll<Script, Action>(scripts, runner.CreateAction));
 
             }
             catch (TesterException e)

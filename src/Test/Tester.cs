@@ -113,10 +113,10 @@ namespace Test
             // A directory holding 0.sactd is a single test and returns false, so the caller goes
             // on testing it. Otherwise every subdirectory gets a fresh copy of this tester on its
             // own thread, and true tells the caller to stop.
-            bool b = !File.Exists(sfn);
-            if (b)
+            bool is_group = !File.Exists(sfn);
+            if (is_group)
             {
-                int k = 0; //кол-во запущенных тестов
+                int started = 0; //кол-во запущенных тестов
                 // One shared counter for all child threads. The thread job must raise done under
                 // done_lock when it finishes, or the wait below never ends.
                 CompletionCounter done = new CompletionCounter();
@@ -124,18 +124,18 @@ namespace Test
                 done.done_lock = new object();
                 foreach (string dir in Directory.EnumerateDirectories(curr_dir))
                 {
-                    DirJob x = new DirJob();
-                    x.ams = done;
-                    x.dir = dir;
-                    ThreadJob y = new ThreadJob();
-                    y.amu = x;
-                    y.temp = Copy();
-                    k++;
-                    new Thread(y.amw).Start();
+                    DirJob job = new DirJob();
+                    job.counter = done;
+                    job.dir = dir;
+                    ThreadJob thread_job = new ThreadJob();
+                    thread_job.job = job;
+                    thread_job.tester = Copy();
+                    started++;
+                    new Thread(thread_job.Run).Start();
                 }
-                while (done.done < k) PABCSystem.PABCSystem.Sleep(10);
+                while (done.done < started) PABCSystem.PABCSystem.Sleep(10);
             }
-            return b;
+            return is_group;
         }
 
         /// <summary> Parse <b>.sactd</b> file from the path <seealso cref = "Tester.sfn"/> </summary>
@@ -211,7 +211,7 @@ namespace Test
             try
             {
                 CompileState cs = new CompileState();
-                cs.amx = this;
+                cs.tester = this;
                 string code;
                 {
                     MiscData.ExecParams ep = new MiscData.ExecParams();
@@ -326,9 +326,9 @@ namespace Test
             #region Insert Error
             // The innermost exception's message is the text compared with and stored as the
             // expected error.
-            Exception e2 = e;
-            while (e2.InnerException != null) e2 = e2.InnerException;
-            string m = e2.Message;
+            Exception inner = e;
+            while (inner.InnerException != null) inner = inner.InnerException;
+            string msg = inner.Message;
             if (exp_comp_err == null)
             {
                 switch (MessageBox.Show
@@ -339,7 +339,7 @@ namespace Test
                 {
                     case DialogResult.Yes:
                         lock (this)
-                            File.AppendAllText(sfn, "\n #ExpCompErr\n" + m + "\n");
+                            File.AppendAllText(sfn, "\n #ExpCompErr\n" + msg + "\n");
                         Console.WriteLine($"%Warning! .sactd updated for {curr_dir}\n");
                         break;
                     case DialogResult.Cancel:
@@ -350,22 +350,22 @@ namespace Test
             else if (exp_comp_err == "")
             {
                 lock (this)
-                    File.AppendAllText(sfn, "\n #ExpCompErr\n" + m + "\n");
+                    File.AppendAllText(sfn, "\n #ExpCompErr\n" + msg + "\n");
                 Console.WriteLine($"Warning! .sactd updated for {curr_dir}\n");
             }
-            else if (exp_comp_err != m)
+            else if (exp_comp_err != msg)
             {
                 switch (MessageBox.Show
                                 (curr_dir + ":\n\nsrc:\n" + PABCSystem.PABCSystem.ReadAllText(Path.Combine(curr_dir, main_fname)).Trim("\n".ToCharArray()) +
                                 "\n\n\ncode:\n" + exp_opt_code +
                                 "\n\n\nexp:\n" + exp_comp_err +
-                                "\n\n\ngot:\n" + m +
+                                "\n\n\ngot:\n" + msg +
                                 "\n\n\nerror:\n" + e.ToString() +
                                 "\n\n\nAdd this to expected errors?", "Wrong error text", MessageBoxButtons.YesNoCancel))
                 {
                     case DialogResult.Yes:
                         lock (this)
-                            File.AppendAllText(sfn, "\n #ExpCompErr\n" + m + "\n");
+                            File.AppendAllText(sfn, "\n #ExpCompErr\n" + msg + "\n");
                         Console.WriteLine($"%Warning! .sactd updated for {curr_dir}\n");
                         break;
                     case DialogResult.Cancel:
@@ -401,7 +401,7 @@ namespace Test
             {
                 if (StartTesting(dir)) return;
                 LoadSettings();
-                Script[] A = TemplatedCompile();
+                TemplatedCompile();
             }
             catch (TesterException e)
             {

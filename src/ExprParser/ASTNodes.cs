@@ -54,9 +54,7 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var str = "";
-            str = this.res.ToString(NumberFormat);
-            return str;
+            return this.res.ToString(NumberFormat);
         }
     }
 
@@ -135,9 +133,7 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var str = "";
-            str = "null";
-            return str;
+            return "null";
         }
     }
 }

@@ -6,10 +6,10 @@ namespace ExprParser
 	{
 		public System.Func<IOptExpr, IOptExpr> Transform;
 		
-		public ExprTransformer(System.Func<IOptExpr, IOptExpr> _f)
+		public ExprTransformer(System.Func<IOptExpr, IOptExpr> transform)
 		{
 			
-			this.Transform = _f;
+			this.Transform = transform;
 		}
 		
 		protected internal ExprTransformer()
@@ -22,27 +22,23 @@ namespace ExprParser
 		public ExprTransformer Transformer;
 		public bool need_copy;
 		
-		public OptExprBase RewriteExpr(OptExprBase a)
+		public OptExprBase RewriteExpr(OptExprBase expr)
 		{
 			OptExprBase res;
-			OptExprBase tmp;
-			tmp = a;
 			// A result that is not an OptExprBase turns into null here.
-			res = this.Transformer.Transform(tmp) as OptExprBase;
+			res = this.Transformer.Transform(expr) as OptExprBase;
 			// Any change by reference marks need_copy, so the parent knows it must be rebuilt
 			// instead of reused.
-			if (tmp != res)
+			if (expr != res)
 				this.need_copy = true;
 			return res;
 		}
 		
-		public OptExprBase RewriteExprChecked(OptExprBase a)
+		public OptExprBase RewriteExprChecked(OptExprBase expr)
 		{
 			OptExprBase res;
-			OptExprBase tmp;
-			tmp = a;
-			res = this.Transformer.Transform(tmp) as OptExprBase;
-			if (tmp != res)
+			res = this.Transformer.Transform(expr) as OptExprBase;
+			if (expr != res)
 				this.need_copy = true;
 			return res;
 		}
@@ -62,14 +58,10 @@ namespace ExprParser
 			this.ObjVarNames = _ovn;
 		}
 		
-		public IOptExpr Optimize(IOptExpr a)
+		public IOptExpr Optimize(IOptExpr expr)
 		{
-			IOptExpr res;
-			IOptExpr tmp;
-			tmp = a;
 			// Each call optimizes the given node with the stored variable name lists.
-			res = tmp.Optimize(this.NumVarNames, this.StrVarNames, this.ObjVarNames);
-			return res;
+			return expr.Optimize(this.NumVarNames, this.StrVarNames, this.ObjVarNames);
 		}
 		
 		protected internal ExprOptimizer()

@@ -11,18 +11,18 @@ namespace ExprParser
 	{
 		public Action<IOptExpr> Callback;
 		
-		public CallbackRunner(Action<IOptExpr> p)
+		public CallbackRunner(Action<IOptExpr> callback)
 		{
-			this.Callback = p;
+			this.Callback = callback;
 		}
 		
 		/// <summary>
 		/// Returns the node itself, so the transform that calls it never rebuilds anything.
 		/// </summary>
-		public IOptExpr Invoke(IOptExpr a)
+		public IOptExpr Invoke(IOptExpr expr)
 		{
-			this.Callback(a);
-			return a;
+			this.Callback(expr);
+			return expr;
 		}
 	}
 	
@@ -39,7 +39,7 @@ namespace ExprParser
 			this.nn = nn; this.ns = ns; this.no = no;
 		}
 		
-		public IOptExpr FixVarExprs(IOptExpr a) => a.FixVarExprs(sn, ss, so, nn, ns, no);
+		public IOptExpr FixVarExprs(IOptExpr expr) => expr.FixVarExprs(sn, ss, so, nn, ns, no);
 	}
 	
 	public class VarUnfixer
@@ -51,7 +51,7 @@ namespace ExprParser
 			this.nn = nn; this.ns = ns; this.no = no;
 		}
 		
-		public IOptExpr UnFixVarExprs(IOptExpr a) => a.UnFixVarExprs(nn, ns, no);
+		public IOptExpr UnFixVarExprs(IOptExpr expr) => expr.UnFixVarExprs(nn, ns, no);
 	}
 	
 	public class FinalVarFixer : VarFixer
@@ -60,7 +60,7 @@ namespace ExprParser
 		{
 		}
 		
-		public IOptExpr FinalFixVarExprs(IOptExpr a) => a.FinalFixVarExprs(sn, ss, so, nn, ns, no);
+		public IOptExpr FinalFixVarExprs(IOptExpr expr) => expr.FinalFixVarExprs(sn, ss, so, nn, ns, no);
 	}
 	
 	public class WrapperApplier
@@ -72,7 +72,7 @@ namespace ExprParser
 			this.wrapper = wrapper;
 		}
 		
-		public void ApplyWrapper(IOptExpr a) => a.SetWrapper(wrapper);
+		public void ApplyWrapper(IOptExpr expr) => expr.SetWrapper(wrapper);
 	}
 	
 	public class VarReplacer
@@ -86,7 +86,7 @@ namespace ExprParser
 			this.oe = oe;
 		}
 		
-		public IOptExpr ReplaceVar(IOptExpr a) => a.ReplaceVar(vn, oe);
+		public IOptExpr ReplaceVar(IOptExpr expr) => expr.ReplaceVar(vn, oe);
 	}
 	
 	/// <summary>
@@ -98,7 +98,7 @@ namespace ExprParser
 		{
 		}
 		
-		public void DeduseVars(IOptExpr a) => a.DeduseVarsTypes(anvn, ArrayStrVars, ArrayObjVars, GlobalNumVars, GlobalStrVars, GlobalObjVars, LocalNumVars, LocalStrVars, lovn, true, true, NumChecks, StrChecks);
+		public void DeduseVars(IOptExpr expr) => expr.DeduseVarsTypes(anvn, ArrayStrVars, ArrayObjVars, GlobalNumVars, GlobalStrVars, GlobalObjVars, LocalNumVars, LocalStrVars, lovn, true, true, NumChecks, StrChecks);
 	}
 	
 	public class SubExprTransformer : ExprTransformer
@@ -115,9 +115,9 @@ namespace ExprParser
 	{
 		public SubExprTransformer oh { set => Transformer = value; }
 		
-		public OptNExprBase ok(OptNExprBase a) => RewriteExpr(a) as OptNExprBase;
+		public OptNExprBase ok(OptNExprBase expr) => RewriteExpr(expr) as OptNExprBase;
 		
-		public OptNExprBase oj(OptNExprBase a) => RewriteExprChecked(a) as OptNExprBase;
+		public OptNExprBase oj(OptNExprBase expr) => RewriteExprChecked(expr) as OptNExprBase;
 	}
 	
 	/// <summary>
@@ -130,11 +130,11 @@ namespace ExprParser
 		{
 		}
 		
-		public IOptExpr os(IOptExpr a) => OptimizeExpr(a);
-		public OptNExprBase oq(OptExprBase a) => (OptNExprBase)a;
-		public OptNExprBase op(OptExprBase a) => (OptNExprBase)a;
-		public OptNExprBase oo(OptExprBase a) => (OptNExprBase)a;
-		public OptNExprBase om(OptExprBase a) => (OptNExprBase)a;
+		public IOptExpr os(IOptExpr expr) => OptimizeExpr(expr);
+		public OptNExprBase oq(OptExprBase expr) => (OptNExprBase)expr;
+		public OptNExprBase op(OptExprBase expr) => (OptNExprBase)expr;
+		public OptNExprBase oo(OptExprBase expr) => (OptNExprBase)expr;
+		public OptNExprBase om(OptExprBase expr) => (OptNExprBase)expr;
 	}
 	
 	/// <summary>
@@ -146,11 +146,11 @@ namespace ExprParser
 		
 		public IEnumerator<Action> GetEnumerator()
 		{
-			foreach (var a in ug.Positive)
-				foreach (var c in a.GetCalc())
+			foreach (var factor in ug.Positive)
+				foreach (var c in factor.GetCalc())
 					yield return c;
-			foreach (var a in ug.Negative)
-				foreach (var c in a.GetCalc())
+			foreach (var divisor in ug.Negative)
+				foreach (var c in divisor.GetCalc())
 					yield return c;
 			yield return ug.Calc;
 		}

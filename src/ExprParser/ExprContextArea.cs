@@ -23,11 +23,11 @@ namespace ExprParser
 		public object Sender;
 		public Dictionary<string, object> ExtraInfo;
 		
-		public InnerException(object Sender, string text, params KeyValuePair<string, object>[] d) : base($"Inner exception in [> {Sender} <]: " + text)
+		public InnerException(object Sender, string text, params KeyValuePair<string, object>[] extra) : base($"Inner exception in [> {Sender} <]: " + text)
 		{
 			ExtraInfo = new Dictionary<string, object>();
 			this.Sender = Sender;
-			foreach (var kvp in d)
+			foreach (var kvp in extra)
 				ExtraInfo.Add(kvp.Key, kvp.Value);
 		}
 		
@@ -39,7 +39,7 @@ namespace ExprParser
 	
 	public abstract class ContextCreationException : InnerException
 	{
-		public ContextCreationException(object Sender, string text, params KeyValuePair<string, object>[] d) : base(Sender, "ContextCreationException: " + text, d)
+		public ContextCreationException(object Sender, string text, params KeyValuePair<string, object>[] extra) : base(Sender, "ContextCreationException: " + text, extra)
 		{
 		}
 	}
@@ -49,5 +49,5 @@ namespace ExprParser_implementation______
 {
 	public delegate void ActionDelegate();
 	
-	public delegate void OperatorApplier(ArithOp vec);
+	public delegate void OperatorApplier(ArithOp op);
 }

@@ -23,11 +23,11 @@ namespace ExprParser
 		/// Sender goes into the message, and each extra pair is added to ExtraInfo. A duplicate key
 		/// throws ArgumentException from the dictionary.
 		/// </summary>
-		public ExprParsingException(object Sender, string text, params KeyValuePair<string, object>[] d) : base($"Error parsing [> {Sender} <]: " + text)
+		public ExprParsingException(object Sender, string text, params KeyValuePair<string, object>[] extra) : base($"Error parsing [> {Sender} <]: " + text)
 		{
 			ExtraInfo = new Dictionary<string, object>();
 			this.Sender = Sender;
-			foreach (var kvp in d)
+			foreach (var kvp in extra)
 				ExtraInfo.Add(kvp.Key, kvp.Value);
 		}
 		
@@ -90,11 +90,11 @@ namespace ExprParser
 		public object Sender;
 		public Dictionary<string, object> ExtraInfo;
 		
-		public ExprCompilingException(object Sender, string text, params KeyValuePair<string, object>[] d) : base($"Compiling exception in [> {Sender} <]: " + text)
+		public ExprCompilingException(object Sender, string text, params KeyValuePair<string, object>[] extra) : base($"Compiling exception in [> {Sender} <]: " + text)
 		{
 			ExtraInfo = new Dictionary<string, object>();
 			this.Sender = Sender;
-			foreach (var kvp in d)
+			foreach (var kvp in extra)
 				ExtraInfo.Add(kvp.Key, kvp.Value);
 		}
 		
@@ -177,7 +177,7 @@ namespace ExprParser
 	}
 	public class CutOutOfRangeException : ExprCompilingException
 	{
-		public CutOutOfRangeException(object Sender, string s, System.Numerics.BigInteger a, System.Numerics.BigInteger b) : base(Sender, $"cut [{a}..{b}] is out of range for a string of length {s.Length}")
+		public CutOutOfRangeException(object Sender, string s, System.Numerics.BigInteger first, System.Numerics.BigInteger last) : base(Sender, $"cut [{first}..{last}] is out of range for a string of length {s.Length}")
 		{
 		}
 	}
@@ -196,7 +196,7 @@ namespace ExprParser
 	
 	public abstract class LoadException : InnerException
 	{
-		public LoadException(string text, params KeyValuePair<string, object>[] d) : base(null, $"LoadException: {text}", d)
+		public LoadException(string text, params KeyValuePair<string, object>[] extra) : base(null, $"LoadException: {text}", extra)
 		{
 		}
 		
@@ -206,13 +206,13 @@ namespace ExprParser
 	}
 	public class InvalidExprTException : LoadException
 	{
-		public InvalidExprTException(byte t, byte st) : base($"invalid expression type ({t}, {st})")
+		public InvalidExprTException(byte type_code, byte sub_type_code) : base($"invalid expression type ({type_code}, {sub_type_code})")
 		{
 		}
 	}
 	public class InvalidFuncTException : LoadException
 	{
-		public InvalidFuncTException(byte t) : base($"invalid function type {t}")
+		public InvalidFuncTException(byte type_code) : base($"invalid function type {type_code}")
 		{
 		}
 	}
@@ -225,7 +225,7 @@ namespace ExprParser
 	}
 	public class UnexpectedExprTypeException : InnerException
 	{
-		public UnexpectedExprTypeException(Expr e, Type t) : base(e, $"unexpected expression type {t}")
+		public UnexpectedExprTypeException(Expr e, Type type) : base(e, $"unexpected expression type {type}")
 		{
 		}
 	}
@@ -245,8 +245,8 @@ namespace ExprParser
 		/// Recurses through nested areas until only simple ones remain. A simple area lists itself
 		/// as its only sub-area, which ends the recursion.
 		/// </summary>
-		public static IEnumerable<SimpleExprContextArea> GetAllSimpleAreas(ExprContextArea a) =>
-			a.GetSubAreas().SelectMany(a1 => a1 is SimpleExprContextArea ? new ExprContextArea[] { a1 }.Cast<SimpleExprContextArea>() : GetAllSimpleAreas(a1));
+		public static IEnumerable<SimpleExprContextArea> GetAllSimpleAreas(ExprContextArea area) =>
+			area.GetSubAreas().SelectMany(a1 => a1 is SimpleExprContextArea ? new ExprContextArea[] { a1 }.Cast<SimpleExprContextArea>() : GetAllSimpleAreas(a1));
 		
 		public static bool TryCombine(ref SimpleExprContextArea a1, SimpleExprContextArea a2)
 		{
@@ -261,14 +261,14 @@ namespace ExprParser
 			return need;
 		}
 		
-		public SimpleExprContextArea(int p1, int p2, string debug_name = "")
+		public SimpleExprContextArea(int start, int end, string debug_name = "")
 		{
-			this.StartPosition = p1;
-			this.EndPosition = p2;
+			this.StartPosition = start;
+			this.EndPosition = end;
 			this.debug_name = debug_name;
 			// An area whose end lies before its start is rejected. Start equal to end is allowed,
 			// as a one-character stretch.
-			if (p2 < p1)
+			if (end < start)
 				throw new UnexpectedExprContextDataException(this);
 		}
 	}
@@ -277,35 +277,35 @@ namespace ExprParser
 		public IList<ExprContextArea> SubAreas;
 		public override IList<ExprContextArea> GetSubAreas() => SubAreas;
 		
-		public static ExprContextArea Combine(string debug_name, params ExprContextArea[] a)
+		public static ExprContextArea Combine(string debug_name, params ExprContextArea[] areas)
 		{
 			ExprContextArea res;
 			// Nested areas are flattened into simple ones first, so merging only ever compares
 			// plain start/end ranges.
-			var b = a.SelectMany(SimpleExprContextArea.GetAllSimpleAreas).ToList();
+			var simple_areas = areas.SelectMany(SimpleExprContextArea.GetAllSimpleAreas).ToList();
 			// The names of the parts are cleared, because merging would otherwise glue them into
 			// the result. Only the debug_name passed in is kept.
-			b.ForEach((SimpleExprContextArea area) => area.debug_name = "");
+			simple_areas.ForEach((SimpleExprContextArea area) => area.debug_name = "");
 			// A merge can bring an area into reach of one it did not touch before, so merging
 			// repeats until a full pass finds nothing. Each merge removes one element, so the loop
 			// ends.
-			while (TryMergeOnce(b)) {}
+			while (TryMergeOnce(simple_areas)) {}
 			// A single surviving range is returned as itself rather than wrapped in a
 			// ComplexExprContextArea.
-			if (b.Count == 1)
+			if (simple_areas.Count == 1)
 			{
-				res = b[0];
+				res = simple_areas[0];
 				res.debug_name = debug_name;
 			}
 			else
-				res = new ComplexExprContextArea {SubAreas = b.ConvertAll<ExprContextArea>((SimpleExprContextArea area) => area as ExprContextArea), debug_name = debug_name};
+				res = new ComplexExprContextArea {SubAreas = simple_areas.ConvertAll<ExprContextArea>((SimpleExprContextArea area) => area as ExprContextArea), debug_name = debug_name};
 			return res;
 		}
 		/// <summary>
 		/// The default name joins the non-empty names of the inputs with "+", taken before the
 		/// overload above clears them.
 		/// </summary>
-		public static ExprContextArea Combine(params ExprContextArea[] a) => Combine(a.Select((ExprContextArea area) => (string)area.debug_name).Where((string name) => name != "").JoinIntoString("+"), a);
+		public static ExprContextArea Combine(params ExprContextArea[] areas) => Combine(areas.Select((ExprContextArea area) => area.debug_name).Where((string name) => name != "").JoinIntoString("+"), areas);
 		
 		public static bool TryMergeOnce(List<SimpleExprContextArea> areas)
 		{
@@ -344,7 +344,6 @@ namespace ExprParser
 		public static Expr FromString(string text, int i1, int i2)
 		{
 			Expr res;
-			var const_part = false;
 			var help_vars = new ExprParser_implementation______.CoordCollector();
 			help_vars.Counter = new ExprParser_implementation______.IndexCounter(i1);
 			help_vars.Coords = new List<ExprParser_implementation______.ExprCoord>();
@@ -374,7 +373,7 @@ namespace ExprParser
 					help_vars.Counter.Value = ExprParser_implementation______.ExprParser_implementation______.FindStrEnd(text, help_vars.Counter.Value+1) + 1;
 					break;
 				default:
-					if (char.IsDigit(text[help_vars.Counter.Value - 1]) || const_part || char.IsLetter(text[help_vars.Counter.Value - 1]) || text[help_vars.Counter.Value - 1] == '_' || text[help_vars.Counter.Value - 1] == '(' || text[help_vars.Counter.Value - 1] == ')')
+					if (char.IsDigit(text[help_vars.Counter.Value - 1]) || char.IsLetter(text[help_vars.Counter.Value - 1]) || text[help_vars.Counter.Value - 1] == '_' || text[help_vars.Counter.Value - 1] == '(' || text[help_vars.Counter.Value - 1] == ')')
 					{
 						help_vars.curr.Op = ExprParser_implementation______.ArithOp.none;
 						help_vars.curr.StartIndex = help_vars.Counter.Value;
@@ -446,11 +445,9 @@ namespace ExprParser
 		}
 		public override string ToString()
 		{
-			string res = "";
 			// NumberFormat is a fresh NumberFormatInfo, which uses invariant-style formatting.
 			// Numbers print with '.' whatever the current culture is.
-			res = val.ToString(Expr.NumberFormat);
-			return res;
+			return val.ToString(Expr.NumberFormat);
 		}
 	}
 	public sealed class SLiteralExpr : Expr
@@ -463,9 +460,7 @@ namespace ExprParser
 		}
 		public override string ToString()
 		{
-			string res = "";
-			res = $"\"{ExprParser_implementation______.ExprParser_implementation______.EscapeStrSyms(val)}\"";
-			return res;
+			return $"\"{ExprParser_implementation______.ExprParser_implementation______.EscapeStrSyms(val)}\"";
 		}
 	}
 	public abstract class ComplexExpr : Expr
@@ -483,31 +478,25 @@ namespace ExprParser
 	{
 		public override string ToString()
 		{
-			string res = "";
 			// The minus sign is always printed, even when Negative is empty: a+b prints as
 			// "(a+b-)". MltExpr prints a trailing "/" the same way.
-			res = $"({Positive.JoinIntoString("+")}-{Negative.JoinIntoString("-")})";
-			return res;
+			return $"({Positive.JoinIntoString("+")}-{Negative.JoinIntoString("-")})";
 		}
 	}
 	public sealed class MltExpr : ComplexExpr
 	{
 		public override string ToString()
 		{
-			string res = "";
-			res = $"({Positive.JoinIntoString("*")}/{Negative.JoinIntoString("/")})";
-			return res;
+			return $"({Positive.JoinIntoString("*")}/{Negative.JoinIntoString("/")})";
 		}
 	}
 	public sealed class PowExpr : ComplexExpr
 	{
 		public override string ToString()
 		{
-			string res = "";
 			// Positive needs at least one element, or First throws. A single element prints as
 			// "(x^)".
-			res = $"({Positive.First()}^{Positive.Skip(1).JoinIntoString("^")})";
-			return res;
+			return $"({Positive.First()}^{Positive.Skip(1).JoinIntoString("^")})";
 		}
 	}
 	public sealed class FuncExpr : Expr
@@ -524,9 +513,7 @@ namespace ExprParser
 		}
 		public override string ToString()
 		{
-			string res = "";
-			res = $"{name}({par.JoinIntoString(",")})";
-			return res;
+			return $"{name}({par.JoinIntoString(",")})";
 		}
 	}
 	public sealed class VarExpr : Expr
@@ -539,9 +526,7 @@ namespace ExprParser
 		}
 		public override string ToString()
 		{
-			string res = "";
-			res = name;
-			return res;
+			return name;
 		}
 	}
 }

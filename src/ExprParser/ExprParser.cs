@@ -13,9 +13,6 @@ namespace ExprParser
   [ParserMarkerAttribute]
   public class ExprParserMarker
   {
-    static ExprParserMarker()
-    {
-    }
   }
   public class ParserMarkerAttribute: Attribute
   {

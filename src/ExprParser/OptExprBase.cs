@@ -32,43 +32,41 @@ namespace ExprParser
 , Action ifnot
 )
 {
-ExprParser.OptNExprBase val_ = new ExprParser_implementation______.OptFunc_DeflyNum(new OptExprBase[]
+return new ExprParser_implementation______.OptFunc_DeflyNum(new OptExprBase[]
 {
 o
 }
 
 , ifnot == null ? null : new ExprParser_implementation______.ActionDelegate(ifnot.Invoke));
-return val_;
 }
     public static ExprParser.OptSExprBase AsStrExpr(ExprParser.OptExprBase o)
 {
-ExprParser.OptSExprBase val_ = new ExprParser_implementation______.OptFunc_Str(new OptExprBase[]
+return new ExprParser_implementation______.OptFunc_Str(new OptExprBase[]
 {
 o
 });
-return val_;
 }
     public static string ObjToStr(object o)
 {
-string val_ = "";
+string res = "";
 if (o == null)
 {
-val_ = "";
+res = "";
 }
 else
 {
 if (o is string)
 {
-val_ = (o as string);
+res = (o as string);
 }
 else
 {
 // Every non-string, non-null value is unboxed as double. Any other boxed type, such as int, throws
 // InvalidCastException here.
-val_ = ((double)o).ToString(NumberFormat);
+res = ((double)o).ToString(NumberFormat);
 }
 }
-return val_;
+return res;
 }
     /// <summary>
     /// A string throws ExpectedNumValueException and null gives 0. ObjToNumUnsafe skips the string
@@ -76,7 +74,7 @@ return val_;
     /// </summary>
     public static double ObjToNum(object o)
 {
-double val_ = default(double);
+double res = default(double);
 if (o != null)
 {
 if (o is string)
@@ -85,19 +83,19 @@ throw new ExpectedNumValueException(o);
 }
 else
 {
-val_ = (double)o;
+res = (double)o;
 }
 }
-return val_;
+return res;
 }
     public static double ObjToNumUnsafe(object o)
 {
-double val_ = default(double);
+double res = default(double);
 if (o != null)
 {
-val_ = (double)o;
+res = (double)o;
 }
-return val_;
+return res;
 }
     /// <summary>
     /// Leaf nodes return themselves unchanged. Nodes with children override this, and every fixing,
@@ -105,50 +103,40 @@ return val_;
     /// </summary>
     protected internal virtual ExprParser.IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
 {
-IOptExpr val_ = this;
-return val_;
+return this;
 }
     /// <summary>
     /// The result of the transform is discarded. The callback runs only for its side effects on
     /// each sub-expression.
     /// </summary>
-    protected internal virtual void ExecuteOnEverySubExpr(Action<IOptExpr> p)
+    protected internal virtual void ExecuteOnEverySubExpr(Action<IOptExpr> callback)
 {
-CallbackRunner runner_ = new CallbackRunner(p);
+CallbackRunner runner_ = new CallbackRunner(callback);
 TransformAllSubExprs(runner_.Invoke);
 }
     public virtual ExprParser.IOptExpr FixVarExprs(double[] sn, string[] ss, object[] so, string[] nn, string[] ns, string[] no)
 {
-IOptExpr val_;
 VarFixer fixer_ = new VarFixer(sn, ss, so, nn, ns, no);
-val_ = TransformAllSubExprs(fixer_.FixVarExprs);
-return val_;
+return TransformAllSubExprs(fixer_.FixVarExprs);
 }
     public virtual ExprParser.IOptExpr UnFixVarExprs(string[] nn, string[] ns, string[] no)
 {
-IOptExpr val_;
 VarUnfixer unfixer_ = new VarUnfixer(nn, ns, no);
-val_ = TransformAllSubExprs(unfixer_.UnFixVarExprs);
-return val_;
+return TransformAllSubExprs(unfixer_.UnFixVarExprs);
 }
     public virtual ExprParser.IOptExpr FinalFixVarExprs(double[] sn, string[] ss, object[] so, string[] nn, string[] ns, string[] no)
 {
-IOptExpr val_;
 FinalVarFixer fixer_ = new FinalVarFixer(sn, ss, so, nn, ns, no);
-val_ = TransformAllSubExprs(fixer_.FinalFixVarExprs);
-return val_;
+return TransformAllSubExprs(fixer_.FinalFixVarExprs);
 }
     public virtual ExprParser.IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
 {
-IOptExpr val_;
 ExprOptimizer optimizer_ = new ExprOptimizer(nvn, svn, ovn);
-val_ = TransformAllSubExprs(optimizer_.Optimize);
-return val_;
+return TransformAllSubExprs(optimizer_.Optimize);
 }
     public ExprParser.IOptExpr Optimize(OptExprWrapper wrapper)
 {
-IOptExpr val_ = Optimize(wrapper.n_vars_names, wrapper.s_vars_names, wrapper.o_vars_names);
-return val_;
+return Optimize(wrapper.n_vars_names, wrapper.s_vars_names, wrapper.o_vars_names);
 }
     /// <summary>
     /// The wrapper is stored on this node before it is pushed to the sub-expressions, so ToString
@@ -163,18 +151,14 @@ ExecuteOnEverySubExpr(applier_.ApplyWrapper);
     public virtual void ClampLists()
 {
 ExecuteOnEverySubExpr((IOptExpr a) => {
-IOptExpr val_ = a;
-val_.ClampLists();
-return;
+a.ClampLists();
 }
 );
 }
     public virtual ExprParser.IOptExpr ReplaceVar(string vn, OptExprBase oe)
 {
-IOptExpr val_;
 VarReplacer replacer_ = new VarReplacer(vn, oe);
-val_ = TransformAllSubExprs(replacer_.ReplaceVar);
-return val_;
+return TransformAllSubExprs(replacer_.ReplaceVar);
 }
     /// <summary>
     /// The node's own kind is checked first. A numeric node where numbers are not allowed, or a
@@ -183,7 +167,7 @@ return val_;
     public virtual void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S, Dictionary<string, ExprParser.ExprContextArea> NumChecks, Dictionary<string, ExprParser.ExprContextArea> StrChecks)
 {
 TypeDeducer deducer_ = new TypeDeducer(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, NumChecks, StrChecks);
-if ((this as object is OptNExprBase) && !CB_N)
+if ((this is OptNExprBase) && !CB_N)
 {
 throw new ConflictingExprTypesException
 (null
@@ -193,7 +177,7 @@ throw new ConflictingExprTypesException
 }
 else
 {
-if ((this as object is OptSExprBase) && !CB_S)
+if ((this is OptSExprBase) && !CB_S)
 {
 throw new ConflictingExprTypesException
 (null
@@ -220,22 +204,22 @@ throw new SaveNotImplementedException
     /// </summary>
     public static ExprParser.OptExprBase Load(BinaryReader br, double[] nv, string[] sv, object[] ov)
 {
-OptExprBase val_;
+OptExprBase res;
 byte type_code = br.ReadByte();
 byte sub_type_code = br.ReadByte();
 switch ((int)type_code)
 {
-case 1:
+case (int)ScriptParser.BinOpcodes.NonOptimizible:
 switch ((int)sub_type_code)
 {
-case 1:
-val_ = new OptNLiteralExpr(br.ReadDouble());
+case (int)ScriptParser.TypeCodes.NExpr:
+res = new OptNLiteralExpr(br.ReadDouble());
 break;
-case 2:
-val_ = new OptSLiteralExpr(br.ReadString());
+case (int)ScriptParser.TypeCodes.SExpr:
+res = new OptSLiteralExpr(br.ReadString());
 break;
-case 3:
-val_ = new OptNullLiteralExpr();
+case (int)ScriptParser.TypeCodes.NullExpr:
+res = new OptNullLiteralExpr();
 break;
 default:
 throw new InvalidExprTException
@@ -247,13 +231,13 @@ case 2:
 switch ((int)sub_type_code)
 {
 case 1:
-val_ = new OptNNPlusExpr(br, nv, sv, ov);
+res = new OptNNPlusExpr(br, nv, sv, ov);
 break;
 case 2:
-val_ = new OptSSPlusExpr(br, nv, sv, ov);
+res = new OptSSPlusExpr(br, nv, sv, ov);
 break;
 case 4:
-val_ = new OptOPlusExpr(br, nv, sv, ov);
+res = new OptOPlusExpr(br, nv, sv, ov);
 break;
 default:
 throw new InvalidExprTException
@@ -261,17 +245,17 @@ throw new InvalidExprTException
 ;
 }
 break;
-case 3:
+case (int)OptExprsTypes.ExprMlt:
 switch ((int)sub_type_code)
 {
 case 1:
-val_ = new OptNNMltExpr(br, nv, sv, ov);
+res = new OptNNMltExpr(br, nv, sv, ov);
 break;
-case 2:
-val_ = new OptSNMltExpr(br, nv, sv, ov);
+case (int)OptExprMltOpTypes.SN:
+res = new OptSNMltExpr(br, nv, sv, ov);
 break;
 case 4:
-val_ = new OptOMltExpr(br, nv, sv, ov);
+res = new OptOMltExpr(br, nv, sv, ov);
 break;
 default:
 throw new InvalidExprTException
@@ -283,7 +267,7 @@ case 4:
 switch ((int)sub_type_code)
 {
 case 1:
-val_ = new OptNPowExpr(br, nv, sv, ov);
+res = new OptNPowExpr(br, nv, sv, ov);
 break;
 default:
 throw new InvalidExprTException
@@ -294,19 +278,19 @@ break;
 case 5:
 // Type code 5 hands the sub-type to LoadFunc, and its result is cast with "as". A non-null result
 // that is not an OptExprBase becomes null with no exception.
-val_ = ExprParser_implementation______.ExprParser_implementation______.LoadFunc(br, sub_type_code, nv, sv, ov) as OptExprBase;
+res = ExprParser_implementation______.ExprParser_implementation______.LoadFunc(br, sub_type_code, nv, sv, ov) as OptExprBase;
 break;
 case 6:
 switch ((int)sub_type_code)
 {
 case 1:
-val_ = new OptNVarExpr(br, nv);
+res = new OptNVarExpr(br, nv);
 break;
 case 2:
-val_ = new OptSVarExpr(br, sv);
+res = new OptSVarExpr(br, sv);
 break;
 case 3:
-val_ = new OptOVarExpr(br, ov);
+res = new OptOVarExpr(br, ov);
 break;
 default:
 throw new InvalidExprTException
@@ -319,25 +303,24 @@ throw new InvalidExprTException
 (type_code, sub_type_code)
 ;
 }
-return val_;
+return res;
 }
     /// <summary>
-    /// The sub-expressions' calc actions in order, then a. Nothing runs before the sequence is
+    /// The sub-expressions' calc actions in order, then own_calc. Nothing runs before the sequence is
     /// enumerated.
     /// </summary>
-    protected internal IEnumerable<Action> LazyMake(Action a)
+    protected internal IEnumerable<Action> LazyMake(Action own_calc)
 {
 List<IOptExpr> subs_ = new List<IOptExpr>();
 ExecuteOnEverySubExpr(subs_.Add);
 foreach (IOptExpr sub_ in subs_)
 foreach (Action c_ in sub_.GetCalc())
 yield return c_;
-yield return a;
+yield return own_calc;
 }
     public virtual IEnumerable<Action> GetCalc()
 {
-IEnumerable<Action> val_ = new Action[0];
-return val_;
+return new Action[0];
 }
     /// <summary>
     /// The variable-name arrays come from the wrapper. A node that has none yet (one built while
@@ -345,16 +328,11 @@ return val_;
     /// </summary>
     public override string ToString()
 {
-string val_ = "";
-val_ = wrapper == null ? ToString(null, null, null) : ToString(wrapper.n_vars_names, wrapper.s_vars_names, wrapper.o_vars_names);
-return val_;
+return wrapper == null ? ToString(null, null, null) : ToString(wrapper.n_vars_names, wrapper.s_vars_names, wrapper.o_vars_names);
 }
     public virtual string ToString(string[] nvn, string[] svn, string[] ovn)
 {
-OptExprBase val_ = this;
-string val__ = "";
-val__ = string.Format("{0}(.ToString(*vn) not found)", val_.GetType());
-return val__;
+return string.Format("{0}(.ToString(*vn) not found)", GetType());
 }
     public OptExprBase() : base()
 {
@@ -373,20 +351,15 @@ NumberFormat = new NumberFormatInfo();
 }
     public override object GetRes()
 {
-object val_ = res;
-return val_;
+return res;
 }
     public override Type GetResType()
 {
-Type val_ = typeof(double);
-return val_;
+return typeof(double);
 }
     public OptNExprBase() : base()
 {
 InitNumRes();
-}
-    static OptNExprBase()
-{
 }
   }
   public abstract class OptSExprBase:ExprParser.OptExprBase,ExprParser.IOptExpr
@@ -405,20 +378,15 @@ res = "";
 }
     public override object GetRes()
 {
-object val_ = res;
-return val_;
+return res;
 }
     public override Type GetResType()
 {
-Type val_ = typeof(string);
-return val_;
+return typeof(string);
 }
     public OptSExprBase() : base()
 {
 EnsureStrRes();
-}
-    static OptSExprBase()
-{
 }
   }
 

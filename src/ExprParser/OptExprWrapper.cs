@@ -73,51 +73,48 @@ namespace ExprParser
 		public bool IsSame(OptExprWrapper wrapper)
 		{
 			// SequenceEqual compares the dictionaries entry by entry in enumeration order.
-			bool result = n_vars_names.SequenceEqual(wrapper.n_vars_names)
+			return n_vars_names.SequenceEqual(wrapper.n_vars_names)
 				&& s_vars_names.SequenceEqual(wrapper.s_vars_names)
 				&& o_vars_names.SequenceEqual(wrapper.o_vars_names)
 				&& NumChecks.SequenceEqual(wrapper.NumChecks)
 				&& StrChecks.SequenceEqual(wrapper.StrChecks)
 				&& GetMain().IsSame(wrapper.GetMain());
-			return result;
 		}
 		
 		protected internal OptExprWrapper GetOptInst(IOptExpr Main, Dictionary<string, ExprContextArea> NumChecks, Dictionary<string, ExprContextArea> StrChecks)
 		{
-			bool cond = true;
-			OptExprWrapper o;
+			OptExprWrapper res;
 			// The current instance is reused only when both check sets and the expression all
 			// match. Otherwise a new wrapper is picked by the expression's runtime type, and
 			// anything that is neither numeric nor string gets an untyped wrapper.
-			if (this.NumChecks.SequenceEqual(NumChecks) && cond & this.StrChecks.SequenceEqual(StrChecks) && cond & Main.IsSame(GetMain()))
+			if (this.NumChecks.SequenceEqual(NumChecks) && this.StrChecks.SequenceEqual(StrChecks) && Main.IsSame(GetMain()))
 			{
-				o = this;
+				res = this;
 			}
 			else
 			{
 				if (Main is OptNExprBase)
 				{
-					o = new OptNExprWrapper(Main as OptNExprBase);
+					res = new OptNExprWrapper(Main as OptNExprBase);
 				}
 				else if (Main is OptSExprBase)
 				{
-					o = new OptSExprWrapper(Main as OptSExprBase);
+					res = new OptSExprWrapper(Main as OptSExprBase);
 				}
 				else
 				{
-					o = new OptOExprWrapper(Main as OptOExprBase);
+					res = new OptOExprWrapper(Main as OptOExprBase);
 				}
 			}
 			// This runs in both branches, so the expression always points back at the wrapper that
 			// is returned.
-			Main.SetWrapper(o);
-			return o;
+			Main.SetWrapper(res);
+			return res;
 		}
 		
 		public OptExprWrapper Optimize(HashSet<string> gnvn, HashSet<string> gsvn)
 		{
-			var ec = this;
-			OptExprWrapper o;
+			OptExprWrapper res;
 			var main = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 			// These conflicts are checked before any new state is built. A name the caller types
 			// as numeric must not already be required to be a string, and the reverse for the next
@@ -179,29 +176,28 @@ namespace ExprParser
 			var oar = odc.ToArray();
 			main = main.FixVarExprs(na, sa, oa, nar, sar, oar);
 			main = main.Optimize(nar, sar, oar);
-			o = GetOptInst(main, new_num_checks, new_str_checks);
+			res = GetOptInst(main, new_num_checks, new_str_checks);
 			// When the current instance is reused, its names, arrays and checks stay as they were,
 			// and the freshly built arrays are dropped.
-			if (o == this)
+			if (res == this)
 			{
-				return o;
+				return res;
 			}
-			o.NumChecks = new_num_checks;
-			o.StrChecks = new_str_checks;
-			o.n_vars_names = nar;
-			o.s_vars_names = sar;
-			o.o_vars_names = oar;
-			o.n_vars = na;
-			o.s_vars = sa;
-			o.o_vars = oa;
+			res.NumChecks = new_num_checks;
+			res.StrChecks = new_str_checks;
+			res.n_vars_names = nar;
+			res.s_vars_names = sar;
+			res.o_vars_names = oar;
+			res.n_vars = na;
+			res.s_vars = sa;
+			res.o_vars = oa;
 			main.ClampLists();
-			return o;
+			return res;
 		}
 		
 		public OptExprWrapper FinalOptimize(HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn)
 		{
-			var by = this;
-			OptExprWrapper o;
+			OptExprWrapper res;
 			var main = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 			foreach (var s in gnvn)
 			{
@@ -242,28 +238,26 @@ namespace ExprParser
 			var oar = odc.ToArray();
 			main = main.FinalFixVarExprs(na, sa, oa, nar, sar, oar);
 			main = main.Optimize(nar, sar, oar);
-			o = by.GetOptInst(main, new_num_checks, new_str_checks);
-			if (o == this)
+			res = GetOptInst(main, new_num_checks, new_str_checks);
+			if (res == this)
 			{
-				return o;
+				return res;
 			}
-			o.NumChecks = new_num_checks;
-			o.StrChecks = new_str_checks;
-			o.n_vars_names = nar;
-			o.s_vars_names = sar;
-			o.o_vars_names = oar;
-			o.n_vars = na;
-			o.s_vars = sa;
-			o.o_vars = oa;
+			res.NumChecks = new_num_checks;
+			res.StrChecks = new_str_checks;
+			res.n_vars_names = nar;
+			res.s_vars_names = sar;
+			res.o_vars_names = oar;
+			res.n_vars = na;
+			res.s_vars = sa;
+			res.o_vars = oa;
 			main.ClampLists();
-			return o;
+			return res;
 		}
 		
 		public OptExprWrapper ReplaceVar(string vn, OptExprBase oe, string[] envn, string[] esvn, string[] eovn)
 		{
-			var fi = false;
-			var ep = this;
-			OptExprWrapper o;
+			OptExprWrapper res;
 			var main = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 			// The substituted expression is unfixed against its own names, so its variables refer
 			// to names and not to its own value arrays.
@@ -310,7 +304,7 @@ namespace ExprParser
 			// already numeric or string.
 			foreach (var s in eovn)
 			{
-				if (!(nvr_set.Contains(s) || fi || svr_set.Contains(s)))
+				if (!(nvr_set.Contains(s) || svr_set.Contains(s)))
 				{
 					PABCSystem_implementation______.PABCSystem_implementation______.atv(ref ovr_set, s);
 				}
@@ -327,28 +321,26 @@ namespace ExprParser
 			var oar = odc.ToArray();
 			main = main.FixVarExprs(na, sa, oa, nar, sar, oar);
 			main = main.Optimize(nar, sar, oar);
-			o = ep.GetOptInst(main, new_num_checks, new_str_checks);
-			if (o == this)
+			res = GetOptInst(main, new_num_checks, new_str_checks);
+			if (res == this)
 			{
-				return o;
+				return res;
 			}
-			o.NumChecks = new_num_checks;
-			o.StrChecks = new_str_checks;
-			o.n_vars_names = nar;
-			o.s_vars_names = sar;
-			o.o_vars_names = oar;
-			o.n_vars = na;
-			o.s_vars = sa;
-			o.o_vars = oa;
+			res.NumChecks = new_num_checks;
+			res.StrChecks = new_str_checks;
+			res.n_vars_names = nar;
+			res.s_vars_names = sar;
+			res.o_vars_names = oar;
+			res.n_vars = na;
+			res.s_vars = sa;
+			res.o_vars = oa;
 			main.ClampLists();
-			return o;
+			return res;
 		}
 		
 		public OptExprWrapper ReplaceVar(string vn, OptExprWrapper oe)
 		{
-			var by = this;
-			var o = by.ReplaceVar(vn, oe.GetMain(), oe.n_vars_names, oe.s_vars_names, oe.o_vars_names);
-			return o;
+			return ReplaceVar(vn, oe.GetMain(), oe.n_vars_names, oe.s_vars_names, oe.o_vars_names);
 		}
 		
 		/// <summary>
@@ -362,9 +354,7 @@ namespace ExprParser
 		
 		public bool DoesUseVar(string vn)
 		{
-			bool cond = false;
-			bool result = n_vars_names.Contains(vn) || cond | s_vars_names.Contains(vn) || cond | o_vars_names.Contains(vn);
-			return result;
+			return n_vars_names.Contains(vn) || s_vars_names.Contains(vn) || o_vars_names.Contains(vn);
 		}
 		
 		public void ResetCalc()
@@ -379,16 +369,16 @@ namespace ExprParser
 		{
 			// Every type check runs before any value is written, so a rejected call leaves the
 			// arrays unchanged.
-			foreach (string var in NumChecks.Keys)
+			foreach (string name in NumChecks.Keys)
 			{
-				if (s_vars.ContainsKey(var))
+				if (s_vars.ContainsKey(name))
 				{
 					throw new ValueCannotBeStr();
 				}
 			}
-			foreach (string var in StrChecks.Keys)
+			foreach (string name in StrChecks.Keys)
 			{
-				if (n_vars.ContainsKey(var))
+				if (n_vars.ContainsKey(name))
 				{
 					throw new ValueCannotBeNum();
 				}
@@ -397,10 +387,10 @@ namespace ExprParser
 			// n_vars [2, 0].
 			for (int i = 0; i <= n_vars_names.Length - 1; i++)
 			{
-				string var = n_vars_names[i];
-				if (n_vars.ContainsKey(var))
+				string name = n_vars_names[i];
+				if (n_vars.ContainsKey(name))
 				{
-					this.n_vars[i] = n_vars[var];
+					this.n_vars[i] = n_vars[name];
 				}
 				else
 				{
@@ -410,10 +400,10 @@ namespace ExprParser
 			// A missing string gets "".
 			for (int i = 0; i <= s_vars_names.Length - 1; i++)
 			{
-				string var = s_vars_names[i];
-				if (s_vars.ContainsKey(var))
+				string name = s_vars_names[i];
+				if (s_vars.ContainsKey(name))
 				{
-					this.s_vars[i] = s_vars[var];
+					this.s_vars[i] = s_vars[name];
 				}
 				else
 				{
@@ -422,16 +412,16 @@ namespace ExprParser
 			}
 			for (int i = 0; i <= o_vars_names.Length - 1; i++)
 			{
-				string var = o_vars_names[i];
+				string name = o_vars_names[i];
 				// For an untyped slot a numeric value wins over a string of the same name, and a
 				// name found in neither gets null.
-				if (n_vars.ContainsKey(var))
+				if (n_vars.ContainsKey(name))
 				{
-					o_vars[i] = n_vars[var];
+					o_vars[i] = n_vars[name];
 				}
-				else if (s_vars.ContainsKey(var))
+				else if (s_vars.ContainsKey(name))
 				{
-					o_vars[i] = s_vars[var];
+					o_vars[i] = s_vars[name];
 				}
 				else
 				{
@@ -454,9 +444,8 @@ namespace ExprParser
 		/// </summary>
 		public static OptExprWrapper FromExpr(Expr e, Func<OptExprBase, OptExprBase> conv)
 		{
-			var conv2 = new OptConverter();
-			var o = conv2.GetOptExprWrapper(e, conv);
-			return o;
+			var converter = new OptConverter();
+			return converter.GetOptExprWrapper(e, conv);
 		}
 
 		
@@ -498,7 +487,7 @@ namespace ExprParser
 		/// </summary>
 		public static OptExprWrapper Load(System.IO.BinaryReader br)
 		{
-			OptExprWrapper o;
+			OptExprWrapper res;
 			var nc = new Dictionary<string, ExprContextArea>();
 			int nc_count = br.ReadInt32();
 			for (int i = 1; i <= nc_count; i++)
@@ -535,27 +524,27 @@ namespace ExprParser
 			// Wrapper type follows the loaded expression, the same way GetOptInst chooses it.
 			if (main is OptNExprBase)
 			{
-				o = new OptNExprWrapper(main as OptNExprBase);
+				res = new OptNExprWrapper(main as OptNExprBase);
 			}
 			else if (main is OptSExprBase)
 			{
-				o = new OptSExprWrapper(main as OptSExprBase);
+				res = new OptSExprWrapper(main as OptSExprBase);
 			}
 			else
 			{
-				o = new OptOExprWrapper(main as OptOExprBase);
+				res = new OptOExprWrapper(main as OptOExprBase);
 			}
 			// As in GetOptInst, the expression points back at its wrapper (its messages print through it).
-			main.SetWrapper(o);
-			o.NumChecks = nc;
-			o.StrChecks = sc;
-			o.n_vars_names = nvna;
-			o.s_vars_names = svna;
-			o.o_vars_names = ovna;
-			o.n_vars = nva;
-			o.s_vars = sva;
-			o.o_vars = ova;
-			return o;
+			main.SetWrapper(res);
+			res.NumChecks = nc;
+			res.StrChecks = sc;
+			res.n_vars_names = nvna;
+			res.s_vars_names = svna;
+			res.o_vars_names = ovna;
+			res.n_vars = nva;
+			res.s_vars = sva;
+			res.o_vars = ova;
+			return res;
 		}
 		
 		/// <summary>
@@ -563,9 +552,7 @@ namespace ExprParser
 		/// </summary>
 		public override string ToString()
 		{
-			String result = "";
-			result = GetMain().ToString(n_vars_names, s_vars_names, o_vars_names);
-			return result;
+			return GetMain().ToString(n_vars_names, s_vars_names, o_vars_names);
 		}
 		public string DebugStr
 		{
@@ -575,82 +562,82 @@ namespace ExprParser
 			}
 		}
 		
-		public string ReadKeyA(KeyValuePair<string, ExprContextArea> a)
+		public string ReadKeyA(KeyValuePair<string, ExprContextArea> pair)
 		{
-			return a.Key;
+			return pair.Key;
 		}
 		
-		public ExprContextArea ReadValueA(KeyValuePair<string, ExprContextArea> a)
+		public ExprContextArea ReadValueA(KeyValuePair<string, ExprContextArea> pair)
 		{
-			return a.Value;
+			return pair.Value;
 		}
 		
-		public string ReadKeyB(KeyValuePair<string, ExprContextArea> a)
+		public string ReadKeyB(KeyValuePair<string, ExprContextArea> pair)
 		{
-			return a.Key;
+			return pair.Key;
 		}
 		
-		public ExprContextArea ReadValueB(KeyValuePair<string, ExprContextArea> a)
+		public ExprContextArea ReadValueB(KeyValuePair<string, ExprContextArea> pair)
 		{
-			return a.Value;
+			return pair.Value;
 		}
 		
-		public string ReadKeyC(KeyValuePair<string, ExprContextArea> a)
+		public string ReadKeyC(KeyValuePair<string, ExprContextArea> pair)
 		{
-			return a.Key;
+			return pair.Key;
 		}
 		
-		public ExprContextArea NullValueA(KeyValuePair<string, ExprContextArea> a)
-		{
-			return null;
-		}
-		
-		public string ReadKeyD(KeyValuePair<string, ExprContextArea> a)
-		{
-			return a.Key;
-		}
-		
-		public ExprContextArea NullValueB(KeyValuePair<string, ExprContextArea> a)
+		public ExprContextArea NullValueA(KeyValuePair<string, ExprContextArea> pair)
 		{
 			return null;
 		}
 		
-		public string ReadKeyE(KeyValuePair<string, ExprContextArea> a)
+		public string ReadKeyD(KeyValuePair<string, ExprContextArea> pair)
 		{
-			return a.Key;
+			return pair.Key;
 		}
 		
-		public ExprContextArea NullValueC(KeyValuePair<string, ExprContextArea> a)
-		{
-			return null;
-		}
-		
-		public string ReadKeyF(KeyValuePair<string, ExprContextArea> a)
-		{
-			return a.Key;
-		}
-		
-		public ExprContextArea NullValueD(KeyValuePair<string, ExprContextArea> a)
+		public ExprContextArea NullValueB(KeyValuePair<string, ExprContextArea> pair)
 		{
 			return null;
 		}
 		
-		public string ReadKeyG(KeyValuePair<string, ExprContextArea> a)
+		public string ReadKeyE(KeyValuePair<string, ExprContextArea> pair)
 		{
-			return a.Key;
+			return pair.Key;
 		}
 		
-		public ExprContextArea NullValueE(KeyValuePair<string, ExprContextArea> a)
+		public ExprContextArea NullValueC(KeyValuePair<string, ExprContextArea> pair)
 		{
 			return null;
 		}
 		
-		public string ReadKeyH(KeyValuePair<string, ExprContextArea> a)
+		public string ReadKeyF(KeyValuePair<string, ExprContextArea> pair)
 		{
-			return a.Key;
+			return pair.Key;
 		}
 		
-		public ExprContextArea NullValueF(KeyValuePair<string, ExprContextArea> a)
+		public ExprContextArea NullValueD(KeyValuePair<string, ExprContextArea> pair)
+		{
+			return null;
+		}
+		
+		public string ReadKeyG(KeyValuePair<string, ExprContextArea> pair)
+		{
+			return pair.Key;
+		}
+		
+		public ExprContextArea NullValueE(KeyValuePair<string, ExprContextArea> pair)
+		{
+			return null;
+		}
+		
+		public string ReadKeyH(KeyValuePair<string, ExprContextArea> pair)
+		{
+			return pair.Key;
+		}
+		
+		public ExprContextArea NullValueF(KeyValuePair<string, ExprContextArea> pair)
 		{
 			return null;
 		}

@@ -155,9 +155,7 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string Result = "";
-            Result = string.Format("(%UnFixed+{0})", name);
-            return Result;
+            return string.Format("(%UnFixed+{0})", name);
         }
 
         protected internal UnOptVarExpr()
@@ -249,9 +247,7 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string Result = "";
-            Result = nvn != null ? nvn[id] : string.Format("(%Fixed+{0})", id);
-            return Result;
+            return nvn != null ? nvn[id] : string.Format("(%Fixed+{0})", id);
         }
 
         protected internal OptNVarExpr()
@@ -333,9 +329,7 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string Result = "";
-            Result = svn != null ? svn[id] : string.Format("(%Fixed+{0})", id);
-            return Result;
+            return svn != null ? svn[id] : string.Format("(%Fixed+{0})", id);
         }
 
         protected internal OptSVarExpr()
@@ -414,9 +408,7 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string Result = "";
-            Result = ovn != null ? ovn[id] : string.Format("(%Fixed+{0})", id);
-            return Result;
+            return ovn != null ? ovn[id] : string.Format("(%Fixed+{0})", id);
         }
 
         protected internal OptOVarExpr()
@@ -519,11 +511,8 @@ namespace ExprParser
 
         public string CalcS(Dictionary<string, double> n_vars, Dictionary<string, string> s_vars)
         {
-            string Result = "";
-
             StartCalc(n_vars, s_vars);
-            Result = Main.res;
-            return Result;
+            return Main.res;
         }
 
         public override object Calc(Dictionary<string, double> n_vars, Dictionary<string, string> s_vars)

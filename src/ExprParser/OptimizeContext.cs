@@ -26,8 +26,8 @@ this.StrVarNames=_svn;
 this.ObjVarNames=_ovn;
 }
 
-public IOptExpr OptimizeExpr(IOptExpr a) {
-return a.Optimize(this.NumVarNames, this.StrVarNames, this.ObjVarNames);
+public IOptExpr OptimizeExpr(IOptExpr expr) {
+return expr.Optimize(this.NumVarNames, this.StrVarNames, this.ObjVarNames);
 }
 protected internal OptimizeContext() {
 Initialize();

@@ -63,8 +63,8 @@ this.StrChecks=_StrChecks;
 /// Passes true for numbers and false for strings, so any child that must be a string fails
 /// deduction.
 /// </summary>
-public void DeduceEachSubExpr(IOptExpr a) {
-a.DeduseVarsTypes(this.anvn, this.ArrayStrVars, this.ArrayObjVars, this.GlobalNumVars, this.GlobalStrVars, this.GlobalObjVars, this.LocalNumVars, this.LocalStrVars, this.lovn, true, false, this.NumChecks, this.StrChecks);
+public void DeduceEachSubExpr(IOptExpr expr) {
+expr.DeduseVarsTypes(this.anvn, this.ArrayStrVars, this.ArrayObjVars, this.GlobalNumVars, this.GlobalStrVars, this.GlobalObjVars, this.LocalNumVars, this.LocalStrVars, this.lovn, true, false, this.NumChecks, this.StrChecks);
 }
 protected internal SubExprTypeDeducer() {
 Initialize();

@@ -62,8 +62,8 @@ this.StrChecks=_StrChecks;
 /// <summary>
 /// Children of a numeric product are always deduced as numeric: numbers allowed, strings not.
 /// </summary>
-public void DeduceSubExprTypes(IOptExpr a) {
-a.DeduseVarsTypes(this.anvn, this.ArrayStrVars, this.ArrayObjVars, this.GlobalNumVars, this.GlobalStrVars, this.GlobalObjVars, this.LocalNumVars, this.LocalStrVars, this.lovn, true, false, this.NumChecks, this.StrChecks);
+public void DeduceSubExprTypes(IOptExpr expr) {
+expr.DeduseVarsTypes(this.anvn, this.ArrayStrVars, this.ArrayObjVars, this.GlobalNumVars, this.GlobalStrVars, this.GlobalObjVars, this.LocalNumVars, this.LocalStrVars, this.lovn, true, false, this.NumChecks, this.StrChecks);
 }
 protected internal TypeDeductionContext() {
 Initialize();

@@ -39,26 +39,23 @@ namespace ExprParser
 
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
-            IOptExpr result;
             bool need_copy = false;
-            OptExprBase LF_f(OptExprBase a)
+            OptExprBase transform(OptExprBase a)
             {
                 var res = f(a) as OptExprBase;
                 if (a != res) need_copy = true;
                 return res;
             }
-            var newpar = Args.ConvertAll(LF_f);
+            var newpar = Args.ConvertAll(transform);
             // GetNewInst builds a node of the concrete subclass, so a changed argument keeps the
             // function kind. When nothing changed, the same instance is returned.
-            result = need_copy ? GetNewInst(newpar) : this;
-            return result;
+            return need_copy ? GetNewInst(newpar) : this;
         }
 
         public override OptExprBase Copy()
         {
             // This is a deep copy through GetNewInst, so the copy has the subclass type.
-            OptExprBase ret = (OptExprBase)GetNewInst(Args.ConvertAll(a => (OptExprBase)a.Copy()));
-            return ret;
+            return (OptExprBase)GetNewInst(Args.ConvertAll(a => a.Copy()));
         }
 
         protected internal void CheckParamsBase()
@@ -79,18 +76,18 @@ namespace ExprParser
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
         {
             IOptExpr ret;
-            var r = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptNFuncExpr;
+            var optimized = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptNFuncExpr;
             // Parameters are checked after the arguments are optimized, so types are judged on the
             // simplified arguments.
-            r.CheckParams();
-            if (r.Args.All(a => a is IOptLiteralExpr))
+            optimized.CheckParams();
+            if (optimized.Args.All(a => a is IOptLiteralExpr))
             {
                 // With all-literal arguments, the calc actions run right now and the node's res
                 // becomes a numeric literal.
-                foreach (var a in r.GetCalc()) a();
-                ret = new OptNLiteralExpr(r.res);
+                foreach (var a in optimized.GetCalc()) a();
+                ret = new OptNLiteralExpr(optimized.res);
             }
-            else ret = r;
+            else ret = optimized;
             return ret;
         }
 
@@ -103,21 +100,21 @@ namespace ExprParser
         {
             // The function returns a number, so a context that forbids numbers is a conflict.
             if (!CB_N) throw new ConflictingExprTypesException(null, null);
-            var tt = GetTps();
-            for (int i = 0; i < tt.Length; i++)
+            var tps = GetTps();
+            for (int i = 0; i < tps.Length; i++)
             {
                 // A slot typed string forbids numbers, and a slot typed double forbids strings.
                 // Any other slot type allows both.
-                Args[i].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, tt[i] != typeof(string), tt[i] != typeof(double), NumChecks, StrChecks);
+                Args[i].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, tps[i] != typeof(string), tps[i] != typeof(double), NumChecks, StrChecks);
             }
         }
 
         public override bool IsSame(IOptExpr oe)
         {
             bool ret = false;
-            var a = oe as OptNFuncExpr;
-            if (a != null && a.name == name && a.Args.Length == Args.Length)
-                ret = a.Args.ZipTuple(Args).All(z => z.Item1.IsSame(z.Item2));
+            var other = oe as OptNFuncExpr;
+            if (other != null && other.name == name && other.Args.Length == Args.Length)
+                ret = other.Args.ZipTuple(Args).All(z => z.Item1.IsSame(z.Item2));
             return ret;
         }
 
@@ -154,7 +151,6 @@ namespace ExprParser
 
         public override String ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string ret = "";
             var sb = new StringBuilder();
             PABCImpl.atv(ref sb, name);
             PABCImpl.atv(ref sb, "(");
@@ -166,8 +162,7 @@ namespace ExprParser
                 PABCImpl.atv(ref sb, Args[i].ToString(nvn, svn, ovn));
             }
             PABCImpl.atv(ref sb, ")");
-            ret = sb.ToString();
-            return ret;
+            return sb.ToString();
         }
     }
 }

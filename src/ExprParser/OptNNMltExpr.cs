@@ -64,60 +64,60 @@ namespace ExprParser
             var optimizer = new OptimizeVisitor(nvn, svn, ovn);
             // Children are optimized first so that flattening below sees their final shape.
             var NNtree = TransformAllSubExprs(optimizer.os) as OptNNMltExpr; //Сначала оптимизируем всех детей
-            var _this = new OptNNMltExpr();
+            var flat = new OptNNMltExpr();
             
             // Flattens one level: a nested product's factors are spliced in, and for a nested
             // product in the divisor its numerator and denominator swap sides. Example: a/(b/c)
             // becomes a*c/b.
             if (NNtree.Positive.Concat(NNtree.Negative).Any(a => a is IOptMltExpr)) { //Если хотя бы один из детей - мы должны разобрать его конструкцию (например, было a*((a*b)/c), стало a*(a*b/c), должно стать a(aB/C))
-                _this = new OptNNMltExpr();
+                flat = new OptNNMltExpr();
                 foreach (var a in NNtree.Positive) 
                     if (a is IOptMltExpr mlt) {
-                        _this.Positive.AddRange(mlt.GetPositive().Select(optimizer.oq));
-                        _this.Negative.AddRange(mlt.GetNegative().Select(optimizer.op));
+                        flat.Positive.AddRange(mlt.GetPositive().Select(optimizer.oq));
+                        flat.Negative.AddRange(mlt.GetNegative().Select(optimizer.op));
                     }
-                    else _this.Positive.Add(a);
+                    else flat.Positive.Add(a);
                 foreach (var a in NNtree.Negative) 
                     if (a is IOptMltExpr mlt) {
-                        _this.Negative.AddRange(mlt.GetPositive().Select(optimizer.oo));
-                        _this.Positive.AddRange(mlt.GetNegative().Select(optimizer.om));
+                        flat.Negative.AddRange(mlt.GetPositive().Select(optimizer.oo));
+                        flat.Positive.AddRange(mlt.GetNegative().Select(optimizer.om));
                     }
-                    else _this.Negative.Add(a);
+                    else flat.Negative.Add(a);
             }
-            else _this = NNtree;
+            else flat = NNtree;
             // Literal factors equal to 1 are dropped on both sides; the all-literal fold below
             // then starts from 1, so an emptied product yields literal 1.
-            _this.Positive.RemoveAll(a => a is IOptLiteralExpr && a.res == 1);
-            _this.Negative.RemoveAll(a => a is IOptLiteralExpr && a.res == 1);
+            flat.Positive.RemoveAll(a => a is IOptLiteralExpr && a.res == 1);
+            flat.Negative.RemoveAll(a => a is IOptLiteralExpr && a.res == 1);
             
             // A single numerator with no divisor is returned bare, without the product wrapper.
-            if (_this.Positive.Count == 1 && _this.Negative.Count == 0) return _this.Positive[0];
+            if (flat.Positive.Count == 1 && flat.Negative.Count == 0) return flat.Positive[0];
             
-            int posLiteralCount = _this.Positive.Count(a => a is IOptLiteralExpr),
-                negLiteralCount = _this.Negative.Count(a => a is IOptLiteralExpr);
+            int posLiteralCount = flat.Positive.Count(a => a is IOptLiteralExpr),
+                negLiteralCount = flat.Negative.Count(a => a is IOptLiteralExpr);
             
             // All factors are literals, including the empty case, so the whole node folds to one
             // literal. Example: 6*2/4 gives 3.
-            if (posLiteralCount == _this.Positive.Count && negLiteralCount == _this.Negative.Count) { //if all children are literals
+            if (posLiteralCount == flat.Positive.Count && negLiteralCount == flat.Negative.Count) { //if all children are literals
                 var ret = new OptNLiteralExpr(1);
-                foreach (var a in _this.Positive) ret.res = ret.res * a.res;
-                foreach (var a in _this.Negative) ret.res = ret.res / a.res;
+                foreach (var a in flat.Positive) ret.res = ret.res * a.res;
+                foreach (var a in flat.Negative) ret.res = ret.res / a.res;
                 return ret;
             }
             // With at most one literal and no literal divisors there is nothing to fold.
-            if (posLiteralCount < 2 && negLiteralCount == 0) return _this;
+            if (posLiteralCount < 2 && negLiteralCount == 0) return flat;
             
             // Literals are folded into one constant placed last in Positive; a divisor literal 4
             // with numerator literal 2 gives 0.5. A folded value of exactly 1 is omitted.
-            var nnn = new OptNNMltExpr();
+            var folded = new OptNNMltExpr();
             var lit = 1.0;
-            foreach (var a in _this.Positive) 
-                if (a is IOptLiteralExpr) lit *= a.res; else nnn.Positive.Add(a);
-            foreach (var a in _this.Negative) {
-                if (a is IOptLiteralExpr) lit /= a.res; else nnn.Negative.Add(a);
+            foreach (var a in flat.Positive) 
+                if (a is IOptLiteralExpr) lit *= a.res; else folded.Positive.Add(a);
+            foreach (var a in flat.Negative) {
+                if (a is IOptLiteralExpr) lit /= a.res; else folded.Negative.Add(a);
             }
-            if (lit != 1) nnn.Positive.Add(new OptNLiteralExpr(lit));
-            return nnn;
+            if (lit != 1) folded.Positive.Add(new OptNLiteralExpr(lit));
+            return folded;
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace ExprParser
         public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S, Dictionary<string, ExprContextArea> NumChecks, Dictionary<string, ExprContextArea> StrChecks) {
             var context = new TypeDeductionContext(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, NumChecks, StrChecks);
             // A product is always numeric, so a context that forbids numbers is a type conflict.
-            if (!CB_N) throw new ConflictingExprTypesException((Type)null, (Type)null);
+            if (!CB_N) throw new ConflictingExprTypesException(null, null);
             ExecuteOnEverySubExpr(context.DeduceSubExprTypes);
         }
 
@@ -158,7 +158,7 @@ namespace ExprParser
         /// consumed and must read in this same order.
         /// </summary>
         public override void Save(BinaryWriter bw) {
-            bw.Write((byte) 3);
+            bw.Write((byte) OptExprsTypes.ExprMlt);
             bw.Write((byte) 1);
             bw.Write(Positive.Count);
             foreach (var el in Positive) el.Save(bw);
@@ -176,24 +176,22 @@ namespace ExprParser
         
         }
         public override string ToString(string[] nvn, string[] svn, string[] ovn) {
-            string str = "";
             var sb = new StringBuilder();
             sb.Append("(");
             // An empty numerator prints as 1 so that a pure quotient still reads (1/x).
             if (Positive.Count != 0) { sb.Append(Positive[0].ToString(nvn, svn, ovn)); for (var i = 1; i <= Positive.Count - 1; i++) { sb.Append("*"); sb.Append(Positive[i].ToString(nvn, svn, ovn)); } } else sb.Append("1");
             for (var i = 0; i <= Negative.Count - 1; i++) { sb.Append("/"); sb.Append(Negative[i].ToString(nvn, svn, ovn)); }
             sb.Append(")");
-            str = sb.ToString();
-            return str;
+            return sb.ToString();
         }
         
         protected internal OptNNMltExpr() {
             InitLists();
         }
 
-        protected internal OptNExprBase CopyPositiveItem(OptNExprBase a) => (OptNExprBase)((OptExprBase)a).Copy();
+        protected internal OptNExprBase CopyPositiveItem(OptNExprBase a) => (OptNExprBase)a.Copy();
 
-        protected internal OptNExprBase CopyNegativeItem(OptNExprBase a) => (OptNExprBase)((OptExprBase)a).Copy();
+        protected internal OptNExprBase CopyNegativeItem(OptNExprBase a) => (OptNExprBase)a.Copy();
 
         protected internal bool IsSamePositiveItem(Tuple<OptNExprBase, OptNExprBase> a) => a.Item1.IsSame(a.Item2);
 

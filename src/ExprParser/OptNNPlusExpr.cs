@@ -48,26 +48,26 @@ namespace ExprParser
             // Set when f returns a different instance for any operand; this is a reference
             // comparison.
             bool need_copy = false;
-            var cl = new List<OptNExprBase>(this.Positive.ConvertAll<OptNExprBase>(a =>
+            var newPositive = new List<OptNExprBase>(this.Positive.ConvertAll<OptNExprBase>(a =>
             {
-                OptNExprBase r = f(a as IOptExpr as OptExprBase) as OptNExprBase;
-                if (a != r)
+                OptNExprBase converted = f(a) as OptNExprBase;
+                if (a != converted)
                     need_copy = true;
-                return r;
+                return converted;
             }));
-            var cr = new List<OptNExprBase>(this.Negative.ConvertAll<OptNExprBase>(a =>
+            var newNegative = new List<OptNExprBase>(this.Negative.ConvertAll<OptNExprBase>(a =>
             {
-                OptNExprBase r = f(a as IOptExpr as OptExprBase) as OptNExprBase;
-                if (a != r)
+                OptNExprBase converted = f(a) as OptNExprBase;
+                if (a != converted)
                     need_copy = true;
-                return r;
+                return converted;
             }));
             // If every operand came back unchanged, this node is reused, not reallocated.
             if (need_copy)
             {
                 var res = new OptNNPlusExpr();
-                res.Positive = cl;
-                res.Negative = cr;
+                res.Positive = newPositive;
+                res.Negative = newNegative;
                 return res;
             }
             else
@@ -95,107 +95,107 @@ namespace ExprParser
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
         {
             IOptExpr res;
-            var newthis = TransformAllSubExprs(a => (a as IOptExpr).Optimize(nvn, svn, ovn)) as OptNNPlusExpr;
-            OptNNPlusExpr x, y;
-            int l, r;
+            var newthis = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptNNPlusExpr;
+            OptNNPlusExpr flat, folded;
+            int posLiterals, negLiterals;
             // Only OptNNPlusExpr operands are merged; any other sum node stays as a single
             // operand.
             if (newthis.Positive.Concat(newthis.Negative).Any(a => a is IOptPlusExpr))
             {
-                x = new OptNNPlusExpr();
-                foreach (var _t171 in newthis.Positive)
+                flat = new OptNNPlusExpr();
+                foreach (var item in newthis.Positive)
                 {
-                    if (_t171 is OptNNPlusExpr nested)
+                    if (item is OptNNPlusExpr nested)
                     {
-                        x.Positive.AddRange(nested.Positive);
-                        x.Negative.AddRange(nested.Negative);
+                        flat.Positive.AddRange(nested.Positive);
+                        flat.Negative.AddRange(nested.Negative);
                     }
                     else
                     {
-                        x.Positive.Add(_t171);
+                        flat.Positive.Add(item);
                     }
                 }
-                foreach (var _t172 in newthis.Negative)
+                foreach (var item in newthis.Negative)
                 {
                     // A subtracted sum swaps signs: a-(b-c) gives Positive [a, c] and Negative
                     // [b].
-                    if (_t172 is OptNNPlusExpr nested)
+                    if (item is OptNNPlusExpr nested)
                     {
-                        x.Negative.AddRange(nested.Positive);
-                        x.Positive.AddRange(nested.Negative);
+                        flat.Negative.AddRange(nested.Positive);
+                        flat.Positive.AddRange(nested.Negative);
                     }
                     else
                     {
-                        x.Negative.Add(_t172);
+                        flat.Negative.Add(item);
                     }
                 }
             }
             else
             {
-                x = newthis;
+                flat = newthis;
             }
             // Constant zeros add nothing, so they are dropped from both lists.
-            x.Positive.RemoveAll(a => a is IOptLiteralExpr && a.res == 0.0);
-            x.Negative.RemoveAll(a => a is IOptLiteralExpr && a.res == 0.0);
+            flat.Positive.RemoveAll(a => a is IOptLiteralExpr && a.res == 0.0);
+            flat.Negative.RemoveAll(a => a is IOptLiteralExpr && a.res == 0.0);
             // A lone positive operand stands for the whole sum.
-            if (x.Positive.Count == 1 && x.Negative.Count == 0)
+            if (flat.Positive.Count == 1 && flat.Negative.Count == 0)
             {
-                res = x.Positive[0];
+                res = flat.Positive[0];
             }
             else
             {
-                l = x.Positive.Count(a => a is IOptLiteralExpr);
-                r = x.Negative.Count(a => a is IOptLiteralExpr);
+                posLiterals = flat.Positive.Count(a => a is IOptLiteralExpr);
+                negLiterals = flat.Negative.Count(a => a is IOptLiteralExpr);
                 // Every operand is a constant, so the sum folds to one literal: 2+3-1 gives 4.
                 // With both lists empty the literal holds the starting value of a new literal.
-                if (l == x.Positive.Count && r == x.Negative.Count)
+                if (posLiterals == flat.Positive.Count && negLiterals == flat.Negative.Count)
                 {
-                    var t = new OptNLiteralExpr();
-                    foreach (var _t173 in x.Positive)
-                        t.res += _t173.res;
-                    foreach (var _t174 in x.Negative)
-                        t.res -= _t174.res;
-                    res = t;
+                    var sum = new OptNLiteralExpr();
+                    foreach (var item in flat.Positive)
+                        sum.res += item.res;
+                    foreach (var item in flat.Negative)
+                        sum.res -= item.res;
+                    res = sum;
                 }
                 else
                 {
                     // At most one positive constant and none subtracted leaves nothing to fold.
-                    if (l < 2 && r == 0)
+                    if (posLiterals < 2 && negLiterals == 0)
                     {
-                        res = x;
+                        res = flat;
                     }
                     else
                     {
                         // Constants are gathered into one literal appended to Positive: x+2-5+y-z
                         // gives Positive [x, y, -3] and Negative [z].
-                        y = new OptNNPlusExpr();
-                        var c = 0.0;
-                        foreach (var _t175 in x.Positive)
+                        folded = new OptNNPlusExpr();
+                        var constant = 0.0;
+                        foreach (var item in flat.Positive)
                         {
-                            if (_t175 is IOptLiteralExpr)
+                            if (item is IOptLiteralExpr)
                             {
-                                c += _t175.res;
+                                constant += item.res;
                             }
                             else
                             {
-                                y.Positive.Add(_t175);
+                                folded.Positive.Add(item);
                             }
                         }
-                        foreach (var _t176 in x.Negative)
+                        foreach (var item in flat.Negative)
                         {
-                            if (_t176 is IOptLiteralExpr)
+                            if (item is IOptLiteralExpr)
                             {
-                                c -= _t176.res;
+                                constant -= item.res;
                             }
                             else
                             {
-                                y.Negative.Add(_t176);
+                                folded.Negative.Add(item);
                             }
                         }
                         // A net constant of zero is left out.
-                        if (c != 0.0)
-                            y.Positive.Add(new OptNLiteralExpr(c));
-                        res = y;
+                        if (constant != 0.0)
+                            folded.Positive.Add(new OptNLiteralExpr(constant));
+                        res = folded;
                     }
                 }
             }
@@ -236,18 +236,18 @@ namespace ExprParser
         public override bool IsSame(IOptExpr oe)
         {
             bool res = false;
-            if (!(oe is OptNNPlusExpr t))
+            if (!(oe is OptNNPlusExpr other))
             {
             }
-            else if (t.Positive.Count != Positive.Count)
+            else if (other.Positive.Count != Positive.Count)
             {
             }
-            else if (t.Negative.Count != Negative.Count)
+            else if (other.Negative.Count != Negative.Count)
             {
             }
             else
             {
-                res = t.Positive.ZipTuple(Positive).All(a => a.Item1.IsSame(a.Item2)) && t.Negative.ZipTuple(Negative).All(a => a.Item1.IsSame(a.Item2));
+                res = other.Positive.ZipTuple(Positive).All(a => a.Item1.IsSame(a.Item2)) && other.Negative.ZipTuple(Negative).All(a => a.Item1.IsSame(a.Item2));
             }
             return res;
         }
@@ -283,11 +283,11 @@ namespace ExprParser
         /// </summary>
         public OptNNPlusExpr(BinaryReader br, double[] nv, string[] sv, object[] ov)
         {
-            var l = br.ReadInt32();
-            for (int i = 1; i <= l; i++)
+            var count = br.ReadInt32();
+            for (int i = 1; i <= count; i++)
                 this.Positive.Add((OptNExprBase)OptExprBase.Load(br, nv, sv, ov));
-            l = br.ReadInt32();
-            for (int i = 1; i <= l; i++)
+            count = br.ReadInt32();
+            for (int i = 1; i <= count; i++)
                 this.Negative.Add((OptNExprBase)OptExprBase.Load(br, nv, sv, ov));
         }
 
@@ -297,7 +297,6 @@ namespace ExprParser
         /// </summary>
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var str = "";
             var sb = new StringBuilder();
             sb.Append("(");
             if (Positive.Count > 0)
@@ -315,8 +314,7 @@ namespace ExprParser
                 sb.Append(Negative[i].ToString(nvn, svn, ovn));
             }
             sb.Append(")");
-            str = sb.ToString();
-            return str;
+            return sb.ToString();
         }
     }
 }

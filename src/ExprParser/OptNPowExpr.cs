@@ -44,13 +44,13 @@ namespace ExprParser
             bool need_copy = false;
             // This tracks by reference whether any child came back as a different object, so an
             // unchanged subtree is returned as the same instance.
-            OptExprBase LF_f(OptExprBase a)
+            OptExprBase transform(OptExprBase a)
             {
                 var res = f(a) as OptExprBase;
                 if (a != res) need_copy = true;
                 return res;
             }
-            var NewPos = Positive.ConvertAll(a => (OptNExprBase)LF_f(a));
+            var NewPos = Positive.ConvertAll(a => (OptNExprBase)transform(a));
             if (need_copy)
             {
                 // A new node is built only when a child changed, so shared nodes are never
@@ -78,14 +78,12 @@ namespace ExprParser
         public override OptExprBase Copy()
         {
             // This is a deep copy. Each operand is copied, not just the list.
-            OptExprBase ret = new OptNPowExpr(Positive.ConvertAll(a => (OptNExprBase)a.Copy()));
-            return ret;
+            return new OptNPowExpr(Positive.ConvertAll(a => (OptNExprBase)a.Copy()));
         }
 
         public IEnumerable<OptExprBase> GetPositive()
         {
-            var ret = Positive.Select(a => (OptExprBase)(a as OptExprBase));
-            return ret;
+            return Positive.Select(a => a as OptExprBase);
         }
 
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
@@ -93,53 +91,53 @@ namespace ExprParser
             IOptExpr ret;
             // The children are optimized first, so the folding below sees already-simplified
             // operands.
-            var r = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptNPowExpr;
-            OptNPowExpr rr;
+            var optimized = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptNPowExpr;
+            OptNPowExpr flat;
             // If the first operand is itself a chain, its operands are spliced in front of the
             // remaining ones. A chain nested in the first position becomes one flat chain.
-            if (r.Positive[0] is IOptPowExpr first_pow)
+            if (optimized.Positive[0] is IOptPowExpr first_pow)
             {
-                rr = new OptNPowExpr();
+                flat = new OptNPowExpr();
                 foreach (var x in first_pow.GetPositive())
                 {
-                    rr.Positive.Add(OptExprBase.AsDefinitelyNumExpr(x, null).Optimize(nvn, svn, ovn) as OptNExprBase);
+                    flat.Positive.Add(OptExprBase.AsDefinitelyNumExpr(x, null).Optimize(nvn, svn, ovn) as OptNExprBase);
                 }
-                rr.Positive.AddRange(r.Positive.Skip(1));//Добавление последующих элементов после первого
+                flat.Positive.AddRange(optimized.Positive.Skip(1));//Добавление последующих элементов после первого
             }
-            else rr = r;
+            else flat = optimized;
             // Every literal operand equal to 1 after the base is dropped; a base of 1 stays (1^x is 1).
-            var base_op = rr.Positive[0];
-            rr.Positive.RemoveAll(a=>a != base_op && a is OptNLiteralExpr aa && aa.res==1);//Удаление лишних единиц
-            if (rr.Positive.Count == 1)//Если остался один операнд, то...
+            var base_op = flat.Positive[0];
+            flat.Positive.RemoveAll(a=>a != base_op && a is OptNLiteralExpr aa && aa.res==1);//Удаление лишних единиц
+            if (flat.Positive.Count == 1)//Если остался один операнд, то...
             {
                 // With one operand left, that operand replaces the whole chain.
-                ret=rr.Positive[0];
+                ret=flat.Positive[0];
             }
             else
             {
-                var literals_count = rr.Positive.Count(a => a is IOptLiteralExpr);
+                var literals_count = flat.Positive.Count(a => a is IOptLiteralExpr);
                 // When every operand is a literal, the chain is folded into a single literal in
                 // the same left-to-right order as Calc.
-                if (literals_count == rr.Positive.Count)//Если все операнды - литералы
+                if (literals_count == flat.Positive.Count)//Если все операнды - литералы
                 {
-                    double res = rr.Positive[0].res;
-                    foreach (var p in rr.Positive.Skip(1)) res = res.atz(p.res);
+                    double res = flat.Positive[0].res;
+                    foreach (var p in flat.Positive.Skip(1)) res = res.atz(p.res);
                     ret = new OptNLiteralExpr(res);
                 }
                 else if (literals_count < 2)//Если литералов меньше двух
                 {
                     // With one literal or none there is nothing to combine, so the chain is kept.
-                    ret = rr;
+                    ret = flat;
                 }
                 else
                 {
                     // Two or more literals, with the first one a literal: every later literal is
                     // folded into the first. The non-literals keep their relative order after it.
-                    if (rr.Positive[0] is OptNLiteralExpr && rr.Positive[0] is var first_lit)//Если первый литерал
+                    if (flat.Positive[0] is OptNLiteralExpr && flat.Positive[0] is var first_lit)//Если первый литерал
                     {
                         var new_pow = new OptNPowExpr();
                         new_pow.Positive.Add(first_lit = new OptNLiteralExpr(first_lit.res));
-                        foreach (var p in rr.Positive.Skip(1))
+                        foreach (var p in flat.Positive.Skip(1))
                         {
                             if (p is IOptLiteralExpr)//Если есть литерал после первого знака
                             {
@@ -158,8 +156,8 @@ namespace ExprParser
                         // Two or more literals, with the first one not a literal: the later
                         // literals are multiplied into one exponent. For example, x^2^3 gives x^6.
                         double constp = 1;
-                        new_pow.Positive.Add(rr.Positive[0]);/*Первый ЭТО НЕ литерал!!!*/
-                        foreach (var p in rr.Positive.Skip(1))
+                        new_pow.Positive.Add(flat.Positive[0]);/*Первый ЭТО НЕ литерал!!!*/
+                        foreach (var p in flat.Positive.Skip(1))
                         {
                             // Infinite literals are not multiplied in. They stay as separate
                             // operands in their original position.
@@ -207,11 +205,11 @@ namespace ExprParser
         public override bool IsSame(IOptExpr oe)
         {
             bool ret = false;
-            var a = oe as OptNPowExpr;
+            var other = oe as OptNPowExpr;
             // Nodes match only if both are chains of equal length whose operands match pairwise in
             // order.
-            if (a != null && a.Positive.Count == Positive.Count)
-                ret = a.Positive.ZipTuple(Positive).All(z=>z.Item1.IsSame(z.Item2));
+            if (other != null && other.Positive.Count == Positive.Count)
+                ret = other.Positive.ZipTuple(Positive).All(z=>z.Item1.IsSame(z.Item2));
             return ret;
         }
 
@@ -245,16 +243,15 @@ namespace ExprParser
         {
             InitPositive();
 
-            int c = br.ReadInt32();
+            int count = br.ReadInt32();
             // This loop reads exactly the count written by Save. Each operand is loaded
             // recursively with the same value arrays.
-            for (int i = 1; i <= c; i++)
+            for (int i = 1; i <= count; i++)
                 Positive.Add((OptNExprBase)OptExprBase.Load(br, nv, sv, ov));
         }
 
         public override String ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string ret = "";
             var sb = new StringBuilder();
             // The whole chain is wrapped in parentheses, so nesting stays unambiguous when
             // printed. Positive[0] requires at least one operand.
@@ -266,8 +263,7 @@ namespace ExprParser
                 PABCImpl.atv(ref sb, Positive[i].ToString(nvn, svn, ovn));
             }
             PABCImpl.atv(ref sb, ")");
-            ret = sb.ToString();
-            return ret;
+            return sb.ToString();
         }
     }
 }

@@ -139,10 +139,10 @@ namespace ExprParser
 
             // Both lists are converted before need_copy is read, so a change in either list
             // triggers the copy.
-            var p = Positive.ConvertAll(convert);
-            var n = Negative.ConvertAll(convert);
+            var newPositive = Positive.ConvertAll(convert);
+            var newNegative = Negative.ConvertAll(convert);
             if (need_copy)
-                result = new OptOMltExpr { Positive = p, Negative = n };
+                result = new OptOMltExpr { Positive = newPositive, Negative = newNegative };
             else
                 result = this;
 
@@ -163,22 +163,19 @@ namespace ExprParser
 
         public override OptExprBase Copy()
         {
-            OptExprBase result = new OptOMltExpr(Positive.ConvertAll(a => a.Copy()), Negative.ConvertAll(a => a.Copy()));
-            return result;
+            return new OptOMltExpr(Positive.ConvertAll(a => a.Copy()), Negative.ConvertAll(a => a.Copy()));
         }
 
         public bool AnyNegative() => Negative.Any();
 
         public IEnumerable<OptExprBase> GetPositive()
         {
-            IEnumerable<OptExprBase> result = Positive;
-            return result;
+            return Positive;
         }
 
         public IEnumerable<OptExprBase> GetNegative()
         {
-            IEnumerable<OptExprBase> result = Negative;
-            return result;
+            return Negative;
         }
 
 
@@ -193,51 +190,51 @@ namespace ExprParser
 
             // Children are optimized first, so the flattening and folding below work on already
             // normalized operands.
-            var tmp = TransformAllSubExprs(Optimize) as OptOMltExpr;
+            var optimized = TransformAllSubExprs(Optimize) as OptOMltExpr;
 
-            OptOMltExpr tmp2;
+            OptOMltExpr flat;
             // Nested products are spliced into this one. A divisor's own divisors move into
             // Positive, because a/(b/c) equals a*c/b.
-            if (tmp.Positive.Concat(tmp.Negative).Any(a => a is IOptMltExpr))//"сгладим" a,b,c*d*k,e => a*b*c*d*k*e
+            if (optimized.Positive.Concat(optimized.Negative).Any(a => a is IOptMltExpr))//"сгладим" a,b,c*d*k,e => a*b*c*d*k*e
             {
-                tmp2 = new OptOMltExpr();
-                foreach (var item in tmp.Positive)
+                flat = new OptOMltExpr();
+                foreach (var item in optimized.Positive)
                 {
                     bool flag = false;
-                    if (item is IOptMltExpr p)
+                    if (item is IOptMltExpr mlt)
                     {
                         flag = true;
-                        tmp2.Positive.AddRange(p.GetPositive()); tmp2.Negative.AddRange(p.GetNegative());
+                        flat.Positive.AddRange(mlt.GetPositive()); flat.Negative.AddRange(mlt.GetNegative());
                     }
 
                     if (!flag)
-                        tmp2.Positive.Add(item);
+                        flat.Positive.Add(item);
                 }
-                foreach (var item in tmp.Negative)
+                foreach (var item in optimized.Negative)
                 {
                     bool flag = false;
-                    if (item is IOptMltExpr p)
+                    if (item is IOptMltExpr mlt)
                     {
                         flag = true;
-                        tmp2.Negative.AddRange(p.GetPositive()); tmp2.Positive.AddRange(p.GetNegative());
+                        flat.Negative.AddRange(mlt.GetPositive()); flat.Positive.AddRange(mlt.GetNegative());
                     }
 
                     if (!flag)
-                        tmp2.Negative.Add(item);
+                        flat.Negative.Add(item);
                 }
             }
             else
-                tmp2 = tmp;
+                flat = optimized;
             //удалим всё, что не умножается и не делится ни на что, то есть дельта-1, 1 про состоянии это ни тождественно 1.
-            tmp2.Positive.RemoveAll(a => a is OptNLiteralExpr && (a.GetRes() as double?) == 1);
-            tmp2.Negative.RemoveAll(a => a is OptNLiteralExpr && (a.GetRes() as double?) == 1);
+            flat.Positive.RemoveAll(a => a is OptNLiteralExpr && (a.GetRes() as double?) == 1);
+            flat.Negative.RemoveAll(a => a is OptNLiteralExpr && (a.GetRes() as double?) == 1);
             //теперь посмотрим, что будет представлять умножение длинной в 1.
-            if (tmp2.Positive.Count == 1 && tmp2.Negative.Count == 0)
-                result = tmp2.Positive[0];
+            if (flat.Positive.Count == 1 && flat.Negative.Count == 0)
+                result = flat.Positive[0];
             else
             {
                 //а теперь собственно сама оптимизация, она зависит от количества строк внутри.
-                var concat = tmp2.Positive.Concat(tmp2.Negative);
+                var concat = flat.Positive.Concat(flat.Negative);
                 int count = concat.Count(a => a is OptSExprBase);
                 // At most one string operand is allowed anywhere in the product, whether it is a
                 // factor or a divisor.
@@ -246,82 +243,82 @@ namespace ExprParser
                 else if (count == 1)
                 {
                     // S*N/N*N = S*N - тут уже не обязательно складывать - оно, вроде, и так сложится при оптимизации.
-                    OptSNMltExpr tmpMlt = new OptSNMltExpr();
-                    OptNNMltExpr tmp3 = new OptNNMltExpr();
-                    foreach (var item in tmp2.Positive)
+                    OptSNMltExpr strMlt = new OptSNMltExpr();
+                    OptNNMltExpr numMlt = new OptNNMltExpr();
+                    foreach (var item in flat.Positive)
                     {
                         bool flag = false;
-                        if (item is OptSExprBase p)
+                        if (item is OptSExprBase str)
                         {
                             flag = true;
-                            tmpMlt.Base = p;
+                            strMlt.Base = str;
                         }
 
                         if (!flag)
-                            tmp3.Positive.Add(AsDefinitelyNumExpr(item, null));
+                            numMlt.Positive.Add(AsDefinitelyNumExpr(item, null));
                     }
-                    tmp3.Negative.AddRange(tmp2.Negative.Select(a => AsDefinitelyNumExpr(a, null)));
-                    tmpMlt.Positive = tmp3;
-                    result = tmpMlt.Optimize(nvn, svn, ovn);
+                    numMlt.Negative.AddRange(flat.Negative.Select(a => AsDefinitelyNumExpr(a, null)));
+                    strMlt.Positive = numMlt;
+                    result = strMlt.Optimize(nvn, svn, ovn);
                 }
                 else if (concat.All(a => a is OptNExprBase || a is OptNullLiteralExpr))
                 {
-                    var tmp3 = new OptNNMltExpr();
-                    tmp3.Positive = tmp2.Positive.ConvertAll(a => AsDefinitelyNumExpr(a, null));
-                    tmp3.Negative = tmp2.Negative.ConvertAll(a => AsDefinitelyNumExpr(a, null));
-                    result = tmp3.Optimize(nvn, svn, ovn);
+                    var numMlt = new OptNNMltExpr();
+                    numMlt.Positive = flat.Positive.ConvertAll(a => AsDefinitelyNumExpr(a, null));
+                    numMlt.Negative = flat.Negative.ConvertAll(a => AsDefinitelyNumExpr(a, null));
+                    result = numMlt.Optimize(nvn, svn, ovn);
                 }
                 else if (concat.Count(a => a is IOptLiteralExpr) <= 1)
                 {
-                    result = tmp2;//так и сиим.
+                    result = flat;//так и сиим.
                 }
                 else
                 {
-                    // Literal factors and divisors are folded into one coefficient d, and null
+                    // Literal factors and divisors are folded into one coefficient, coef, and null
                     // literals count as 0. For example, 2*x*3/4 becomes x*1.5.
-                    OptOMltExpr tmpMlt = new OptOMltExpr();
-                    double d = 1;
-                    foreach (var item in tmp2.Positive)
+                    OptOMltExpr folded = new OptOMltExpr();
+                    double coef = 1;
+                    foreach (var item in flat.Positive)
                     {
                         bool flag = false;
-                        if (item is OptNLiteralExpr p)
+                        if (item is OptNLiteralExpr lit)
                         {
                             flag = true;
-                            d *= p.res;
+                            coef *= lit.res;
                         }
 
                         if (!flag)
                         {
                             if (item is OptNullLiteralExpr)
-                                d *= 0;
+                                coef *= 0;
                             else
-                                tmpMlt.Positive.Add(item);
+                                folded.Positive.Add(item);
                         }
                     }
-                    foreach (var item in tmp2.Negative)
+                    foreach (var item in flat.Negative)
                     {
                         bool flag = false;
-                        if (item is OptNLiteralExpr p)
+                        if (item is OptNLiteralExpr lit)
                         {
                             flag = true;
-                            d /= p.res;
+                            coef /= lit.res;
                         }
 
                         if (!flag)
                         {
                             if (item is OptNullLiteralExpr)
-                                d /= 0;
+                                coef /= 0;
                             else
-                                tmpMlt.Negative.Add(item);
+                                folded.Negative.Add(item);
                         }
                     }
 
 
                     // A folded coefficient of exactly 1 is dropped. Any other value, including 0,
                     // NaN or infinity, is appended as the last factor.
-                    if (d != 1)//а тут уже не обязательно.
-                        tmpMlt.Positive.Add(new OptNLiteralExpr(d));//вернем его назад, но уже оптимизированным.
-                    result = tmpMlt;
+                    if (coef != 1)//а тут уже не обязательно.
+                        folded.Positive.Add(new OptNLiteralExpr(coef));//вернем его назад, но уже оптимизированным.
+                    result = folded;
                 }
             }
             return result;
@@ -354,28 +351,27 @@ namespace ExprParser
             bool result = false;
             bool flag = true;
 #region Category.Agnr
-            var me = oe as OptOMltExpr;
-            if (me == null)
+            var other = oe as OptOMltExpr;
+            if (other == null)
                 return result;
 #endregion
             // The comparison is by position, so the same operands in a different order count as
             // not the same.
-            if (me.Positive.Count != Positive.Count)
+            if (other.Positive.Count != Positive.Count)
                 return result;
-            if (me.Negative.Count != Negative.Count)
+            if (other.Negative.Count != Negative.Count)
                 return result;
 
             result =
-            me.Positive.Zip(Positive, Tuple.Create).All(a => a.Item1.IsSame(a.Item2)) &&
+            other.Positive.Zip(Positive, Tuple.Create).All(a => a.Item1.IsSame(a.Item2)) &&
             flag &&
-            me.Negative.Zip(Negative, Tuple.Create).All(a => a.Item1.IsSame(a.Item2));
+            other.Negative.Zip(Negative, Tuple.Create).All(a => a.Item1.IsSame(a.Item2));
             return result;
         }
 
         public override IEnumerable<Action> GetCalc()
         {
-            IEnumerable<Action> result;
-            result = CalcImpl();
+            return CalcImpl();
             IEnumerable<Action> CalcImpl()
             {
                 // Every operand contributes its full subtree. This node's Calc is always yielded
@@ -388,7 +384,6 @@ namespace ExprParser
                         yield return item2;
                 yield return Calc;
             }
-            return result;
         }
 
 
@@ -398,7 +393,7 @@ namespace ExprParser
             // These two bytes are the type tag for this node. Load has to recognise them before it
             // calls the BinaryReader constructor, which reads only the counts and operands that
             // follow.
-            bw.Write((byte)3);
+            bw.Write((byte)OptExprsTypes.ExprMlt);
             bw.Write((byte)4);
             bw.Write(Positive.Count);
             foreach (var item in Positive)
@@ -413,13 +408,13 @@ namespace ExprParser
             InitLists();
             // The format is a count followed by that many operands, once for Positive and once for
             // Negative, in the same order Save writes them.
-            int c = br.ReadInt32();
-            for (int i = 1; i <= c; i++)
+            int count = br.ReadInt32();
+            for (int i = 1; i <= count; i++)
             {
                 Positive.Add(OptExprBase.Load(br, nv, sv, ov));
             }
-            c = br.ReadInt32();
-            for (int i = 1; i <= c; i++)
+            count = br.ReadInt32();
+            for (int i = 1; i <= count; i++)
             {
                 Negative.Add(OptExprBase.Load(br, nv, sv, ov));
             }
@@ -428,28 +423,26 @@ namespace ExprParser
 
         public override String ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string result = "";
-            var res = new StringBuilder();
-            res.Append("(");
+            var sb = new StringBuilder();
+            sb.Append("(");
             if (Positive.Count != 0)
             {
-                res.Append(Positive[0].ToString(nvn, svn, ovn));
+                sb.Append(Positive[0].ToString(nvn, svn, ovn));
                 for (int i = 1; i <= Positive.Count - 1; i++)
                 {
-                    res.Append("*");
-                    res.Append(Positive[i].ToString(nvn, svn, ovn));
+                    sb.Append("*");
+                    sb.Append(Positive[i].ToString(nvn, svn, ovn));
                 }
             }
             else
-                res.Append("1");
+                sb.Append("1");
             for (int i = 0; i <= Negative.Count - 1; i++)
             {
-                res.Append("/");
-                res.Append(Negative[i].ToString(nvn, svn, ovn));
+                sb.Append("/");
+                sb.Append(Negative[i].ToString(nvn, svn, ovn));
             }
-            res.Append(")");
-            result = res.ToString();
-            return result;
+            sb.Append(")");
+            return sb.ToString();
         }
 
 

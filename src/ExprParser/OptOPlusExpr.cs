@@ -61,10 +61,10 @@ namespace ExprParser
                 return res;
             }
 
-            var p = Positive.ConvertAll(convert);
-            var n = Negative.ConvertAll(convert);
+            var newPositive = Positive.ConvertAll(convert);
+            var newNegative = Negative.ConvertAll(convert);
             if (need_copy)
-                result = new OptOPlusExpr { Positive = p, Negative = n };
+                result = new OptOPlusExpr { Positive = newPositive, Negative = newNegative };
             else
                 result = this;
 
@@ -80,20 +80,17 @@ namespace ExprParser
 
         public override OptExprBase Copy()
         {
-            OptExprBase result = new OptOPlusExpr(Positive.ConvertAll(a => a.Copy()), Negative.ConvertAll(a => a.Copy()));
-            return result;
+            return new OptOPlusExpr(Positive.ConvertAll(a => a.Copy()), Negative.ConvertAll(a => a.Copy()));
         }
 
         public IEnumerable<OptExprBase> GetPositive()
         {
-            IEnumerable<OptExprBase> result = Positive;
-            return result;
+            return Positive;
         }
 
         public IEnumerable<OptExprBase> GetNegative()
         {
-            IEnumerable<OptExprBase> result = Negative;
-            return result;
+            return Negative;
         }
 
         /// <summary>
@@ -106,25 +103,25 @@ namespace ExprParser
             IOptExpr result;
             IOptExpr Optimize(IOptExpr a) => a.Optimize(nvn, svn, ovn);
 
-            var tmp = TransformAllSubExprs(Optimize) as OptOPlusExpr;
-            var concat = tmp.Positive.Concat(tmp.Negative);
+            var optimized = TransformAllSubExprs(Optimize) as OptOPlusExpr;
+            var concat = optimized.Positive.Concat(optimized.Negative);
             if (concat.Any(a => a is OptSExprBase))
             {
-                if (tmp.Negative.Count != 0)
+                if (optimized.Negative.Count != 0)
                     throw new CannotSubStringExprException(this);
-                var tmp2 = new OptSSPlusExpr();
-                tmp2.Positive.AddRange(tmp.Positive.Select(AsStrExpr));
-                result = tmp2.Optimize(nvn, svn, ovn);
+                var strPlus = new OptSSPlusExpr();
+                strPlus.Positive.AddRange(optimized.Positive.Select(AsStrExpr));
+                result = strPlus.Optimize(nvn, svn, ovn);
             }
             else if (concat.All(a => a is OptNExprBase || a is OptNullLiteralExpr))
             {
-                var tmp2 = new OptNNPlusExpr();
-                tmp2.Positive = tmp.Positive.ConvertAll(a => AsDefinitelyNumExpr(a, null));
-                tmp2.Negative = tmp.Negative.ConvertAll(a => AsDefinitelyNumExpr(a, null));
-                result = tmp2.Optimize(nvn, svn, ovn);
+                var numPlus = new OptNNPlusExpr();
+                numPlus.Positive = optimized.Positive.ConvertAll(a => AsDefinitelyNumExpr(a, null));
+                numPlus.Negative = optimized.Negative.ConvertAll(a => AsDefinitelyNumExpr(a, null));
+                result = numPlus.Optimize(nvn, svn, ovn);
             }
             else
-                result = tmp;
+                result = optimized;
             return result;
         }
 
@@ -143,11 +140,11 @@ namespace ExprParser
         /// </summary>
         public override bool IsSame(IOptExpr oe)
         {
-            var me = oe as OptOPlusExpr;
-            if (me == null || me.Positive.Count != Positive.Count || me.Negative.Count != Negative.Count)
+            var other = oe as OptOPlusExpr;
+            if (other == null || other.Positive.Count != Positive.Count || other.Negative.Count != Negative.Count)
                 return false;
-            return me.Positive.Zip(Positive, Tuple.Create).All(a => a.Item1.IsSame(a.Item2)) &&
-                me.Negative.Zip(Negative, Tuple.Create).All(a => a.Item1.IsSame(a.Item2));
+            return other.Positive.Zip(Positive, Tuple.Create).All(a => a.Item1.IsSame(a.Item2)) &&
+                other.Negative.Zip(Negative, Tuple.Create).All(a => a.Item1.IsSame(a.Item2));
         }
 
         public override IEnumerable<Action> GetCalc()
@@ -173,31 +170,31 @@ namespace ExprParser
         public OptOPlusExpr(BinaryReader br, double[] nv, string[] sv, object[] ov)
         {
             InitLists();
-            int c = br.ReadInt32();
-            for (int i = 1; i <= c; i++)
+            int count = br.ReadInt32();
+            for (int i = 1; i <= count; i++)
                 Positive.Add(OptExprBase.Load(br, nv, sv, ov));
-            c = br.ReadInt32();
-            for (int i = 1; i <= c; i++)
+            count = br.ReadInt32();
+            for (int i = 1; i <= count; i++)
                 Negative.Add(OptExprBase.Load(br, nv, sv, ov));
         }
 
         public override String ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var res = new StringBuilder();
-            res.Append("(");
+            var sb = new StringBuilder();
+            sb.Append("(");
             for (int i = 0; i <= Positive.Count - 1; i++)
             {
                 if (i != 0)
-                    res.Append("+");
-                res.Append(Positive[i].ToString(nvn, svn, ovn));
+                    sb.Append("+");
+                sb.Append(Positive[i].ToString(nvn, svn, ovn));
             }
             for (int i = 0; i <= Negative.Count - 1; i++)
             {
-                res.Append("-");
-                res.Append(Negative[i].ToString(nvn, svn, ovn));
+                sb.Append("-");
+                sb.Append(Negative[i].ToString(nvn, svn, ovn));
             }
-            res.Append(")");
-            return res.ToString();
+            sb.Append(")");
+            return sb.ToString();
         }
 
         protected internal OptOPlusExpr()

@@ -37,26 +37,23 @@ namespace ExprParser
 
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
-            IOptExpr result;
             bool need_copy = false;
-            OptExprBase LF_f(OptExprBase a)
+            OptExprBase transform(OptExprBase a)
             {
                 var res = f(a) as OptExprBase;
                 if (a != res) need_copy = true;
                 return res;
             }
-            var newpar = Args.ConvertAll(LF_f);
+            var newpar = Args.ConvertAll(transform);
             // GetNewInst builds a node of the concrete subclass, so a changed argument keeps the
             // function kind. When nothing changed, the same instance is returned.
-            result = need_copy ? GetNewInst(newpar) : this;
-            return result;
+            return need_copy ? GetNewInst(newpar) : this;
         }
 
         public override OptExprBase Copy()
         {
             // This is a deep copy through GetNewInst, so the copy has the subclass type.
-            OptExprBase ret = GetNewInst(Args.ConvertAll(a=>(OptExprBase)a.Copy())) as OptExprBase;
-            return ret;
+            return GetNewInst(Args.ConvertAll(a=>a.Copy())) as OptExprBase;
         }
 
         protected internal void CheckParamsBase()
@@ -77,18 +74,18 @@ namespace ExprParser
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
         {
             IOptExpr ret;
-            var r = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptSFuncExpr;
+            var optimized = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptSFuncExpr;
             // Parameters are checked after the arguments are optimized, so types are judged on the
             // simplified arguments.
-            r.CheckParams();
-            if (r.Args.All(a=>a is IOptLiteralExpr))
+            optimized.CheckParams();
+            if (optimized.Args.All(a=>a is IOptLiteralExpr))
             {
                 // With all-literal arguments, the calc actions run right now and res becomes a
                 // string literal.
-                foreach (var a in r.GetCalc()) a();
-                ret = new OptSLiteralExpr(r.res);
+                foreach (var a in optimized.GetCalc()) a();
+                ret = new OptSLiteralExpr(optimized.res);
             }
-            else ret = r;
+            else ret = optimized;
             return ret;
         }
 
@@ -101,21 +98,21 @@ namespace ExprParser
         {
             // The function returns a string, so a context that forbids strings is a conflict.
             if (!CB_S) throw new ConflictingExprTypesException(null, null);
-            var tt = GetTps();
-            for(int i = 0; i < tt.Length; i++)
+            var tps = GetTps();
+            for(int i = 0; i < tps.Length; i++)
             {
                 // A slot typed string forbids numbers, and a slot typed double forbids strings.
                 // Any other slot type allows both.
-                Args[i].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, tt[i] != typeof(string), tt[i] != typeof(double), NumChecks, StrChecks);
+                Args[i].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, tps[i] != typeof(string), tps[i] != typeof(double), NumChecks, StrChecks);
             }
         }
 
         public override bool IsSame(IOptExpr oe)
         {
             bool ret = false;
-            var a = oe as OptSFuncExpr;
-            if (a != null && a.name == name && a.Args.Length == Args.Length)
-                ret = a.Args.ZipTuple(Args).All(z => z.Item1.IsSame(z.Item2));
+            var other = oe as OptSFuncExpr;
+            if (other != null && other.name == name && other.Args.Length == Args.Length)
+                ret = other.Args.ZipTuple(Args).All(z => z.Item1.IsSame(z.Item2));
             return ret;
         }
 
@@ -152,7 +149,6 @@ namespace ExprParser
 
         public override String ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string ret = "";
             var sb = new System.Text.StringBuilder();
             PABCImpl.atv(ref sb, name);
             PABCImpl.atv(ref sb, "(");
@@ -164,8 +160,7 @@ namespace ExprParser
                 PABCImpl.atv(ref sb, Args[i].ToString(nvn, svn, ovn));
             }
             PABCImpl.atv(ref sb, ")");
-            ret = sb.ToString();
-            return ret;
+            return sb.ToString();
         }
     }
 }

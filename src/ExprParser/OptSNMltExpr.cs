@@ -26,32 +26,32 @@ namespace ExprParser
         {
             string tBase;
             tBase = Base.res;
-            BigInteger Positive;
+            BigInteger count;
             {
-                double PositiveDouble;
-                PositiveDouble = this.Positive.res;
+                double countDouble;
+                countDouble = this.Positive.res;
                 // NaN or infinity cannot be turned into a whole count, so these are rejected
                 // before conversion.
-                if (double.IsNaN(PositiveDouble) || double.IsInfinity(PositiveDouble))
-                    throw new CannotConvertToIntException(this, PositiveDouble);
+                if (double.IsNaN(countDouble) || double.IsInfinity(countDouble))
+                    throw new CannotConvertToIntException(this, countDouble);
                 // Rounds half up by adding 0.5 before BigInteger truncates toward zero, so 2.5
                 // gives 3 and 2.4 gives 2; -0.4 becomes 0 and passes the sign check below.
-                Positive = new BigInteger(PositiveDouble + 0.5);
+                count = new BigInteger(countDouble + 0.5);
             }
-            if (Positive < 0)
-                throw new CanNotMltNegStringException(this, Positive);
-            BigInteger BRes;
-            BRes = Positive * tBase.Length;
+            if (count < 0)
+                throw new CanNotMltNegStringException(this, count);
+            BigInteger resLen;
+            resLen = count * tBase.Length;
             // The total length is checked as a BigInteger so that a huge count times a long base
             // cannot overflow; e.g. 3 repeats of a 4-char base reserve exactly 12 chars.
-            if (BRes > int.MaxValue)
-                throw new TooBigStringException(this, BRes);
-            StringBuilder res;
-            res = new StringBuilder((int)BRes);
-            // With an empty base BRes is 0, so a count above int.MaxValue is never cast.
-            for (int i = 1, n = (int)BigInteger.Min(Positive, BRes); i <= n; i++)
-                res.Append(tBase);
-            this.res = res.ToString();
+            if (resLen > int.MaxValue)
+                throw new TooBigStringException(this, resLen);
+            StringBuilder sb;
+            sb = new StringBuilder((int)resLen);
+            // With an empty base resLen is 0, so a count above int.MaxValue is never cast.
+            for (int i = 1, n = (int)BigInteger.Min(count, resLen); i <= n; i++)
+                sb.Append(tBase);
+            this.res = sb.ToString();
         }
 
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
@@ -63,14 +63,14 @@ namespace ExprParser
             OptNExprBase newPositive = f(Positive) as OptNExprBase;
             // Reference comparison: the same node is returned when neither child changed, so
             // callers can detect that nothing was rewritten.
-            if ((object)Base == newBase && (object)Positive == newPositive)
+            if (Base == newBase && Positive == newPositive)
                 res = this;
             else
             {
-                OptSNMltExpr tmp = new OptSNMltExpr();
-                tmp.Base = newBase;
-                tmp.Positive = newPositive;
-                res = tmp;
+                OptSNMltExpr copy = new OptSNMltExpr();
+                copy.Base = newBase;
+                copy.Positive = newPositive;
+                res = copy;
             }
             return res;
         }
@@ -92,8 +92,7 @@ namespace ExprParser
         /// <returns>Copy of this OptExprBase</returns>
         public override OptExprBase Copy()
         {
-            OptExprBase res = new OptSNMltExpr((OptSExprBase)Base.Copy(), (OptNExprBase)Positive.Copy());
-            return res;
+            return new OptSNMltExpr((OptSExprBase)Base.Copy(), (OptNExprBase)Positive.Copy());
         }
 
         /// <summary>
@@ -101,8 +100,7 @@ namespace ExprParser
         /// </summary>
         public bool AnyNegative()
         {
-            bool res = false;
-            return res;
+            return false;
         }
 
         /// <summary>
@@ -127,89 +125,83 @@ namespace ExprParser
 
             #region Optimize Subs
 
-            var tmpears = (TransformAllSubExprs(new OptimizeContext(nvn, svn, ovn).OptimizeExpr) as OptSNMltExpr);
+            var optimized = (TransformAllSubExprs(new OptimizeContext(nvn, svn, ovn).OptimizeExpr) as OptSNMltExpr);
 
             #endregion
 
             #region Change Base If Merged MltExpr
 
-            OptSNMltExpr tmpear;
+            OptSNMltExpr flat;
             // A nested product as base is flattened: its single string factor becomes the new base
             // and all its numeric factors join the count, so (s*2)*3 becomes s*(2*3).
-            if (tmpears.Base is IOptMltExpr to)
+            if (optimized.Base is IOptMltExpr baseMlt)
             {
-                tmpear = new OptSNMltExpr();
+                flat = new OptSNMltExpr();
                 var newPositive = new OptNNMltExpr();
-                foreach (OptExprBase tmp2 in to.GetPositive())
-                    if (tmp2 is OptSExprBase)
-                        if (tmpear.Base == null)
-                            tmpear.Base = tmp2 as OptSExprBase;
+                foreach (OptExprBase factor in baseMlt.GetPositive())
+                    if (factor is OptSExprBase)
+                        if (flat.Base == null)
+                            flat.Base = factor as OptSExprBase;
                         else
                             throw new CannotMltALotStringsException(null, new object[] { null, null });
                     else
-                        newPositive.Positive.Add(OptExprBase.AsDefinitelyNumExpr(tmp2, () => throw new CannotMltALotStringsException(null, new object[] { null, null })));
+                        newPositive.Positive.Add(OptExprBase.AsDefinitelyNumExpr(factor, () => throw new CannotMltALotStringsException(null, new object[] { null, null })));
                 // An existing numeric product count is spliced in, keeping its divisors as
                 // divisors rather than nesting it.
-                if (tmpears.Positive is OptNNMltExpr oen)
+                if (optimized.Positive is OptNNMltExpr countMlt)
                 {
-                    newPositive.Positive.AddRange(oen.Positive);
-                    newPositive.Negative.AddRange(oen.Negative);
+                    newPositive.Positive.AddRange(countMlt.Positive);
+                    newPositive.Negative.AddRange(countMlt.Negative);
                 }
                 else
-                    newPositive.Positive.Add(tmpears.Positive);
-                tmpear.Positive = newPositive;
+                    newPositive.Positive.Add(optimized.Positive);
+                flat.Positive = newPositive;
             }
             else
-                tmpear = tmpears;
+                flat = optimized;
 
             #endregion
 
             #region Calc If Single Numbers
             // Both sides constant: the repeat is computed now with the same rounding and limits as
             // Calc and replaced by a string literal.
-            if (tmpear.Base is IOptLiteralExpr && tmpear.Positive is IOptLiteralExpr)
+            if (flat.Base is IOptLiteralExpr && flat.Positive is IOptLiteralExpr)
             {
                 string tBase;
-                tBase = tmpear.Base.res;
-                BigInteger Positive;
+                tBase = flat.Base.res;
+                BigInteger count;
                 {
-                    double PositiveDouble;
-                    PositiveDouble = tmpear.Positive.res;
-                    if (double.IsNaN(PositiveDouble) || double.IsInfinity(PositiveDouble))
-                        throw new CannotConvertToIntException(this, PositiveDouble);
-                    Positive = new BigInteger(PositiveDouble + 0.5);
+                    double countDouble;
+                    countDouble = flat.Positive.res;
+                    if (double.IsNaN(countDouble) || double.IsInfinity(countDouble))
+                        throw new CannotConvertToIntException(this, countDouble);
+                    count = new BigInteger(countDouble + 0.5);
                 }
-                if (Positive < 0)
-                    throw new CanNotMltNegStringException(this, Positive);
-                BigInteger BRes;
-                BRes = Positive * tBase.Length;
-                if (BRes > int.MaxValue)
-                    throw new TooBigStringException(this, BRes);
-                StringBuilder res;
-                res = new StringBuilder((int)BRes);
-                for (int i = 1, n = (int)BigInteger.Min(Positive, BRes); i <= n; i++)
-                    res.Append(tBase);
+                if (count < 0)
+                    throw new CanNotMltNegStringException(this, count);
+                BigInteger resLen;
+                resLen = count * tBase.Length;
+                if (resLen > int.MaxValue)
+                    throw new TooBigStringException(this, resLen);
+                StringBuilder sb;
+                sb = new StringBuilder((int)resLen);
+                for (int i = 1, n = (int)BigInteger.Min(count, resLen); i <= n; i++)
+                    sb.Append(tBase);
 
 
-                IOptExpr respres;
-                respres = new OptSLiteralExpr(res.ToString());
-                return respres;
+                return new OptSLiteralExpr(sb.ToString());
             }
 
             // A constant count of exactly 1 leaves the base unchanged, so the node is dropped.
-            if (tmpear.Positive is IOptLiteralExpr && tmpear.Positive.res == 1)
+            if (flat.Positive is IOptLiteralExpr && flat.Positive.res == 1)
             {
-                IOptExpr respres;
-                respres = tmpear.Base;
-                return respres;
+                return flat.Base;
             }
             #endregion
 
             else
             {
-                IOptExpr respres;
-                respres = tmpear;
-                return respres;
+                return flat;
             }
 
         }
@@ -237,18 +229,16 @@ namespace ExprParser
             // Repetition is not commutative, so operands are compared in their own positions only.
             const bool compareTo = true;
 
-            if (!(oe is OptSNMltExpr tmp))
+            if (!(oe is OptSNMltExpr other))
                 return false;
-            bool res = (tmp.Base.IsSame(Base) && compareTo && tmp.Positive.IsSame(Positive));
-
-            return res;
+            return other.Base.IsSame(Base) && compareTo && other.Positive.IsSame(Positive);
         }
 
         public override IEnumerable<Action> GetCalc()
         {
-            var res = new BaseAndPositiveCalcSequence();
-            res.tu = this;
-            return res;
+            var sequence = new BaseAndPositiveCalcSequence();
+            sequence.tu = this;
+            return sequence;
         }
 
         public override void Save(System.IO.BinaryWriter bw)
@@ -270,18 +260,15 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            string res = "";
-            
-            StringBuilder tmpsb = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             // Always parenthesized so the printed form keeps its grouping inside larger
             // expressions.
-            tmpsb.Append("(");
-            tmpsb.Append(Base.ToString(nvn, svn, ovn));
-            tmpsb.Append("*");
-            tmpsb.Append(Positive.ToString(nvn, svn, ovn));
-            tmpsb.Append(")");
-            res = tmpsb.ToString();
-            return res;
+            sb.Append("(");
+            sb.Append(Base.ToString(nvn, svn, ovn));
+            sb.Append("*");
+            sb.Append(Positive.ToString(nvn, svn, ovn));
+            sb.Append(")");
+            return sb.ToString();
         }
 
         #endregion

@@ -37,15 +37,15 @@ namespace ExprParser
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
             bool need_copy = false;
-            var cl = Positive.ConvertAll(a =>
+            var newPositive = Positive.ConvertAll(a =>
             {
-                OptSExprBase r = f(a) as OptSExprBase;
-                if (a != r)
+                OptSExprBase converted = f(a) as OptSExprBase;
+                if (a != converted)
                     need_copy = true;
-                return r;
+                return converted;
             });
             if (need_copy)
-                return new OptSSPlusExpr(cl);
+                return new OptSSPlusExpr(newPositive);
             else
                 return this;
         }
@@ -69,24 +69,24 @@ namespace ExprParser
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
         {
             var newthis = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptSSPlusExpr;
-            var x = new OptSSPlusExpr();
+            var merged = new OptSSPlusExpr();
             foreach (var el in newthis.Positive.SelectMany(a => a is OptSSPlusExpr nested ? nested.Positive : new List<OptSExprBase> { a }))
             {
                 if (!(el is OptSLiteralExpr lit))
-                    x.Positive.Add(el);
+                    merged.Positive.Add(el);
                 else if (lit.res == "")
                 {
                 }
-                else if (x.Positive.Count != 0 && x.Positive[x.Positive.Count - 1] is OptSLiteralExpr prev)
-                    x.Positive[x.Positive.Count - 1] = new OptSLiteralExpr(prev.res + lit.res);
+                else if (merged.Positive.Count != 0 && merged.Positive[merged.Positive.Count - 1] is OptSLiteralExpr prev)
+                    merged.Positive[merged.Positive.Count - 1] = new OptSLiteralExpr(prev.res + lit.res);
                 else
-                    x.Positive.Add(el);
+                    merged.Positive.Add(el);
             }
-            if (x.Positive.Count == 0)
+            if (merged.Positive.Count == 0)
                 return new OptSLiteralExpr("");
-            if (x.Positive.Count == 1)
-                return x.Positive[0];
-            return x;
+            if (merged.Positive.Count == 1)
+                return merged.Positive[0];
+            return merged;
         }
 
         public override void ClampLists()
@@ -109,7 +109,7 @@ namespace ExprParser
         /// </summary>
         public override bool IsSame(IOptExpr oe)
         {
-            return oe is OptSSPlusExpr t && t.Positive.Count == Positive.Count && t.Positive.ZipTuple(Positive).All(a => a.Item1.IsSame(a.Item2));
+            return oe is OptSSPlusExpr other && other.Positive.Count == Positive.Count && other.Positive.ZipTuple(Positive).All(a => a.Item1.IsSame(a.Item2));
         }
 
         public override IEnumerable<Action> GetCalc()
@@ -131,8 +131,8 @@ namespace ExprParser
 
         public OptSSPlusExpr(BinaryReader br, double[] nv, string[] sv, object[] ov)
         {
-            var l = br.ReadInt32();
-            for (int i = 1; i <= l; i++)
+            var count = br.ReadInt32();
+            for (int i = 1; i <= count; i++)
                 Positive.Add((OptSExprBase)OptExprBase.Load(br, nv, sv, ov));
         }
 

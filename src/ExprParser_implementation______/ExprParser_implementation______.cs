@@ -22,9 +22,7 @@ namespace ExprParser_implementation______
     
     public static string EscapeStrSyms(string self)
     {
-      string Result = "";
-      Result = self.Replace("\\","\\\\").Replace("\"","\\\"");
-      return Result;
+      return self.Replace("\\","\\\\").Replace("\"","\\\"");
     }
     
     /// <summary>
@@ -80,37 +78,37 @@ namespace ExprParser_implementation______
     }
     
     /// <summary>
-    /// Splits on str only outside brackets and strings. c is the maximum part count; -1 means
+    /// Splits on str only outside brackets and strings. maxParts is the maximum part count; -1 means
     /// unlimited. Example: SmartSplit("f(a,b),c", ",") gives "f(a,b)" and "c".
     /// </summary>
-    public static string[] SmartSplit(string self, string str = " ", int c = -1)
+    public static string[] SmartSplit(string self, string str = " ", int maxParts = -1)
     {
       string[] Result;
-      var li_str = str.Length;
-      if ((self == "") || (c == 0))
+      var sepLength = str.Length;
+      if ((self == "") || (maxParts == 0))
       {
         Result = new string[1];
         Result[0] = "";
       }
-      else if (c == 1)
+      else if (maxParts == 1)
       {
         Result = new string[1];
         Result[0] = self;
       }
       else
       {
-        c -= 1;
+        maxParts -= 1;
         List<int> p_list = new List<int>();
         int n = 1;
-        // Stops when fewer than li_str characters are left, so a separator at the very end still
+        // Stops when fewer than sepLength characters are left, so a separator at the very end still
         // matches.
-        while (n + li_str - 1 <= self.Length)
+        while (n + sepLength - 1 <= self.Length)
         {
-          if (System.Linq.Enumerable.All(System.Linq.Enumerable.Range(1,li_str),i => self[n + i - 2] == str[i - 1]))
+          if (System.Linq.Enumerable.All(System.Linq.Enumerable.Range(1,sepLength),i => self[n + i - 2] == str[i - 1]))
           {
             PABCSystem_implementation______.PABCSystem_implementation______.atv(p_list,n);
-            // Stops after c-1 separators, so the last part keeps any further separators.
-            if (p_list.Count == c)
+            // Stops after maxParts-1 separators, so the last part keeps any further separators.
+            if (p_list.Count == maxParts)
               break;
           }
           else if (self[n - 1] == '(')
@@ -134,8 +132,8 @@ namespace ExprParser_implementation______
           // p_list holds 1-based start positions, so p_list[0]-1 is the length of the first part.
           Result[0] = self.Substring(0,p_list[0] - 1);
           for (var i = 0; i <= p_list.Count - 2; i++)
-            Result[i + 1] = self.Substring(p_list[i] + li_str - 1,p_list[i + 1] - p_list[i] - li_str);
-          Result[Result.Length - 1] = self.Substring(p_list[p_list.Count - 1] + li_str - 1);
+            Result[i + 1] = self.Substring(p_list[i] + sepLength - 1,p_list[i + 1] - p_list[i] - sepLength);
+          Result[Result.Length - 1] = self.Substring(p_list[p_list.Count - 1] + sepLength - 1);
         }
       }
       return Result;
@@ -253,8 +251,7 @@ namespace ExprParser_implementation______
     }
     public static Expr GetSimpleExpr(string text, ExprCoord ec)
     {
-      Expr Result = GetSimpleExpr(text,ec.StartIndex,ec.EndIndex);
-      return Result;
+      return GetSimpleExpr(text,ec.StartIndex,ec.EndIndex);
     }
     
     /// <summary>
@@ -263,10 +260,10 @@ namespace ExprParser_implementation______
     /// keeps the operator of the run's first operand, so it still sits correctly in the outer sum.
     /// Example: a+b*c^d gives b and (c^d) under Multiply, and then a + Mlt(b, Pow(c,d)).
     /// </summary>
-    public static ComplexExpr ParseOrderedOps(string text, List<ExprCoord> cl)
+    public static ComplexExpr ParseOrderedOps(string text, List<ExprCoord> coords)
     {
       ComplexExpr Result;
-      var operations = new LinkedList<Tuple<ArithOp,Expr>>(cl.Select(c => Tuple.Create<ArithOp,Expr>(c.Op,GetSimpleExpr(text,c))));
+      var operations = new LinkedList<Tuple<ArithOp,Expr>>(coords.Select(c => Tuple.Create<ArithOp,Expr>(c.Op,GetSimpleExpr(text,c))));
       bool wasPower = false;
       var powHandled = new List<Tuple<ArithOp,Expr>>();
       // Starts at the second node, because the first operand has no operator to its left.
@@ -442,6 +439,6 @@ namespace ExprParser_implementation______
 /// </summary>
 public static class ExprStrExtensions
 {
-  public static string[] SmartSplit(this string self, string str = " ", int c = -1) => ExprParser_implementation______.ExprParser_implementation______.SmartSplit(self, str, c);
+  public static string[] SmartSplit(this string self, string str = " ", int maxParts = -1) => ExprParser_implementation______.ExprParser_implementation______.SmartSplit(self, str, maxParts);
   public static string EscapeStrSyms(this string self) => ExprParser_implementation______.ExprParser_implementation______.EscapeStrSyms(self);
 }

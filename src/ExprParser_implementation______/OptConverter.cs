@@ -36,33 +36,15 @@ namespace ExprParser_implementation______
         static
         OptConverter()
         {
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff =
-            CreateLength;
-            FuncTypes.Add("length", ff);
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff2 =
-            CreateNum;
-            FuncTypes.Add("num", ff2);
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff3 =
-            CreateKeyCode;
-            FuncTypes.Add("keycode", ff3);
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff4 =
-            CreateDeflyNum;
-            FuncTypes.Add("deflynum", ff4);
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff5 =
-            CreateFloor;
-            FuncTypes.Add("floor", ff5);
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff6 =
-            CreateRound;
-            FuncTypes.Add("round", ff6);
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff7 =
-            CreateCeil;
-            FuncTypes.Add("ceil", ff7);
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff8 =
-            CreateStr;
-            FuncTypes.Add("str", ff8);
-            Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr> ff9 =
-            CreateCutStr;
-            FuncTypes.Add("cutstr", ff9);
+            FuncTypes.Add("length", CreateLength);
+            FuncTypes.Add("num", CreateNum);
+            FuncTypes.Add("keycode", CreateKeyCode);
+            FuncTypes.Add("deflynum", CreateDeflyNum);
+            FuncTypes.Add("floor", CreateFloor);
+            FuncTypes.Add("round", CreateRound);
+            FuncTypes.Add("ceil", CreateCeil);
+            FuncTypes.Add("str", CreateStr);
+            FuncTypes.Add("cutstr", CreateCutStr);
         }
 
         internal ExprParser.OptNLiteralExpr GetOptLiteralExpr(ExprParser.NLiteralExpr e)
@@ -108,12 +90,12 @@ namespace ExprParser_implementation______
         {
             // Function names are matched case-insensitively because the keys are stored in lower
             // case.
-            string str = e.name.ToLower();
-            if (FuncTypes.ContainsKey(str))
+            string key = e.name.ToLower();
+            if (FuncTypes.ContainsKey(key))
             {
                 // Arguments are converted before the factory runs, so the node's own parameter
                 // check sees optimized arguments.
-                return FuncTypes[str](PABCSystem_implementation______.PABCSystem_implementation______.ConvertAll(e.par, (ExprParser.Expr a) => this.GetOptExpr(a) as ExprParser.OptExprBase));
+                return FuncTypes[key](PABCSystem_implementation______.PABCSystem_implementation______.ConvertAll(e.par, (ExprParser.Expr a) => this.GetOptExpr(a) as ExprParser.OptExprBase));
             }
             else
                 throw new ExprParser.UnknownFunctionNameException(e, e.name);
@@ -122,7 +104,6 @@ namespace ExprParser_implementation______
         internal ExprParser.IOptExpr GetOptVarExpr(ExprParser.VarExpr e)
         {
             {
-                var _do_this = this;
                 // The reserved names null, nan and inf become literals and are never recorded as
                 // variables.
                 if (e.name.ToLower() == "null")
@@ -131,67 +112,66 @@ namespace ExprParser_implementation______
                     return new ExprParser.OptNLiteralExpr(double.NaN);
                 else if (e.name.ToLower() == "inf")
                     return new ExprParser.OptNLiteralExpr(double.PositiveInfinity);
-                var v = new ExprParser.UnOptVarExpr(e.name);
-                ExprParser.IOptExpr r = v;
+                var varExpr = new ExprParser.UnOptVarExpr(e.name);
+                ExprParser.IOptExpr res = varExpr;
                 if (e.name.Contains("["))
                 {
                     // Indexing must start after the first character and its closing bracket must
                     // be the last character of the name.
-                    var lsi = ExprParser_implementation______.FindNext(e.name, 1, '[');                                  // \
-                    var rsi = ExprParser_implementation______.FindNext(e.name, lsi + 1, ']');                            // - Разбор индексации
-                    if (!(rsi == e.name.Length)) throw new ExprParser.InvalidVarException(e.name, "Invalid use of indexing");       // /
-                    var argrs = e.name.Substring(lsi, rsi - lsi - 1);
+                    var openBracket = ExprParser_implementation______.FindNext(e.name, 1, '[');                                  // \
+                    var closeBracket = ExprParser_implementation______.FindNext(e.name, openBracket + 1, ']');                            // - Разбор индексации
+                    if (!(closeBracket == e.name.Length)) throw new ExprParser.InvalidVarException(e.name, "Invalid use of indexing");       // /
+                    var cutArgs = e.name.Substring(openBracket, closeBracket - openBracket - 1);
                     // Only the "a..b" range form is handled; other bracket content leaves the full
                     // name as the variable.
-                    if (argrs.Contains(".."))
+                    if (cutArgs.Contains(".."))
                     {
-                        var tns = ExprParser_implementation______.SmartSplit(argrs, "..", -1);          // \
-                        if (!(tns.Length == 2)) throw new ExprParser.InvalidVarException(e.name, "Invalid use of string cuting"); // - Разбор обрезки строки
+                        var bounds = ExprParser_implementation______.SmartSplit(cutArgs, "..", -1);          // \
+                        if (!(bounds.Length == 2)) throw new ExprParser.InvalidVarException(e.name, "Invalid use of string cuting"); // - Разбор обрезки строки
                         // The bracket part is removed so the variable is recorded under its bare
                         // name.
-                        v.name = v.name.Remove(lsi - 1);                                                // /
+                        varExpr.name = varExpr.name.Remove(openBracket - 1);                                                // /
                         // "s[1..3]" becomes CutStr(s, 1, 3), with each bound parsed as an
                         // expression of its own.
-                        r =
+                        res =
                         new OptFunc_CutStr(new ExprParser.OptExprBase[]
                             {
-                            v,
-                            _do_this.GetOptExpr(ExprParser.Expr.FromString(tns[0])) as ExprParser.OptExprBase,
-                            _do_this.GetOptExpr(ExprParser.Expr.FromString(tns[1])) as ExprParser.OptExprBase,
+                            varExpr,
+                            this.GetOptExpr(ExprParser.Expr.FromString(bounds[0])) as ExprParser.OptExprBase,
+                            this.GetOptExpr(ExprParser.Expr.FromString(bounds[1])) as ExprParser.OptExprBase,
                             }
                         );
                     }
                 }
                 // Checked after the bracket part is removed, so a name such as "[1..2]" is
                 // rejected as well.
-                if (v.name.Length == 0)
+                if (varExpr.name.Length == 0)
                     throw new ExprParser.InvalidVarException(e.name, "Var name can't be empty");
                 // Records the name once, even when the formula uses it several times.
-                PABCSystem_implementation______.PABCSystem_implementation______.atv(ref var_names, v.name);
-                return r;
+                PABCSystem_implementation______.PABCSystem_implementation______.atv(ref var_names, varExpr.name);
+                return res;
             }
         }
 
         internal ExprParser.IOptExpr GetOptExpr(ExprParser.Expr e)
         {
             {
-                var _do_this = this;
                 // The branch order matters only if these types overlap; an unknown node type, or
                 // null, raises an error.
-                if (e is ExprParser.NLiteralExpr e0_)
-                    return _do_this.GetOptLiteralExpr(e0_);
-                else if (e is ExprParser.SLiteralExpr e1_)
-                    return _do_this.GetOptLiteralExpr(e1_);
-                else if (e is ExprParser.PlusExpr e2_)
-                    return _do_this.GetOptPlusExpr(e2_);
-                else if (e is ExprParser.MltExpr e3_)
-                    return _do_this.GetOptMltExpr(e3_);
-                else if (e is ExprParser.PowExpr e4_)
-                    return _do_this.GetOptPowExpr(e4_);
-                else if (e is ExprParser.FuncExpr e5_)
-                    return _do_this.GetOptFuncExpr(e5_);
-                else if (e is ExprParser.VarExpr e6_)
-                    return _do_this.GetOptVarExpr(e6_);
+                if (e is ExprParser.NLiteralExpr nlit)
+                    return this.GetOptLiteralExpr(nlit);
+                else if (e is ExprParser.SLiteralExpr slit)
+                    return this.GetOptLiteralExpr(slit);
+                else if (e is ExprParser.PlusExpr plus)
+                    return this.GetOptPlusExpr(plus);
+                else if (e is ExprParser.MltExpr mlt)
+                    return this.GetOptMltExpr(mlt);
+                else if (e is ExprParser.PowExpr pow)
+                    return this.GetOptPowExpr(pow);
+                else if (e is ExprParser.FuncExpr func)
+                    return this.GetOptFuncExpr(func);
+                else if (e is ExprParser.VarExpr varExpr)
+                    return this.GetOptVarExpr(varExpr);
                 else
                     throw new ExprParser.UnexpectedExprTypeException(e, e?.GetType());
             }
@@ -204,10 +184,9 @@ namespace ExprParser_implementation______
         internal ExprParser.OptExprWrapper GetOptExprWrapper(ExprParser.Expr e, Func<ExprParser.OptExprBase, ExprParser.OptExprBase> conv)
         {
             {
-                var _do_this = this;
-                var oee = _do_this.GetOptExpr(e);
+                var opt = this.GetOptExpr(e);
                 if (conv != null)
-                    oee = conv((oee as ExprParser.OptExprBase));
+                    opt = conv((opt as ExprParser.OptExprBase));
                 // Numeric and text slots stay empty; every variable is bound as an object slot.
                 var n_vars_names =
                     new string[0]
@@ -231,25 +210,25 @@ namespace ExprParser_implementation______
                 var o_vars = PABCSystem.PABCSystem.ArrFill(var_names.Count, (object)null);
                 // Binding must run after conversion and the optional conversion, so that every
                 // name collected is already known.
-                oee = oee.FixVarExprs(n_vars, s_vars, o_vars, n_vars_names, s_vars_names, o_vars_names);
-                ExprParser.OptExprWrapper r;
+                opt = opt.FixVarExprs(n_vars, s_vars, o_vars, n_vars_names, s_vars_names, o_vars_names);
+                ExprParser.OptExprWrapper wrapper;
                 // The wrapper kind follows the static result type of the final node: number, text,
                 // or else object.
-                if (oee is ExprParser.OptNExprBase)
-                    r = new ExprParser.OptNExprWrapper(oee as ExprParser.OptNExprBase);
-                else if (oee is ExprParser.OptSExprBase)
-                    r = new ExprParser.OptSExprWrapper(oee as ExprParser.OptSExprBase);
+                if (opt is ExprParser.OptNExprBase)
+                    wrapper = new ExprParser.OptNExprWrapper(opt as ExprParser.OptNExprBase);
+                else if (opt is ExprParser.OptSExprBase)
+                    wrapper = new ExprParser.OptSExprWrapper(opt as ExprParser.OptSExprBase);
                 else
-                    r = new ExprParser.OptOExprWrapper(oee as ExprParser.OptOExprBase);
+                    wrapper = new ExprParser.OptOExprWrapper(opt as ExprParser.OptOExprBase);
                 // The node and its wrapper refer to each other.
-                oee.SetWrapper(r);
-                r.n_vars = n_vars;
-                r.s_vars = s_vars;
-                r.o_vars = o_vars;
-                r.n_vars_names = n_vars_names;
-                r.s_vars_names = s_vars_names;
-                r.o_vars_names = o_vars_names;
-                return r;
+                opt.SetWrapper(wrapper);
+                wrapper.n_vars = n_vars;
+                wrapper.s_vars = s_vars;
+                wrapper.o_vars = o_vars;
+                wrapper.n_vars_names = n_vars_names;
+                wrapper.s_vars_names = s_vars_names;
+                wrapper.o_vars_names = o_vars_names;
+                return wrapper;
             }
         }
 
@@ -273,49 +252,49 @@ namespace ExprParser_implementation______
             }
         }
         
-        public static ExprParser.IOptFuncExpr CreateLength(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateLength(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_Length(a);
+            return new OptFunc_Length(args);
         }
         
-        public static ExprParser.IOptFuncExpr CreateNum(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateNum(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_Num(a);
+            return new OptFunc_Num(args);
         }
         
-        public static ExprParser.IOptFuncExpr CreateKeyCode(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateKeyCode(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_KeyCode(a);
+            return new OptFunc_KeyCode(args);
         }
         
-        public static ExprParser.IOptFuncExpr CreateDeflyNum(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateDeflyNum(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_DeflyNum(a, (ActionDelegate)null);
+            return new OptFunc_DeflyNum(args, (ActionDelegate)null);
         }
         
-        public static ExprParser.IOptFuncExpr CreateFloor(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateFloor(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_Floor(a);
+            return new OptFunc_Floor(args);
         }
         
-        public static ExprParser.IOptFuncExpr CreateRound(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateRound(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_Round(a);
+            return new OptFunc_Round(args);
         }
         
-        public static ExprParser.IOptFuncExpr CreateCeil(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateCeil(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_Ceil(a);
+            return new OptFunc_Ceil(args);
         }
         
-        public static ExprParser.IOptFuncExpr CreateStr(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateStr(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_Str(a);
+            return new OptFunc_Str(args);
         }
         
-        public static ExprParser.IOptFuncExpr CreateCutStr(ExprParser.OptExprBase[] a)
+        public static ExprParser.IOptFuncExpr CreateCutStr(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_CutStr(a);
+            return new OptFunc_CutStr(args);
         }
         
         public static Dictionary<string, Func<ExprParser.OptExprBase[], ExprParser.IOptFuncExpr>> FuncTypesView

@@ -23,12 +23,10 @@ namespace ExprParser_implementation______
 
         public override System.Type[] GetTps()
         {
-            var nwf41 =
-            new System.Type[1 - 0]
+            return new System.Type[1 - 0]
             {
                 typeof(double),
             };
-            return nwf41;
         }
 
         public void Calc()
@@ -89,11 +87,6 @@ namespace ExprParser_implementation______
         OptFunc_Ceil()
         {
             Initialize();
-        }
-
-        static
-        OptFunc_Ceil()
-        {
         }
     }
 }

@@ -24,43 +24,41 @@ namespace ExprParser_implementation______
 
         public override System.Type[] GetTps()
         {
-            var nwf54 =
-            new System.Type[3 - 0]
+            return new System.Type[3 - 0]
             {
                 typeof(string),
                 typeof(double),
                 typeof(double),
             };
-            return nwf54;
         }
 
         public void Calc()
         {
-            var f0 = ExprParser.OptExprBase.ObjToNum(Args[1].GetRes());
-            var f1 = ExprParser.OptExprBase.ObjToNum(Args[2].GetRes());
+            var startNum = ExprParser.OptExprBase.ObjToNum(Args[1].GetRes());
+            var endNum = ExprParser.OptExprBase.ObjToNum(Args[2].GetRes());
             // NaN and infinities cannot become integers, so they are rejected before rounding.
-            if (Double.IsNaN(f0) || Double.IsInfinity(f0))
-                throw new ExprParser.CannotConvertToIntException(this, f0);
-            if (Double.IsNaN(f1) || Double.IsInfinity(f1))
-                throw new ExprParser.CannotConvertToIntException(this, f1);
+            if (Double.IsNaN(startNum) || Double.IsInfinity(startNum))
+                throw new ExprParser.CannotConvertToIntException(this, startNum);
+            if (Double.IsNaN(endNum) || Double.IsInfinity(endNum))
+                throw new ExprParser.CannotConvertToIntException(this, endNum);
             // Adding 0.5 and truncating rounds to the nearest index for non-negative values: 2.4
             // gives 2 and 2.6 gives 3.
-            var l0 = new BigInteger(f0 + 0.5);
-            var l1 = new BigInteger(f1 + 0.5);
-            // The bounds may come in either order; after the swap l0 is never greater than l1.
-            if (l1 < l0)
-                PABCSystem.PABCSystem.Swap(ref l0, ref l1);
+            var start = new BigInteger(startNum + 0.5);
+            var end = new BigInteger(endNum + 0.5);
+            // The bounds may come in either order; after the swap start is never greater than end.
+            if (end < start)
+                PABCSystem.PABCSystem.Swap(ref start, ref end);
             res = ExprParser.OptExprBase.ObjToStr(Args[0].GetRes());
             // Both indices must lie inside the string; an empty string always fails this check.
-            if (l0 < 0 || l1 < 0)
-                throw new ExprParser.CutOutOfRangeException(this, res, l0, l1);
-            if (l0 >= res.Length || l1 >= res.Length)
-                throw new ExprParser.CutOutOfRangeException(this, res, l0, l1);
+            if (start < 0 || end < 0)
+                throw new ExprParser.CutOutOfRangeException(this, res, start, end);
+            if (start >= res.Length || end >= res.Length)
+                throw new ExprParser.CutOutOfRangeException(this, res, start, end);
             // The range checks above ensure both values fit in an int.
-            var l00 = (int)l0;
-            var l11 = (int)l1;
+            var startIndex = (int)start;
+            var endIndex = (int)end;
             // The end index is inclusive: cutting "hello" from 1 to 3 gives "ell".
-            res = res.Substring(l00, l11 - l00 + 1);
+            res = res.Substring(startIndex, endIndex - startIndex + 1);
         }
 
         public IEnumerable<Action> GetBaseCalc()
@@ -111,11 +109,6 @@ namespace ExprParser_implementation______
         OptFunc_CutStr()
         {
             Initialize();
-        }
-
-        static
-        OptFunc_CutStr()
-        {
         }
     }
 }

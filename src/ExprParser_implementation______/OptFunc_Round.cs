@@ -23,12 +23,10 @@ namespace ExprParser_implementation______
 
         public override System.Type[] GetTps()
         {
-            var nwf38 =
-            new System.Type[1 - 0]
+            return new System.Type[1 - 0]
             {
                 typeof(double),
             };
-            return nwf38;
         }
 
         public void Calc()
@@ -92,11 +90,6 @@ namespace ExprParser_implementation______
         OptFunc_Round()
         {
             Initialize();
-        }
-
-        static
-        OptFunc_Round()
-        {
         }
     }
 }

@@ -25,12 +25,10 @@ namespace ExprParser_implementation______
 
         public override System.Type[] GetTps()
         {
-            var nwf46 =
-            new System.Type[1 - 0]
+            return new System.Type[1 - 0]
             {
                 typeof(object),
             };
-            return nwf46;
         }
 
         public void Calc()
@@ -43,18 +41,18 @@ namespace ExprParser_implementation______
             // A new node is built only when optimizing the argument returned a different object;
             // otherwise this instance is reused.
             var par0opt = Args[0].Optimize(nvn, svn, ovn) as ExprParser.OptExprBase;
-            var f = ((object)par0opt != (object)Args[0] ? new OptFunc_Str(new ExprParser.OptExprBase[]
+            var opt_self = (par0opt != Args[0] ? new OptFunc_Str(new ExprParser.OptExprBase[]
             {
                 par0opt,
             }) : this);
             // An argument that is already a text expression makes the call redundant, so the
             // argument replaces it.
-            if (f.Args[0] is ExprParser.OptSExprBase)
-                return (ExprParser.IOptExpr)f.Args[0];
-            else if (f.Args[0] is ExprParser.IOptLiteralExpr)
-                return new ExprParser.OptSLiteralExpr(ExprParser.OptExprBase.ObjToStr(f.Args[0].GetRes()));
+            if (opt_self.Args[0] is ExprParser.OptSExprBase)
+                return opt_self.Args[0];
+            else if (opt_self.Args[0] is ExprParser.IOptLiteralExpr)
+                return new ExprParser.OptSLiteralExpr(ExprParser.OptExprBase.ObjToStr(opt_self.Args[0].GetRes()));
             else
-                return f;
+                return opt_self;
         }
 
         public IEnumerable<Action> GetBaseCalc()
@@ -105,11 +103,6 @@ namespace ExprParser_implementation______
         OptFunc_Str()
         {
             Initialize();
-        }
-
-        static
-        OptFunc_Str()
-        {
         }
     }
 }

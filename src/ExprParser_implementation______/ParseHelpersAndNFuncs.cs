@@ -121,10 +121,10 @@ namespace ExprParser_implementation______
         /// <summary>
         /// The local copy keeps the caller's struct unchanged. Reset does nothing.
         /// </summary>
-        public Tuple<ArithOp, ExprParser.Expr> BuildTerm(ExprCoord tt)
+        public Tuple<ArithOp, ExprParser.Expr> BuildTerm(ExprCoord coord)
         {
-            var _tt = new ExprCoord(); _tt.Reset(); _tt = tt;
-            return Tuple.Create(_tt.Op, ExprParser_implementation______.GetSimpleExpr(text, _tt));
+            var copy = new ExprCoord(); copy.Reset(); copy = coord;
+            return Tuple.Create(copy.Op, ExprParser_implementation______.GetSimpleExpr(text, copy));
         }
 
         protected internal SimpleExprBuilder()
@@ -145,10 +145,10 @@ namespace ExprParser_implementation______
         {
         }
 
-        public IndexCounter(int _i1)
+        public IndexCounter(int value)
         {
             InitCounter();
-            Value = _i1;
+            Value = value;
         }
 
         protected internal IndexCounter()
@@ -174,15 +174,14 @@ namespace ExprParser_implementation______
         /// the next one after the separator with the given operator. Example: counter 5 ends curr
         /// at 4 and starts the next at 6.
         /// </summary>
-        public void AddCoord(ArithOp vec)
+        public void AddCoord(ArithOp op)
         {
-            var _vec = vec;
             curr.EndIndex = Counter.Value - 1;
             Coords.Add(curr);
             Counter.Value += 1;
 
             curr.StartIndex = Counter.Value;
-            curr.Op = _vec;
+            curr.Op = op;
         }
 
         public CoordCollector()
@@ -221,12 +220,12 @@ namespace ExprParser_implementation______
         /// </summary>
         public void Calc()
         {
-            var t = Args[0].GetRes();
+            var arg = Args[0].GetRes();
 
-            if (t is string)
-                res = (t as string).Length;
+            if (arg is string)
+                res = (arg as string).Length;
             else
-                throw new InvalidFuncParamTypesException(this, name, 0, typeof(string), t?.GetType());
+                throw new InvalidFuncParamTypesException(this, name, 0, typeof(string), arg?.GetType());
         }
 
         public IEnumerable<Action> GetBaseCalcLength()
@@ -236,9 +235,9 @@ namespace ExprParser_implementation______
 
         public override IEnumerable<Action> GetCalc()
         {
-            var Result = new ExprActionEnumeratorF();
-            Result.Owner = this;
-            return Result;
+            var sequence = new ExprActionEnumeratorF();
+            sequence.Owner = this;
+            return sequence;
         }
 
         public override void Save(BinaryWriter bw)
@@ -302,19 +301,19 @@ namespace ExprParser_implementation______
         /// </summary>
         public void Calc()
         {
-            var t = Args[0].GetRes();
+            var arg = Args[0].GetRes();
 
-            if (t is double)
-                res = (double)t;
-            else if (t == null)
+            if (arg is double)
+                res = (double)arg;
+            else if (arg == null)
                 res = 0;
             else
             {
                 double value;
-                if (double.TryParse(t as string, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                if (double.TryParse(arg as string, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     res = value;
                 else
-                    throw new InvalidFuncParamTypesException(this, name, 0, typeof(double), t?.GetType());
+                    throw new InvalidFuncParamTypesException(this, name, 0, typeof(double), arg?.GetType());
             }
         }
 
@@ -325,9 +324,9 @@ namespace ExprParser_implementation______
 
         public override IEnumerable<Action> GetCalc()
         {
-            var Result = new ExprActionEnumeratorE();
-            Result.Owner = this;
-            return Result;
+            var sequence = new ExprActionEnumeratorE();
+            sequence.Owner = this;
+            return sequence;
         }
 
         /// <summary>
@@ -336,9 +335,9 @@ namespace ExprParser_implementation______
         /// </summary>
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
         {
-            var _par1 = Args[0].Optimize(nvn, svn, ovn) as OptExprBase;
-            var opt_self = _par1 != Args[0] ?
-                new OptFunc_Num(new OptExprBase[] { _par1 }) :
+            var optArg = Args[0].Optimize(nvn, svn, ovn) as OptExprBase;
+            var opt_self = optArg != Args[0] ?
+                new OptFunc_Num(new OptExprBase[] { optArg }) :
                 this;
 
             if (opt_self.Args[0] is OptNExprBase)
@@ -408,13 +407,13 @@ namespace ExprParser_implementation______
         /// </summary>
         public void Calc()
         {
-            var t = Args[0].GetRes();
+            var arg = Args[0].GetRes();
 
-            var s_t = t as string;
-            if (s_t != null)
-                res = (uint)KCDData.KCDData.GetKeyCode(s_t);
+            var str = arg as string;
+            if (str != null)
+                res = (uint)KCDData.KCDData.GetKeyCode(str);
             else
-                throw new InvalidFuncParamTypesException(this, name, 0, typeof(string), t?.GetType());
+                throw new InvalidFuncParamTypesException(this, name, 0, typeof(string), arg?.GetType());
         }
 
         public IEnumerable<Action> GetBaseCalcKeyCode()
@@ -424,9 +423,9 @@ namespace ExprParser_implementation______
 
         public override IEnumerable<Action> GetCalc()
         {
-            var Result = new ExprActionEnumeratorD();
-            Result.Owner = this;
-            return Result;
+            var sequence = new ExprActionEnumeratorD();
+            sequence.Owner = this;
+            return sequence;
         }
 
         public override void Save(BinaryWriter bw)
@@ -494,14 +493,14 @@ namespace ExprParser_implementation______
 
         public void Calc()
         {
-            var t = Args[0].GetRes();
+            var arg = Args[0].GetRes();
 
             // The handler may return instead of throwing. In that case res keeps its previous
             // value.
-            if (t is string)
+            if (arg is string)
                 OnNotNumber.Invoke();
             else
-                res = OptExprBase.ObjToNumUnsafe(t);
+                res = OptExprBase.ObjToNumUnsafe(arg);
         }
 
         internal void DefaultIfNot()
@@ -511,11 +510,11 @@ namespace ExprParser_implementation______
 
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
         {
-            var _par1 = Args[0].Optimize(nvn, svn, ovn) as OptExprBase;
+            var optArg = Args[0].Optimize(nvn, svn, ovn) as OptExprBase;
             // A new node is built only if the argument changed. The handler is carried over so
             // custom behavior survives.
-            var opt_self = _par1 != Args[0] ?
-                new OptFunc_DeflyNum(new OptExprBase[] { _par1 }, OnNotNumber != null ? new ActionDelegate(OnNotNumber.Invoke) : null) :
+            var opt_self = optArg != Args[0] ?
+                new OptFunc_DeflyNum(new OptExprBase[] { optArg }, OnNotNumber != null ? new ActionDelegate(OnNotNumber.Invoke) : null) :
                 this;
 
             // This checks the original node, not opt_self.
@@ -536,9 +535,9 @@ namespace ExprParser_implementation______
 
         public override IEnumerable<Action> GetCalc()
         {
-            var Result = new ExprActionEnumeratorC();
-            Result.Owner = this;
-            return Result;
+            var sequence = new ExprActionEnumeratorC();
+            sequence.Owner = this;
+            return sequence;
         }
 
         public override void Save(BinaryWriter bw)
@@ -604,12 +603,12 @@ namespace ExprParser_implementation______
         /// </summary>
         public void Calc()
         {
-            var t = Args[0].GetRes();
+            var arg = Args[0].GetRes();
 
-            if (t is double)
-                res = Math.Floor((double)t);
+            if (arg is double)
+                res = Math.Floor((double)arg);
             else
-                throw new InvalidFuncParamTypesException(this, name, 0, typeof(double), t?.GetType());
+                throw new InvalidFuncParamTypesException(this, name, 0, typeof(double), arg?.GetType());
         }
 
         public IEnumerable<Action> GetBaseCalcFloor()
@@ -619,9 +618,9 @@ namespace ExprParser_implementation______
 
         public override IEnumerable<Action> GetCalc()
         {
-            var Result = new ExprActionEnumeratorB();
-            Result.Owner = this;
-            return Result;
+            var sequence = new ExprActionEnumeratorB();
+            sequence.Owner = this;
+            return sequence;
         }
 
         public override void Save(BinaryWriter bw)

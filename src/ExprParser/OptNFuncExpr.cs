@@ -75,7 +75,6 @@ namespace ExprParser
 
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
         {
-            IOptExpr ret;
             var optimized = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptNFuncExpr;
             // Parameters are checked after the arguments are optimized, so types are judged on the
             // simplified arguments.
@@ -85,10 +84,9 @@ namespace ExprParser
                 // With all-literal arguments, the calc actions run right now and the node's res
                 // becomes a numeric literal.
                 foreach (var a in optimized.GetCalc()) a();
-                ret = new OptNLiteralExpr(optimized.res);
+                return new OptNLiteralExpr(optimized.res);
             }
-            else ret = optimized;
-            return ret;
+            else return optimized;
         }
 
         public override void ClampLists()

@@ -40,7 +40,6 @@ namespace ExprParser
 
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
-            IOptExpr result;
             bool need_copy = false;
             // This tracks by reference whether any child came back as a different object, so an
             // unchanged subtree is returned as the same instance.
@@ -55,10 +54,9 @@ namespace ExprParser
             {
                 // A new node is built only when a child changed, so shared nodes are never
                 // modified here.
-                result = new OptNPowExpr { Positive = NewPos };
+                return new OptNPowExpr { Positive = NewPos };
             }
-            else result = this;
-            return result;
+            else return this;
         }
 
         public OptNPowExpr(List<OptNExprBase> Positive)

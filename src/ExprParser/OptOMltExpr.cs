@@ -123,8 +123,6 @@ namespace ExprParser
         /// </summary>
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
-            IOptExpr result;
-
             bool need_copy = false;
             OptExprBase convert(OptExprBase a)
             {
@@ -142,11 +140,9 @@ namespace ExprParser
             var newPositive = Positive.ConvertAll(convert);
             var newNegative = Negative.ConvertAll(convert);
             if (need_copy)
-                result = new OptOMltExpr { Positive = newPositive, Negative = newNegative };
+                return new OptOMltExpr { Positive = newPositive, Negative = newNegative };
             else
-                result = this;
-
-            return result;
+                return this;
         }
 
         /// <summary>
@@ -348,25 +344,23 @@ namespace ExprParser
         /// </summary>
         public override bool IsSame(IOptExpr oe)
         {
-            bool result = false;
             bool flag = true;
 #region Category.Agnr
             var other = oe as OptOMltExpr;
             if (other == null)
-                return result;
+                return false;
 #endregion
             // The comparison is by position, so the same operands in a different order count as
             // not the same.
             if (other.Positive.Count != Positive.Count)
-                return result;
+                return false;
             if (other.Negative.Count != Negative.Count)
-                return result;
+                return false;
 
-            result =
+            return
             other.Positive.Zip(Positive, Tuple.Create).All(a => a.Item1.IsSame(a.Item2)) &&
             flag &&
             other.Negative.Zip(Negative, Tuple.Create).All(a => a.Item1.IsSame(a.Item2));
-            return result;
         }
 
         public override IEnumerable<Action> GetCalc()

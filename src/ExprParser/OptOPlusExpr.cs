@@ -49,8 +49,6 @@ namespace ExprParser
         /// </summary>
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
-            IOptExpr result;
-
             bool need_copy = false;
             OptExprBase convert(OptExprBase a)
             {
@@ -64,11 +62,9 @@ namespace ExprParser
             var newPositive = Positive.ConvertAll(convert);
             var newNegative = Negative.ConvertAll(convert);
             if (need_copy)
-                result = new OptOPlusExpr { Positive = newPositive, Negative = newNegative };
+                return new OptOPlusExpr { Positive = newPositive, Negative = newNegative };
             else
-                result = this;
-
-            return result;
+                return this;
         }
 
         public OptOPlusExpr(List<OptExprBase> Positive, List<OptExprBase> Negative)

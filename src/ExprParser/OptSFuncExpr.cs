@@ -73,7 +73,6 @@ namespace ExprParser
 
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn)
         {
-            IOptExpr ret;
             var optimized = TransformAllSubExprs(a => a.Optimize(nvn, svn, ovn)) as OptSFuncExpr;
             // Parameters are checked after the arguments are optimized, so types are judged on the
             // simplified arguments.
@@ -83,10 +82,9 @@ namespace ExprParser
                 // With all-literal arguments, the calc actions run right now and res becomes a
                 // string literal.
                 foreach (var a in optimized.GetCalc()) a();
-                ret = new OptSLiteralExpr(optimized.res);
+                return new OptSLiteralExpr(optimized.res);
             }
-            else ret = optimized;
-            return ret;
+            else return optimized;
         }
 
         public override void ClampLists()

@@ -56,7 +56,6 @@ namespace ExprParser
 
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
-            IOptExpr res;
             // If f returns a node of another kind, the as-cast gives null and that null is stored
             // in the new node.
             OptSExprBase newBase = f(Base) as OptSExprBase;
@@ -64,15 +63,14 @@ namespace ExprParser
             // Reference comparison: the same node is returned when neither child changed, so
             // callers can detect that nothing was rewritten.
             if (Base == newBase && Positive == newPositive)
-                res = this;
+                return this;
             else
             {
                 OptSNMltExpr copy = new OptSNMltExpr();
                 copy.Base = newBase;
                 copy.Positive = newPositive;
-                res = copy;
+                return copy;
             }
-            return res;
         }
 
         /// <summary>

@@ -269,7 +269,7 @@ namespace ExprParser_implementation______
         
         public static ExprParser.IOptFuncExpr CreateDeflyNum(ExprParser.OptExprBase[] args)
         {
-            return new OptFunc_DeflyNum(args, (ActionDelegate)null);
+            return new OptFunc_DeflyNum(args, null);
         }
         
         public static ExprParser.IOptFuncExpr CreateFloor(ExprParser.OptExprBase[] args)

@@ -113,16 +113,16 @@ namespace ExprParser
 	/// </summary>
 	public class CopyTracker : SubExprRewriter
 	{
-		public SubExprTransformer oh { set => Transformer = value; }
+		public SubExprTransformer Transform { set => Transformer = value; }
 		
-		public OptNExprBase ok(OptNExprBase expr) => RewriteExpr(expr) as OptNExprBase;
+		public OptNExprBase RewritePositive(OptNExprBase expr) => RewriteExpr(expr) as OptNExprBase;
 		
-		public OptNExprBase oj(OptNExprBase expr) => RewriteExprChecked(expr) as OptNExprBase;
+		public OptNExprBase RewriteNegative(OptNExprBase expr) => RewriteExprChecked(expr) as OptNExprBase;
 	}
 	
 	/// <summary>
-	/// os optimizes a child; the others take a factor of a nested numeric product, which is always
-	/// numeric, into a numeric list.
+	/// OptimizeChild optimizes a child; AsNum takes a factor of a nested numeric product, which is
+	/// always numeric, into a numeric list.
 	/// </summary>
 	public class OptimizeVisitor : OptimizeContext
 	{
@@ -130,11 +130,8 @@ namespace ExprParser
 		{
 		}
 		
-		public IOptExpr os(IOptExpr expr) => OptimizeExpr(expr);
-		public OptNExprBase oq(OptExprBase expr) => (OptNExprBase)expr;
-		public OptNExprBase op(OptExprBase expr) => (OptNExprBase)expr;
-		public OptNExprBase oo(OptExprBase expr) => (OptNExprBase)expr;
-		public OptNExprBase om(OptExprBase expr) => (OptNExprBase)expr;
+		public IOptExpr OptimizeChild(IOptExpr expr) => OptimizeExpr(expr);
+		public OptNExprBase AsNum(OptExprBase expr) => (OptNExprBase)expr;
 	}
 	
 	/// <summary>
@@ -142,17 +139,17 @@ namespace ExprParser
 	/// </summary>
 	public class NExprCalcSequence : IEnumerable<Action>
 	{
-		public OptNNMltExpr ug;
+		public OptNNMltExpr Product;
 		
 		public IEnumerator<Action> GetEnumerator()
 		{
-			foreach (var factor in ug.Positive)
+			foreach (var factor in Product.Positive)
 				foreach (var c in factor.GetCalc())
 					yield return c;
-			foreach (var divisor in ug.Negative)
+			foreach (var divisor in Product.Negative)
 				foreach (var c in divisor.GetCalc())
 					yield return c;
-			yield return ug.Calc;
+			yield return Product.Calc;
 		}
 		
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -163,15 +160,15 @@ namespace ExprParser
 	/// </summary>
 	public class BaseAndPositiveCalcSequence : IEnumerable<Action>
 	{
-		public OptSNMltExpr tu;
+		public OptSNMltExpr Repeat;
 		
 		public IEnumerator<Action> GetEnumerator()
 		{
-			foreach (var c in tu.Base.GetCalc())
+			foreach (var c in Repeat.Base.GetCalc())
 				yield return c;
-			foreach (var c in tu.Positive.GetCalc())
+			foreach (var c in Repeat.Positive.GetCalc())
 				yield return c;
-			yield return tu.Calc;
+			yield return Repeat.Calc;
 		}
 		
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

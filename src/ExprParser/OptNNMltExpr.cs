@@ -40,11 +40,11 @@ namespace ExprParser
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f) {
             var transformer = new SubExprTransformer(f);
             var tracker = new CopyTracker();
-            tracker.oh = transformer;
+            tracker.Transform = transformer;
             // Reset before both lists are converted; either list can set it.
             tracker.need_copy = false;
-            List<OptNExprBase> newPositive = Positive.ConvertAll<OptNExprBase>(tracker.ok);
-            List<OptNExprBase> newNegative = Negative.ConvertAll<OptNExprBase>(tracker.oj);
+            List<OptNExprBase> newPositive = Positive.ConvertAll<OptNExprBase>(tracker.RewritePositive);
+            List<OptNExprBase> newNegative = Negative.ConvertAll<OptNExprBase>(tracker.RewriteNegative);
             return tracker.need_copy ? new OptNNMltExpr(newPositive, newNegative) : this;
         }
         /// <summary>
@@ -63,7 +63,7 @@ namespace ExprParser
         public override IOptExpr Optimize(string[] nvn, string[] svn, string[] ovn) {
             var optimizer = new OptimizeVisitor(nvn, svn, ovn);
             // Children are optimized first so that flattening below sees their final shape.
-            var NNtree = TransformAllSubExprs(optimizer.os) as OptNNMltExpr; //Сначала оптимизируем всех детей
+            var NNtree = TransformAllSubExprs(optimizer.OptimizeChild) as OptNNMltExpr; //Сначала оптимизируем всех детей
             var flat = new OptNNMltExpr();
             
             // Flattens one level: a nested product's factors are spliced in, and for a nested
@@ -73,14 +73,14 @@ namespace ExprParser
                 flat = new OptNNMltExpr();
                 foreach (var a in NNtree.Positive) 
                     if (a is IOptMltExpr mlt) {
-                        flat.Positive.AddRange(mlt.GetPositive().Select(optimizer.oq));
-                        flat.Negative.AddRange(mlt.GetNegative().Select(optimizer.op));
+                        flat.Positive.AddRange(mlt.GetPositive().Select(optimizer.AsNum));
+                        flat.Negative.AddRange(mlt.GetNegative().Select(optimizer.AsNum));
                     }
                     else flat.Positive.Add(a);
                 foreach (var a in NNtree.Negative) 
                     if (a is IOptMltExpr mlt) {
-                        flat.Negative.AddRange(mlt.GetPositive().Select(optimizer.oo));
-                        flat.Positive.AddRange(mlt.GetNegative().Select(optimizer.om));
+                        flat.Negative.AddRange(mlt.GetPositive().Select(optimizer.AsNum));
+                        flat.Positive.AddRange(mlt.GetNegative().Select(optimizer.AsNum));
                     }
                     else flat.Negative.Add(a);
             }
@@ -148,7 +148,7 @@ namespace ExprParser
 
         public override IEnumerable<Action> GetCalc() {
             var sequence = new NExprCalcSequence();
-            sequence.ug = this;
+            sequence.Product = this;
             return sequence;
         }
         

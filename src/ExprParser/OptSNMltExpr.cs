@@ -235,7 +235,7 @@ namespace ExprParser
         public override IEnumerable<Action> GetCalc()
         {
             var sequence = new BaseAndPositiveCalcSequence();
-            sequence.tu = this;
+            sequence.Repeat = this;
             return sequence;
         }
 

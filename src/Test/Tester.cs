@@ -220,7 +220,7 @@ namespace Test
                     cs.ep.SupprIO = true;
                     // TimedExecute returning true means the time limit was hit. Compilation is
                     // capped at TimeToComp milliseconds.
-                    if (Program.TimedExecute(new TimedAction(cs.amz), TimeToComp))
+                    if (Program.TimedExecute(new TimedAction(cs.Compile), TimeToComp))
                         throw new TesterException($"{curr_dir}: Error, compiling took too long!\n");
                 }
                 // Escapes "#" as "\#" so that no line of the stored code starts with "#". Such a

@@ -60,7 +60,6 @@ namespace ExprParser
 
         protected internal void CheckParamsBase()
         {
-            var ThrowIfContainsObject = true;
             var tps = GetTps();
             // The argument count must exactly match the signature from GetTps.
             if (Args.Length != tps.Length) throw new InvalidFuncParamCountException(this, name, tps.Length, Args.Length);
@@ -68,7 +67,7 @@ namespace ExprParser
             {
                 // An argument whose result type is object is accepted in any slot. Any other
                 // mismatch throws with the slot index.
-                if (Args[i].GetResType() != tps[i] && (ThrowIfContainsObject && Args[i].GetResType() != (typeof(object))))
+                if (Args[i].GetResType() != tps[i] && Args[i].GetResType() != typeof(object))
                     throw new InvalidFuncParamTypesException(this, name, i, tps[i], Args[i].GetResType());
             }
         }

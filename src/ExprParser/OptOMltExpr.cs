@@ -344,8 +344,7 @@ namespace ExprParser
         /// </summary>
         public override bool IsSame(IOptExpr oe)
         {
-            bool flag = true;
-#region Category.Agnr
+#region Same type
             var other = oe as OptOMltExpr;
             if (other == null)
                 return false;
@@ -359,7 +358,6 @@ namespace ExprParser
 
             return
             other.Positive.Zip(Positive, Tuple.Create).All(a => a.Item1.IsSame(a.Item2)) &&
-            flag &&
             other.Negative.Zip(Negative, Tuple.Create).All(a => a.Item1.IsSame(a.Item2));
         }
 

@@ -212,7 +212,6 @@ namespace ExprParser
 
         public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S, Dictionary<string, ExprContextArea> NumChecks, Dictionary<string, ExprContextArea> StrChecks)
         {
-            var deducer = new SubExprTypeDeducer(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, NumChecks, StrChecks);
             // This node yields a string, so a context that does not accept strings is a type
             // conflict.
             if (CB_S == false)
@@ -225,11 +224,9 @@ namespace ExprParser
         public override bool IsSame(IOptExpr oe)
         {
             // Repetition is not commutative, so operands are compared in their own positions only.
-            const bool compareTo = true;
-
             if (!(oe is OptSNMltExpr other))
                 return false;
-            return other.Base.IsSame(Base) && compareTo && other.Positive.IsSame(Positive);
+            return other.Base.IsSame(Base) && other.Positive.IsSame(Positive);
         }
 
         public override IEnumerable<Action> GetCalc()

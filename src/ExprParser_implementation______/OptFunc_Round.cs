@@ -23,7 +23,7 @@ namespace ExprParser_implementation______
 
         public override System.Type[] GetTps()
         {
-            return new System.Type[1 - 0]
+            return new System.Type[1]
             {
                 typeof(double),
             };

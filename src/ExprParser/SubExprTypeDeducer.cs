@@ -1,5 +1,3 @@
-using System; //for IntPtr
-using System.Runtime.InteropServices; //for StructLayout
 using System.Collections.Generic;
 
 namespace ExprParser {
@@ -8,43 +6,21 @@ namespace ExprParser {
     /// </summary>
     public class SubExprTypeDeducer
     {
-        #pragma warning disable
-public System.Collections.Generic.HashSet<string> anvn ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.HashSet<string> ArrayStrVars ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.HashSet<string> ArrayObjVars ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.HashSet<string> GlobalNumVars ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.HashSet<string> GlobalStrVars ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.HashSet<string> GlobalObjVars ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.HashSet<string> LocalNumVars ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.HashSet<string> LocalStrVars ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.HashSet<string> lovn ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.Dictionary<string,ExprContextArea> NumChecks ;
-#pragma warning restore
-#pragma warning disable
-public System.Collections.Generic.Dictionary<string,ExprContextArea> StrChecks ;
-#pragma warning restore
+public HashSet<string> anvn ;
+public HashSet<string> ArrayStrVars ;
+public HashSet<string> ArrayObjVars ;
+public HashSet<string> GlobalNumVars ;
+public HashSet<string> GlobalStrVars ;
+public HashSet<string> GlobalObjVars ;
+public HashSet<string> LocalNumVars ;
+public HashSet<string> LocalStrVars ;
+public HashSet<string> lovn ;
+public Dictionary<string,ExprContextArea> NumChecks ;
+public Dictionary<string,ExprContextArea> StrChecks ;
 public void Initialize() {
 }
 
-public SubExprTypeDeducer(System.Collections.Generic.HashSet<string> _anvn, System.Collections.Generic.HashSet<string> _asvn, System.Collections.Generic.HashSet<string> _aovn, System.Collections.Generic.HashSet<string> _gnvn, System.Collections.Generic.HashSet<string> _gsvn, System.Collections.Generic.HashSet<string> _govn, System.Collections.Generic.HashSet<string> _lnvn, System.Collections.Generic.HashSet<string> _lsvn, System.Collections.Generic.HashSet<string> _lovn, System.Collections.Generic.Dictionary<string,ExprContextArea> _NumChecks, System.Collections.Generic.Dictionary<string,ExprContextArea> _StrChecks) {
+public SubExprTypeDeducer(HashSet<string> _anvn, HashSet<string> _asvn, HashSet<string> _aovn, HashSet<string> _gnvn, HashSet<string> _gsvn, HashSet<string> _govn, HashSet<string> _lnvn, HashSet<string> _lsvn, HashSet<string> _lovn, Dictionary<string,ExprContextArea> _NumChecks, Dictionary<string,ExprContextArea> _StrChecks) {
 Initialize();
 this.anvn=_anvn;
 this.ArrayStrVars=_asvn;

@@ -20,9 +20,6 @@ namespace ExprParser
     public abstract object GetRes();
     public abstract Type GetResType();
     public abstract bool IsSame(ExprParser.IOptExpr oe);
-    public void InitFields()
-    {
-    }
     /// <summary>
     /// Wraps the node in a function that forces a numeric result. A null ifnot is passed on as
     /// null, not as an empty delegate.
@@ -336,7 +333,6 @@ return string.Format("{0}(.ToString(*vn) not found)", GetType());
 }
     public OptExprBase() : base()
 {
-InitFields();
 }
     static OptExprBase()
 {
@@ -346,9 +342,6 @@ NumberFormat = new NumberFormatInfo();
   public abstract class OptNExprBase:ExprParser.OptExprBase,ExprParser.IOptExpr
   {
     public double res;
-    public void InitNumRes()
-{
-}
     public override object GetRes()
 {
 return res;
@@ -359,7 +352,6 @@ return typeof(double);
 }
     public OptNExprBase() : base()
 {
-InitNumRes();
 }
   }
   public abstract class OptSExprBase:ExprParser.OptExprBase,ExprParser.IOptExpr

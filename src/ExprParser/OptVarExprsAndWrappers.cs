@@ -178,9 +178,6 @@ namespace ExprParser
         public double[] source;
         public int id;
 
-        public void PrepareNumVar()
-        {
-        }
 
         public void Calc()
         {
@@ -189,7 +186,6 @@ namespace ExprParser
 
         public OptNVarExpr(double[] source, int id)
         {
-            PrepareNumVar();
             this.source = source;
             this.id = id;
         }
@@ -240,7 +236,6 @@ namespace ExprParser
         /// </summary>
         public OptNVarExpr(BinaryReader br, double[] nv)
         {
-            PrepareNumVar();
             source = nv;
             id = br.ReadInt32();
         }
@@ -252,7 +247,6 @@ namespace ExprParser
 
         protected internal OptNVarExpr()
         {
-            PrepareNumVar();
         }
 
         public void SetWrapper(OptExprWrapper wrapper)
@@ -270,9 +264,6 @@ namespace ExprParser
         public string[] source;
         public int id;
 
-        public void PrepareStrVar()
-        {
-        }
 
         public void Calc()
         {
@@ -281,7 +272,6 @@ namespace ExprParser
 
         public OptSVarExpr(string[] source, int id)
         {
-            PrepareStrVar();
             this.source = source;
             this.id = id;
         }
@@ -322,7 +312,6 @@ namespace ExprParser
 
         public OptSVarExpr(BinaryReader br, string[] sv)
         {
-            PrepareStrVar();
             source = sv;
             id = br.ReadInt32();
         }
@@ -334,7 +323,6 @@ namespace ExprParser
 
         protected internal OptSVarExpr()
         {
-            PrepareStrVar();
         }
 
         public void SetWrapper(OptExprWrapper wrapper)
@@ -352,9 +340,6 @@ namespace ExprParser
         public object[] source;
         public int id;
 
-        public void PrepareObjVar()
-        {
-        }
 
         public void Calc()
         {
@@ -363,7 +348,6 @@ namespace ExprParser
 
         public OptOVarExpr(object[] source, int id)
         {
-            PrepareObjVar();
             this.source = source;
             this.id = id;
         }
@@ -401,7 +385,6 @@ namespace ExprParser
 
         public OptOVarExpr(BinaryReader br, object[] ov)
         {
-            PrepareObjVar();
             source = ov;
             id = br.ReadInt32();
         }
@@ -413,7 +396,6 @@ namespace ExprParser
 
         protected internal OptOVarExpr()
         {
-            PrepareObjVar();
         }
 
         public void SetWrapper(OptExprWrapper wrapper)
@@ -430,9 +412,6 @@ namespace ExprParser
     {
         public OptNExprBase Main;
 
-        public void PrepareNumWrapper()
-        {
-        }
 
         public override OptExprBase GetMain()
         {
@@ -473,13 +452,11 @@ namespace ExprParser
 
         public OptNExprWrapper(OptNExprBase Main)
         {
-            PrepareNumWrapper();
             this.Main = Main;
         }
 
         protected internal OptNExprWrapper()
         {
-            PrepareNumWrapper();
         }
     }
 
@@ -487,9 +464,6 @@ namespace ExprParser
     {
         public OptSExprBase Main;
 
-        public void PrepareStrWrapper()
-        {
-        }
 
         public override OptExprBase GetMain()
         {
@@ -522,13 +496,11 @@ namespace ExprParser
 
         public OptSExprWrapper(OptSExprBase Main)
         {
-            PrepareStrWrapper();
             this.Main = Main;
         }
 
         protected internal OptSExprWrapper()
         {
-            PrepareStrWrapper();
         }
     }
 
@@ -540,9 +512,6 @@ namespace ExprParser
     {
         public OptExprBase Main;
 
-        public void PrepareObjWrapper()
-        {
-        }
 
         public override OptExprBase GetMain()
         {
@@ -571,13 +540,11 @@ namespace ExprParser
 
         public OptOExprWrapper(OptOExprBase Main)
         {
-            PrepareObjWrapper();
             this.Main = Main;
         }
 
         protected internal OptOExprWrapper()
         {
-            PrepareObjWrapper();
         }
     }
 }

@@ -7,11 +7,8 @@ namespace ExprParser {
 public string[] NumVarNames ;
 public string[] StrVarNames ;
 public string[] ObjVarNames ;
-public void Initialize() {
-}
 
 public OptimizeContext(string[] _nvn, string[] _svn, string[] _ovn) {
-Initialize();
 this.NumVarNames=_nvn;
 this.StrVarNames=_svn;
 this.ObjVarNames=_ovn;
@@ -21,7 +18,6 @@ public IOptExpr OptimizeExpr(IOptExpr expr) {
 return expr.Optimize(this.NumVarNames, this.StrVarNames, this.ObjVarNames);
 }
 protected internal OptimizeContext() {
-Initialize();
 }
 
 

@@ -17,11 +17,8 @@ public HashSet<string> LocalStrVars ;
 public HashSet<string> lovn ;
 public Dictionary<string,ExprContextArea> NumChecks ;
 public Dictionary<string,ExprContextArea> StrChecks ;
-public void Initialize() {
-}
 
 public SubExprTypeDeducer(HashSet<string> _anvn, HashSet<string> _asvn, HashSet<string> _aovn, HashSet<string> _gnvn, HashSet<string> _gsvn, HashSet<string> _govn, HashSet<string> _lnvn, HashSet<string> _lsvn, HashSet<string> _lovn, Dictionary<string,ExprContextArea> _NumChecks, Dictionary<string,ExprContextArea> _StrChecks) {
-Initialize();
 this.anvn=_anvn;
 this.ArrayStrVars=_asvn;
 this.ArrayObjVars=_aovn;
@@ -43,7 +40,6 @@ public void DeduceEachSubExpr(IOptExpr expr) {
 expr.DeduseVarsTypes(this.anvn, this.ArrayStrVars, this.ArrayObjVars, this.GlobalNumVars, this.GlobalStrVars, this.GlobalObjVars, this.LocalNumVars, this.LocalStrVars, this.lovn, true, false, this.NumChecks, this.StrChecks);
 }
 protected internal SubExprTypeDeducer() {
-Initialize();
 }
 
 

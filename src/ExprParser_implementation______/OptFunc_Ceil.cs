@@ -12,9 +12,6 @@ namespace ExprParser_implementation______
             :
             ExprParser.OptNFuncExpr
     {
-        public void Initialize()
-        {
-        }
 
         public override void CheckParams()
         {
@@ -68,12 +65,10 @@ namespace ExprParser_implementation______
         public OptFunc_Ceil(System.IO.BinaryReader br, double[] nvn, string[] svn, object[] ovn) :
             base(br, "Ceil", nvn, svn, ovn)
         {
-            Initialize();
         }
 
         public OptFunc_Ceil(ExprParser.OptExprBase[] par)
         {
-            Initialize();
             this.Args = par;
             name = "Ceil";
             this.CheckParams();
@@ -86,7 +81,6 @@ namespace ExprParser_implementation______
         protected internal
         OptFunc_Ceil()
         {
-            Initialize();
         }
     }
 }

@@ -13,9 +13,6 @@ namespace ExprParser_implementation______
             :
             ExprParser.OptSFuncExpr
     {
-        public void Initialize()
-        {
-        }
 
         public override void CheckParams()
         {
@@ -90,12 +87,10 @@ namespace ExprParser_implementation______
         public OptFunc_CutStr(System.IO.BinaryReader br, double[] nvn, string[] svn, object[] ovn) :
             base(br, "CutStr", nvn, svn, ovn)
         {
-            Initialize();
         }
 
         public OptFunc_CutStr(ExprParser.OptExprBase[] par)
         {
-            Initialize();
             this.Args = par;
             name = "CutStr";
             this.CheckParams();
@@ -108,7 +103,6 @@ namespace ExprParser_implementation______
         protected internal
         OptFunc_CutStr()
         {
-            Initialize();
         }
     }
 }

@@ -12,9 +12,6 @@ namespace ExprParser_implementation______
             :
             ExprParser.OptNFuncExpr
     {
-        public void Initialize()
-        {
-        }
 
         public override void CheckParams()
         {
@@ -71,12 +68,10 @@ namespace ExprParser_implementation______
         public OptFunc_Round(System.IO.BinaryReader br, double[] nvn, string[] svn, object[] ovn) :
             base(br, "Round", nvn, svn, ovn)
         {
-            Initialize();
         }
 
         public OptFunc_Round(ExprParser.OptExprBase[] par)
         {
-            Initialize();
             this.Args = par;
             name = "Round";
             this.CheckParams();
@@ -89,7 +84,6 @@ namespace ExprParser_implementation______
         protected internal
         OptFunc_Round()
         {
-            Initialize();
         }
     }
 }

@@ -11,9 +11,6 @@ namespace ExprParser_implementation______
             :
             ExprParser.OptSFuncExpr
     {
-        public void Initialize()
-        {
-        }
 
         public override void CheckParams()
         {
@@ -84,12 +81,10 @@ namespace ExprParser_implementation______
         public OptFunc_Str(System.IO.BinaryReader br, double[] nvn, string[] svn, object[] ovn) :
             base(br, "Str", nvn, svn, ovn)
         {
-            Initialize();
         }
 
         public OptFunc_Str(ExprParser.OptExprBase[] par)
         {
-            Initialize();
             this.Args = par;
             name = "Str";
             this.CheckParams();
@@ -102,7 +97,6 @@ namespace ExprParser_implementation______
         protected internal
         OptFunc_Str()
         {
-            Initialize();
         }
     }
 }

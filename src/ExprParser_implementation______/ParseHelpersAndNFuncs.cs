@@ -18,9 +18,6 @@ namespace ExprParser_implementation______
         {
         }
 
-        public void Initialize()
-        {
-        }
 
         /// <summary>
         /// Equality compares all three fields. Equals and GetHashCode are not overridden, so
@@ -75,9 +72,6 @@ namespace ExprParser_implementation______
         public StringPair Pair;
         public int n;
 
-        public void PrepareMatcher()
-        {
-        }
 
         /// <summary>
         /// i is 1-based. It compares str[i-1] with self at offset n+i-2. For example, n=3 and i=1
@@ -90,7 +84,6 @@ namespace ExprParser_implementation______
 
         public PatternMatcher()
         {
-            PrepareMatcher();
         }
     }
 
@@ -141,19 +134,14 @@ namespace ExprParser_implementation______
     {
         public int Value;
 
-        public void InitCounter()
-        {
-        }
 
         public IndexCounter(int value)
         {
-            InitCounter();
             Value = value;
         }
 
         protected internal IndexCounter()
         {
-            InitCounter();
         }
     }
 
@@ -198,9 +186,6 @@ namespace ExprParser_implementation______
 
     public sealed class OptFunc_Length : OptNFuncExpr
     {
-        public void InitLength()
-        {
-        }
 
         /// <summary>
         /// Parameter count and types come from the base class check against GetTps.
@@ -249,12 +234,10 @@ namespace ExprParser_implementation______
 
         public OptFunc_Length(BinaryReader br, double[] nvn, string[] svn, object[] ovn) : base(br, "Length", nvn, svn, ovn)
         {
-            InitLength();
         }
 
         public OptFunc_Length(OptExprBase[] par)
         {
-            InitLength();
             Args = par;
             name = "Length";
             CheckParams();
@@ -267,7 +250,6 @@ namespace ExprParser_implementation______
 
         protected internal OptFunc_Length()
         {
-            InitLength();
         }
     }
 
@@ -277,9 +259,6 @@ namespace ExprParser_implementation______
 
     public sealed class OptFunc_Num : OptNFuncExpr
     {
-        public void InitNum()
-        {
-        }
 
         /// <summary>
         /// Only the count is checked, since any type is accepted.
@@ -360,12 +339,10 @@ namespace ExprParser_implementation______
 
         public OptFunc_Num(BinaryReader br, double[] nvn, string[] svn, object[] ovn) : base(br, "Num", nvn, svn, ovn)
         {
-            InitNum();
         }
 
         public OptFunc_Num(OptExprBase[] par)
         {
-            InitNum();
             Args = par;
             name = "Num";
             CheckParams();
@@ -378,7 +355,6 @@ namespace ExprParser_implementation______
 
         protected internal OptFunc_Num()
         {
-            InitNum();
         }
     }
 
@@ -388,9 +364,6 @@ namespace ExprParser_implementation______
 
     public sealed class OptFunc_KeyCode : OptNFuncExpr
     {
-        public void InitKeyCode()
-        {
-        }
 
         public override void CheckParams()
         {
@@ -437,12 +410,10 @@ namespace ExprParser_implementation______
 
         public OptFunc_KeyCode(BinaryReader br, double[] nvn, string[] svn, object[] ovn) : base(br, "KeyCode", nvn, svn, ovn)
         {
-            InitKeyCode();
         }
 
         public OptFunc_KeyCode(OptExprBase[] par)
         {
-            InitKeyCode();
             Args = par;
             name = "KeyCode";
             CheckParams();
@@ -455,7 +426,6 @@ namespace ExprParser_implementation______
 
         protected internal OptFunc_KeyCode()
         {
-            InitKeyCode();
         }
     }
 
@@ -471,9 +441,6 @@ namespace ExprParser_implementation______
     {
         internal Action OnNotNumber;
 
-        public void InitDeflyNum()
-        {
-        }
 
         /// <summary>
         /// A statically string-typed argument triggers OnNotNumber already at construction.
@@ -549,7 +516,6 @@ namespace ExprParser_implementation______
 
         public OptFunc_DeflyNum(BinaryReader br, double[] nvn, string[] svn, object[] ovn) : base(br, "DeflyNum", nvn, svn, ovn)
         {
-            InitDeflyNum();
             OnNotNumber = DefaultIfNot;
         }
 
@@ -559,7 +525,6 @@ namespace ExprParser_implementation______
         /// </summary>
         public OptFunc_DeflyNum(OptExprBase[] par, ActionDelegate ifnot)
         {
-            InitDeflyNum();
             Args = par;
             name = "DeflyNum";
             var handler = ifnot != null ? ifnot : new ActionDelegate(DefaultIfNot);
@@ -574,7 +539,6 @@ namespace ExprParser_implementation______
 
         protected internal OptFunc_DeflyNum()
         {
-            InitDeflyNum();
         }
     }
 
@@ -584,9 +548,6 @@ namespace ExprParser_implementation______
 
     public sealed class OptFunc_Floor : OptNFuncExpr
     {
-        public void InitFloor()
-        {
-        }
 
         public override void CheckParams()
         {
@@ -633,12 +594,10 @@ namespace ExprParser_implementation______
 
         public OptFunc_Floor(BinaryReader br, double[] nvn, string[] svn, object[] ovn) : base(br, "Floor", nvn, svn, ovn)
         {
-            InitFloor();
         }
 
         public OptFunc_Floor(OptExprBase[] par)
         {
-            InitFloor();
             Args = par;
             name = "Floor";
             CheckParams();
@@ -651,7 +610,6 @@ namespace ExprParser_implementation______
 
         protected internal OptFunc_Floor()
         {
-            InitFloor();
         }
     }
 

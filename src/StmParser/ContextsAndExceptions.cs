@@ -21,7 +21,7 @@ else
 {res=GetAllSimpleAreas(area);}
 return res;}
 protected internal static bool IsNonEmpty(string s){return s!="";}
-}public sealed class ComplexFileContextArea: FileContextArea{public IList<FileContextArea>SubAreas;public void InitializeComplex(){}
+}public sealed class ComplexFileContextArea: FileContextArea{public IList<FileContextArea>SubAreas;
 public override IList<FileContextArea>GetSubAreas(){return SubAreas;}
 /// <summary>
 /// Every input is flattened to simple areas and their debug names are cleared first, so each merge
@@ -40,7 +40,7 @@ return res;}
 /// "b" give "a+b".
 /// </summary>
 public static FileContextArea Combine(params FileContextArea[]areas){return Combine(string.Join("+",areas.Select(GetDebugName).Where(IsNotEmpty)),areas);}
-public ComplexFileContextArea(){InitializeComplex();}
+public ComplexFileContextArea(){}
 public static void ClearDebugName(SimpleFileContextArea area){area.debug_name="";}
 public static bool TryMergeOnce(List<SimpleFileContextArea>areas){bool merged=false;
 // Scans pairs from the end so RemoveAt on the later index never shifts the earlier one. It stops
@@ -61,120 +61,120 @@ public FileCompilingException(object Sender, string text, params KeyValuePair<st
 /// </summary>
 protected internal static string BlockName(StmBlock bl){return Script.GetRelativePath(bl.OwnerScript.main_path,bl.fname+bl.Label);}
 protected internal FileCompilingException(){InitExtraInfo();}
-}public class CannotOverrideConstException: FileCompilingException{public void InitCannotOverrideConst(){}
-public CannotOverrideConstException(object Sender): base(Sender,"a constant cannot be overwritten"){InitCannotOverrideConst();}
-protected internal CannotOverrideConstException(){InitCannotOverrideConst();}
-}public class CannotOverrideReadonlyException: FileCompilingException{public void InitCannotOverrideReadonly(){}
-public CannotOverrideReadonlyException(object Sender): base(Sender,"a read-only variable can only be written in the file that defines it"){InitCannotOverrideReadonly();}
-protected internal CannotOverrideReadonlyException(){InitCannotOverrideReadonly();}
-}public class InvalidUseOfConstDefException: FileCompilingException{public void InitInvalidUseOfConstDef(){}
-public InvalidUseOfConstDefException(StmBlock Sender, string vname): base(BlockName(Sender),string.Format("\"{0}\": only init_only takes a value, and it needs one",vname)){InitInvalidUseOfConstDef();this.Sender=Sender;}
-protected internal InvalidUseOfConstDefException(){InitInvalidUseOfConstDef();}
-}public class ConflictingVarTypesException: FileCompilingException{public void InitConflictingVarTypes(){}
-public ConflictingVarTypesException(object Sender): base(Sender,"a variable cannot be defined as a number and as a string"){InitConflictingVarTypes();}
-protected internal ConflictingVarTypesException(){InitConflictingVarTypes();}
-}public class VarDefOtherTException: FileCompilingException{public void InitVarDefOtherT(){}
-public VarDefOtherTException(object Sender): base(Sender,"the variable is defined with another type"){InitVarDefOtherT();}
-protected internal VarDefOtherTException(){InitVarDefOtherT();}
-}public class InvalidVarTypeException: FileCompilingException{public void InitInvalidVarType(){}
-public InvalidVarTypeException(StmBlock Sender, string tname): base(BlockName(Sender),string.Format("unknown variable type \"{0}\"",tname)){InitInvalidVarType();this.Sender=Sender;}
-protected internal InvalidVarTypeException(){InitInvalidVarType();}
-}public class InvalidVarAccessTypeException: FileCompilingException{public void InitInvalidVarAccessType(){}
-public InvalidVarAccessTypeException(StmBlock Sender, string aname): base(BlockName(Sender),string.Format("unknown variable access type \"{0}\"",aname)){InitInvalidVarAccessType();this.Sender=Sender;}
-protected internal InvalidVarAccessTypeException(){InitInvalidVarAccessType();}
-}public class UndefinedDirectiveNameException: FileCompilingException{public void InitUndefinedDirectiveName(){}
-public UndefinedDirectiveNameException(StmBlock Sender, string name): base(BlockName(Sender),string.Format("unknown directive \"{0}\"",name)){InitUndefinedDirectiveName();this.Sender=Sender;}
-protected internal UndefinedDirectiveNameException(){InitUndefinedDirectiveName();}
-}public class UndefinedOperNameException: FileCompilingException{public void InitUndefinedOperName(){}
-public UndefinedOperNameException(StmBlock Sender, string name): base(BlockName(Sender),string.Format("unknown statement \"{0}\"",name)){InitUndefinedOperName();this.Sender=Sender;}
-protected internal UndefinedOperNameException(){InitUndefinedOperName();}
-}public class RefFileNotFound: FileCompilingException{public void InitRefFileNotFound(){}
-public RefFileNotFound(object Sender, string fname): base(Sender,string.Format("file \"{0}\" not found",fname)){InitRefFileNotFound();}
-protected internal RefFileNotFound(){InitRefFileNotFound();}
-}public class InvalidLabelCharactersException: FileCompilingException{public void InitInvalidLabelCharacters(){}
-protected internal InvalidLabelCharactersException(){InitInvalidLabelCharacters();}
-}public class RecursionTooBig: FileCompilingException{public void InitRecursionTooBig(){}
-public RecursionTooBig(object scr, int max_recursion): base(null,string.Format("more than {0} nested calls",max_recursion)){InitRecursionTooBig();this.Sender=scr;}
-protected internal RecursionTooBig(){InitRecursionTooBig();}
-}public class InsufficientStmParamCount: FileCompilingException{public void InitInsufficientStmParamCount(){}
-public InsufficientStmParamCount(Script scr, int count, string[]par): base(null,string.Format("\"{0}\" needs {1} parameters, got {2}",par[0],count-1,par.Length-1)){InitInsufficientStmParamCount();this.Sender=scr;}
-protected internal InsufficientStmParamCount(){InitInsufficientStmParamCount();}
-}public class InvalidSleepLengthException: FileCompilingException{public void InitInvalidSleepLength(){}
-public InvalidSleepLengthException(Script scr, int ms): base(null,string.Format("sleep length {0} is negative",ms)){InitInvalidSleepLength();this.Sender=scr;}
-protected internal InvalidSleepLengthException(){InitInvalidSleepLength();}
-}public class InvalidKeyCodeException: FileCompilingException{public void InitInvalidKeyCode(){}
-public InvalidKeyCodeException(Script scr, int code): base(null,string.Format("key code {0} is not in 1..254",code)){InitInvalidKeyCode();this.Sender=scr;}
-protected internal InvalidKeyCodeException(){InitInvalidKeyCode();}
-}public class InvalidMouseKeyCodeException: FileCompilingException{public void InitInvalidMouseKeyCode(){}
-public InvalidMouseKeyCodeException(Script scr, int code): base(null,string.Format("mouse button {0} is not 1, 2 or 4",code)){InitInvalidMouseKeyCode();this.Sender=scr;}
-protected internal InvalidMouseKeyCodeException(){InitInvalidMouseKeyCode();}
-}public class InvalidCompNameException: FileCompilingException{public void InitInvalidCompName(){}
-public InvalidCompNameException(Script scr, string name): base(null,string.Format("unknown comparison \"{0}\"",name)){InitInvalidCompName();this.Sender=scr;}
-protected internal InvalidCompNameException(){InitInvalidCompName();}
-}public class InvalidUseStartPosException: FileCompilingException{public void InitInvalidUseStartPos(){}
-public InvalidUseStartPosException(Script scr): base(null,"!StartPos is only allowed once, first in a labelled block"){InitInvalidUseStartPos();this.Sender=scr;}
-protected internal InvalidUseStartPosException(){InitInvalidUseStartPos();}
-}public class ConstExprExpectedException: FileCompilingException{public void InitConstExprExpected(){}
-public ConstExprExpectedException(StmBlock Sender, string text): base(BlockName(Sender),string.Format("\"{0}\" is not a constant value",text)){InitConstExprExpected();this.Sender=Sender;}
-protected internal ConstExprExpectedException(){InitConstExprExpected();}
-}public class DuplicateLabelNameException: FileCompilingException{public void InitDuplicateLabelName(){}
-public DuplicateLabelNameException(object Sender, string lbl): base(Sender,string.Format("label \"{0}\" is defined twice",lbl)){InitDuplicateLabelName();}
-protected internal DuplicateLabelNameException(){InitDuplicateLabelName();}
-}public class EntryPointNotFoundException: FileCompilingException{public void InitEntryPointNotFound(){}
-public EntryPointNotFoundException(object Sender): base(Sender,"entry point not found"){InitEntryPointNotFound();}
-protected internal EntryPointNotFoundException(){InitEntryPointNotFound();}
-}public class CanOnlyStartFromStartPosException: FileCompilingException{public void InitCanOnlyStartFromStartPos(){}
-public CanOnlyStartFromStartPosException(object Sender): base(Sender,"the script can only start at a !StartPos block"){InitCanOnlyStartFromStartPos();}
-protected internal CanOnlyStartFromStartPosException(){InitCanOnlyStartFromStartPos();}
-}public class LabelNotFoundException: FileCompilingException{public void InitLabelNotFound(){}
-public LabelNotFoundException(object Sender, string lbl): base(Sender,string.Format("label \"{0}\" not found",lbl)){InitLabelNotFound();}
-protected internal LabelNotFoundException(){InitLabelNotFound();}
-}public class BlockTooBigException: FileCompilingException{public void InitBlockTooBig(){}
-public BlockTooBigException(object Sender, string bname, int count, int max): base(Sender,string.Format("block \"{0}\" has {1} statements, more than {2}",bname,count,max)){InitBlockTooBig();}
-protected internal BlockTooBigException(){InitBlockTooBig();}
-}public class OutputStreamEmptyException: InnerException{public void InitOutputStreamEmpty(){}
-public OutputStreamEmptyException(object Sender): base(Sender,"no output is set"){InitOutputStreamEmpty();}
-protected internal OutputStreamEmptyException(){InitOutputStreamEmpty();}
-}public class WrongConstTypeException: InnerException{public void InitWrongConstType(){}
-public WrongConstTypeException(object Sender): base(Sender,"a constant holds a value of an unsupported type"){InitWrongConstType();}
-protected internal WrongConstTypeException(){InitWrongConstType();}
-}public class InvalidStmBlIdException: LoadException{public void InitInvalidStmBlId(){}
-public InvalidStmBlIdException(int id, int count): base(string.Format("block id {0} is not in 0..{1}",id,count-1)){InitInvalidStmBlId();}
-protected internal InvalidStmBlIdException(){InitInvalidStmBlId();}
-}public class InvalidComprTException: LoadException{public void InitInvalidComprT(){}
-public InvalidComprTException(byte code): base(string.Format("unknown comparison code {0}",code)){InitInvalidComprT();}
-protected internal InvalidComprTException(){InitInvalidComprT();}
-}public class InvalidInpTException: LoadException{public void InitInvalidInpT(){}
-public InvalidInpTException(byte code): base(string.Format("unknown input code {0}",code)){InitInvalidInpT();}
-protected internal InvalidInpTException(){InitInvalidInpT();}
-}public class InvalidBlRefTException: LoadException{public void InitInvalidBlRefT(){}
-public InvalidBlRefTException(byte code): base(string.Format("unknown block reference code {0}",code)){InitInvalidBlRefT();}
-protected internal InvalidBlRefTException(){InitInvalidBlRefT();}
-}public class InvalidStmTException: LoadException{public void InitInvalidStmT(){}
-public InvalidStmTException(byte code): base(string.Format("unknown statement kind {0}",code)){InitInvalidStmT();}
-protected internal InvalidStmTException(){InitInvalidStmT();}
-}public class InvalidOperTException: LoadException{public void InitInvalidOperT(){}
-public InvalidOperTException(byte group, byte code): base(string.Format("unknown statement code ({0},{1})",group,code)){InitInvalidOperT();}
-protected internal InvalidOperTException(){InitInvalidOperT();}
-}public class InvalidDrctTException: LoadException{public void InitInvalidDrctT(){}
-public InvalidDrctTException(byte group, byte code): base(string.Format("unknown directive code ({0},{1})",group,code)){InitInvalidDrctT();}
-protected internal InvalidDrctTException(){InitInvalidDrctT();}
-}public class InvalidSngDefValTException: LoadException{public void InitInvalidSngDefValT(){}
-protected internal InvalidSngDefValTException(){InitInvalidSngDefValT();}
-}public class InvalidSngDefAccessTException: LoadException{public void InitInvalidSngDefAccessT(){}
-protected internal InvalidSngDefAccessTException(){InitInvalidSngDefAccessT();}
-}public class CannotLoadAddSerializedScript: LoadException{public void InitCannotLoadAddSerializedScript(){}
-public CannotLoadAddSerializedScript(object Sender): base("a serialized script cannot be added as a library"){InitCannotLoadAddSerializedScript();}
-protected internal CannotLoadAddSerializedScript(){InitCannotLoadAddSerializedScript();}
+}public class CannotOverrideConstException: FileCompilingException{
+public CannotOverrideConstException(object Sender): base(Sender,"a constant cannot be overwritten"){}
+protected internal CannotOverrideConstException(){}
+}public class CannotOverrideReadonlyException: FileCompilingException{
+public CannotOverrideReadonlyException(object Sender): base(Sender,"a read-only variable can only be written in the file that defines it"){}
+protected internal CannotOverrideReadonlyException(){}
+}public class InvalidUseOfConstDefException: FileCompilingException{
+public InvalidUseOfConstDefException(StmBlock Sender, string vname): base(BlockName(Sender),string.Format("\"{0}\": only init_only takes a value, and it needs one",vname)){this.Sender=Sender;}
+protected internal InvalidUseOfConstDefException(){}
+}public class ConflictingVarTypesException: FileCompilingException{
+public ConflictingVarTypesException(object Sender): base(Sender,"a variable cannot be defined as a number and as a string"){}
+protected internal ConflictingVarTypesException(){}
+}public class VarDefOtherTException: FileCompilingException{
+public VarDefOtherTException(object Sender): base(Sender,"the variable is defined with another type"){}
+protected internal VarDefOtherTException(){}
+}public class InvalidVarTypeException: FileCompilingException{
+public InvalidVarTypeException(StmBlock Sender, string tname): base(BlockName(Sender),string.Format("unknown variable type \"{0}\"",tname)){this.Sender=Sender;}
+protected internal InvalidVarTypeException(){}
+}public class InvalidVarAccessTypeException: FileCompilingException{
+public InvalidVarAccessTypeException(StmBlock Sender, string aname): base(BlockName(Sender),string.Format("unknown variable access type \"{0}\"",aname)){this.Sender=Sender;}
+protected internal InvalidVarAccessTypeException(){}
+}public class UndefinedDirectiveNameException: FileCompilingException{
+public UndefinedDirectiveNameException(StmBlock Sender, string name): base(BlockName(Sender),string.Format("unknown directive \"{0}\"",name)){this.Sender=Sender;}
+protected internal UndefinedDirectiveNameException(){}
+}public class UndefinedOperNameException: FileCompilingException{
+public UndefinedOperNameException(StmBlock Sender, string name): base(BlockName(Sender),string.Format("unknown statement \"{0}\"",name)){this.Sender=Sender;}
+protected internal UndefinedOperNameException(){}
+}public class RefFileNotFound: FileCompilingException{
+public RefFileNotFound(object Sender, string fname): base(Sender,string.Format("file \"{0}\" not found",fname)){}
+protected internal RefFileNotFound(){}
+}public class InvalidLabelCharactersException: FileCompilingException{
+protected internal InvalidLabelCharactersException(){}
+}public class RecursionTooBig: FileCompilingException{
+public RecursionTooBig(object scr, int max_recursion): base(null,string.Format("more than {0} nested calls",max_recursion)){this.Sender=scr;}
+protected internal RecursionTooBig(){}
+}public class InsufficientStmParamCount: FileCompilingException{
+public InsufficientStmParamCount(Script scr, int count, string[]par): base(null,string.Format("\"{0}\" needs {1} parameters, got {2}",par[0],count-1,par.Length-1)){this.Sender=scr;}
+protected internal InsufficientStmParamCount(){}
+}public class InvalidSleepLengthException: FileCompilingException{
+public InvalidSleepLengthException(Script scr, int ms): base(null,string.Format("sleep length {0} is negative",ms)){this.Sender=scr;}
+protected internal InvalidSleepLengthException(){}
+}public class InvalidKeyCodeException: FileCompilingException{
+public InvalidKeyCodeException(Script scr, int code): base(null,string.Format("key code {0} is not in 1..254",code)){this.Sender=scr;}
+protected internal InvalidKeyCodeException(){}
+}public class InvalidMouseKeyCodeException: FileCompilingException{
+public InvalidMouseKeyCodeException(Script scr, int code): base(null,string.Format("mouse button {0} is not 1, 2 or 4",code)){this.Sender=scr;}
+protected internal InvalidMouseKeyCodeException(){}
+}public class InvalidCompNameException: FileCompilingException{
+public InvalidCompNameException(Script scr, string name): base(null,string.Format("unknown comparison \"{0}\"",name)){this.Sender=scr;}
+protected internal InvalidCompNameException(){}
+}public class InvalidUseStartPosException: FileCompilingException{
+public InvalidUseStartPosException(Script scr): base(null,"!StartPos is only allowed once, first in a labelled block"){this.Sender=scr;}
+protected internal InvalidUseStartPosException(){}
+}public class ConstExprExpectedException: FileCompilingException{
+public ConstExprExpectedException(StmBlock Sender, string text): base(BlockName(Sender),string.Format("\"{0}\" is not a constant value",text)){this.Sender=Sender;}
+protected internal ConstExprExpectedException(){}
+}public class DuplicateLabelNameException: FileCompilingException{
+public DuplicateLabelNameException(object Sender, string lbl): base(Sender,string.Format("label \"{0}\" is defined twice",lbl)){}
+protected internal DuplicateLabelNameException(){}
+}public class EntryPointNotFoundException: FileCompilingException{
+public EntryPointNotFoundException(object Sender): base(Sender,"entry point not found"){}
+protected internal EntryPointNotFoundException(){}
+}public class CanOnlyStartFromStartPosException: FileCompilingException{
+public CanOnlyStartFromStartPosException(object Sender): base(Sender,"the script can only start at a !StartPos block"){}
+protected internal CanOnlyStartFromStartPosException(){}
+}public class LabelNotFoundException: FileCompilingException{
+public LabelNotFoundException(object Sender, string lbl): base(Sender,string.Format("label \"{0}\" not found",lbl)){}
+protected internal LabelNotFoundException(){}
+}public class BlockTooBigException: FileCompilingException{
+public BlockTooBigException(object Sender, string bname, int count, int max): base(Sender,string.Format("block \"{0}\" has {1} statements, more than {2}",bname,count,max)){}
+protected internal BlockTooBigException(){}
+}public class OutputStreamEmptyException: InnerException{
+public OutputStreamEmptyException(object Sender): base(Sender,"no output is set"){}
+protected internal OutputStreamEmptyException(){}
+}public class WrongConstTypeException: InnerException{
+public WrongConstTypeException(object Sender): base(Sender,"a constant holds a value of an unsupported type"){}
+protected internal WrongConstTypeException(){}
+}public class InvalidStmBlIdException: LoadException{
+public InvalidStmBlIdException(int id, int count): base(string.Format("block id {0} is not in 0..{1}",id,count-1)){}
+protected internal InvalidStmBlIdException(){}
+}public class InvalidComprTException: LoadException{
+public InvalidComprTException(byte code): base(string.Format("unknown comparison code {0}",code)){}
+protected internal InvalidComprTException(){}
+}public class InvalidInpTException: LoadException{
+public InvalidInpTException(byte code): base(string.Format("unknown input code {0}",code)){}
+protected internal InvalidInpTException(){}
+}public class InvalidBlRefTException: LoadException{
+public InvalidBlRefTException(byte code): base(string.Format("unknown block reference code {0}",code)){}
+protected internal InvalidBlRefTException(){}
+}public class InvalidStmTException: LoadException{
+public InvalidStmTException(byte code): base(string.Format("unknown statement kind {0}",code)){}
+protected internal InvalidStmTException(){}
+}public class InvalidOperTException: LoadException{
+public InvalidOperTException(byte group, byte code): base(string.Format("unknown statement code ({0},{1})",group,code)){}
+protected internal InvalidOperTException(){}
+}public class InvalidDrctTException: LoadException{
+public InvalidDrctTException(byte group, byte code): base(string.Format("unknown directive code ({0},{1})",group,code)){}
+protected internal InvalidDrctTException(){}
+}public class InvalidSngDefValTException: LoadException{
+protected internal InvalidSngDefValTException(){}
+}public class InvalidSngDefAccessTException: LoadException{
+protected internal InvalidSngDefAccessTException(){}
+}public class CannotLoadAddSerializedScript: LoadException{
+public CannotLoadAddSerializedScript(object Sender): base("a serialized script cannot be added as a library"){}
+protected internal CannotLoadAddSerializedScript(){}
 }public abstract class WrongSettingsException: Exception{public StmBlock Sender;public Dictionary<string,object>ExtraInfo;public void InitWrongSettings(){ExtraInfo=new Dictionary<string,object>();}
 public WrongSettingsException(object Sender, string text, params KeyValuePair<string,object>[]extra_info): base(string.Format("Precompiling error in block {0}: ",Sender)+text){InitWrongSettings();this.Sender=Sender as StmBlock;ExtraInfo=PABCSystem.PABCSystem.Dict<string, object>(extra_info);}
 protected internal WrongSettingsException(){InitWrongSettings();}
-}public class CannotSerializeInExecModeException: WrongSettingsException{public void InitCannotSerializeInExecMode(){}
-public CannotSerializeInExecModeException(object Sender): base(Sender,"only a script compiled in lib mode can be saved as a library"){InitCannotSerializeInExecMode();}
-protected internal CannotSerializeInExecModeException(){InitCannotSerializeInExecMode();}
-}public class CannotExecInLibModeException: WrongSettingsException{public void InitCannotExecInLibMode(){}
-public CannotExecInLibModeException(object Sender): base(Sender,"a script compiled in lib mode cannot be executed"){InitCannotExecInLibMode();}
-protected internal CannotExecInLibModeException(){InitCannotExecInLibMode();}
+}public class CannotSerializeInExecModeException: WrongSettingsException{
+public CannotSerializeInExecModeException(object Sender): base(Sender,"only a script compiled in lib mode can be saved as a library"){}
+protected internal CannotSerializeInExecModeException(){}
+}public class CannotExecInLibModeException: WrongSettingsException{
+public CannotExecInLibModeException(object Sender): base(Sender,"a script compiled in lib mode cannot be executed"){}
+protected internal CannotExecInLibModeException(){}
 }public sealed class SuppressedIOData{public double mX;public double mY;public byte[]ks;public void InitBuffer(){ks=new byte[256];}
 public SuppressedIOData(){InitBuffer();}
 /// <summary>

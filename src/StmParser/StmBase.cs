@@ -24,9 +24,6 @@ namespace StmParser
         
         public abstract void Save(BinaryWriter bw);
         
-        public void InitFields()
-        {
-        }
         
         // OPTIMIZE_OPERATIONS SUPPORT
         public virtual StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
@@ -272,7 +269,6 @@ namespace StmParser
         
         public StmBase()
         {
-            InitFields();
         }
         
         public static IEnumerable<string> GetNumCheckNames(OptExprWrapper oe)

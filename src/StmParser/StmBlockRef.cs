@@ -17,9 +17,6 @@ namespace StmParser
         
         public abstract void Save(BinaryWriter bw);
         
-        public void InitFields()
-        {
-        }
         
         /// <summary>
         /// Null means this reference adds no run action; subclasses may return one to run as part
@@ -72,7 +69,6 @@ namespace StmParser
         
         public StmBlockRef()
         {
-            InitFields();
         }
     }
 }

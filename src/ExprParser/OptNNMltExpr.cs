@@ -64,7 +64,7 @@ namespace ExprParser
             var optimizer = new OptimizeVisitor(nvn, svn, ovn);
             // Children are optimized first so that flattening below sees their final shape.
             var NNtree = TransformAllSubExprs(optimizer.OptimizeChild) as OptNNMltExpr; //Сначала оптимизируем всех детей
-            var flat = new OptNNMltExpr();
+            OptNNMltExpr flat;
             
             // Flattens one level: a nested product's factors are spliced in, and for a nested
             // product in the divisor its numerator and denominator swap sides. Example: a/(b/c)

@@ -178,7 +178,6 @@ namespace ExprParser
         public double[] source;
         public int id;
 
-
         public void Calc()
         {
             res = source[id];
@@ -264,7 +263,6 @@ namespace ExprParser
         public string[] source;
         public int id;
 
-
         public void Calc()
         {
             res = source[id];
@@ -340,7 +338,6 @@ namespace ExprParser
         public object[] source;
         public int id;
 
-
         public void Calc()
         {
             res = source[id];
@@ -412,7 +409,6 @@ namespace ExprParser
     {
         public OptNExprBase Main;
 
-
         public override OptExprBase GetMain()
         {
             return Main;
@@ -464,7 +460,6 @@ namespace ExprParser
     {
         public OptSExprBase Main;
 
-
         public override OptExprBase GetMain()
         {
             return Main;
@@ -511,7 +506,6 @@ namespace ExprParser
     public sealed class OptOExprWrapper : OptExprWrapper
     {
         public OptExprBase Main;
-
 
         public override OptExprBase GetMain()
         {

@@ -21,7 +21,7 @@ namespace ExprParser_implementation______
 
         public override System.Type[] GetTps()
         {
-            return new System.Type[3 - 0]
+            return new System.Type[3]
             {
                 typeof(string),
                 typeof(double),

@@ -18,7 +18,6 @@ namespace ExprParser_implementation______
         {
         }
 
-
         /// <summary>
         /// Equality compares all three fields. Equals and GetHashCode are not overridden, so
         /// collections use the default struct comparison.
@@ -71,7 +70,6 @@ namespace ExprParser_implementation______
     {
         public StringPair Pair;
         public int n;
-
 
         /// <summary>
         /// i is 1-based. It compares str[i-1] with self at offset n+i-2. For example, n=3 and i=1
@@ -133,7 +131,6 @@ namespace ExprParser_implementation______
     public class IndexCounter
     {
         public int Value;
-
 
         public IndexCounter(int value)
         {
@@ -440,7 +437,6 @@ namespace ExprParser_implementation______
     public sealed class OptFunc_DeflyNum : OptNFuncExpr
     {
         internal Action OnNotNumber;
-
 
         /// <summary>
         /// A statically string-typed argument triggers OnNotNumber already at construction.

@@ -24,7 +24,6 @@ namespace StmParser
         
         public abstract void Save(BinaryWriter bw);
         
-        
         // OPTIMIZE_OPERATIONS SUPPORT
         public virtual StmBase Optimize(IEnumerable<StmBlock> prev_bls, HashSet<string> nvn, HashSet<string> svn)
         {

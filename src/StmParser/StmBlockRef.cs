@@ -17,7 +17,6 @@ namespace StmParser
         
         public abstract void Save(BinaryWriter bw);
         
-        
         /// <summary>
         /// Null means this reference adds no run action; subclasses may return one to run as part
         /// of a jump.
